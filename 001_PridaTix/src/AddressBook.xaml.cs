@@ -8,10 +8,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
-using SyleRa.Contacts;
+using DP_Contacts;
 using System.Windows.Threading;
 using System.Threading;
-using CodeArtEng;
 
 namespace PridaTix {
     public partial class AddressBook : System.Windows.Controls.UserControl

@@ -9,11 +9,9 @@
  * turned into a neutral return value.
  */
 namespace PridaTix {
-    using Google.GData.Client;
-    using Google.GData.Contacts;
-    using Google.GData.Extensions;
     using HtmlAgilityPack;
-    using Microsoft.Office.Interop.Word;
+    using WdSaveFormat = Microsoft.Office.Interop.Word.WdSaveFormat;
+    using WdAlertLevel = Microsoft.Office.Interop.Word.WdAlertLevel;
     using Microsoft.VisualBasic;
     using Microsoft.Win32;
     using System;
@@ -446,10 +444,10 @@ namespace PridaTix {
                             }
                             // Paths are compared after lower-casing and stripping backslashes,
                             // slashes and spaces, so differences in separators and case do not
-                            // matter. Meeting a file that isFileSyleRaSystemFile flags, or any
+                            // matter. Meeting a file that isFileDioPostSystemFile flags, or any
                             // file lying directly in AppPathData, stops the whole method with
                             // false. Later files and subfolders are then left untouched.
-                            if (isFileSyleRaSystemFile(str) || (AddSlashPath(Path.GetDirectoryName(str.ToLower())).Replace(@"\", "").Replace("/", "").Replace(" ", "") == AddSlashPath(AppPathData).ToLower().Replace(@"\", "").Replace("/", "").Replace(" ", ""))) {
+                            if (isFileDioPostSystemFile(str) || (AddSlashPath(Path.GetDirectoryName(str.ToLower())).Replace(@"\", "").Replace("/", "").Replace(" ", "") == AddSlashPath(AppPathData).ToLower().Replace(@"\", "").Replace("/", "").Replace(" ", ""))) {
                                 return false;
                             }
                             WaitForDeleteFile(str);

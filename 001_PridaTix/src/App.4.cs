@@ -815,7 +815,7 @@ namespace PridaTix
                                     if(App.splash!=null){App.splash.Close();}
                                 }catch{}
                                 
-                                App.BuySyleRa("Период пробной версии SyleRa истёк!");
+                                App.BuyDioPost("Период пробной версии SyleRa истёк!");
                                 App.stopBackground=true;
                                 App.Current.Shutdown();
                                 // "[exit]" is returned instead of a path after shutdown has been

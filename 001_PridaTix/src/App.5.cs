@@ -23,8 +23,6 @@ namespace PridaTix
     using System.Security.Cryptography;
     using System.Windows.Forms;
 
-    using PridaTix.Lib.DP_CONTACTS;
-    using PridaTix.Lib.DP_MAIL.Dp_EmailNet;
 
     using DP_Archive;
 
@@ -716,9 +714,9 @@ namespace PridaTix
                     {
                         if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №325:   " + ex.Message);
                     }
-                    // For the two crypto-related names, BuySyleRa is called after the help viewer
+                    // For the two crypto-related names, BuyDioPost is called after the help viewer
                     // is launched.
-                    if (ControlName == "MailboxForm5" || ControlName == "mHelpCrypto") BuySyleRa("Ограничение функционала!");
+                    if (ControlName == "MailboxForm5" || ControlName == "mHelpCrypto") BuyDioPost("Ограничение функционала!");
                 }
             }
             catch (Exception ex)

@@ -23,7 +23,6 @@ using Telerik.Windows;
 using Telerik.Windows.Controls;
 using System.Management;
 using System.Windows.Controls.Primitives;
-using DP_Environment;
 using System.Security.Cryptography;
 using System.Net.Mail;
 using DP_Email.Net.MIME;

@@ -25,7 +25,6 @@ using System.Threading;
 using System.Windows.Threading;
 using System.Windows.Media;
 using System.Drawing.Printing;
-using DiPost;
 using System.Xml.Serialization;
 using RE = System.Text.RegularExpressions;
 using mshtml;

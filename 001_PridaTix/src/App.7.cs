@@ -14,6 +14,7 @@ using System.Net;
 using System.Diagnostics;
 using Application = System.Windows.Application;
 using DP_Capture;
+using DP_Contacts;
 
 namespace PridaTix
 {

@@ -410,7 +410,7 @@ namespace PridaTix
             }
             catch (Exception e3)
             {
-                DebugMsg("СОБЫТИЕ №293:   " + CanNotRunDioPost(7) + "\r\n\r\n" + e3.Message);
+                DebugMsg("СОБЫТИЕ №293:   " + CanNotRunSyleRa(7) + "\r\n\r\n" + e3.Message);
                 if (DebugMode)
                 {
                     DebugMsg("СОБЫТИЕ №1766:   " + e3.Message);

@@ -15,7 +15,6 @@ using System.Text;
 using System.IO;
 using System.Windows;
 using System.Threading;
-using DP_DocumentsViewerForFiles;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;

@@ -38,7 +38,7 @@ using Telerik.Windows.Controls.RichTextBoxCommands;
 using HtmlAgilityPack;
 using System.Linq;
 using Encoding = System.Text.Encoding;
-using DP_Sound_Recorder_Audio;
+using DP_Sound_Recorder.Audio;
 
 namespace PridaTix
 {

@@ -5,7 +5,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using DP_DocumentsViewerForFiles;
 using System.Management;
 using System.Windows.Threading;
 using System.Windows.Forms;

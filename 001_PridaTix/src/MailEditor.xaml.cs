@@ -17,6 +17,7 @@ using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using System.Xml.Linq;
 using DP_WPF.Controls;
+using DP_Contacts;
 
 namespace PridaTix
 {

@@ -959,7 +959,7 @@ namespace PridaTix
                             // The main list is reloaded only when it shows this same folder and
                             // mailbox and has rows. The current selection is kept, and a selection
                             // of -1 becomes row 0.
-                            if (App.mainform.XMLFolderName == xmlFolderName && App.myMailBoxName == AppmyMailBoxName && App.mainform.myListView.Items.Count > 0)
+                            if (App.mainform.xmlFolderName == xmlFolderName && App.myMailBoxName == AppmyMailBoxName && App.mainform.myListView.Items.Count > 0)
                             {
                                 int selIndex = 0;
 

@@ -12,7 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using DPHtmlEditor;
+using DP_HtmlEditor;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using System.Windows.Automation.Peers;
@@ -21,9 +21,6 @@ using System.Xml.Linq;
 using System.Web;
 using System.Runtime.InteropServices.ComTypes;
 using Microsoft.VisualBasic;
-using Google.GData.Contacts;
-using Google.GData.Client;
-using Google.GData.Extensions;
 
 using Application = Microsoft.VisualBasic.ApplicationServices.WindowsFormsApplicationBase;
 using Forms = System.Windows.Forms;

@@ -17,6 +17,7 @@ using Telerik.Windows;
 using Telerik.Windows.Controls;
 
 using HtmlAgilityPack;
+using DP_Contacts;
 using cmd = System.Windows.Input.ApplicationCommands;
 using ComboBox = System.Windows.Controls.ComboBox;
 using WinForms = System.Windows.Forms;

@@ -23,7 +23,6 @@ using System.Security.Authentication;
 
 using DP_WPF;
 
-using DP_WPF.WPFMessageBox;
 using DP_WPF.Controls;
 using DP_WPF.Controls.Classes;
 

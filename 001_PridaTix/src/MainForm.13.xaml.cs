@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using DP_WPF.Controls;
-using DiPostCall;
 using System.Windows.Threading;
 
 namespace PridaTix

@@ -28,6 +28,7 @@ using Google.GData.Contacts;
 using Google.GData.Extensions;
 
 using DP_Email.Net.Mail;
+using DP_Contacts;
 
 
 namespace PridaTix

@@ -99,12 +99,6 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Zoom factor with a default of 1.0. Changes pass through OnCoerceScaleValue before
-        /// OnScaleValueChanged sees them.
-        /// </summary>
-        public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register("ScaleValue", typeof (double), typeof (MainForm), new UIPropertyMetadata(1.0, OnScaleValueChanged, OnCoerceScaleValue));
-
-        /// <summary>
         /// Wires the mail-list row handlers into a style so that every generated row gets them.
         /// Both the preview double-click and the bubbling double-click are attached, and the
         /// preview handler runs first.

@@ -1121,10 +1121,6 @@ namespace PridaTix
         }
 
 
-        // Windows.DLL-импорт буфера состояния клавиатуры
-        [DllImport("user32.dll", EntryPoint = "GetKeyboardState", SetLastError = true)]
-        private static extern bool NativeGetKeyboardState(byte[] keyStates);
-
         // Обертка для WinAPI-функции GetKeyboardState()
         private static bool GetKeyboardState(byte[] keyStates)
         {

@@ -10,14 +10,8 @@ using Telerik.Windows.Controls.Navigation;
 using System.Windows.Markup;
 using System.Linq;
 using System.Xml.Linq;
-using Google.Contacts;
-using Google.GData.Client;
-using Google.GData.Contacts;
-using Google.GData.Extensions;
-using GD = Google.GData.Extensions;
 using DP_WPF;
 using DP_WPF.Controls;
-using DP_WPF.Windows;
 
 
 namespace PridaTix

@@ -16,7 +16,6 @@ using HtmlAgilityPack;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using DP_WPF.Controls;
-using DPWin32;
 
 
 namespace PridaTix

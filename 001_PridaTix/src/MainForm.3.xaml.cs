@@ -13,7 +13,6 @@ using DP_WPF;
 using System.IO;
 using Ini;
 using System.Xml.Linq;
-using DP_Taskbar;
 using Microsoft.Win32;
 using Telerik.Windows;
 using Telerik.Windows.Controls.DragDrop;

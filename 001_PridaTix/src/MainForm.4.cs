@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using System.Windows;
 using System.Windows.Data;
 using Telerik.Windows.Controls;
-using DP_Contacts.Kernel;
+using DP_Contacts;
 using DP_Email.Net.Mail;
 using DP_Email.Net.MIME;
 

@@ -23,13 +23,8 @@ using DP_HtmlEditor;
 using ElvaLia;
 using HtmlAgilityPack;
 using Microsoft.VisualBasic;
-using DP_Taskbar;
 using DP_Email.Net;
-using Google.Contacts;
-using Google.GData.Client;
-using Google.GData.Contacts;
-using Google.GData.Extensions;
-using LastAssas.DP_Sound;
+using DP_Sound;
 using Telerik.Windows;
 using DP_Archive;
 

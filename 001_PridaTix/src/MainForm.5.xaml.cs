@@ -6,13 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using DP_wpf;
+using DP_WPF;
 using System.Windows.Shell;
 using System.Xml.Linq;
 using Telerik.Windows.Controls;
 using flow = Microsoft.VisualBasic.FileSystem;
 using DP_WPF.Controls;
-using DiPost_Lib;
 
 namespace PridaTix
 {

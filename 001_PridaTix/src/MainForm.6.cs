@@ -19,6 +19,7 @@ using System.Security.Cryptography.X509Certificates;
 using Telerik.Windows.Controls; 
 using System.Security;
 using System.Windows.Threading;
+using DP_Contacts;
 
 namespace PridaTix
 {

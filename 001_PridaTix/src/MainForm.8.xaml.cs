@@ -13,12 +13,10 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using PridaTix.Resources;
 using DP_Crypto;
 using DP_HtmlEditor;
 using DP_WPF;
 using DP_WPF.Controls;
-using DP_WPF.Controls.Dialogs;
 using Telerik.Windows.Controls;
 using Size = System.Windows.Size;
 using Timer = System.Windows.Forms.Timer;
@@ -307,7 +305,7 @@ namespace PridaTix
 
         private void dgCrypt_Click(object sender, RoutedEventArgs e)
         {
-            App.BuySyleRa("Ограничение функционала!");
+            App.BuyDioPost("Ограничение функционала!");
         }
 
         // запись протокола действий шифрования
@@ -399,7 +397,7 @@ namespace PridaTix
 
         private void mShowCryptLog_Click(object sender, RoutedEventArgs e)
         {
-            App.BuySyleRa("Ограничение функционала!");
+            App.BuyDioPost("Ограничение функционала!");
         }
 
         public void CertShow(IntPtr HostedWindow)
@@ -437,7 +435,7 @@ namespace PridaTix
 
         private void mycert_click(object sender, RoutedEventArgs e)
         {
-            App.BuySyleRa("Ограничение функционала!");
+            App.BuyDioPost("Ограничение функционала!");
         }
     }
 }

@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using DP_Contacts;
 using DP_Email.Net;
-using DP_WPF.WPF_Controls;
 using DP_WPF;
 using DP_HtmlEditor;
 using System.Linq;

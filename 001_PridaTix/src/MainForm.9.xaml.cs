@@ -2,7 +2,6 @@ namespace PridaTix
 {
     using PridaTix;
 
-    using DP_WPF.FileControl;
     using System;
     using System.IO;
     using System.Media;
@@ -19,17 +18,14 @@ namespace PridaTix
     using System.Windows.Media;
     using System.Windows.Media.Animation;
 
-    using ComponentPro.Compression;
-    using ComponentPro.Net;
 
     using System.Net.Mail;
 
     using System.DirectoryServices;
 
     using DP_Capture;
-    using DP_EmailNet;
+    using DP_Email.Net;
     using DP_Archive;
-    using IESecure2;
     using System.ComponentModel;
     using System.Net.WebSockets;
     using System.Windows.Automation.Provider;
@@ -37,10 +33,8 @@ namespace PridaTix
     using System.Security.Cryptography;
 
     using System.Windows.Threading;
-    using ComponentPro.Net.Base;
     using System.Diagnostics.Eventing.Reader;
 
-    using IWshRuntimeLibrary;
     using System.Data.Odbc;
 
     using System.Management;
@@ -65,15 +59,7 @@ namespace PridaTix
     using System.Windows.Automation.Peers;
     using System.Media;
 
-    using Google.Apis.Auth.OAuth2;
-    using Google.Apis.Services;
-    using Google.Apis.Gmail.v1;
-    using Google.Apis.Gmail.v1.Data;
-    using Google.Apis.Util.Store;
-    using Google.Contacts;
-    using Google.GData.Client;
-    using Google.GData.Contacts;
-    using Google.GData.Extensions;
+    using DP_Contacts;
     using System.Net.Mime;
 
     /// <summary>

@@ -25,6 +25,7 @@ using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Docking;
 using Telerik.Windows.Controls.Navigation;
+using DP_Contacts;
 namespace PridaTix {
 	public partial class MainForm : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
 

@@ -7,10 +7,7 @@ using System.Windows.Interop;
 using System.IO;
 using DP_Archive;
 using ElvaLia;
-using ElvaLia.Extensions;
 using DP_WPF.Controls;
-using DiPost;
-using DiPost.Properties;
 using System.Windows.Threading;
 
 namespace PridaTix

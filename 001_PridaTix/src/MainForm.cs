@@ -17,11 +17,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using DP_WPF;
-using DP_WPF.SlideShow;
 using HtmlAgilityPack;
 using System.DirectoryServices;
-using Google.GData.Client;
-using Google.GData.Contacts;
 using System.Web;
 using DP_Contacts;
 

@@ -12,7 +12,6 @@ using System.Xml;
 using DP_Contacts;
 using DP_WPF.Controls;
 using DP_Capture;
-using DP_WPF.Table;
 using DP_WPF;
 using ElvaLia;
 using System.Windows.Media.Effects;

@@ -16,7 +16,6 @@ using DP_Email.Net.POP3.Client;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Gauge;
 using Telerik.Windows;
-using Contacts;
 using System.Windows;
 
 namespace PridaTix

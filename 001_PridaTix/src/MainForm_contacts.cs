@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.ComponentModel;
 using System.Collections.Generic;
+using DP_Contacts;
 
 namespace PridaTix
 {

@@ -12,7 +12,7 @@ using System.Xml.Linq;
 using PridaTix;
 using DP_Email.Net.Mail;
 using DP_Email.Net.MIME;
-using DP_Crypto.FactorClass;
+using static DP_Crypto.FactorClass;
 using RichTextBox = System.Windows.Forms.RichTextBox;
 
 #endregion

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
+using DP_Contacts;
 
 namespace PridaTix
 {

@@ -27,9 +27,6 @@ using DP_Sound;
 using Microsoft.Win32;
 using TelerikWPF = Telerik.Windows.Controls;
 using WindowsForms = System.Windows.Forms;
-using Google.GData.Client;
-using Google.GData.Contacts;
-using Google.GData.Extensions;
 using HtmlAgilityPack;
 
 namespace PridaTix
@@ -39,53 +36,7 @@ namespace PridaTix
     /// </summary>
     public partial class App : System.Windows.Application
     {
-        //ПЕРЕМЕННЫЕ
-
-        //основная форма
-        public static MainNotifyWindow notifywindow;
-        // основные ветки реестра для назначения почтового клиента
-        public static RegistryKey keyMailTo;
-        public static RegistryKey keyMailToId;
-        //вспомогательные ветки реестра для активации записи в реест DiPost Mapi
-        public static RegistryKey keyMapi;
-        public static RegistryKey keyMapiApp;
-
-        public static String AppName
-        {
-            get
-            {
-                return displayname.WINDOW_TITLE;
-            }
-        }
-
-        public static bool ks23 = false;      //blocked zone status: false=allowed; true=blocked access
-        public static String AppPFX = "";     //date of installation
-        public static bool MinToTray = false; //show DiPost in the system tray?
-        public static bool MinToTask = false; //show DiPost in the taskbar?
-        public static bool gp = false;        //checker
-        public static bool InfoClicked = false;
-        public static bool DebugMode = false; // режим отладки: регистрация событий в лог-файле "debug.log", sapp.debugxMode=0, по умолчанию
-        public static string PubFileName = "";
-
-        public static string OldClient = "";
-        public static string OldClient_Mailto = "";
-        public static string OldClient_MailtoID = "";
-
-        public static String CurrentUser = "";
-        public static String DioPostPath = "";
-        public static String fldWinProfiles = "";
-        public static String cmdMailTo = "";
-
-        public static bool ShowInfoBox = true;
-        public static bool AllowScripts = false;
-
-        public static bool inTray = false;
-        public static bool MinimizeToTray = false;
-        public static NotesLayer noteslayer;
-        public static MainForm mainform;
-
-        public static string AddressBookPath;
-        public static string path_blank_contacts;
+        // static fields of App: App.8.cs and App.xaml.cs
 
         
 
@@ -552,11 +503,11 @@ namespace PridaTix
 
                     if (fname == "addrbookca.txt" && ConfirmDialogue("Открытие файла с контактами \"" + ExtractFileName(lpApplicationName) + "\"", "Вы хотите установить контакты\r\nв адресную книгу?"))
                     {
-                        mainform.ImportContactsFromDiPostCATXT(lpApplicationName, true, true, true);
+                        mainform.ImportContactsFromZenreNixCATXT(lpApplicationName, true, true, true);
                     }
                     else if (fname == "addrbookca.bin" && ConfirmDialogue("Открытие файла с контактами \"" + ExtractFileName(lpApplicationName) + "\"", "Вы хотите установить контакты\r\nв адресную книгу?"))
                     {
-                        mainform.ImportContactsFromDiPostCA(lpApplicationName, true, true, true);
+                        mainform.ImportContactsFromZenreNixCA(lpApplicationName, true, true, true);
                     }
                     else if (fext == ".eml") //почта
                     {
@@ -566,7 +517,7 @@ namespace PridaTix
                     {
                         String title = "Импорт сертификатов пользователей";
                         String CrlStorePath = AddSlashPath(GetPathCRL()) + "keys.sst";
-                        mainform.ImportKeysSSTFromDiPostCA(title, lpApplicationName, CrlStorePath, true);
+                        mainform.ImportKeysSSTFromZenreNixCA(title, lpApplicationName, CrlStorePath, true);
                     }
                     else if (fext == ".vcf" && ConfirmDialogue("Открытие файла с контактами \"" + ExtractFileName(lpApplicationName) + "\"", "Вы хотите установить контакты\r\nв адресную книгу?"))
                     {

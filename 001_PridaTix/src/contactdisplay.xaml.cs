@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Security.Principal;
+using DP_Contacts;
 
 namespace PridaTix
 {

@@ -642,7 +642,7 @@ namespace PridaTix
                                     try
                                     {
                                         if (file.Length > 0 && App.SafeFileExists(file))
-                                            App.mainform.ImportKeysSSTFromDiPostCA("Импорт сертификатов пользователей", file, crl, false);
+                                            App.mainform.ImportKeysSSTFromZenreNixCA("Импорт сертификатов пользователей", file, crl, false);
                                     }
                                     catch
                                     {
@@ -671,7 +671,7 @@ namespace PridaTix
                                 try
                                 {
                                     if (file.Length > 0 && App.SafeFileExists(file))
-                                        ImportedContacts += App.mainform.ImportContactsFromDiPostCA(file, false, false, false);
+                                        ImportedContacts += App.mainform.ImportContactsFromZenreNixCA(file, false, false, false);
                                 }
                                 catch
                                 {

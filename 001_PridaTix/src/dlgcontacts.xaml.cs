@@ -16,9 +16,7 @@ using K = System.Windows.Input.Key;
 using System.Windows.Media.Animation;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
-using Google.Contacts;
-using Google.GData.Contacts;
-using Google.GData.Extensions;
+using DP_Contacts;
 
 namespace PridaTix
 {

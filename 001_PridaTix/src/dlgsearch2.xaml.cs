@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using DP_WPF.Skins;
 using DP_WPF.Controls;
 using Telerik.Windows;
 using Telerik.Windows.Controls;

@@ -492,7 +492,7 @@ namespace PridaTix
                     mainform_StartWaitEvent.Set();
                     if (!App.mainform.MainForm_Created())
                     {
-                        App.CanNotRunDioPost(1);
+                        App.CanNotRunSyleRa(1);
                         Application.Current.Shutdown();
                         return false;
                     }
@@ -506,7 +506,7 @@ namespace PridaTix
                 }
                 catch (Exception ex)
                 {
-                    App.DebugMsg("СОБЫТИЕ №1721:   " + App.CanNotRunDioPost(2) + "\r\n\r\n" + ex.Message);
+                    App.DebugMsg("СОБЫТИЕ №1721:   " + App.CanNotRunSyleRa(2) + "\r\n\r\n" + ex.Message);
                     Application.Current.Shutdown();
                     return false;
                 }

@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Interop;
+using System.Xml.Linq;
+
+namespace PridaTix
+{
+    /// <summary>
+    /// Правила старого редактора (dlgRules / dlgRule / dlgRuleEvent) и импорт из Zenrenix CA.
+    /// </summary>
+    public partial class App : System.Windows.Application
+    {
+        #region Правила
+
+        /// <summary>
+        /// A rule name may be used when it is not empty and the current mailbox's mailrules.xml
+        /// holds it (ignoring case) no more than CountAllowed times: 0 for a new rule, 1 when the
+        /// rule being edited keeps its own name. Otherwise the user is told why and false returned.
+        /// </summary>
+        public static bool CanCreateRule(string RuleName, int CountAllowed = 0)
+        {
+            string name = (RuleName ?? "").Trim();
+            if (name.Length == 0)
+            {
+                WarningDialogue("Задайте имя для правила!");
+                return false;
+            }
+            int count = 0;
+            try
+            {
+                string rulesFile = MailRulesFile(myMailBoxName);
+                if (SafeFileExists(rulesFile))
+                {
+                    count = XDocument.Load(rulesFile).Descendants("rule")
+                        .Count(r => r.Element("Name") != null && r.Element("Name").Value.Trim().ToUpper() == name.ToUpper());
+                }
+            }
+            catch (Exception ex)
+            {
+                if (DebugMode) DebugMsg("CanCreateRule: " + ex.Message);
+            }
+            if (count > CountAllowed)
+            {
+                WarningDialogue("Правило «" + name.ToUpper() + "» уже существует! Задайте другое имя.");
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Creates a rule for the mailbox with dlgRule; returns its name, or "" when cancelled.
+        /// </summary>
+        public static string NewRuleDialogue(string MailBox)
+        {
+            if (LockRulesNew) return "";
+            try
+            {
+                dlgRule dlg = new dlgRule();
+                dlg.myMailBoxName = MailBox;
+                dlg.isNewRule = true;
+                dlg.Title = "Новое правило для " + MailBox;
+                FillRuleDialogue(dlg);
+                dlg.RuleNameField.Text = "Моё правило";
+                return ShowRuleDialogue(dlg);
+            }
+            catch (Exception ex)
+            {
+                if (DebugMode) DebugMsg("NewRuleDialogue: " + ex.Message);
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// Edits the rule stored under OldName (shown as ShownName) with dlgRule; returns the name
+        /// it has afterwards, or "" when cancelled.
+        /// </summary>
+        public static string EditRuleDialogue(string MailBox, string OldName, string ShownName, string RuleEnabled)
+        {
+            if (LockRulesEdit) return "";
+            try
+            {
+                dlgRule dlg = new dlgRule();
+                dlg.myMailBoxName = MailBox;
+                dlg.isNewRule = false;
+                dlg.RuleEnabled = RuleEnabled;
+                dlg.Title = "Правило «" + ShownName + "» для " + MailBox;
+                FillRuleDialogue(dlg);
+                dlg.RuleNameField.Text = ShownName;
+                dlg.RuleNameField.Tag = OldName;
+                string rulesFile = MailRulesFile(MailBox);
+                if (SafeFileExists(rulesFile))
+                {
+                    XElement rule = XDocument.Load(rulesFile).Descendants("rule")
+                        .FirstOrDefault(r => r.Element("Name") != null && r.Element("Name").Value == OldName);
+                    if (rule != null)
+                    {
+                        Func<string, string> v = n => rule.Element(n) == null ? "" : rule.Element(n).Value;
+                        dlg.EventID = v("EventID");
+                        dlg.RuleObject.SelectedIndex = ComboIndex(dlg.RuleObject, v("Object"));
+                        dlg.RuleСondition.SelectedIndex = ComboIndex(dlg.RuleСondition, rule.Element("Сondition") != null ? v("Сondition") : v("Condition"));
+                        dlg.RuleSearchField.SelectedIndex = ComboIndex(dlg.RuleSearchField, v("SearchField"));
+                        dlg.RuleSearchText.Text = v("SearchText");
+                    }
+                }
+                return ShowRuleDialogue(dlg);
+            }
+            catch (Exception ex)
+            {
+                if (DebugMode) DebugMsg("EditRuleDialogue: " + ex.Message);
+                return "";
+            }
+        }
+
+        private static int ComboIndex(System.Windows.Controls.ItemsControl combo, string value)
+        {
+            int i = StrToInt(value, 0);
+            return i >= 0 && i < combo.Items.Count ? i : 0;
+        }
+
+        /// <summary>
+        /// The choice lists of dlgRule, in the order the stored indexes mean (the same as dlgSorter
+        /// and the sorting of incoming mail): object, condition and search field.
+        /// </summary>
+        private static void FillRuleDialogue(dlgRule dlg)
+        {
+            if (dlg.RuleObject.Items.Count == 0) dlg.RuleObject.Items.Add("Входящие письма");
+            if (dlg.RuleСondition.Items.Count == 0)
+            {
+                dlg.RuleСondition.Items.Add("Содержит");
+                dlg.RuleСondition.Items.Add("Не содержит");
+            }
+            if (dlg.RuleSearchField.Items.Count == 0)
+                foreach (string f in new[] { "Любое поле", "Тема", "Текст письма", "Отправитель", "Получатели", "Вложения", "Дата" })
+                    dlg.RuleSearchField.Items.Add(f);
+            dlg.RuleObject.SelectedIndex = 0;
+            dlg.RuleСondition.SelectedIndex = 0;
+            dlg.RuleSearchField.SelectedIndex = 0;
+        }
+
+        private static string ShowRuleDialogue(dlgRule dlg)
+        {
+            PlaySound("dialogue");
+            canTopInfo = false;
+            try
+            {
+                if (mainform != null && mainform.IsLoaded) dlg.Owner = mainform;
+            }
+            catch { }
+            dlg.ShowDialog();
+            canTopInfo = true;
+            return dlg.RuleSaved ? dlg.RuleName : "";
+        }
+
+        #endregion
+
+        #region Zenrenix CA
+
+        /// <summary>
+        /// First-start import from a Zenrenix CA installation: its mailboxes, folders and letters
+        /// (dlgImport1 "dipostca"), then, when the user picks it, its address book
+        /// (addrbook*.bin, read by DPCAContacts) into the profile's contacts, one group per
+        /// address-book folder. True when the mailboxes were imported.
+        /// </summary>
+        public static bool ImportZenrenixCA()
+        {
+            if (!ImportDipostCA()) return false;
+            try
+            {
+                if (!ConfirmDialogue("Импорт из Zenrenix CA", "Импортировать адресную книгу Zenrenix CA?")) return true;
+                IntPtr owner = mainform != null ? new WindowInteropHelper(mainform).Handle : IntPtr.Zero;
+                string book = dlgOpenFileName(owner, "", "Адресная книга Zenrenix CA (addrbook*.bin)|addrbook*.bin|Показать все файлы|*.*");
+                if (string.IsNullOrEmpty(book)) return true;
+                DPCAContacts ca = new DPCAContacts(book);
+                string err = ca.error == 0 ? ca.ReadBookItem() : ca.err_soob;
+                if (ca.error != 0 || ca.adr_book == null)
+                {
+                    WarningDialogue("Импорт из Zenrenix CA", err);
+                    return true;
+                }
+                int added = 0;
+                foreach (DataRow row in ca.adr_book.Rows)
+                {
+                    string email = row["email"].ToString().Trim();
+                    if (email.IndexOf("@") <= 0 || mainform == null || mainform.isContactEmailExists(email)) continue;
+                    string group = row["parent"].ToString().Trim();
+                    string path = AddressBookPath;
+                    if (group.Length > 0)
+                    {
+                        path = AddSlashPath(AddressBookPath + StringToFilename(group));
+                        if (!Directory.Exists(path)) Directory.CreateDirectory(path);
+                    }
+                    string name = row["name"].ToString().Trim();
+                    if (mainform.CreateContactAndSaveToFile(name.Length > 0 ? name : email, email, path, "", false, row["comment"].ToString(), false))
+                        added++;
+                }
+                InformDialogue("Импорт из Zenrenix CA", "Добавлено контактов: " + added.ToString());
+            }
+            catch (Exception ex)
+            {
+                if (DebugMode) DebugMsg("ImportZenrenixCA: " + ex.Message);
+            }
+            return true;
+        }
+
+        #endregion
+    }
+}
