@@ -19,6 +19,16 @@ namespace PridaTix
             RadDragAndDropManager.SetAllowDrop(this, true);
         }
 
+        protected override DependencyObject GetContainerForItemOverride()
+        {
+            return new ContactListViewItem();
+        }
+
+        protected override bool IsItemItsOwnContainerOverride(object item)
+        {
+            return item is ListViewItem;
+        }
+
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
             base.PrepareContainerForItemOverride(element, item);
@@ -36,5 +46,14 @@ namespace PridaTix
             DragSelection.Release(this, ref deferredItem);
             base.OnPreviewMouseLeftButtonUp(e);
         }
+    }
+
+    /// <summary>
+    /// Row of the contact list. The drop handlers recognise a dragged contact by ".contact" in
+    /// the text of the drag source (MainForm.OnDropInsideMyAddressBookDropInfo), which this
+    /// type's name gives whatever the contact shows as text.
+    /// </summary>
+    public class ContactListViewItem : ListViewItem
+    {
     }
 }

@@ -27,7 +27,7 @@ namespace PridaTix
         void LoadMessages()
         {
             string header = App.getMailFolderHeader(folder, mailBox);
-            string path = App.getMailFolderPath(folder, mailBox) + "\\";
+            string path = App.getMailFolderPath(folder, mailBox, false) + "\\";
             ObservableCollection<Mail> mails = new ObservableCollection<Mail>(
                 Mail.LoadMailList(path, mailBox, folder, header, false, false, false)
                 .Where(m => m.From.IndexOf(contactEmail, StringComparison.OrdinalIgnoreCase) >= 0

@@ -24,7 +24,6 @@ using DP_WPF;
 using System.Management;
 
 using Google.GData.Client;
-using Google.GData.Contacts;
 using Google.GData.Extensions;
 
 using DP_Email.Net.Mail;

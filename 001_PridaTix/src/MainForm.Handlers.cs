@@ -33,7 +33,6 @@ namespace PridaTix
         private List<int> dragIndexes = new List<int>();
         private string SelTree = "";
         private string SelItem = "";
-        private bool ReadySendReply = false;
 
         #region Ribbon: messages
 
@@ -495,11 +494,6 @@ namespace PridaTix
                 SetContextItem(sender);
                 e.Handled = true;
             }
-        }
-
-        private void PreviewSearchFoldersMouseDown(object sender, MouseButtonEventArgs e)
-        {
-            ContextItemSF = sender as RadTreeViewItem;
         }
 
         private void SFolderMouseDown(object sender, MouseButtonEventArgs e)

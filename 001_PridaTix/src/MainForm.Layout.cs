@@ -37,7 +37,7 @@ namespace PridaTix
             myListView.ItemContainerStyle = mailItemStyle;
 
             // The contact rows take the style from MainForm.xaml.
-            _contactPanel.ItemContainerStyle = FindResource("ContactItemStyle") as Style;
+            _contactPanel.ItemContainerStyle = TryFindResource("ContactItemStyle") as Style;
 
             JoinLayoutHandlers();
             InitTimers();

@@ -57,8 +57,10 @@ namespace PridaTix
         public bool QuickLoad;
         public bool ListIsMail = true;
         private bool canCheckSelAll = true;
+        /// <summary>Signalled when OpenEmailFile has created a reader window.</summary>
+        private System.Threading.AutoResetEvent mailreader_StartWaitEvent = new System.Threading.AutoResetEvent(false);
         private GridViewColumnHeader mailSortCol;
-        private SortAdorner2 mailSortAdorner;
+        private SortAdorner mailSortAdorner;
 
         #endregion
 
@@ -122,7 +124,7 @@ namespace PridaTix
         {
             try
             {
-                UpdateFolders(true);
+                UpdateFolders(false);
                 RadTreeViewItem found = null;
                 foreach (RadTreeViewItem mb in mailfolders.Items)
                 {
@@ -333,7 +335,7 @@ namespace PridaTix
                 if (header != null)
                 {
                     mailSortCol = header;
-                    mailSortAdorner = new SortAdorner2(header, dir);
+                    mailSortAdorner = new SortAdorner(header, dir, field, 1);
                     AdornerLayer layer = AdornerLayer.GetAdornerLayer(header);
                     if (layer != null) layer.Add(mailSortAdorner);
                 }

@@ -390,6 +390,7 @@ namespace PridaTix
                 {
                     MakeMaximized = MaxMode;
                     WindowState = WindowState.Minimized;
+                    StateChanged += HiddenStartStateChanged;
                     App.InitTaskbar(110);
                 }
                 else
@@ -401,6 +402,35 @@ namespace PridaTix
             catch (Exception ex)
             {
                 if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2411:   " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// First restore of a window that started hidden in the tray (ShowMainForm left it
+        /// transparent and collapsed): from now on it is an ordinary visible window at its saved
+        /// place.
+        /// </summary>
+        private void HiddenStartStateChanged(object sender, EventArgs e)
+        {
+            if (WindowState == WindowState.Minimized)
+            {
+                return;
+            }
+            StateChanged -= HiddenStartStateChanged;
+            try
+            {
+                canShow = true;
+                wasShowen = true;
+                Opacity = 1;
+                Visibility = Visibility.Visible;
+                if (WindowState == WindowState.Normal)
+                {
+                    OpenWindowPlace();
+                }
+            }
+            catch (Exception ex)
+            {
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2420:   " + ex.Message);
             }
         }
 

@@ -140,6 +140,9 @@ namespace PridaTix
         private void GetParamResurs(string mailbox)
         {
             RsOut = new RESURS_N();
+            RsOut.ResursName = RsOut.Tip = RsOut.Scena = RsOut.Adress = RsOut.Telef = RsOut.Pasw = RsOut.User = RsOut.AdrPop3 = "";
+            RsOut.SendDir = RsOut.RecvDir = RsOut.NameRas = RsOut.PaswSMTP = RsOut.UserSMTP = RsOut.a_SMTP = RsOut.a_POP3 = "";
+            RsOut.Config = RsOut.Port = RsOut.ZModem = RsOut.Modem = "";
             XElement res = null;
             try
             {
@@ -189,6 +192,10 @@ namespace PridaTix
             // The session file holds the plain password; the mailbox file keeps it encoded.
             RsOut.Pasw = fromSession ? v("pasw") : App.DecodeString(v("pasw"));
             RsOut.PaswSMTP = fromSession ? v("paswsmtp") : App.DecodeString(v("paswsmtp"));
+            // A password that is not stored was asked for by MakeTranspResFile and is kept for the
+            // session; PasswordMailbox returns it from there (or asks again).
+            if (RsOut.Pasw.Length == 0)
+                RsOut.Pasw = App.PasswordMailbox("Вход на «" + mailbox + "»", "Введите пароль для «" + mailbox + "»:", "", mailbox);
             if (RsOut.UserSMTP.Length == 0) RsOut.UserSMTP = RsOut.User;
             if (RsOut.PaswSMTP.Length == 0) RsOut.PaswSMTP = RsOut.Pasw;
             RsOut.SendDir = v("send_d");
@@ -259,7 +266,9 @@ namespace PridaTix
                 {
                     try
                     {
-                        string fPath = App.AddSlashPath(App.getMailFolderPath(fld, mbx, false));
+                        string fPath = App.getMailFolderPath(fld, mbx, false);
+                        if (fPath.Length == 0) continue;
+                        fPath = App.AddSlashPath(fPath);
                         string xmlFile = fPath + "messages.xml";
                         if (!App.SafeFileExists(xmlFile)) continue;
                         XDocument doc = XDocument.Load(xmlFile);
@@ -273,8 +282,9 @@ namespace PridaTix
                 }
                 try
                 {
-                    string tm = App.AddSlashPath(App.getMailFolderPath("inbox", mbx, false)) + "TM\\";
-                    if (Directory.Exists(tm))
+                    string inbox = App.getMailFolderPath("inbox", mbx, false);
+                    string tm = App.AddSlashPath(inbox) + "TM\\";
+                    if (inbox.Length > 0 && Directory.Exists(tm))
                         foreach (string f in Directory.GetFiles(tm))
                             if (new FileInfo(f).Length == 0) App.WaitForDeleteFile(f);
                 }
@@ -294,6 +304,11 @@ namespace PridaTix
         /// </summary>
         public void ShowUnreads(string MbName)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action<string>(ShowUnreads), MbName);
+                return;
+            }
             if (isCalcUnreads) return;
             isCalcUnreads = true;
             try
@@ -467,7 +482,14 @@ namespace PridaTix
                             else if (ev.Event == 10) read = App.ChangeReadStatus(read, "true");
                             else if (ev.Event == 12) noSave = true;
                         }
-                        if (folder != "inbox") destPath = App.AddSlashPath(App.getMailFolderPath(folder, MbName, true));
+                        if (folder != "inbox")
+                        {
+                            // A folder the mailbox does not have (a deleted target of a rule) keeps
+                            // the letter in the inbox.
+                            string fPath = App.getMailFolderPath(folder, MbName, true);
+                            if (fPath.Length > 0) destPath = App.AddSlashPath(fPath);
+                            else folder = "inbox";
+                        }
                     }
 
                     string stFile = "";
@@ -489,8 +511,9 @@ namespace PridaTix
                     foreach (RuleEvent ev in actions)
                         needSend |= RunMailRuleEvent(ev, MbName, folder, stFile.Length > 0 ? stFile : file, importance, read);
 
-                    if (isNewEMail && receiptTo.Length > 0 && folder != "junk" && ConfirmReceive(MbName, receiptTo, ExtSbj, ExtFrom))
-                        needSend = true;
+                    // ConfirmReceive asks (unless receipts go automatically) and sends the receipt itself.
+                    if (isNewEMail && receiptTo.Length > 0 && folder != "junk")
+                        ConfirmReceive(MbName, receiptTo, ExtSbj, ExtFrom);
                     if (isNewEMail && App.AutoSaveContactsIn && folder != "junk" && !notice)
                         NewContactsFromString(ExtFrom, App.AddressBookInbox, false, true, false);
 
@@ -544,6 +567,12 @@ namespace PridaTix
                 if (msg.Cc != null && msg.Cc.ToString().Length > 0) to += (to.Length > 0 ? ", " : "") + msg.Cc.ToString();
                 ExtToAll = App.FromPunicode(App.UnprintableRemove(to));
                 ExtSbj = App.UnprintableRemove(msg.Subject ?? "").Replace("\r", "").Replace("\n", "");
+                // Without sender, recipients and subject the file is not taken for a letter.
+                if ((ExtFrom + ExtToAll + ExtSbj).Trim().Length == 0)
+                {
+                    ExtFrom = ExtToAll = ExtSbj = ExtHeader = "";
+                    return false;
+                }
 
                 string body = msg.BodyText;
                 if (string.IsNullOrEmpty(body)) body = App.StripHTML(msg.BodyHtmlText ?? "");

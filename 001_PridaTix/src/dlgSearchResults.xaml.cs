@@ -148,7 +148,7 @@ namespace PridaTix
                     {
                         try
                         {
-                            string path = App.getMailFolderPath(folder, box) + "\\";
+                            string path = App.getMailFolderPath(folder, box, false) + "\\";
                             string xml = path + "messages.xml";
                             if (!App.SafeFileExists(xml)) continue;
                             string header = App.getMailFolderHeader(folder, box);

@@ -123,7 +123,8 @@ namespace ElvaLia
 				// The last group may hold padding; only numBytes characters are kept. For a length
 				// of 4, two groups give 6 characters and only 4 are appended.
 				if (sb.Length + 3 > numBytes) {
-					for (j = 0; j <= numBytes - sb.Length - 1; j++) {
+					int rest = numBytes - sb.Length;
+					for (j = 0; j < rest; j++) {
 						sb.Append (Strings.Chr (ByteStr3 [j]));
 					}
 				} else {

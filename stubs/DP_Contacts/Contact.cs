@@ -96,7 +96,14 @@ namespace DP_Contacts
                 if (value != null && value.Value.Trim().Length > 0)
                 {
                     XAttribute type = value.Attribute(C + "ContentType");
-                    return new Photo(Convert.FromBase64String(value.Value.Trim()), type != null ? type.Value : "image/jpeg", null);
+                    try
+                    {
+                        return new Photo(Convert.FromBase64String(value.Value.Trim()), type != null ? type.Value : "image/jpeg", null);
+                    }
+                    catch (FormatException)
+                    {
+                        return default(Photo);
+                    }
                 }
                 return url != null && url.Value.Trim().Length > 0 ? new Photo(null, null, url.Value.Trim()) : default(Photo);
             }

@@ -44,7 +44,7 @@ namespace DP_Contacts
 
         internal bool IsEmpty
         {
-            get { return Fields.Values.All(string.IsNullOrEmpty); }
+            get { return Fields.Where(f => f.Key != "Type").All(f => string.IsNullOrEmpty(f.Value)); }
         }
 
         internal bool HasLabels(string[] labels)

@@ -171,7 +171,7 @@ namespace DP_Sound_Recorder.Audio
         {
             lock (sync)
             {
-                if (writer != null && RecordingState == RecordingState.Recording)
+                if (writer != null)
                 {
                     writer.Write(buffer, 0, count);
                     Interlocked.Add(ref recordedBytes, count);
@@ -187,7 +187,7 @@ namespace DP_Sound_Recorder.Audio
         {
             lock (sync)
             {
-                if (writer != null)
+                if (writer != null && source == waveIn)
                 {
                     writer.Dispose();
                     writer = null;
@@ -196,9 +196,10 @@ namespace DP_Sound_Recorder.Audio
             Post(() =>
             {
                 if (source != waveIn) return;
+                bool wasRecording = RecordingState != RecordingState.Monitoring;
                 CloseDevice();
                 EventHandler h = Stopped;
-                if (h != null) h(this, EventArgs.Empty);
+                if (wasRecording && h != null) h(this, EventArgs.Empty);
             });
         }
 

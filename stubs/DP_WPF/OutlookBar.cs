@@ -17,7 +17,7 @@ namespace DP_WPF.Controls
         public OutlookBar()
         {
             TabStripPlacement = Dock.Bottom;
-            SetResourceReference(BackgroundProperty, SkinManager.BackgroundKey);
+            SkinManager.UseBackground(this, BackgroundProperty);
         }
 
         public event RoutedPropertyChangedEventHandler<OutlookSection> SelectedSectionChanged;

@@ -11,7 +11,6 @@ namespace DP_WPF.Controls
     public enum RibbonSize
     {
         Small,
-        Medium,
         Large
     }
 
@@ -44,7 +43,7 @@ namespace DP_WPF.Controls
         public RibbonBar()
         {
             Children = new ChildList(Place);
-            SetResourceReference(BackgroundProperty, SkinManager.BackgroundKey);
+            SkinManager.UseBackground(this, BackgroundProperty);
         }
 
         public event RoutedPropertyChangedEventHandler<int> SelectedTabIndexChanged;

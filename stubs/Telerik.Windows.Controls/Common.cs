@@ -12,6 +12,19 @@ namespace Telerik.Windows
             : base(routedEvent, source)
         {
         }
+
+        protected override void InvokeEventHandler(Delegate genericHandler, object genericTarget)
+        {
+            EventHandler<RadRoutedEventArgs> handler = genericHandler as EventHandler<RadRoutedEventArgs>;
+            if (handler != null)
+            {
+                handler(genericTarget, this);
+            }
+            else
+            {
+                base.InvokeEventHandler(genericHandler, genericTarget);
+            }
+        }
     }
 }
 

@@ -52,6 +52,19 @@ namespace Telerik.Windows.Controls.DragDrop
             Options = options;
         }
 
+        protected override void InvokeEventHandler(Delegate genericHandler, object genericTarget)
+        {
+            EventHandler<DragDropQueryEventArgs> handler = genericHandler as EventHandler<DragDropQueryEventArgs>;
+            if (handler != null)
+            {
+                handler(genericTarget, this);
+            }
+            else
+            {
+                base.InvokeEventHandler(genericHandler, genericTarget);
+            }
+        }
+
         public DragDropOptions Options { get; private set; }
 
         /// <summary>A handler's answer; a drop needs true from the destination and no false from the source.</summary>
@@ -64,6 +77,19 @@ namespace Telerik.Windows.Controls.DragDrop
             : base(routedEvent, source)
         {
             Options = options;
+        }
+
+        protected override void InvokeEventHandler(Delegate genericHandler, object genericTarget)
+        {
+            EventHandler<DragDropEventArgs> handler = genericHandler as EventHandler<DragDropEventArgs>;
+            if (handler != null)
+            {
+                handler(genericTarget, this);
+            }
+            else
+            {
+                base.InvokeEventHandler(genericHandler, genericTarget);
+            }
         }
 
         public DragDropOptions Options { get; private set; }

@@ -263,22 +263,29 @@ namespace Telerik.Windows.Controls
             return y < height / 4 ? DropPosition.Before : y > height * 3 / 4 ? DropPosition.After : DropPosition.Inside;
         }
 
+        // Only the item under the mouse reacts (the press reaches every ancestor item too), and it
+        // selects itself whether or not it can take focus. The press stays unhandled, so MouseDown
+        // handlers on items and on the tree still run.
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
-            if (!e.Handled && IsEnabled)
+            DependencyObject node = e.OriginalSource as DependencyObject;
+            while (node != null && !(node is RadTreeViewItem))
             {
-                IsSelected = true;
-                if (Focusable)
-                {
-                    Focus();
-                }
-                if (e.ClickCount % 2 == 0 && HasItems)
-                {
-                    IsExpanded = !IsExpanded;
-                }
-                e.Handled = true;
+                node = node is Visual ? VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
             }
-            base.OnMouseLeftButtonDown(e);
+            if (e.Handled || !IsEnabled || node != this)
+            {
+                return;
+            }
+            IsSelected = true;
+            if (Focusable)
+            {
+                Focus();
+            }
+            if (e.ClickCount % 2 == 0 && HasItems)
+            {
+                IsExpanded = !IsExpanded;
+            }
         }
 
         protected override void OnSelected(RoutedEventArgs e)

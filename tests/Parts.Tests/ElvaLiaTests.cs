@@ -22,7 +22,8 @@ namespace Parts.Tests
 		[Fact]
 		public void UUEncodeFileRoundTrip()
 		{
-			byte[] data = Data(1000, 256);
+			// 998 = 22 lines of 45 bytes and a last line of 8: its last group holds 2 bytes.
+			byte[] data = Data(998, 256);
 			string src = Path.Combine(dir, "source.txt"), enc = Path.Combine(dir, "source.uue"), outDir = Path.Combine(dir, "out");
 			File.WriteAllBytes(src, data);
 			Directory.CreateDirectory(outDir);
