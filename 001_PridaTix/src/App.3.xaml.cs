@@ -149,7 +149,7 @@ namespace PridaTix
         }
 
         // вставляет в файл строку на укзанное место
-        public static void InsertToTextFile(string str, string filepath, int iInsertAtLineNumber)
+        public static void InsertToTextFile(string str, string filepath, int iInsertAtLineNumber = 0)
         {
             try
             {

@@ -188,7 +188,7 @@ namespace PridaTix
 
 
 
-       public static void InsertToHtmlFile(string str, string strInsertAtLine, string filepath, int iInsertAtLineNumber)
+       public static void InsertToHtmlFile(string str, string strInsertAtLine, string filepath, int iInsertAtLineNumber = 0)
        {
            try
            {

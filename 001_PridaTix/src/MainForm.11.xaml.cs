@@ -303,7 +303,7 @@ namespace PridaTix
                         newMailOpen.hTo.Text = App.FromPunicode(eMailTo);
                         newMailOpen.hTo.ToolTip = newMailOpen.hTo.Text;
                         newMailOpen.hTo.Tag = newMailOpen.hTo.Text;
-                        newMailOpen.hDate.Text = App.ConvertTextDate(eMailReceived);
+                        newMailOpen.hDate.Text = App.ConvertTextDate(eMailReceived).ToString();
                         newMailOpen.hDate.Tag = eMailReceived;
 
                         // An attachment field of length 0 or 1 (such as "\") means there are no

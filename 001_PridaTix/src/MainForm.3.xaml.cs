@@ -74,7 +74,7 @@ namespace PridaTix
                 MailDragDropManager mListView = main ? myListView : _objListView;
                 List<int> mailIndexes = SelectedItemIndexes(false, _objListView);
                 if (mailIndexes.Count == 0) return;
-                var viewSource = CollectionViewSource.GetDefaultView(mListView.ItemsSource);
+                var viewSource = (CollectionView)CollectionViewSource.GetDefaultView(mListView.ItemsSource);
                 foreach (var index in mailIndexes)
                 {
                     // The indexes refer to positions in the sorted or filtered default view, not
@@ -543,7 +543,7 @@ namespace PridaTix
                     dragIndexes = SelectedItemIndexes();
                     if (dragIndexes.Count == 0) return;
                     dragMails.Clear();
-                    var viewSource = CollectionViewSource.GetDefaultView(myListView.ItemsSource);
+                    var viewSource = (CollectionView)CollectionViewSource.GetDefaultView(myListView.ItemsSource);
                     foreach (var index in dragIndexes)
                     {
                         dragMails.Add((Mail)viewSource.GetItemAt(index));

@@ -227,7 +227,7 @@ namespace PridaTix
                                 DP_Crypto.FactorClass.Logs.log.Clear();
                                 // The log is cleared so that SaveToCryptLog records only this
                                 // import's entries.
-                                if(factor.buildid(certFile).Length > 0) { string impContact = factor.ImpContact; }
+                                if(factor.buildid(certFile).Length > 0) { var impContact = factor.ImpContact; }
                                 SaveToCryptLog("ИМПОРТ СЕРТИФИКАТА ИЗ ФАЙЛА: " + App.ExtractFileName(certFile), EventLogEntryType.Information);
                             }
                             catch(Exception e) { if(App.DebugMode) App.DebugMsg("СОБЫТИЕ №1386:   " + e.Message); }

@@ -22,6 +22,7 @@ using System.Windows.Controls.Primitives;
 using Telerik.Windows.Controls.Navigation;
 using System.Management;
 using System.Windows.Markup;
+using System.Xml.Linq;
 
 
 namespace PridaTix

@@ -33,6 +33,13 @@ namespace PridaTix
         private List<int> dragIndexes = new List<int>();
         private string SelTree = "";
         private string SelItem = "";
+        public bool fstMsgCrypt;
+        public string LastCreatedMailbox = "";
+        public bool canOpenSearchFolder = true;
+        private string SF_Fields_Width = "";
+        private int RefreshRibbon = 0;
+        private string LastRSSAddress = "";
+        private string lastChannelName = "", lastChannelAddress = "", lastChannelPostfix = "", lastChannelOldText = "", lastChannelNewText = "";
 
         #region Ribbon: messages
 
@@ -366,12 +373,14 @@ namespace PridaTix
         {
             mPreview.IsChecked = true;
             prvMoveToRight(1);
+            SavePreviewPlace();
         }
 
         private void mprvBottom_Click(object sender, RoutedEventArgs e)
         {
             mPreview.IsChecked = true;
             prvMoveToBottom();
+            SavePreviewPlace();
         }
 
         private void mprvNone_Click(object sender, RoutedEventArgs e)
@@ -496,7 +505,7 @@ namespace PridaTix
             }
         }
 
-        private void SFolderMouseDown(object sender, MouseButtonEventArgs e)
+        public void SFolderMouseDown(object sender, MouseButtonEventArgs e)
         {
             ContextItemSF = sender as RadTreeViewItem;
             if (e.ChangedButton == MouseButton.Right && ContextItemSF != null)
@@ -701,9 +710,12 @@ namespace PridaTix
             App.ShowHelp("MainForm" + MenuRibbon.SelectedTabIndex);
         }
 
+        // The program's lamp tells its state, as DiagState wrote it.
         private void dgDioPost_Click(object sender, RoutedEventArgs e)
         {
-            App.RunURL(App.AppCompanyUrl);
+            if (dgDioPost.ToolTip == null) return;
+            if (dgDioPost.Uid == "2") App.WarningDialogue(dgDioPost.ToolTip.ToString());
+            else App.InformDialogue(dgDioPost.ToolTip.ToString());
         }
 
         private void Window_Closed(object sender, EventArgs e)
@@ -936,9 +948,18 @@ namespace PridaTix
         }
 
         // The crypto system of the certified provider belongs to the full edition.
-        public void CryptoSystem()
+        public void CryptoSystem(string mailbox = "")
         {
             App.BuyDioPost("Ограничение функционала!");
+        }
+
+        // The certificate imports need the initialised crypto provider.
+        public void UpdateCryptoEnabled(string mailbox)
+        {
+            bool isEn = CryptoInited && mailfolders.Items.Count > 0;
+            mContactImport_cert.IsEnabled = isEn;
+            mContactImport_ldap.IsEnabled = isEn;
+            mContactsCerts.IsEnabled = isEn;
         }
 
         /// <summary>

@@ -301,6 +301,10 @@ namespace PridaTix
         internal Button barCheckMail;
         internal TabControl ContentBar;
 
+        // The trees' theme (SetThemeRes) and the crypto provider of the Lite edition.
+        internal tk.Theme telerik;
+        internal DP_Crypto.FactorClass factor = new DP_Crypto.FactorClass();
+
         // BuildFoldersSection
         internal dp.OutlookSection tabFolders;
         internal dp.OdcExpander sfBar;

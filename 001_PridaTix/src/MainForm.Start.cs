@@ -577,12 +577,12 @@ namespace PridaTix
 
         private void PreviewTimerEvent(object sender, EventArgs e)
         {
-            // One-shot; PreviewMail stops it again itself and skips a mail already shown.
+            // One-shot; the quick preview reopens a collapsed pane and skips a mail already shown.
             PreviewTimer.Stop();
             PreviewTime = 0;
             try
             {
-                PreviewMail();
+                QuickMailPreview();
             }
             catch (Exception ex)
             {

@@ -1033,7 +1033,7 @@ namespace PridaTix
         /// spaces are ignored. A missing file shows a warning and a failed start shows a dialog,
         /// but only when ShowErrors is set.
         /// </summary>
-        public static void RunFileWithParam(string lpApplicationName, string lpParamName, bool ShowErrors)
+        public static void RunFileWithParam(string lpApplicationName, string lpParamName, bool ShowErrors = true)
         {
             try
             {

@@ -907,7 +907,7 @@ namespace PridaTix
             if (mToEmail.Length > 0)
             {
                 message.To = new Mail_t_AddressList();
-                List<string> to = App.ListInString(mToEmail);
+                List<string> to = App.ListInString(mToEmail).ToList();
                 foreach (string email in to)
                 {
                     message.To.Add(new Mail_t_Mailbox(EncodeStr(mToName, code), email));
@@ -917,7 +917,7 @@ namespace PridaTix
             if (mCc.Length > 0)
             {
                 message.Cc = new Mail_t_AddressList();
-                List<string> cc = App.ListInString(mCc);
+                List<string> cc = App.ListInString(mCc).ToList();
                 foreach (string email in cc)
                 {
                     message.Cc.Add(new Mail_t_Mailbox(EncodeStr(mCcName, code), email));
@@ -927,7 +927,7 @@ namespace PridaTix
             if (mBcc.Length > 0)
             {
                 message.Bcc = new Mail_t_AddressList();
-                List<string> bcc = App.ListInString(mBcc);
+                List<string> bcc = App.ListInString(mBcc).ToList();
                 foreach (string email in bcc)
                 {
                     message.Bcc.Add(new Mail_t_Mailbox(EncodeStr(mBccName, code), email));

@@ -919,7 +919,7 @@ namespace PridaTix
         }
 
 
-        public static bool PrintHtml(String htmlFilename, bool ShowDialog)
+        public static bool PrintHtml(String htmlFilename, bool ShowDialog = true)
         {
             try
             {
