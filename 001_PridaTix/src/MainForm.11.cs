@@ -15,7 +15,7 @@ namespace PridaTix
 		/// Signalled once the editor window has been constructed, so a caller waiting on it knows
 		/// the editor exists before it is shown.
 		/// </summary>
-		AutoResetEvent maileditor_StartWaitEvent; 
+		AutoResetEvent maileditor_StartWaitEvent = new AutoResetEvent(false); 
 
 		#endregion Fields 
 

@@ -39,7 +39,7 @@ namespace PridaTix
 
             // The help binding is registered on the window so that help_executed can receive
             // command routing from any descendant.
-            CommandBinding helpBinding = new CommandBinding();
+            CommandBinding helpBinding = new CommandBinding(ApplicationCommands.Help);
             helpBinding.Executed += help_executed;
             CommandBindings.Add(helpBinding);
 

@@ -813,6 +813,7 @@ namespace PridaTix
 
         private void TransportTimerStop()
         {
+            TransportTimer.Stop();
         }
 
         #endregion

@@ -113,6 +113,11 @@ namespace PridaTix
             dgCrypt.MouseEnter += dgCrypt_MouseEnter;
             dgDioPost.MouseEnter += dgDioPost_MouseEnter;
 
+            // The trees take drops of mails, contacts and groups (the handlers are joined here and in InitDragAB).
+            mailfolders.IsDragDropEnabled = true;
+            MyAddressBook.IsDragDropEnabled = true;
+            MyAddressBookGroups.IsDragDropEnabled = true;
+
             try
             {
                 // The folder tree's own drag is cancelled; mails and folders are moved through the

@@ -437,8 +437,8 @@ public void SecureTransp()
                                         try
                                         {
                                             // The raw file stream is sent as it is, headers
-                                            // included, so the Bcc header is transmitted exactly
-                                            // as stored in the file.
+                                            // included, except the Bcc header, which the mail
+                                            // library leaves out of what it transmits.
                                             smtp.SendMessage(stream);
                                             sendOk = true;
                                         } catch (Exception e)

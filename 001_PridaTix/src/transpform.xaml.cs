@@ -194,6 +194,7 @@ namespace PridaTix {
         }
 
         public void SetGaugeReady(double value) {
+            SetGaugeNeedle(value);
         }
 
         public void SetGaugeNeedle(double value) {
