@@ -28,6 +28,8 @@ namespace PridaTix
 
             // BuildLayout may run only once per window (it adds the "UsersView" resource).
             BuildLayout();
+            SetLayoutCaptions();
+            SetLayoutKeys();
 
             RegisterLayoutNames();
 
@@ -46,6 +48,38 @@ namespace PridaTix
             // MainWindow.xaml.cs) and sends it its command line with WM_COPYDATA.
             Title = App.GetAppWindowName();
             SourceInitialized += MainForm_SourceInitialized;
+        }
+
+        /// <summary>
+        /// The values that the code reads back from the elements BuildLayout creates: the help
+        /// buttons' names are their topics (App.ShowHelp), the theme, icon-set and export items
+        /// carry their choice in Uid, and the mail-list columns are found by HeaderStringFormat.
+        /// </summary>
+        private void SetLayoutKeys()
+        {
+            mHelpInterface.Name = nameof(mHelpInterface);
+            mHelpMailbox.Name = nameof(mHelpMailbox);
+            mHelpMail.Name = nameof(mHelpMail);
+            mHelpMailFolders.Name = nameof(mHelpMailFolders);
+            mHelpSpam.Name = nameof(mHelpSpam);
+            mHelpCrypto.Name = nameof(mHelpCrypto);
+            mHelpAddressBook.Name = nameof(mHelpAddressBook);
+            mTheme_Gray2.Uid = "gray2";
+            mTheme_Gray.Uid = "gray";
+            mTheme_Blue2.Uid = "blue2";
+            mTheme_Blue.Uid = "blue";
+            mTheme_Icons1.Uid = "iconset1";
+            mTheme_Icons2.Uid = "iconset2";
+            mTheme_Icons3.Uid = "iconset3";
+            mVCardExport_DioPost.Uid = "vcf";
+            mVCardExport2_DioPost.Uid = "vcfs";
+            mExportToOutlook.Uid = "outlook";
+            string[] keys = { "colImp", "colFlag", "colType", "colAtt", "colFrom", "colTo", "colSubject", "colFile", "colReceived", "colFSize", "colMailBox", "colFolderName" };
+            GridViewColumn[] columns = { colImp, colFlag, colType, colAtt, colFrom, colTo, colSubject, colFile, colReceived, colFSize, colMailBox, colFolderName };
+            for (int i = 0; i < keys.Length; i++)
+            {
+                columns[i].HeaderStringFormat = keys[i];
+            }
         }
 
         /// <summary>
