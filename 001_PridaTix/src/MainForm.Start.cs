@@ -143,9 +143,10 @@ namespace PridaTix
 
         /// <summary>
         /// Second step: a profile without any mailbox runs the first-start setup (FirstAdjust), then
-        /// the address book, the folder panes of the last session and the timers are set up.
-        /// Returns false when the user leaves the first-start setup; ShowMainForm then ends the
-        /// program quietly.
+        /// the access limits, the spam list, the notes, the address book, the folder panes of the
+        /// last session and the timers are set up. Returns false when the user leaves the
+        /// first-start setup or the access limits refuse the user; ShowMainForm then ends the
+        /// program.
         /// </summary>
         public bool MainFormLoaded()
         {
@@ -159,9 +160,19 @@ namespace PridaTix
                 OpenSession();
             }
 
+            // The admin-managed access limits act on the ribbon, which exists by now; the start
+            // stops when they refuse the user.
+            if (!App.InitAccess())
+            {
+                return false;
+            }
+            App.InitAntiSpam();
+            App.LoadNotes();
+
             try
             {
                 InitAddressBook();
+                InitAllContacts();
             }
             catch (Exception ex)
             {
@@ -193,6 +204,7 @@ namespace PridaTix
             {
                 if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2406:   " + ex.Message);
             }
+            UpdateCryptoEnabled();
 
             StartupSendReceive = App.StartupConnect;
             SendReceiveTime = 0;
@@ -225,6 +237,7 @@ namespace PridaTix
                 if (App.TempMailPath.Length == 0) App.TempMailPath = App.TempPath + "Mail\\";
                 if (App.TempOpenMailPath.Length == 0) App.TempOpenMailPath = App.TempPath + "OpenMail\\";
                 if (App.TempNewMailPath.Length == 0) App.TempNewMailPath = App.TempPath + "NewMail\\";
+                if (!Path.IsPathRooted(App.BlackFile)) App.BlackFile = profile + App.BlackFile;
 
                 string[] folders = { profile, App.MailFolderPath, App.LogFolderPath, App.SearchFoldersPath,
                                      App.TempPath, App.TempMailPath, App.TempOpenMailPath, App.TempNewMailPath };
@@ -333,7 +346,8 @@ namespace PridaTix
 
                 if (mailbox.Length > 0 && !string.IsNullOrEmpty(folder))
                 {
-                    RadTreeViewItem item = FindFolderItem(mailfolders.Items, mailbox, folder);
+                    RadTreeViewItem mb = mailfolders.Items.OfType<RadTreeViewItem>().FirstOrDefault(i => i.Uid.ToLower() == mailbox.ToLower());
+                    RadTreeViewItem item = mb == null ? null : FindFolderItem(mb, folder.ToLower());
                     if (item != null && !item.IsSelected)
                     {
                         item.IsSelected = true;
@@ -344,33 +358,6 @@ namespace PridaTix
             {
                 if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2410:   " + ex.Message);
             }
-        }
-
-        /// <summary>
-        /// Finds the tree item of a folder: folder items carry the mailbox in Uid and the folder
-        /// event (inbox, sent, ...) in Tag. Case is ignored.
-        /// </summary>
-        private RadTreeViewItem FindFolderItem(ItemCollection items, string mailbox, string folder)
-        {
-            foreach (object obj in items)
-            {
-                RadTreeViewItem item = obj as RadTreeViewItem;
-                if (item == null)
-                {
-                    continue;
-                }
-                if (item.Uid.ToLower() == mailbox.ToLower() && item.Tag != null && item.Tag.ToString().ToLower() == folder.ToLower()
-                    && item.Tag.ToString().ToLower() != item.Uid.ToLower())
-                {
-                    return item;
-                }
-                RadTreeViewItem found = FindFolderItem(item.Items, mailbox, folder);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
         }
 
         #endregion
