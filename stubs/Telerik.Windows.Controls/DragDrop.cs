@@ -98,11 +98,14 @@ namespace Telerik.Windows.Controls.DragDrop
     /// <summary>
     /// Drag and drop on top of WPF's own. A left press and move on an element with AllowDrag (or an
     /// item of a tree with IsDragDropEnabled) raises DragQuery (Status DragQuery) on it; when a handler
-    /// answers QueryResult = true, a WPF drag starts. Over an element with AllowDrop (or such a tree)
-    /// it raises DropQuery (DropDestinationQuery) on the target and DragQuery (DropSourceQuery) on
-    /// the source, then DropInfo (DropPossible / DropImpossible) when the answer changes. A drop
-    /// raises DropInfo (DropComplete) on the target and DragInfo (DragComplete) on the source; a
-    /// drag that ends otherwise raises DragInfo (DragCancel). All four events bubble.
+    /// answers QueryResult = true, a WPF drag starts (a refused query is asked again on a later move
+    /// while the button stays down). A tree item's drag raises the tree's PreviewDragStarted; Handled
+    /// there only keeps the tree from moving the item itself at the drop. Over an element with
+    /// AllowDrop (or such a tree) it raises DropQuery (DropDestinationQuery) on the target and
+    /// DragQuery (DropSourceQuery) on the source, then DropInfo (DropPossible / DropImpossible) when
+    /// the answer changes. A drop raises DropInfo (DropComplete) on the target and DragInfo
+    /// (DragComplete) on the source; a drag that ends otherwise raises DragInfo (DragCancel). All
+    /// four events bubble.
     /// </summary>
     public static class RadDragAndDropManager
     {
@@ -125,6 +128,7 @@ namespace Telerik.Windows.Controls.DragDrop
         private static FrameworkElement lastTarget;
         private static DropPosition lastPosition;
         private static bool lastPossible;
+        private static bool startHandled;
         private static Popup cuePopup;
 
         static RadDragAndDropManager()
@@ -273,9 +277,7 @@ namespace Telerik.Windows.Controls.DragDrop
             if (Math.Abs(moved.X) >= SystemParameters.MinimumHorizontalDragDistance
                 || Math.Abs(moved.Y) >= SystemParameters.MinimumVerticalDragDistance)
             {
-                FrameworkElement source = pressed;
-                pressed = null;
-                StartDrag(source);
+                StartDrag(pressed);
             }
         }
 
@@ -283,10 +285,6 @@ namespace Telerik.Windows.Controls.DragDrop
         {
             RadTreeViewItem item = source as RadTreeViewItem;
             RadTreeView tree = item == null ? null : item.ParentTreeView;
-            if (tree != null && tree.IsDragDropEnabled && tree.OnPreviewDragStarted(item))
-            {
-                return;
-            }
             DragDropOptions options = new DragDropOptions(source);
             options.Status = DragStatus.DragQuery;
             cancel = false;
@@ -294,6 +292,8 @@ namespace Telerik.Windows.Controls.DragDrop
             {
                 return;
             }
+            pressed = null;
+            startHandled = tree != null && tree.IsDragDropEnabled && tree.OnPreviewDragStarted(item);
             if (options.DragCue == null && item != null)
             {
                 options.DragCue = new TreeViewDragCue { Preview = item.Header };
@@ -362,7 +362,7 @@ namespace Telerik.Windows.Controls.DragDrop
             RadTreeView from = item == null ? null : item.ParentTreeView;
             RadTreeViewItem targetItem = options.Destination as RadTreeViewItem;
             RadTreeView into = targetItem == null ? options.Destination as RadTreeView : targetItem.ParentTreeView;
-            if (from != null && into != null && from.IsDragDropEnabled && into.IsDragDropEnabled
+            if (from != null && into != null && from.IsDragDropEnabled && into.IsDragDropEnabled && !startHandled
                 && !from.OnPreviewDragEnded(item) && (into == from || !into.OnPreviewDragEnded(item)))
             {
                 MoveItem(item, options.Destination);

@@ -45,7 +45,7 @@ namespace Telerik.Windows.Controls
             remove { RemoveHandler(RadTreeViewItem.CollapsedRadEvent, value); }
         }
 
-        /// <summary>Raised before an item of this tree starts to be dragged; Handled stops the drag.</summary>
+        /// <summary>Raised when an item of this tree starts to be dragged; Handled keeps the tree from moving it itself (the drag goes on).</summary>
         public event RadTreeViewDragEventHandler PreviewDragStarted;
 
         /// <summary>Raised before this tree moves an item dropped on it; Handled leaves the items as they are.</summary>
