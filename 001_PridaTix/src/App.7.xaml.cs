@@ -407,6 +407,11 @@ namespace PridaTix
                         }
                     }
                 }
+                else if (splash != null)
+                {
+                    // Автовход и вход пользователя Windows: главное окно уже показано в ShowMainForm.
+                    splash.Close();
+                }
             }
             catch (Exception e3)
             {

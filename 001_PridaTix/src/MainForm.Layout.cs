@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Telerik.Windows.Controls.DragDrop;
@@ -30,6 +33,7 @@ namespace PridaTix
             BuildLayout();
             SetLayoutCaptions();
             SetLayoutKeys();
+            PlacePreviewParts();
 
             RegisterLayoutNames();
 
@@ -43,6 +47,8 @@ namespace PridaTix
 
             JoinLayoutHandlers();
             InitTimers();
+            // The reading pane's browser (PreviewMail navigates it).
+            InitBrowser();
 
             // A second copy of the program finds this window by its title (OnStartup,
             // MainWindow.xaml.cs) and sends it its command line with WM_COPYDATA.
@@ -53,7 +59,8 @@ namespace PridaTix
         /// <summary>
         /// The values that the code reads back from the elements BuildLayout creates: the help
         /// buttons' names are their topics (App.ShowHelp), the theme, icon-set and export items
-        /// carry their choice in Uid, and the mail-list columns are found by HeaderStringFormat.
+        /// carry their choice in Uid (and are checkable, as their Checked handlers need), and the
+        /// mail-list columns are found by HeaderStringFormat and show the Mail property they sort by.
         /// </summary>
         private void SetLayoutKeys()
         {
@@ -74,12 +81,102 @@ namespace PridaTix
             mVCardExport_DioPost.Uid = "vcf";
             mVCardExport2_DioPost.Uid = "vcfs";
             mExportToOutlook.Uid = "outlook";
+            foreach (dp.RibbonMenuItem item in new[] { mTheme_Gray2, mTheme_Gray, mTheme_Blue2, mTheme_Blue, mTheme_Icons1, mTheme_Icons2, mTheme_Icons3, mAutoHide })
+            {
+                item.IsCheckable = true;
+            }
             string[] keys = { "colImp", "colFlag", "colType", "colAtt", "colFrom", "colTo", "colSubject", "colFile", "colReceived", "colFSize", "colMailBox", "colFolderName" };
             GridViewColumn[] columns = { colImp, colFlag, colType, colAtt, colFrom, colTo, colSubject, colFile, colReceived, colFSize, colMailBox, colFolderName };
             for (int i = 0; i < keys.Length; i++)
             {
                 columns[i].HeaderStringFormat = keys[i];
+                string key;
+                Binding field = new Binding(MailSortField((GridViewColumnHeader)columns[i].Header, out key));
+                if (columns[i] == colReceived) field.Converter = new DateConverter();
+                if (i >= 4)
+                {
+                    columns[i].DisplayMemberBinding = field;
+                    continue;
+                }
+                // Importance, flag, read and attachment show their state as an image.
+                field.Converter = mailIconConverter;
+                field.ConverterParameter = field.Path.Path;
+                FrameworkElementFactory icon = new FrameworkElementFactory(typeof(Image));
+                icon.SetValue(FrameworkElement.WidthProperty, 16.0);
+                icon.SetValue(FrameworkElement.HeightProperty, 16.0);
+                icon.SetBinding(Image.SourceProperty, field);
+                columns[i].CellTemplate = new DataTemplate { VisualTree = icon };
             }
+        }
+
+        private readonly MailIconConverter mailIconConverter = new MailIconConverter();
+
+        /// <summary>
+        /// The image of an icon column's cell (ConverterParameter is the Mail property): high
+        /// importance, replied or forwarded, unread and with attachments show the program's images
+        /// (the ones the ribbon and the search dialog use), any other state none.
+        /// </summary>
+        private class MailIconConverter : IValueConverter
+        {
+            private readonly Dictionary<string, ImageSource> images = new Dictionary<string, ImageSource>();
+
+            public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                string state = ((string)value ?? "").ToLower();
+                string image;
+                switch ((string)parameter)
+                {
+                    case "Importance": image = state == "high" ? "important16.png" : ""; break;
+                    case "Flag": image = state == "r" ? "reply16.png" : state.Length > 0 ? "forward16.png" : ""; break;
+                    case "Read": image = state.StartsWith("false") ? "unread.gif" : ""; break;
+                    default: image = state.Length > 0 ? "attachment16.png" : ""; break;
+                }
+                if (image.Length == 0) return null;
+                if (!images.ContainsKey(image)) images[image] = App.URLToBitmapImage("pack://application:,,,/graphics/" + image);
+                return images[image];
+            }
+
+            public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>
+        /// Places the reading pane's parts that BuildPreview adds without a row or column: the
+        /// header frame above the message frame, the header boxes in HeaderFrameR1..R3 (date and
+        /// sender share the first), the body in MainFrameC2 (column 0) beside the attachments in
+        /// MainFrameC1 (column 1, which AttInPreview opens), the attachment buttons above the
+        /// tiles, and under the body Splitter3 with the quick-reply panel.
+        /// </summary>
+        private void PlacePreviewParts()
+        {
+            prvBar.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            prvBar.RowDefinitions.Add(new RowDefinition());
+            Grid.SetRow(prvBar.Children[1], 1);
+            hFrom.HorizontalAlignment = HorizontalAlignment.Left;
+            hDate.HorizontalAlignment = HorizontalAlignment.Right;
+            Grid.SetRow(hTo, 1);
+            Grid.SetRow(hSubject, 2);
+
+            Grid.SetColumn(AttList, 1);
+            AttList.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            AttList.RowDefinitions.Add(new RowDefinition());
+            Grid.SetRow(AttListContent, 1);
+            Button[] attButtons = { btnAttOpenAll, btnAttSaveAll, btnAttPrintAll };
+            for (int i = 0; i < attButtons.Length; i++)
+            {
+                AttListMenu.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                Grid.SetRow(attButtons[i], i);
+            }
+
+            prvMailMessage.RowDefinitions.Add(new RowDefinition());
+            prvMailMessage.RowDefinitions.Add(new RowDefinition { Height = new GridLength(60) });
+            Grid.SetRow(Splitter3, 1);
+            Splitter3.Height = 4;
+            Splitter3.VerticalAlignment = VerticalAlignment.Top;
+            Grid.SetRow(prvMailMessage.Children[2], 1);
+            ((Border)prvMailMessage.Children[2]).Margin = new Thickness(0, 4, 0, 0);
         }
 
         /// <summary>

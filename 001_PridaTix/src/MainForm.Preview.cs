@@ -40,8 +40,11 @@ namespace PridaTix
         public bool canPreview = true;
         /// <summary>Cleared while many letters are marked in one pass, so the view is refreshed once.</summary>
         public bool canrefresh = true;
-        /// <summary>False while letters are being deleted or moved; the preview waits for it.</summary>
-        private bool mDeleteIsEnabled = true;
+        /// <summary>
+        /// The state of the Delete button: false while PreviewMail loads a letter (deleting and
+        /// moving wait for it) and while nothing can be deleted.
+        /// </summary>
+        private bool mDeleteIsEnabled { get { return mDelete.IsEnabled; } }
         private bool ManualNavigate;
         public string ks3prvBody = "";
         private int fixSelectedMail = -1;
@@ -93,7 +96,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("SelectMailBox: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2500:   " + ex.Message);
             }
         }
 
@@ -112,7 +115,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("MarkSelectedMailBox: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2501:   " + ex.Message);
             }
         }
 
@@ -140,7 +143,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("SetMailFolderWithFullUpdate: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2502:   " + ex.Message);
             }
         }
 
@@ -178,7 +181,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("InitSelectedMail: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2503:   " + ex.Message);
             }
         }
 
@@ -215,7 +218,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("ScrollToMailItem: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2504:   " + ex.Message);
             }
         }
 
@@ -242,7 +245,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("SelectedItemIndexes: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2505:   " + ex.Message);
             }
             return idx;
         }
@@ -267,7 +270,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("UpdateMailList: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2506:   " + ex.Message);
             }
         }
 
@@ -282,7 +285,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("SetMailsPage: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2507:   " + ex.Message);
             }
         }
 
@@ -342,7 +345,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("PerformSort: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2508:   " + ex.Message);
             }
         }
 
@@ -366,7 +369,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("PreviewStart: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2509:   " + ex.Message);
             }
         }
 
@@ -397,7 +400,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("QuickMailPreview: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2510:   " + ex.Message);
             }
         }
 
@@ -417,7 +420,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("PreviewShow: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2511:   " + ex.Message);
             }
         }
 
@@ -458,7 +461,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("PreviewHide: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2512:   " + ex.Message);
             }
         }
 
@@ -498,7 +501,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("prvBarVisibleChanged: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2513:   " + ex.Message);
             }
             WorkTableResize();
         }
@@ -516,7 +519,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("mprvUpdateIsHitTestVisible: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2514:   " + ex.Message);
             }
         }
 
@@ -554,7 +557,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("mPreview_ChangeStatus: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2515:   " + ex.Message);
             }
         }
 
@@ -572,7 +575,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("SavePreviewPlace: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2516:   " + ex.Message);
             }
         }
 
@@ -611,7 +614,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("WorkTableResize: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2517:   " + ex.Message);
             }
         }
 
@@ -619,7 +622,7 @@ namespace PridaTix
         /// Adds one attachment tile (four per row) to the pane. The Uid holds the file name and the
         /// Tag the source: "*" + letter file until the attachment is extracted, which
         /// App.btnAtt_Click understands; SetPrvAttPathFile later puts the extracted path there.
-        /// The button has no content, so SetPrvAttPathFile recognises it; icon and name lie over it.
+        /// The button has no content, so SetPrvAttPathFile recognises it.
         /// </summary>
         private void PrvAddAtt(int attCount, int column, string att, string tag)
         {
@@ -641,34 +644,36 @@ namespace PridaTix
                 btn.Click += App.btnAtt_Click;
                 AttListContent.Children.Add(btn);
 
+                // Icon and name lie over the button as one element, so a tile is two children,
+                // as the "all attachments" handlers count them.
+                StackPanel face = new StackPanel();
+                face.Width = 46;
+                face.Margin = new Thickness(pos.Left + 1, pos.Top + 4, 0, 0);
+                face.HorizontalAlignment = HorizontalAlignment.Left;
+                face.VerticalAlignment = VerticalAlignment.Top;
+                face.IsHitTestVisible = false;
+                AttListContent.Children.Add(face);
+
                 Image img = new Image();
                 img.Width = 32;
                 img.Height = 32;
-                img.Margin = new Thickness(pos.Left + 8, pos.Top + 4, 0, 0);
-                img.HorizontalAlignment = HorizontalAlignment.Left;
-                img.VerticalAlignment = VerticalAlignment.Top;
-                img.IsHitTestVisible = false;
                 try { img.Source = new BitmapImage(new Uri(PrvAttIcon(att), UriKind.Relative)); }
                 catch { }
-                AttListContent.Children.Add(img);
+                face.Children.Add(img);
 
                 TextBlock txt = new TextBlock();
                 txt.Text = att;
-                txt.Width = 46;
                 txt.FontSize = 9;
                 txt.TextTrimming = TextTrimming.CharacterEllipsis;
                 txt.TextAlignment = TextAlignment.Center;
-                txt.Margin = new Thickness(pos.Left + 1, pos.Top + 40, 0, 0);
-                txt.HorizontalAlignment = HorizontalAlignment.Left;
-                txt.VerticalAlignment = VerticalAlignment.Top;
-                txt.IsHitTestVisible = false;
+                txt.Margin = new Thickness(0, 4, 0, 0);
                 object fg = TryFindResource("ThemeTextForeground");
                 if (fg is Brush) txt.Foreground = (Brush)fg;
-                AttListContent.Children.Add(txt);
+                face.Children.Add(txt);
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("PrvAddAtt: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2518:   " + ex.Message);
             }
         }
 
