@@ -858,7 +858,7 @@ namespace PridaTix
             {
                 // listmsgrcv.sec is deleted so that the receive run no longer skips messages; the
                 // user is warned first, because messages received earlier may then arrive again.
-                string path_missed_messages = App.AddSlashPath(App.getMailFolderPath(xmlFolderName, App.myMailBoxName, false)) + "listmsgrcv.sec";
+                string path_missed_messages = App.AddSlashPath(App.getMailFolderPath("inbox", App.myMailBoxName, false)) + "listmsgrcv.sec";
 
                 if (App.SafeFileExists(path_missed_messages))
                 {

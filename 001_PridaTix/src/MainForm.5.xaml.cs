@@ -625,6 +625,12 @@ namespace PridaTix
                         }
                     }
                 }
+                App.InformHide();
+                // The moved rows leave the list as they left messages.xml.
+                if (isMainListWork && !_CopyMail)
+                {
+                    UpdateMailList();
+                }
             }
             catch
             {

@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -45,9 +47,7 @@ namespace PridaTix
 
         private void mSendReceive_Click(object sender, RoutedEventArgs e)
         {
-            ShowTr = true;
-            ManualSR = true;
-            SendReceive("", "");
+            SendReceive_Click();
         }
 
         private void mNew_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -56,7 +56,7 @@ namespace PridaTix
         }
 
         // The new-message items of the ribbon and of the quick-access bar: the default editor, the
-        // plain-text editor, the HTML editor switched to Word, and (quick access only) a contact.
+        // plain-text editor, the HTML editor, and (quick access only) a contact.
         private void RibbonSplitButton_Click(object sender, RoutedEventArgs e)
         {
             if (sender == tNewContact)
@@ -72,12 +72,6 @@ namespace PridaTix
             if (sender == mNewMessageWord || sender == tNewMessageWord)
             {
                 mnNewMessage3_Click(sender, e);
-                // The editor just opened is the last one; Word takes over its body where Word exists.
-                MailEditor editor = Application.Current.Windows.OfType<MailEditor>().LastOrDefault();
-                if (editor != null && App.WinWordExists && editor.mWinWord.Visibility == Visibility.Visible)
-                {
-                    editor.mWinWord.IsChecked = true;
-                }
                 return;
             }
             WriteMessage("");
@@ -225,7 +219,8 @@ namespace PridaTix
             {
                 folder = "inbox";
             }
-            MoveMailMessages(folder, SelectedItems(), target.Uid, dlg.CopyMode.IsChecked == true);
+            CopyMail = dlg.CopyMode.IsChecked == true;
+            MoveMailMessages(folder, SelectedItems(), target.Uid, CopyMail);
         }
 
         private RadTreeViewItem CopyFolderItem(RadTreeViewItem source)
@@ -304,14 +299,9 @@ namespace PridaTix
                 dir = ListSortDirection.Ascending;
             }
             PerformSort(header, dir, true);
-            string[] keys = { "colHImp", "importance", "colHFlag", "flag", "colHType", "read", "colHAtt", "attachment", "colHFrom", "from",
-                              "colHTo", "to", "colHSubject", "subject", "colHFile", "file", "colHReceived", "received", "colHFSize", "size",
-                              "colHMailBox", "mailbox", "colHFolderName", "foldername" };
-            int k = Array.IndexOf(keys, header.Name);
-            if (k >= 0)
-            {
-                SaveSorting(keys[k + 1] + (dir == ListSortDirection.Ascending ? " [ascending]" : " [descending]"));
-            }
+            string key;
+            MailSortField(header, out key);
+            SaveSorting(key + (dir == ListSortDirection.Ascending ? " [ascending]" : " [descending]"));
         }
 
         private void MailOpen(object sender, MouseButtonEventArgs e)
@@ -636,7 +626,17 @@ namespace PridaTix
                     .Where(el => el.Element("mbMailAddress") != null && el.Element("mbMailAddress").Value.ToLower() == box.ToLower()).Remove();
                 boxes.Save(boxesPath);
                 App.myMailBoxes.Remove(box.ToLower());
-                UpdateFolders(true);
+                // Another mailbox opens at its inbox, as at start; with none left the list empties.
+                if (App.myMailBoxes.Count > 0)
+                {
+                    SetMailFolderWithFullUpdate(App.myMailBoxes[0], "inbox");
+                }
+                else
+                {
+                    UpdateFolders(false);
+                    SelectMailBox("", true);
+                    myListView.ItemsSource = null;
+                }
             }
             catch (Exception ex)
             {
@@ -728,6 +728,9 @@ namespace PridaTix
                 }
             }
             catch { }
+            // A close to the tray is cancelled in RibbonWindow_Closing; any close that gets here
+            // ends the program, the hidden transport window with it.
+            Application.Current.Shutdown();
         }
 
         #endregion
@@ -786,7 +789,8 @@ namespace PridaTix
             return false;
         }
 
-        // CSV rows "name;e-mail" (or with commas); a first row without an address is a header.
+        // CSV rows "name;e-mail" (or with commas); a first row without an address is a header,
+        // and then the name is taken from its name columns.
         private void _OnImportCsv(object sender, RoutedEventArgs e)
         {
             string file = App.dlgOpenFileName(new WindowInteropHelper(this).Handle, "", "Таблица CSV (*.csv)|*.csv|Показать все файлы|*.*");
@@ -796,15 +800,22 @@ namespace PridaTix
             try
             {
                 if (_contactManager == null) OpenAddressBook();
-                foreach (string line in File.ReadAllLines(file, App.getFileEncoding(file)))
+                string[] lines = File.ReadAllLines(file, App.getFileEncoding(file));
+                string[] header = lines.Length > 0 && lines[0].IndexOf("@") < 0 ? CsvCells(lines[0]) : null;
+                foreach (string line in lines)
                 {
-                    string[] cells = line.Split(line.IndexOf(';') >= 0 ? ';' : ',').Select(c => c.Trim().Trim('"')).ToArray();
+                    string[] cells = CsvCells(line);
                     string email = cells.FirstOrDefault(c => c.IndexOf("@") > 0);
                     if (email == null || !isNewContact(email)) continue;
                     Contact contact = _contactManager.CreateContact();
                     ContactInfo contactInfo = new ContactInfo(contact);
-                    string name = cells.FirstOrDefault(c => c.Length > 0 && c != email);
-                    contactInfo.Name.FormattedName = name ?? email;
+                    // Name columns ("First Name", "Last Name", "Имя", "Фамилия"...) join in their order;
+                    // a part already in the name (a full name before its parts) is not repeated, and
+                    // a cell with an address is no name.
+                    string name = header == null ? cells.FirstOrDefault(c => c.Length > 0 && c != email)
+                        : cells.Where((c, i) => i < header.Length && c.IndexOf("@") < 0 && Regex.IsMatch(header[i], "name|имя|фамилия|отчество", RegexOptions.IgnoreCase))
+                               .Aggregate("", (all, c) => all.IndexOf(c) >= 0 ? all : (all + " " + c).Trim());
+                    contactInfo.Name.FormattedName = string.IsNullOrEmpty(name) ? email : name;
                     contactInfo.Email.Address = email;
                     contactInfo.CertID.Number = FindContactCert(contact);
                     contactInfo.SaveToSource();
@@ -816,6 +827,13 @@ namespace PridaTix
             catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1706:   " + x.Message); } }
             App.InformHide();
             ImportFinallyMessage(n);
+        }
+
+        // The cells of a CSV line, split on ';' (or on ',' when it has none) outside quotes.
+        private static string[] CsvCells(string line)
+        {
+            string separator = line.IndexOf(';') >= 0 ? ";" : ",";
+            return Regex.Split(line, separator + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)").Select(c => c.Trim().Trim('"').Replace("\"\"", "\"")).ToArray();
         }
 
         private void mContactMails2_Click(object sender, RoutedEventArgs e)
@@ -858,16 +876,7 @@ namespace PridaTix
         {
             if (string.IsNullOrEmpty(email)) return false;
             InitAllContacts();
-            string address = email.Replace("<", "").Replace(">", "").Trim().ToLower();
-            foreach (Contact contact in AllContacts)
-            {
-                try
-                {
-                    if (contact.EmailAddresses.Default.Address.ToLower() == address) return false;
-                }
-                catch { }
-            }
-            return true;
+            return !isContactEmailExists(email);
         }
 
         public void ToAllContacts(Contact contact)
@@ -903,41 +912,41 @@ namespace PridaTix
                 return 0;
             }
             int countadd = 0;
-            App.Inform("Подождите...", "Идёт импортирование...");
+            if (dlgShow) App.Inform("Подождите...", "Идёт импортирование...");
             try
             {
-                if (_contactManager == null) OpenAddressBook();
                 foreach (System.Data.DataRow row in book.adr_book.Rows)
                 {
                     string email = row["email"].ToString();
                     if (email.IndexOf("@") <= 0 || !isNewContact(email)) continue;
-                    Contact contact = _contactManager.CreateContact();
-                    ContactInfo contactInfo = new ContactInfo(contact);
-                    contactInfo.Name.FormattedName = row["name"].ToString().Length > 0 ? row["name"].ToString() : email;
-                    contactInfo.Email.Address = email;
-                    contactInfo.CertID.Number = FindContactCert(contact);
-                    contactInfo.SaveToSource();
-                    contact.CommitChanges();
-                    ToAllContacts(contact);
-                    CertToDuplicates(contact);
-                    countadd++;
+                    if (CreateContactAndSaveToFile(row["name"].ToString(), email, App.AddressBookProfile, row["keyID"].ToString(), false, row["comment"].ToString(), true))
+                        countadd++;
                 }
             }
             catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1707:   " + x.Message); } }
-            App.InformHide();
+            if (dlgShow) App.InformHide();
             if (RepaintABook) OpenAddressBook();
             if (dlgShow) ImportFinallyMessage(countadd);
             return countadd;
         }
 
-        // The certificate store keys.sst is copied into the CRL folder, replacing the older copy.
+        // The certificates of the store fromkey are added to the store tokey (keys.sst of the CRL
+        // folder); those already there stay.
         public bool ImportKeysSSTFromZenreNixCA(string caption, string fromkey, string tokey, bool dlgShow)
         {
             if (!App.SafeFileExists(fromkey)) return false;
             try
             {
                 Directory.CreateDirectory(App.ExtractFilePath(tokey));
-                File.Copy(fromkey, tokey, true);
+                X509Certificate2Collection keys = new X509Certificate2Collection();
+                if (App.SafeFileExists(tokey)) keys.Import(tokey);
+                X509Certificate2Collection newKeys = new X509Certificate2Collection();
+                newKeys.Import(fromkey);
+                foreach (X509Certificate2 cert in newKeys)
+                {
+                    if (!keys.Contains(cert)) keys.Add(cert);
+                }
+                File.WriteAllBytes(tokey, keys.Export(X509ContentType.SerializedStore));
                 return true;
             }
             catch (Exception x)
