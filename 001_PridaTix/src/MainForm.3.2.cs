@@ -27,7 +27,7 @@ namespace PridaTix
 
         /// <summary>
         /// tagVCF="outlook" - экспорт в OUTLOOK
-        /// tagVCF="vcf" - экспорт одного выбранного контакта, с учетом шаблонов имени в формате vCard2.1
+        /// tagVCF="vcf" - экспорт выбранных контактов в один файл, с учетом шаблонов имени в формате vCard2.1
         /// tagVCF="vcfs" - экспорт нескольких выбранных контактов в формате vCard2.1
         /// </summary>
         /// <param name="tagVCF"></param>
@@ -38,7 +38,7 @@ namespace PridaTix
 
         /// <summary>
         /// tagVCF="outlook" - экспорт в OUTLOOK
-        /// tagVCF="vcf" - экспорт одного выбранного контакта, с учетом шаблонов имени в формате vCard2.1
+        /// tagVCF="vcf" - экспорт выбранных контактов в один файл, с учетом шаблонов имени в формате vCard2.1
         /// tagVCF="vcfs" - экспорт нескольких выбранных контактов в формате vCard2.1
         /// fileVCF=путь_короткое_имя - полный путь файла vCard для экспорта
         /// </summary>
@@ -123,6 +123,8 @@ namespace PridaTix
                     {
                         return;
                     }
+                    // The one file of "vcf" mode gets the contacts added to it: it starts empty.
+                    if (rez1) App.WaitForDeleteFile(Path1);
 
                     // Multi-file modes need a folder; it is created if missing. If it still does
                     // not exist, the method quits silently.
@@ -204,9 +206,8 @@ namespace PridaTix
                                         //---------------------------------------------------
                                     else
                                     {
-                                        // In "vcf" mode every contact is written to the same
-                                        // chosen file, so each contact overwrites the one before
-                                        // and only the last remains.
+                                        // In "vcf" mode every contact is added to the end of the
+                                        // one chosen file, which was cleared before the loop.
                                         if (rez1)
                                         {
                                             file_ = Path1;

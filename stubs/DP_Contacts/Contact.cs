@@ -193,10 +193,10 @@ namespace DP_Contacts
             return VCard.Read(reader);
         }
 
-        /// <summary>Writes the contact as a vCard 2.1 file.</summary>
+        /// <summary>Adds the contact as a vCard 2.1 to the end of the file, so that one file can hold several contacts.</summary>
         public static void SaveToVCard21(Contact contact, string path)
         {
-            File.WriteAllText(path, VCard.Write(contact), System.Text.Encoding.ASCII);
+            File.AppendAllText(path, VCard.Write(contact), System.Text.Encoding.ASCII);
         }
 
         // A contact holds no open file or handle: the XML is read whole and written on commit.
