@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
-using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Interop;
 using System.Xml.Linq;
 
 namespace PridaTix
@@ -41,7 +38,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (DebugMode) DebugMsg("CanCreateRule: " + ex.Message);
+                if (DebugMode) DebugMsg("СОБЫТИЕ №2652:   " + ex.Message);
             }
             if (count > CountAllowed)
             {
@@ -69,7 +66,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (DebugMode) DebugMsg("NewRuleDialogue: " + ex.Message);
+                if (DebugMode) DebugMsg("СОБЫТИЕ №2653:   " + ex.Message);
                 return "";
             }
         }
@@ -110,7 +107,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (DebugMode) DebugMsg("EditRuleDialogue: " + ex.Message);
+                if (DebugMode) DebugMsg("СОБЫТИЕ №2654:   " + ex.Message);
                 return "";
             }
         }
@@ -160,50 +157,12 @@ namespace PridaTix
         #region Zenrenix CA
 
         /// <summary>
-        /// First-start import from a Zenrenix CA installation: its mailboxes, folders and letters
-        /// (dlgImport1 "dipostca"), then, when the user picks it, its address book
-        /// (addrbook*.bin, read by DPCAContacts) into the profile's contacts, one group per
-        /// address-book folder. True when the mailboxes were imported.
+        /// First-start import from a Zenrenix CA installation: the same job as ImportDipostCA
+        /// (dlgImport1 "dipostca" takes its mailboxes, folders, letters and address book).
         /// </summary>
         public static bool ImportZenrenixCA()
         {
-            if (!ImportDipostCA()) return false;
-            try
-            {
-                if (!ConfirmDialogue("Импорт из Zenrenix CA", "Импортировать адресную книгу Zenrenix CA?")) return true;
-                IntPtr owner = mainform != null ? new WindowInteropHelper(mainform).Handle : IntPtr.Zero;
-                string book = dlgOpenFileName(owner, "", "Адресная книга Zenrenix CA (addrbook*.bin)|addrbook*.bin|Показать все файлы|*.*");
-                if (string.IsNullOrEmpty(book)) return true;
-                DPCAContacts ca = new DPCAContacts(book);
-                string err = ca.error == 0 ? ca.ReadBookItem() : ca.err_soob;
-                if (ca.error != 0 || ca.adr_book == null)
-                {
-                    WarningDialogue("Импорт из Zenrenix CA", err);
-                    return true;
-                }
-                int added = 0;
-                foreach (DataRow row in ca.adr_book.Rows)
-                {
-                    string email = row["email"].ToString().Trim();
-                    if (email.IndexOf("@") <= 0 || mainform == null || mainform.isContactEmailExists(email)) continue;
-                    string group = row["parent"].ToString().Trim();
-                    string path = AddressBookPath;
-                    if (group.Length > 0)
-                    {
-                        path = AddSlashPath(AddressBookPath + StringToFilename(group));
-                        if (!Directory.Exists(path)) Directory.CreateDirectory(path);
-                    }
-                    string name = row["name"].ToString().Trim();
-                    if (mainform.CreateContactAndSaveToFile(name.Length > 0 ? name : email, email, path, "", false, row["comment"].ToString(), false))
-                        added++;
-                }
-                InformDialogue("Импорт из Zenrenix CA", "Добавлено контактов: " + added.ToString());
-            }
-            catch (Exception ex)
-            {
-                if (DebugMode) DebugMsg("ImportZenrenixCA: " + ex.Message);
-            }
-            return true;
+            return ImportDipostCA();
         }
 
         #endregion
