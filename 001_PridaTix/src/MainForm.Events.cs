@@ -556,198 +556,9 @@ namespace PridaTix
                                         {
                                             // Формирование списка сообщений, отобранных согласно критериям из выбранной поисковой папки
                                             MailsInFolder = new ObservableCollection<Mail>();
-                                            List<string> lFiles = new List<string>();
                                             if (App.SafeFileExists(SelItem))
                                             {
-                                                IEnumerable<XElement> elements = (from c in XDocument.Load(SelItem).Elements("SearchFolder").Elements("Condition")
-                                                                                  select c);
-
-                                                foreach (XElement element in elements)
-                                                {
-                                                    try
-                                                    {
-                                                        string SearchText = App.ReplaceXMLTags(element.Element("SearchText").Value);
-                                                        string SearchMailBox = App.ReplaceXMLTags(element.Element("SearchMailBox").Value);
-                                                        string SearchFolder = App.ReplaceXMLTags(element.Element("SearchFolder").Value);
-                                                        int SearchField = App.StrToInt(App.ReplaceXMLTags(element.Element("SearchField").Value), 0);
-                                                        // A missing or bad number falls back to field 0 and
-                                                        // criterion 1. Negative values make the condition
-                                                        // skipped.
-                                                        int SearchCriterion = App.StrToInt(App.ReplaceXMLTags(element.Element("SearchCriterion").Value), 1);
-
-                                                        // Conditions with an empty mailbox or folder are
-                                                        // ignored entirely, and they are also ignored in the
-                                                        // AND check.
-                                                        if (SearchMailBox.Length > 0 && SearchFolder.Length > 0 && SearchField >= 0 && SearchCriterion >= 0)
-                                                        {
-                                                            List<string> ucMails = new List<string>();
-                                                            // "[all]" expands to every mailbox in
-                                                            // App.myMailBoxes. For the folder, "[all]" expands
-                                                            // to every fEvent entry in that mailbox's
-                                                            // mailfolders.xml. If that file is missing, the
-                                                            // mailbox adds no folders.
-                                                            if (SearchMailBox == "[all]")
-                                                            {
-                                                                foreach (string at in App.myMailBoxes)
-                                                                {
-                                                                    ucMails.Add(at);
-                                                                }
-                                                            }
-                                                            else
-                                                            {
-                                                                ucMails.Add(SearchMailBox);
-                                                            }
-
-                                                            foreach (string ucMail in ucMails)
-                                                            {
-                                                                List<string> ucFolders = new List<string>();
-                                                                if (SearchFolder == "[all]")
-                                                                {
-                                                                    // Будут добавлены все файлы сообщений из всех папок выбранного почтового ящика
-                                                                    string MFolderPath = App.MailFolderPath + ucMail + "\\mailfolders.xml";
-                                                                    if (App.SafeFileExists(MFolderPath))
-                                                                    {
-                                                                        foreach (XElement MFelement in (from s in XDocument.Load(MFolderPath).Elements("folders").Elements("folder")
-                                                                                                        select s))
-                                                                        {
-                                                                            ucFolders.Add(MFelement.Element("fEvent").Value);
-                                                                        }
-                                                                    }
-                                                                }
-                                                                else
-                                                                {
-                                                                    ucFolders.Add(SearchFolder);
-                                                                }
-
-                                                                foreach (string ucFolder in ucFolders)
-                                                                {
-                                                                    // запись из XML-файла базы данных о сообщениях
-                                                                    LFilePath = App.getMailFolderPath(ucFolder, ucMail) + "\\";
-                                                                    XMLFileName = LFilePath + "messages.xml";
-
-                                                                    string ucFolder_Header = App.getMailFolderHeader(ucFolder, ucMail);
-
-                                                                    // Failure on one folder's messages.xml, such as a
-                                                                    // missing element, skips only that folder. A failure
-                                                                    // in the outer try skips the rest of that condition.
-                                                                    try
-                                                                    {
-                                                                        if (App.SafeFileExists(XMLFileName))
-                                                                        {
-                                                                            foreach (XElement mailItem in (from mail in XDocument.Load(XMLFileName).Descendants("mail")
-                                                                                                           select mail))
-                                                                            {
-                                                                                // Соответстует ли сообщение описанным в поисковой папке условиями отбора
-                                                                                string key = ucMail.ToLower() + ucFolder.ToLower() + mailItem.Element("File").Value.ToLower();
-                                                                                // The key joins mailbox, folder and file name in
-                                                                                // lower case. A message found by several conditions,
-                                                                                // or found again through "[all]", is added only
-                                                                                // once.
-                                                                                if (lFiles.IndexOf(key) < 0)
-                                                                                {
-                                                                                    // Если файл письма не был уже добавлен в результаты поиска
-
-                                                                                    if (QuickLoad || App.SafeFileExists(LFilePath + "files\\" + mailItem.Element("File").Value))
-                                                                                    {
-                                                                                        // Если сообщение загружено, то оно будет добавлено в список
-
-                                                                                        string Subject = mailItem.Element("Subject").Value.ToLower();
-                                                                                        // The stored text is decoded, lowered and its line
-                                                                                        // breaks turned into spaces, so matching can span
-                                                                                        // lines.
-                                                                                        string Message = App.ReplaceLineBreaks(App.DecodeString(mailItem.Element("Message").Value).ToLower(), " ");
-                                                                                        string From = mailItem.Element("From").Value.ToLower();
-                                                                                        string To = mailItem.Element("To").Value.ToLower();
-                                                                                        string Attachment = mailItem.Element("Attachment").Value.ToLower();
-                                                                                        string Received = mailItem.Element("Received").Value.ToLower();
-                                                                                        string Read = mailItem.Element("Read").Value.ToLower();
-
-                                                                                        bool match = false;
-                                                                                        // SearchType comes from the folder's Uid. With 1
-                                                                                        // (OR) a message is added as soon as the current
-                                                                                        // condition alone matches it. With 0 (AND) see
-                                                                                        // below. With any other value match stays false and
-                                                                                        // nothing is added.
-                                                                                        if (SearchType == 1)
-                                                                                        {
-                                                                                            // || (Или)
-                                                                                            match = App.CheckConditions(SearchText.ToLower(), SearchField, SearchCriterion,
-                                                                                            Subject, Message, From, To, Attachment, Received, Read);
-                                                                                        }
-                                                                                        else if (SearchType == 0)
-                                                                                        {
-                                                                                            // && (И)
-                                                                                            foreach (XElement element2 in elements)
-                                                                                            {
-                                                                                                string SearchText2 = App.ReplaceXMLTags(element2.Element("SearchText").Value);
-                                                                                                string SearchMailBox2 = App.ReplaceXMLTags(element2.Element("SearchMailBox").Value);
-                                                                                                string SearchFolder2 = App.ReplaceXMLTags(element2.Element("SearchFolder").Value);
-                                                                                                int SearchField2 = App.StrToInt(App.ReplaceXMLTags(element2.Element("SearchField").Value), 0);
-                                                                                                int SearchCriterion2 = App.StrToInt(App.ReplaceXMLTags(element2.Element("SearchCriterion").Value), 1);
-
-                                                                                                if (SearchMailBox2.Length > 0 && SearchFolder2.Length > 0 && SearchField2 >= 0 && 
-                                                                                                SearchCriterion2 >= 0 && SearchMailBox2.ToLower() == SearchMailBox.ToLower() && 
-                                                                                                SearchFolder2.ToLower() == SearchFolder.ToLower())
-                                                                                                {
-                                                                                                    match = App.CheckConditions(SearchText2.ToLower(), 
-                                                                                                    SearchField2, SearchCriterion2, Subject, Message, From, To, 
-                                                                                                    Attachment, Received, Read);
-                                                                                                    if (!match)
-                                                                                                    {
-                                                                                                        break;
-                                                                                                    }
-                                                                                                }
-                                                                                            }
-                                                                                        }
-                                                                                        if (match)
-                                                                                        {
-                                                                                            lFiles.Add(key);
-                                                                                            Mail curMailObj = new Mail(
-                                                                                                mailItem.Element("Importance").Value,
-                                                                                                Read,
-                                                                                                mailItem.Element("Attachment").Value,
-                                                                                                mailItem.Element("From").Value,
-                                                                                                mailItem.Element("To").Value,
-                                                                                                mailItem.Element("Subject").Value,
-                                                                                                mailItem.Element("Message").Value,
-                                                                                                Received,
-                                                                                                mailItem.Element("Size").Value,
-                                                                                                mailItem.Element("Categories").Value,
-                                                                                                mailItem.Element("Flag").Value,
-                                                                                                mailItem.Element("Charset1").Value,
-                                                                                                mailItem.Element("Charset2").Value,
-                                                                                                mailItem.Element("Field1").Value,
-                                                                                                mailItem.Element("Field2").Value,
-                                                                                                mailItem.Element("File").Value, 
-                                                                                                ucMail, ucFolder, ucFolder_Header);
-
-                                                                                            // Добавить сообщение в список писем
-                                                                                            MailsInFolder.Add(curMailObj);
-                                                                                        }
-                                                                                    }
-                                                                                }
-                                                                            }
-                                                                        }
-                                                                    }
-                                                                    catch (Exception ex)
-                                                                    {
-                                                                        if (App.DebugMode)
-                                                                        {
-                                                                            App.DebugMsg("СОБЫТИЕ №1682:   " + ex.Message);
-                                                                        }
-                                                                    }
-                                                                }
-                                                            }
-                                                        }
-                                                    }
-                                                    catch (Exception ex)
-                                                    {
-                                                        if (App.DebugMode)
-                                                        {
-                                                            App.DebugMsg("СОБЫТИЕ №1683:   " + ex.Message);
-                                                        }
-                                                    }
-                                                }
+                                                SearchFolderMails(XDocument.Load(SelItem).Elements("SearchFolder").Elements("Condition"), SearchType, QuickLoad, MailsInFolder, ref LFilePath, ref XMLFileName);
                                             }
                                         }
 
@@ -1028,6 +839,204 @@ namespace PridaTix
             isMailListLoading = false;
             App.CanUseCert_NoRequest = false;
             App.InformHide();
+        }
+
+        /// <summary>
+        /// Отбор сообщений по условиям поисковой папки (элементы Condition): для поисковой папки
+        /// главного окна (LoadMailList) и для окна результатов поиска (dlgSearchResults).
+        /// LFilePath and XMLFileName are left at the last folder scanned.
+        /// </summary>
+        public static void
+        SearchFolderMails(IEnumerable<XElement> elements, int SearchType, bool QuickLoad, ObservableCollection<Mail> MailsInFolder,
+            ref string LFilePath, ref string XMLFileName)
+        {
+            List<string> lFiles = new List<string>();
+            foreach (XElement element in elements)
+            {
+                try
+                {
+                    string SearchText = App.ReplaceXMLTags(element.Element("SearchText").Value);
+                    string SearchMailBox = App.ReplaceXMLTags(element.Element("SearchMailBox").Value);
+                    string SearchFolder = App.ReplaceXMLTags(element.Element("SearchFolder").Value);
+                    int SearchField = App.StrToInt(App.ReplaceXMLTags(element.Element("SearchField").Value), 0);
+                    // A missing or bad number falls back to field 0 and
+                    // criterion 1. Negative values make the condition
+                    // skipped.
+                    int SearchCriterion = App.StrToInt(App.ReplaceXMLTags(element.Element("SearchCriterion").Value), 1);
+
+                    // Conditions with an empty mailbox or folder are
+                    // ignored entirely, and they are also ignored in the
+                    // AND check.
+                    if (SearchMailBox.Length > 0 && SearchFolder.Length > 0 && SearchField >= 0 && SearchCriterion >= 0)
+                    {
+                        List<string> ucMails = new List<string>();
+                        // "[all]" expands to every mailbox in
+                        // App.myMailBoxes. For the folder, "[all]" expands
+                        // to every fEvent entry in that mailbox's
+                        // mailfolders.xml. If that file is missing, the
+                        // mailbox adds no folders.
+                        if (SearchMailBox == "[all]")
+                        {
+                            foreach (string at in App.myMailBoxes)
+                            {
+                                ucMails.Add(at);
+                            }
+                        }
+                        else
+                        {
+                            ucMails.Add(SearchMailBox);
+                        }
+
+                        foreach (string ucMail in ucMails)
+                        {
+                            List<string> ucFolders = new List<string>();
+                            if (SearchFolder == "[all]")
+                            {
+                                // Будут добавлены все файлы сообщений из всех папок выбранного почтового ящика
+                                string MFolderPath = App.MailFolderPath + ucMail + "\\mailfolders.xml";
+                                if (App.SafeFileExists(MFolderPath))
+                                {
+                                    foreach (XElement MFelement in (from s in XDocument.Load(MFolderPath).Elements("folders").Elements("folder")
+                                                                    select s))
+                                    {
+                                        ucFolders.Add(MFelement.Element("fEvent").Value);
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                ucFolders.Add(SearchFolder);
+                            }
+
+                            foreach (string ucFolder in ucFolders)
+                            {
+                                // запись из XML-файла базы данных о сообщениях
+                                LFilePath = App.getMailFolderPath(ucFolder, ucMail) + "\\";
+                                XMLFileName = LFilePath + "messages.xml";
+
+                                string ucFolder_Header = App.getMailFolderHeader(ucFolder, ucMail);
+
+                                // Failure on one folder's messages.xml, such as a
+                                // missing element, skips only that folder. A failure
+                                // in the outer try skips the rest of that condition.
+                                try
+                                {
+                                    if (App.SafeFileExists(XMLFileName))
+                                    {
+                                        foreach (XElement mailItem in (from mail in XDocument.Load(XMLFileName).Descendants("mail")
+                                                                       select mail))
+                                        {
+                                            // Соответстует ли сообщение описанным в поисковой папке условиями отбора
+                                            string key = ucMail.ToLower() + ucFolder.ToLower() + mailItem.Element("File").Value.ToLower();
+                                            // The key joins mailbox, folder and file name in
+                                            // lower case. A message found by several conditions,
+                                            // or found again through "[all]", is added only
+                                            // once.
+                                            if (lFiles.IndexOf(key) < 0)
+                                            {
+                                                // Если файл письма не был уже добавлен в результаты поиска
+
+                                                if (QuickLoad || App.SafeFileExists(LFilePath + "files\\" + mailItem.Element("File").Value))
+                                                {
+                                                    // Если сообщение загружено, то оно будет добавлено в список
+
+                                                    string Subject = mailItem.Element("Subject").Value.ToLower();
+                                                    // The stored text is decoded, lowered and its line
+                                                    // breaks turned into spaces, so matching can span
+                                                    // lines.
+                                                    string Message = App.ReplaceLineBreaks(App.DecodeString(mailItem.Element("Message").Value).ToLower(), " ");
+                                                    string From = mailItem.Element("From").Value.ToLower();
+                                                    string To = mailItem.Element("To").Value.ToLower();
+                                                    string Attachment = mailItem.Element("Attachment").Value.ToLower();
+                                                    string Received = mailItem.Element("Received").Value.ToLower();
+                                                    string Read = mailItem.Element("Read").Value.ToLower();
+
+                                                    bool match = false;
+                                                    // SearchType comes from the folder's Uid. With 1
+                                                    // (OR) a message is added as soon as the current
+                                                    // condition alone matches it. With 0 (AND) see
+                                                    // below. With any other value match stays false and
+                                                    // nothing is added.
+                                                    if (SearchType == 1)
+                                                    {
+                                                        // || (Или)
+                                                        match = App.CheckConditions(SearchText.ToLower(), SearchField, SearchCriterion,
+                                                        Subject, Message, From, To, Attachment, Received, Read);
+                                                    }
+                                                    else if (SearchType == 0)
+                                                    {
+                                                        // && (И)
+                                                        foreach (XElement element2 in elements)
+                                                        {
+                                                            string SearchText2 = App.ReplaceXMLTags(element2.Element("SearchText").Value);
+                                                            string SearchMailBox2 = App.ReplaceXMLTags(element2.Element("SearchMailBox").Value);
+                                                            string SearchFolder2 = App.ReplaceXMLTags(element2.Element("SearchFolder").Value);
+                                                            int SearchField2 = App.StrToInt(App.ReplaceXMLTags(element2.Element("SearchField").Value), 0);
+                                                            int SearchCriterion2 = App.StrToInt(App.ReplaceXMLTags(element2.Element("SearchCriterion").Value), 1);
+
+                                                            if (SearchMailBox2.Length > 0 && SearchFolder2.Length > 0 && SearchField2 >= 0 && 
+                                                            SearchCriterion2 >= 0 && SearchMailBox2.ToLower() == SearchMailBox.ToLower() && 
+                                                            SearchFolder2.ToLower() == SearchFolder.ToLower())
+                                                            {
+                                                                match = App.CheckConditions(SearchText2.ToLower(), 
+                                                                SearchField2, SearchCriterion2, Subject, Message, From, To, 
+                                                                Attachment, Received, Read);
+                                                                if (!match)
+                                                                {
+                                                                    break;
+                                                                }
+                                                            }
+                                                        }
+                                                    }
+                                                    if (match)
+                                                    {
+                                                        lFiles.Add(key);
+                                                        Mail curMailObj = new Mail(
+                                                            mailItem.Element("Importance").Value,
+                                                            Read,
+                                                            mailItem.Element("Attachment").Value,
+                                                            mailItem.Element("From").Value,
+                                                            mailItem.Element("To").Value,
+                                                            mailItem.Element("Subject").Value,
+                                                            mailItem.Element("Message").Value,
+                                                            Received,
+                                                            mailItem.Element("Size").Value,
+                                                            mailItem.Element("Categories").Value,
+                                                            mailItem.Element("Flag").Value,
+                                                            mailItem.Element("Charset1").Value,
+                                                            mailItem.Element("Charset2").Value,
+                                                            mailItem.Element("Field1").Value,
+                                                            mailItem.Element("Field2").Value,
+                                                            mailItem.Element("File").Value, 
+                                                            ucMail, ucFolder, ucFolder_Header);
+
+                                                        // Добавить сообщение в список писем
+                                                        MailsInFolder.Add(curMailObj);
+                                                    }
+                                                }
+                                            }
+                                        }
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    if (App.DebugMode)
+                                    {
+                                        App.DebugMsg("СОБЫТИЕ №1682:   " + ex.Message);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    if (App.DebugMode)
+                    {
+                        App.DebugMsg("СОБЫТИЕ №1683:   " + ex.Message);
+                    }
+                }
+            }
         }
     }
 }
