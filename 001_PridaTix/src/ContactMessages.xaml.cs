@@ -58,15 +58,5 @@ namespace PridaTix
                 App.mainform.OpenMailMessage(MessagesList, (Mail)MessagesList.SelectedItem);
             }
         }
-
-        void mRead_Click(object sender, RoutedEventArgs e)
-        {
-            if (App.mainform != null) App.mainform.MarkReadSelectedMails("true", MessagesList);
-        }
-
-        void mUnread_Click(object sender, RoutedEventArgs e)
-        {
-            if (App.mainform != null) App.mainform.MarkReadSelectedMails("false", MessagesList);
-        }
     }
 }

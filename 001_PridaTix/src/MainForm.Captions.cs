@@ -277,11 +277,6 @@ namespace PridaTix
             ((MenuItem)ContactContextMenu.Items[6]).Header = "Найти письма контакта";
             mContactsCerts.Header = "Сертификат";
             ((MenuItem)ContactContextMenu.Items[8]).Header = "Открыть контакт";
-            GridView usersView = (GridView)Resources["UsersView"];
-            ((GridViewColumnHeader)usersView.Columns[0].Header).Content = "Имя";
-            ((GridViewColumnHeader)usersView.Columns[1].Header).Content = "E-mail";
-            ((GridViewColumnHeader)usersView.Columns[2].Header).Content = "Телефон";
-            ((GridViewColumnHeader)usersView.Columns[3].Header).Content = "Организация";
 
             // Quick-access bar: icons only, the text is the ToolTip (mHelp has no icon).
             Bsendreceive.ToolTip = "Принять и отправить";

@@ -13,11 +13,6 @@ namespace DP_Capture
     /// </summary>
     public class Filter
     {
-        public Filter(string name)
-        {
-            Name = name;
-        }
-
         public string Name { get; private set; }
     }
 
@@ -87,12 +82,8 @@ namespace DP_Capture
         {
             if (videoDevice == null && audioDevice == null)
                 throw new ArgumentException("No video or audio device was given.");
-            VideoDevice = videoDevice;
-            AudioDevice = audioDevice;
         }
 
-        public Filter VideoDevice { get; private set; }
-        public Filter AudioDevice { get; private set; }
         public double FrameRate { get; set; }
         public Size FrameSize { get; set; }
         public string Filename { get; set; }

@@ -99,9 +99,7 @@ namespace DP_Contacts
     {
         public string FormattedName { get { return Get("FormattedName"); } set { Set("FormattedName", value); } }
         public string GivenName { get { return Get("GivenName"); } set { Set("GivenName", value); } }
-        public string MiddleName { get { return Get("MiddleName"); } set { Set("MiddleName", value); } }
         public string FamilyName { get { return Get("FamilyName"); } set { Set("FamilyName", value); } }
-        public string Prefix { get { return Get("Prefix"); } set { Set("Prefix", value); } }
         public string Suffix { get { return Get("Suffix"); } set { Set("Suffix", value); } }
 
         public static implicit operator Name(string formattedName)
@@ -166,17 +164,12 @@ namespace DP_Contacts
     public class PhysicalAddress : ContactValue
     {
         public string Street { get { return Get("Street"); } set { Set("Street", value); } }
-        public string Locality { get { return Get("Locality"); } set { Set("Locality", value); } }
-        public string Region { get { return Get("Region"); } set { Set("Region", value); } }
-        public string PostalCode { get { return Get("PostalCode"); } set { Set("PostalCode", value); } }
-        public string Country { get { return Get("Country"); } set { Set("Country", value); } }
     }
 
     public class Position : ContactValue
     {
         public string Company { get { return Get("Company"); } set { Set("Company", value); } }
         public string Department { get { return Get("Department"); } set { Set("Department", value); } }
-        public string JobTitle { get { return Get("JobTitle"); } set { Set("JobTitle", value); } }
     }
 
     /// <summary>

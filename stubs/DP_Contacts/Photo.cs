@@ -55,10 +55,6 @@ namespace DP_Contacts
         /// <summary>Raised when the picture is replaced or cleared.</summary>
         internal event EventHandler Changed;
 
-        public PhotoBuilder()
-        {
-        }
-
         internal PhotoBuilder(Photo photo)
         {
             _data = photo.Data;

@@ -79,10 +79,8 @@ namespace DP_Contacts
                     Name n = contact.Names.Default;
                     n.FamilyName = part(0);
                     n.GivenName = part(1);
-                    n.MiddleName = part(2);
-                    n.Prefix = part(3);
                     n.Suffix = part(4);
-                    if (n.FormattedName.Length == 0) n.FormattedName = string.Join(" ", new[] { n.GivenName, n.MiddleName, n.FamilyName }.Where(s => s.Length > 0));
+                    if (n.FormattedName.Length == 0) n.FormattedName = string.Join(" ", new[] { n.GivenName, n.FamilyName }.Where(s => s.Length > 0));
                     contact.Names.Default = n;
                     break;
                 case "EMAIL":
@@ -100,23 +98,15 @@ namespace DP_Contacts
                     contact.PhoneNumbers.Add(phone);
                     break;
                 case "ADR":
-                    PhysicalAddress address = new PhysicalAddress { Street = part(2), Locality = part(3), Region = part(4), PostalCode = part(5), Country = part(6) };
+                    PhysicalAddress address = new PhysicalAddress { Street = part(2) };
                     if (types.Contains("WORK")) address.LabelList.Add(Labels.Business);
                     if (types.Contains("HOME")) address.LabelList.Add(Labels.Personal);
                     contact.Addresses.Add(address);
                     break;
                 case "ORG":
-                case "TITLE":
                     Position job = contact.Positions.Default;
-                    if (name == "ORG")
-                    {
-                        job.Company = part(0);
-                        job.Department = part(1);
-                    }
-                    else
-                    {
-                        job.JobTitle = part(0);
-                    }
+                    job.Company = part(0);
+                    job.Department = part(1);
                     if (job.LabelList.Count == 0) job.LabelList.Add(Labels.Business);
                     contact.Positions.Default = job;
                     break;
@@ -206,13 +196,12 @@ namespace DP_Contacts
             StringBuilder sb = new StringBuilder();
             sb.Append("BEGIN:VCARD\r\nVERSION:2.1\r\n");
             Name name = contact.Names.Default;
-            Line(sb, "N", name.FamilyName, name.GivenName, name.MiddleName, name.Prefix, name.Suffix);
+            Line(sb, "N", name.FamilyName, name.GivenName, "", "", name.Suffix);
             Line(sb, "FN", name.FormattedName);
             Position job = contact.Positions.Default;
             if (!job.IsEmpty)
             {
                 Line(sb, "ORG", job.Company, job.Department);
-                if (job.JobTitle.Length > 0) Line(sb, "TITLE", job.JobTitle);
             }
             foreach (PhoneNumber phone in contact.PhoneNumbers)
             {
@@ -221,7 +210,7 @@ namespace DP_Contacts
             foreach (PhysicalAddress address in contact.Addresses)
             {
                 string type = address.HasLabels(new[] { Labels.Business }) ? ";WORK" : address.HasLabels(new[] { Labels.Personal }) ? ";HOME" : "";
-                Line(sb, "ADR" + type, "", "", address.Street, address.Locality, address.Region, address.PostalCode, address.Country);
+                Line(sb, "ADR" + type, "", "", address.Street);
             }
             EmailAddress preferred = contact.EmailAddresses.Default;
             foreach (EmailAddress email in contact.EmailAddresses)

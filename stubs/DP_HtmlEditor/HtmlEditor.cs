@@ -9,7 +9,7 @@ using System.Windows.Controls;
 namespace DP_HtmlEditor
 {
     /// <summary>
-    /// HTML body editor: a formatting bar over the HTML source.
+    /// HTML body editor: the HTML source under a command bar that the caller shows or hides.
     /// </summary>
     public class HtmlEditor : UserControl
     {
@@ -26,11 +26,6 @@ namespace DP_HtmlEditor
             source.AcceptsTab = true;
             source.TextWrapping = TextWrapping.Wrap;
             source.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-            AddTagButton("B", "<b>", "</b>");
-            AddTagButton("I", "<i>", "</i>");
-            AddTagButton("U", "<u>", "</u>");
-            AddTagButton("¶", "<p>", "</p>");
-            AddTagButton("—", "<hr>", "");
             DockPanel panel = new DockPanel();
             DockPanel.SetDock(commandBar, Dock.Top);
             panel.Children.Add(commandBar);
@@ -87,18 +82,6 @@ namespace DP_HtmlEditor
             if (ready) return;
             ready = true;
             RaiseEvent(new RoutedEventArgs(DocumentReadyEvent, this));
-        }
-
-        private void AddTagButton(string label, string open, string close)
-        {
-            Button button = new Button { Content = label, Focusable = false, MinWidth = 22 };
-            button.Click += (s, e) =>
-            {
-                string selected = source.SelectedText;
-                source.SelectedText = open + selected + close;
-                source.Focus();
-            };
-            commandBar.Items.Add(button);
         }
     }
 

@@ -27,7 +27,7 @@ namespace DP_Sound_Recorder.Audio
 
         public event EventHandler<MaxSampleEventArgs> MaximumCalculated;
 
-        public int NotificationCount { get; set; } = 4410;
+        internal int NotificationCount { get; set; } = 4410;
 
         internal void Add(float[] samples)
         {

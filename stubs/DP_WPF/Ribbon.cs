@@ -84,29 +84,14 @@ namespace DP_WPF.Controls
             element.SetValue(SizeProperty, value);
         }
 
-        public static RibbonSize GetSize(DependencyObject element)
-        {
-            return (RibbonSize)element.GetValue(SizeProperty);
-        }
-
         public static void SetMinSize(DependencyObject element, RibbonSize value)
         {
             element.SetValue(MinSizeProperty, value);
         }
 
-        public static RibbonSize GetMinSize(DependencyObject element)
-        {
-            return (RibbonSize)element.GetValue(MinSizeProperty);
-        }
-
         public static void SetMaxSize(DependencyObject element, RibbonSize value)
         {
             element.SetValue(MaxSizeProperty, value);
-        }
-
-        public static RibbonSize GetMaxSize(DependencyObject element)
-        {
-            return (RibbonSize)element.GetValue(MaxSizeProperty);
         }
 
         protected override void AddChild(object value)

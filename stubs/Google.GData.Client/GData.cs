@@ -11,14 +11,10 @@ namespace Google.GData.Client
     {
         public RequestSettings(string applicationName, string userName, string password)
         {
-            ApplicationName = applicationName;
             UserName = userName;
-            Password = password;
         }
 
-        public string ApplicationName { get; private set; }
         public string UserName { get; private set; }
-        public string Password { get; private set; }
         public bool AutoPaging { get; set; }
     }
 

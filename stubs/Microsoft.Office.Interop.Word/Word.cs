@@ -19,9 +19,7 @@ namespace Microsoft.Office.Interop.Word
 
     public enum WdAlertLevel
     {
-        wdAlertsNone = 0,
-        wdAlertsMessageBox = -2,
-        wdAlertsAll = -1
+        wdAlertsNone = 0
     }
 
     public enum WdOpenFormat
