@@ -25,7 +25,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (DebugMode) DebugMsg("MimeBodyToFile: " + ex.Message);
+                if (DebugMode) DebugMsg("СОБЫТИЕ №2619:   " + ex.Message);
                 WaitForDeleteFile(fileName);
             }
         }

@@ -19,7 +19,7 @@ namespace PridaTix
             {
                 if (App.DebugMode)
                 {
-                    App.DebugMsg("ExecuteWrapperHelper: " + ex.Message);
+                    App.DebugMsg("СОБЫТИЕ №2620:   " + ex.Message);
                 }
             }
         }

@@ -39,7 +39,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("LinkFile.Update: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2621:   " + ex.Message);
             }
             finally
             {

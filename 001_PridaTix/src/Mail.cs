@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using DP_Email.Net.Mail;
 
 namespace PridaTix
 {
@@ -84,7 +83,7 @@ namespace PridaTix
                 mailBox, folder, folderHeader);
         }
 
-        XElement ToElement()
+        internal XElement ToElement()
         {
             string[] v = { Importance, Read, Attachment, From, To, Subject, Message, Received, Size, Categories, Flag,
                 Charset1, Charset2, Field1, Field2, File };
@@ -117,7 +116,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("Mail.LoadMailList: " + xmlFile + ": " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2617:   " + ex.Message);
             }
 
             if (!doRepair)
@@ -161,61 +160,24 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("Mail.LoadMailList (repair): " + filesPath + ": " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2618:   " + ex.Message);
             }
             if (showProgress) App.InformHide();
             return list;
         }
 
-        /// <summary>Reads the list fields of one letter file; null when it is not a message.</summary>
+        /// <summary>
+        /// Reads the list fields of one letter file with the reader of received mail
+        /// (MainForm.ReadMailFields); null when it is not a message.
+        /// </summary>
         static Mail ParseFile(string path, string mailBox, string folder, string folderHeader)
         {
-            string realPath = "";
-            Mail_Message msg = null;
-            try
-            {
-                if (App.FileIsMime(path) != 1) return null;
-                realPath = App.ExtractMailFile(path);
-                msg = App.OpenMailFile(realPath);
-                if (msg == null || msg.Header == null) return null;
-                string header = msg.Header.ToString().ToLower();
-                string importance = "Normal";
-                if (header.Contains("x-priority: 1") || header.Contains("x-priority: 2") || header.Contains("importance: high")) importance = "High";
-
-                string att = "\\";
-                int i = 0;
-                if (msg.Attachments != null)
-                {
-                    foreach (var a in msg.Attachments)
-                    {
-                        att += App.GenEntityFileName(a, (i++).ToString()) + "\\";
-                    }
-                }
-                string body = msg.BodyText;
-                if (string.IsNullOrEmpty(body)) body = msg.BodyHtmlText ?? "";
-                string received;
-                try { received = App.DateTimeToStr(msg.Date); }
-                catch { received = App.DateTimeToStr(System.IO.File.GetCreationTime(path)); }
-                string subject = (msg.Subject ?? "").Replace("\r", "").Replace("\n", "");
-
-                return new Mail(importance, "false", att,
-                    App.UnprintableRemove(msg.From == null ? "" : msg.From.ToString()),
-                    App.UnprintableRemove(msg.To == null ? "" : msg.To.ToString()),
-                    App.UnprintableRemove(subject),
-                    App.EncodeString(App.SmartPreviewMessage(body)),
-                    received, App.SizeToFSize(new FileInfo(path).Length.ToString()),
-                    "", "", "", "", "", "", Path.GetFileName(path), mailBox, folder, folderHeader);
-            }
-            catch (Exception ex)
-            {
-                if (App.DebugMode) App.DebugMsg("Mail.ParseFile: " + path + ": " + ex.Message);
-                return null;
-            }
-            finally
-            {
-                try { msg?.Dispose(); } catch { }
-                if (realPath.Length > 0 && realPath.ToLower() != path.ToLower()) App.WaitForDeleteFile(realPath);
-            }
+            MainForm mf = App.mainform;
+            string importance, receiptTo;
+            bool notice;
+            if (App.FileIsMime(path) != 1 || !mf.ReadMailFields(path, false, out importance, out receiptTo, out notice)) return null;
+            return new Mail(importance, mf.ExtRead, mf.ExtAtt, mf.ExtFrom, mf.ExtToAll, mf.ExtSbj, App.EncodeString(mf.ExtMsg), mf.ExtReceived,
+                mf.ExtSize, mf.ExtCategories, "", "", "", "", "", Path.GetFileName(path), mailBox, folder, folderHeader);
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using System.Xml;
 using System.Xml.Linq;
 using Telerik.Windows.Controls;
 using DP_Email.Net.Mail;
@@ -85,8 +84,8 @@ namespace PridaTix
 
         /// <summary>
         /// Prepares the parameters of the native transport for one task: the owner window that
-        /// receives WM_DP_TRANSP_INFO / WM_DP_TRANSP_END, the protocol settings and the working
-        /// folders, and loads the session's resource file into res_post.
+        /// receives WM_DP_TRANSP_INFO / WM_DP_TRANSP_END, the protocol settings (log level and
+        /// buffers from the profile) and the working folders.
         /// </summary>
         private void InitPost(string xmlPath, string mailbox)
         {
@@ -94,7 +93,7 @@ namespace PridaTix
             {
                 string workPath = App.AddSlashPath(xmlPath);
                 d_rs = new DOP_RES_PRM();
-                d_rs.Level = App.DebugMode ? 2 : 1;
+                d_rs.Level = App.Transport_LogLevel;
                 try { d_rs.Parent = new WindowInteropHelper(this).Handle; }
                 catch { d_rs.Parent = IntPtr.Zero; }
                 d_rs.EndCommand = (uint)WM_DP_TRANSP_END;
@@ -108,26 +107,18 @@ namespace PridaTix
                 d_rs.traceEvent = App.DebugMode ? 1 : 0;
                 d_rs.ShowTransmit = App.ShowTranspProc;
                 d_rs.ShowConnect = App.ShowTranspProc;
-                d_rs.StreamBuf = 4096;
+                d_rs.StreamBuf = App.Transport_StreamBuf;
                 d_rs.NeedCrypt = CryptoEnabled ? 1 : 0;
-                d_rs.SendSockBuf = 8192;
+                d_rs.SendSockBuf = App.Transport_SendSockBuf;
                 d_rs.CodeFileD = 0;
                 d_rs.CodLetter = 0;
                 d_rs.PathRab = workPath;
                 d_rs.AdrVladDml = App.LogFolderPath;
                 d_rs.CurrentBoxDir = App.AddSlashPath(App.MailFolderPath + mailbox);
-
-                name_xml = workPath + xmlResName;
-                res_post = new XmlDocument();
-                if (App.SafeFileExists(name_xml))
-                {
-                    try { res_post.Load(name_xml); }
-                    catch (Exception ex) { if (App.DebugMode) App.DebugMsg("InitPost: " + name_xml + ": " + ex.Message); }
-                }
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("InitPost: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2600:   " + ex.Message);
             }
         }
 
@@ -155,7 +146,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("GetParamResurs: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2601:   " + ex.Message);
             }
             bool fromSession = res != null;
             try
@@ -169,7 +160,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("GetParamResurs: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2602:   " + ex.Message);
             }
             if (res == null) return;
 
@@ -220,14 +211,14 @@ namespace PridaTix
                 {
                     if (transpForm.Owner == null && IsLoaded) transpForm.Owner = this;
                 }
-                catch (Exception ex) { if (App.DebugMode) App.DebugMsg("TranspFormShow: " + ex.Message); }
+                catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2603:   " + ex.Message); }
                 if (!transpForm.IsVisible) transpForm.Show();
                 if (transpForm.WindowState == WindowState.Minimized) transpForm.WindowState = WindowState.Normal;
                 if (activate) transpForm.Activate();
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("TranspFormShow: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2604:   " + ex.Message);
             }
         }
 
@@ -242,7 +233,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("HideTranspProc: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2605:   " + ex.Message);
             }
         }
 
@@ -278,7 +269,7 @@ namespace PridaTix
                         foreach (XElement m in lost) m.Remove();
                         doc.Save(xmlFile);
                     }
-                    catch (Exception ex) { if (App.DebugMode) App.DebugMsg("CheckMailFiles: " + mbx + ": " + ex.Message); }
+                    catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2606:   " + ex.Message); }
                 }
                 try
                 {
@@ -288,7 +279,7 @@ namespace PridaTix
                         foreach (string f in Directory.GetFiles(tm))
                             if (new FileInfo(f).Length == 0) App.WaitForDeleteFile(f);
                 }
-                catch (Exception ex) { if (App.DebugMode) App.DebugMsg("CheckMailFiles: " + mbx + ": " + ex.Message); }
+                catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2607:   " + ex.Message); }
             }
         }
 
@@ -318,7 +309,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("ShowUnreads: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2608:   " + ex.Message);
             }
             isCalcUnreads = false;
         }
@@ -376,7 +367,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("CreateSimpleMessage: " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2609:   " + ex.Message);
                 return false;
             }
         }
@@ -441,7 +432,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("ParseMessages: " + TmPath + ": " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2610:   " + ex.Message);
             }
 
             List<RuleClass> rules = isReceiving ? LoadMailRules(MbName) : new List<RuleClass>();
@@ -521,7 +512,7 @@ namespace PridaTix
                 }
                 catch (Exception ex)
                 {
-                    if (App.DebugMode) App.DebugMsg("ParseMessages: " + file + ": " + ex.Message);
+                    if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2611:   " + ex.Message);
                 }
             }
             if (ShowProgress && files.Count > 1) App.InformHide();
@@ -531,7 +522,7 @@ namespace PridaTix
             if (stored > 0)
             {
                 try { ShowUnreads(MbName); }
-                catch (Exception ex) { if (App.DebugMode) App.DebugMsg("ParseMessages: " + ex.Message); }
+                catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2612:   " + ex.Message); }
             }
             return stored;
         }
@@ -543,7 +534,7 @@ namespace PridaTix
         /// delivery receipt; ExtCategories holds the address that asked for a read receipt, which
         /// MarkAsReadMailObj passes to ConfirmRead.
         /// </summary>
-        private bool ReadMailFields(string file, bool isNew, out string importance, out string receiptTo, out bool notice)
+        internal bool ReadMailFields(string file, bool isNew, out string importance, out string receiptTo, out bool notice)
         {
             importance = "Normal";
             receiptTo = "";
@@ -562,10 +553,8 @@ namespace PridaTix
                 if (header.Contains("x-priority: 1") || header.Contains("x-priority: 2") || header.Contains("importance: high")) importance = "High";
                 else if (header.Contains("x-priority: 4") || header.Contains("x-priority: 5") || header.Contains("importance: low")) importance = "Low";
 
-                ExtFrom = App.FromPunicode(App.UnprintableRemove(msg.From == null ? "" : msg.From.ToString()));
-                string to = msg.To == null ? "" : msg.To.ToString();
-                if (msg.Cc != null && msg.Cc.ToString().Length > 0) to += (to.Length > 0 ? ", " : "") + msg.Cc.ToString();
-                ExtToAll = App.FromPunicode(App.UnprintableRemove(to));
+                ExtFrom = App.FromPunicode(App.UnprintableRemove(DecodeString(msg.From.ToString())));
+                ExtToAll = App.FromPunicode(App.UnprintableRemove(string.Join(", ", msg.To.Concat(msg.Cc).Select(a => DecodeString(a.ToString())))));
                 ExtSbj = App.UnprintableRemove(msg.Subject ?? "").Replace("\r", "").Replace("\n", "");
                 // Without sender, recipients and subject the file is not taken for a letter.
                 if ((ExtFrom + ExtToAll + ExtSbj).Trim().Length == 0)
@@ -581,7 +570,7 @@ namespace PridaTix
                 string att = "\\";
                 int i = 0;
                 if (msg.Attachments != null)
-                    foreach (var a in msg.Attachments) att += App.GenEntityFileName(a, (i++).ToString()) + "\\";
+                    foreach (var a in msg.Attachments) att += GetAttachName(a, (i++).ToString()) + "\\";
                 ExtAtt = att;
 
                 DateTime date;
@@ -612,7 +601,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("ReadMailFields: " + file + ": " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2613:   " + ex.Message);
                 return false;
             }
             finally
@@ -654,23 +643,8 @@ namespace PridaTix
             else File.Copy(file, target);
             if (!App.SafeFileExists(target)) return "";
 
-            XElement elm = new XElement("mail",
-                new XElement("Importance", importance),
-                new XElement("Read", read),
-                new XElement("Attachment", ExtAtt),
-                new XElement("From", ExtFrom),
-                new XElement("To", ExtToAll),
-                new XElement("Subject", ExtSbj),
-                new XElement("Message", App.EncodeString(ExtMsg)),
-                new XElement("Received", ExtReceived),
-                new XElement("Size", ExtSize),
-                new XElement("Categories", ExtCategories),
-                new XElement("Flag", ""),
-                new XElement("Charset1", ""),
-                new XElement("Charset2", ""),
-                new XElement("Field1", ""),
-                new XElement("Field2", ""),
-                new XElement("File", App.ExtractFileName(target)));
+            XElement elm = new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
+                                    ExtCategories, "", "", "", "", "", App.ExtractFileName(target), "", "", "").ToElement();
             string xmlFile = destPath + "messages.xml";
             XDocument xdoc = null;
             try
@@ -680,9 +654,13 @@ namespace PridaTix
             catch (Exception ex)
             {
                 // An unreadable index is rebuilt from the letter files, which already hold this one.
-                if (App.DebugMode) App.DebugMsg("StoreMailFile: " + xmlFile + ": " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2614:   " + ex.Message);
                 App.WaitForDeleteFile(xmlFile);
                 Mail.LoadMailList(destPath, "", "", "", false, true, false);
+                // The rebuild read every letter into the Ext* fields; the caller goes on with this one's.
+                string receiptTo;
+                bool notice;
+                ReadMailFields(target, read.ToLower().IndexOf("false") >= 0, out importance, out receiptTo, out notice);
                 return target;
             }
             if (xdoc == null || xdoc.Element("folder") == null) xdoc = new XDocument(new XElement("folder"));
@@ -734,7 +712,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("LoadMailRules: " + MbName + ": " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2615:   " + ex.Message);
             }
             return rules;
         }
@@ -828,13 +806,13 @@ namespace PridaTix
                         break;
                     case 13: // перенаправить письмо
                         Mail m = new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
-                                          ExtCategories, "", "", "", "", "", App.ExtractFileName(file), MbName, folder, "");
+                                          ExtCategories, "", "", "", "", "", file, MbName, folder, "");
                         return val.Length > 0 && App.RedirectOriginalMessage(m, val, false);
                 }
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("RunMailRuleEvent " + ev.Event.ToString() + ": " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2616:   " + ex.Message);
             }
             return false;
         }
@@ -870,7 +848,7 @@ namespace PridaTix
                 if (msg.Attachments != null)
                     foreach (var a in msg.Attachments)
                     {
-                        string name = App.GenEntityFileName(a, (i++).ToString());
+                        string name = GetAttachName(a, (i++).ToString());
                         string path = App.AddSlashPath(folder) + App.SetNumNameFile(folder, name);
                         App.MimeBodyToFile(a.Body, path);
                         if (App.SafeFileExists(path)) saved.Add(path);

@@ -717,50 +717,8 @@ namespace PridaTix
                                 kolAtt += 1;
                                 if (ent.ContentType != null)
                                 {
-                                    bool neededName = false;
-                                    try
-                                    {
-                                        // Name lookup order: the Content-Disposition filename,
-                                        // then the Content-Type name, then any content-type
-                                        // parameter spelled like "filename", and finally a
-                                        // generated name.
-                                        if (ent.ContentDisposition != null && ent.ContentDisposition.Param_FileName != null)
-                                        {
-                                            attachName = ent.ContentDisposition.Param_FileName;
-                                            neededName = attachName.Length > 0;
-                                        }
-                                        else neededName = false;
-                                    }
-                                    catch (Exception eb) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1641:   " + eb.Message); }
-
-                                    if (!neededName)
-                                    {
-                                        try
-                                        {
-                                            if (ent != null && ent.ContentType != null && ent.ContentType.Param_Name != null) attachName = ent.ContentType.Param_Name;
-                                            else attachName = "";
-                                            neededName = attachName != null && attachName.Length > 0;
-                                        }
-                                        catch (Exception ec) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1642:   " + ec.Message); }
-                                    }
-
-                                    if (!neededName)
-                                    {
-                                        try
-                                        {
-                                            foreach (DP_Email.Net.MIME.MIME_h_Parameter repl in ent.ContentType.Parameters)
-                                            {
-                                                // Every matching parameter is checked and none
-                                                // breaks the loop, so the last one wins.
-                                                if (repl.Name.ToLower() == "filename" || repl.Name.ToLower() == "file-name" || repl.Name.ToLower() == "file name" || repl.Name.ToLower() == "file_name")
-                                                {
-                                                    attachName = repl.Value;
-                                                    neededName = attachName.Length > 0;
-                                                }
-                                            }
-                                        }
-                                        catch (Exception eg) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1643:   " + eg.Message); }
-                                    }
+                                    attachName = GetAttachName(ent, null);
+                                    bool neededName = attachName.Length > 0;
 
                                     if (!neededName)
                                     {
@@ -1542,6 +1500,63 @@ namespace PridaTix
 
             PreviewStatus(false);
             return bResult;
+        }
+
+        /// <summary>
+        /// The name of an attachment part: the Content-Disposition filename, then the Content-Type
+        /// name, then any content-type parameter spelled like "filename"; without one, the name
+        /// App.GenEntityFileName gives with the suffix part, or "" when part is null. The name
+        /// comes decoded (DecodeString) and fit for a file name.
+        /// </summary>
+        public string GetAttachName(DP_Email.Net.MIME.MIME_Entity ent, string part)
+        {
+            string attachName = "";
+            bool neededName = false;
+            try
+            {
+                // Name lookup order: the Content-Disposition filename,
+                // then the Content-Type name, then any content-type
+                // parameter spelled like "filename", and finally a
+                // generated name.
+                if (ent.ContentDisposition != null && ent.ContentDisposition.Param_FileName != null)
+                {
+                    attachName = ent.ContentDisposition.Param_FileName;
+                    neededName = attachName.Length > 0;
+                }
+                else neededName = false;
+            }
+            catch (Exception eb) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1641:   " + eb.Message); }
+
+            if (!neededName)
+            {
+                try
+                {
+                    if (ent != null && ent.ContentType != null && ent.ContentType.Param_Name != null) attachName = ent.ContentType.Param_Name;
+                    else attachName = "";
+                    neededName = attachName != null && attachName.Length > 0;
+                }
+                catch (Exception ec) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1642:   " + ec.Message); }
+            }
+
+            if (!neededName)
+            {
+                try
+                {
+                    foreach (DP_Email.Net.MIME.MIME_h_Parameter repl in ent.ContentType.Parameters)
+                    {
+                        // Every matching parameter is checked and none
+                        // breaks the loop, so the last one wins.
+                        if (repl.Name.ToLower() == "filename" || repl.Name.ToLower() == "file-name" || repl.Name.ToLower() == "file name" || repl.Name.ToLower() == "file_name")
+                        {
+                            attachName = repl.Value;
+                            neededName = attachName.Length > 0;
+                        }
+                    }
+                }
+                catch (Exception eg) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1643:   " + eg.Message); }
+            }
+            if (!neededName) attachName = part == null ? "" : App.GenEntityFileName(ent, part);
+            return App.StringToFilename(DecodeString(attachName));
         }
     }
 }

@@ -180,10 +180,21 @@ namespace DP_Email.Net.Mail
             get { return BodyOf(true); }
         }
 
-        /// <summary>The parts marked as attachments.</summary>
+        /// <summary>
+        /// Every part that is not the letter's own text or HTML body: parts marked attachment,
+        /// inline parts with a file name or Content-ID, and application, image, audio, video and
+        /// message parts.
+        /// </summary>
         public MIME_Entity[] Attachments
         {
-            get { return m_pMessage.Attachments.Select(e => new MIME_Entity(e, m_pCharset)).ToArray(); }
+            get
+            {
+                TextPart text = BodyPart(false), html = BodyPart(true);
+                string[] types = { "application", "image", "audio", "video", "message" };
+                return m_pMessage.BodyParts.Where(e => e != text && e != html && (e.IsAttachment || e.ContentId != null ||
+                        (e is MimePart && ((MimePart)e).FileName != null) || types.Contains(e.ContentType.MediaType.ToLower())))
+                    .Select(e => new MIME_Entity(e, m_pCharset)).ToArray();
+            }
         }
 
         /// <summary>Every entity of the body tree, the body itself first.</summary>
@@ -255,10 +266,16 @@ namespace DP_Email.Net.Mail
 
         private string BodyOf(bool html)
         {
-            TextPart part = m_pMessage.BodyParts.OfType<TextPart>().FirstOrDefault(p => !p.IsAttachment && (html ? p.IsHtml : p.IsPlain));
+            TextPart part = BodyPart(html);
             if (part == null) return null;
             if (part.ContentType.Charset == null && m_pCharset != null) return part.GetText(m_pCharset);
             return part.Text;
+        }
+
+        /// <summary>The letter's own text/plain or text/html part, or null.</summary>
+        private TextPart BodyPart(bool html)
+        {
+            return m_pMessage.BodyParts.OfType<TextPart>().FirstOrDefault(p => !p.IsAttachment && (html ? p.IsHtml : p.IsPlain));
         }
 
         private static void Assign(InternetAddressList target, InternetAddressList source)
