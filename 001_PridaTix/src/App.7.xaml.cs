@@ -407,10 +407,10 @@ namespace PridaTix
                         }
                     }
                 }
-                else if (splash != null)
+                else
                 {
                     // Автовход и вход пользователя Windows: главное окно уже показано в ShowMainForm.
-                    splash.Close();
+                    try { if (splash != null) splash.Close(); } catch { }
                 }
             }
             catch (Exception e3)
