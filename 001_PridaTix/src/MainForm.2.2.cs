@@ -104,6 +104,7 @@ namespace PridaTix
                             return;
                         }
                         mDelete.IsEnabled = false;
+                        mDeleteIsEnabled = false;
                         mcDelete.IsEnabled = false;
                         mcDelete.Visibility = Visibility.Collapsed;
 
@@ -352,6 +353,7 @@ namespace PridaTix
                 }
                 finally
                 {
+                    mDeleteIsEnabled = true;
                     try
                     {
                         if (myMailObj != null)

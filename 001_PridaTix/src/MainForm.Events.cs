@@ -846,9 +846,8 @@ namespace PridaTix
         /// главного окна (LoadMailList) и для окна результатов поиска (dlgSearchResults).
         /// LFilePath and XMLFileName are left at the last folder scanned.
         /// </summary>
-        public static void
-        SearchFolderMails(IEnumerable<XElement> elements, int SearchType, bool QuickLoad, ObservableCollection<Mail> MailsInFolder,
-            ref string LFilePath, ref string XMLFileName)
+        public static void SearchFolderMails(IEnumerable<XElement> elements, int SearchType, bool QuickLoad, ObservableCollection<Mail> MailsInFolder,
+            ref string LFilePath, ref string XMLFileName, bool canCreate = true)
         {
             List<string> lFiles = new List<string>();
             foreach (XElement element in elements)
@@ -911,7 +910,7 @@ namespace PridaTix
                             foreach (string ucFolder in ucFolders)
                             {
                                 // запись из XML-файла базы данных о сообщениях
-                                LFilePath = App.getMailFolderPath(ucFolder, ucMail) + "\\";
+                                LFilePath = App.getMailFolderPath(ucFolder, ucMail, canCreate) + "\\";
                                 XMLFileName = LFilePath + "messages.xml";
 
                                 string ucFolder_Header = App.getMailFolderHeader(ucFolder, ucMail);

@@ -527,7 +527,7 @@ namespace PridaTix
                 }
                 App.DeleteFile(ContextItemSF.Tag.ToString());
             }
-            catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1702:   " + ex.Message); }
+            catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2720:   " + ex.Message); }
             bool wasOpen = SF && SelItem == ContextItemSF.Tag.ToString();
             ContextItemSF = null;
             LoadSearchFolders();
@@ -640,7 +640,7 @@ namespace PridaTix
             }
             catch (Exception ex)
             {
-                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1703:   " + ex.Message);
+                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2721:   " + ex.Message);
                 App.InformDialogue("Ошибка!", "Возникла ошибка при удалении почтового ящика!");
             }
         }
@@ -758,7 +758,7 @@ namespace PridaTix
                         App.DeleteFile(contact.Path);
                     }
                 }
-                catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1704:   " + x.Message); } }
+                catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №2722:   " + x.Message); } }
             }
         }
 
@@ -785,7 +785,7 @@ namespace PridaTix
                 ToAllContacts(_contactManager.GetContactCollection().FirstOrDefault(c => string.Equals(c.Path, dest, StringComparison.OrdinalIgnoreCase)));
                 return true;
             }
-            catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1705:   " + x.Message); } }
+            catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №2723:   " + x.Message); } }
             return false;
         }
 
@@ -811,10 +811,11 @@ namespace PridaTix
                     ContactInfo contactInfo = new ContactInfo(contact);
                     // Name columns ("First Name", "Last Name", "Имя", "Фамилия"...) join in their order;
                     // a part already in the name (a full name before its parts) is not repeated, and
-                    // a cell with an address is no name.
-                    string name = header == null ? cells.FirstOrDefault(c => c.Length > 0 && c != email)
-                        : cells.Where((c, i) => i < header.Length && c.IndexOf("@") < 0 && Regex.IsMatch(header[i], "name|имя|фамилия|отчество", RegexOptions.IgnoreCase))
-                               .Aggregate("", (all, c) => all.IndexOf(c) >= 0 ? all : (all + " " + c).Trim());
+                    // a cell with an address is no name. Without name columns the first other cell is.
+                    string name = header == null ? "" : cells.Where((c, i) => i < header.Length && c.IndexOf("@") < 0
+                            && Regex.IsMatch(header[i], "^((first|middle|last|full|display|given|family) ?name|name|surname|имя|фамилия|отчество|фио)$", RegexOptions.IgnoreCase))
+                        .Aggregate("", (all, c) => all.IndexOf(c) >= 0 ? all : (all + " " + c).Trim());
+                    if (name.Length == 0) name = cells.FirstOrDefault(c => c.Length > 0 && c != email);
                     contactInfo.Name.FormattedName = string.IsNullOrEmpty(name) ? email : name;
                     contactInfo.Email.Address = email;
                     contactInfo.CertID.Number = FindContactCert(contact);
@@ -824,7 +825,7 @@ namespace PridaTix
                     n++;
                 }
             }
-            catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1706:   " + x.Message); } }
+            catch (Exception x) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №2724:   " + x.Message); } }
             App.InformHide();
             ImportFinallyMessage(n);
         }
@@ -832,8 +833,9 @@ namespace PridaTix
         // The cells of a CSV line, split on ';' (or on ',' when it has none) outside quotes.
         private static string[] CsvCells(string line)
         {
-            string separator = line.IndexOf(';') >= 0 ? ";" : ",";
-            return Regex.Split(line, separator + "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)").Select(c => c.Trim().Trim('"').Replace("\"\"", "\"")).ToArray();
+            const string outsideQuotes = "(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)";
+            string separator = Regex.IsMatch(line, ";" + outsideQuotes) ? ";" : ",";
+            return Regex.Split(line, separator + outsideQuotes).Select(c => c.Trim().Trim('"').Replace("\"\"", "\"")).ToArray();
         }
 
         private void mContactMails2_Click(object sender, RoutedEventArgs e)

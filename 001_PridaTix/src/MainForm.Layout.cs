@@ -129,7 +129,7 @@ namespace PridaTix
                     case "Importance": image = state == "high" ? "important16.png" : ""; break;
                     case "Flag": image = state == "r" ? "reply16.png" : state.Length > 0 ? "forward16.png" : ""; break;
                     case "Read": image = state.StartsWith("false") ? "unread.gif" : ""; break;
-                    default: image = state.Length > 0 ? "attachment16.png" : ""; break;
+                    default: image = state.Length > 1 ? "attachment16.png" : ""; break;
                 }
                 if (image.Length == 0) return null;
                 if (!images.ContainsKey(image)) images[image] = App.URLToBitmapImage("pack://application:,,,/graphics/" + image);

@@ -41,10 +41,10 @@ namespace PridaTix
         /// <summary>Cleared while many letters are marked in one pass, so the view is refreshed once.</summary>
         public bool canrefresh = true;
         /// <summary>
-        /// The state of the Delete button: false while PreviewMail loads a letter (deleting and
-        /// moving wait for it) and while nothing can be deleted.
+        /// False while PreviewMail loads a letter, with mDelete disabled: deleting and moving wait
+        /// for it.
         /// </summary>
-        private bool mDeleteIsEnabled { get { return mDelete.IsEnabled; } }
+        private bool mDeleteIsEnabled = true;
         private bool ManualNavigate;
         public string ks3prvBody = "";
         private int fixSelectedMail = -1;

@@ -142,14 +142,20 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Second step: a profile without any mailbox runs the first-start setup (FirstAdjust), then
-        /// the access limits, the spam list, the notes, the address book, the folder panes of the
+        /// Second step: the access limits, then a profile without any mailbox runs the first-start
+        /// setup (FirstAdjust), then the spam list, the notes, the address book, the folder panes of the
         /// last session and the timers are set up. Returns false when the user leaves the
         /// first-start setup or the access limits refuse the user; ShowMainForm then ends the
         /// program.
         /// </summary>
         public bool MainFormLoaded()
         {
+            // The admin-managed access limits act on the ribbon, which exists by now; the start
+            // stops when they refuse the user.
+            if (!App.InitAccess())
+            {
+                return false;
+            }
             if (!HasMailBoxes())
             {
                 if (!FirstAdjust())
@@ -160,24 +166,18 @@ namespace PridaTix
                 OpenSession();
             }
 
-            // The admin-managed access limits act on the ribbon, which exists by now; the start
-            // stops when they refuse the user.
-            if (!App.InitAccess())
-            {
-                return false;
-            }
             App.InitAntiSpam();
             App.LoadNotes();
 
             try
             {
                 InitAddressBook();
-                InitAllContacts();
             }
             catch (Exception ex)
             {
                 if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2404:   " + ex.Message);
             }
+            InitAllContacts();
             InitDragAB();
 
             try
@@ -350,6 +350,7 @@ namespace PridaTix
                     RadTreeViewItem item = mb == null ? null : FindFolderItem(mb, folder.ToLower());
                     if (item != null && !item.IsSelected)
                     {
+                        isSelItem = false;
                         item.IsSelected = true;
                     }
                 }

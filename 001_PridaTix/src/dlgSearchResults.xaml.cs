@@ -63,7 +63,7 @@ namespace PridaTix
                 try
                 {
                     string path = "", xml = "";
-                    MainForm.SearchFolderMails(conditions, type, false, found, ref path, ref xml);
+                    MainForm.SearchFolderMails(conditions, type, false, found, ref path, ref xml, false);
                     // The main window opens a letter of another list by the full path in File.
                     foreach (Mail mail in found) mail.File = App.getMailFolderPath(mail.Folder, mail.MailBox, false) + "\\files\\" + mail.File;
                 }
