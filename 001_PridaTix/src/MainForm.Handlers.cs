@@ -221,6 +221,7 @@ namespace PridaTix
             }
             CopyMail = dlg.CopyMode.IsChecked == true;
             MoveMailMessages(folder, SelectedItems(), target.Uid, CopyMail);
+            unsetCopyMail();
         }
 
         private RadTreeViewItem CopyFolderItem(RadTreeViewItem source)

@@ -389,6 +389,11 @@ namespace Telerik.Windows.Controls.DragDrop
             {
                 item.DropPosition = item.PositionAt(e);
             }
+            // As in a tree, nothing is dropped on itself or inside its own subtree.
+            for (RadTreeViewItem parent = item; parent != null && target != null; parent = parent.ParentItem)
+            {
+                if (parent == options.Source) target = null;
+            }
             if (target != null)
             {
                 options.Status = DragStatus.DropDestinationQuery;
