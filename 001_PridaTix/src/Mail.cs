@@ -168,16 +168,20 @@ namespace PridaTix
 
         /// <summary>
         /// Reads the list fields of one letter file with the reader of received mail
-        /// (MainForm.ReadMailFields); null when it is not a message.
+        /// (MainForm.ReadMailFields); null when it is not a message. It reads on the main window's
+        /// thread, whose readers share the Ext* fields (the outbox repair runs on the transport's).
         /// </summary>
         static Mail ParseFile(string path, string mailBox, string folder, string folderHeader)
         {
             MainForm mf = App.mainform;
-            string importance, receiptTo;
-            bool notice;
-            if (App.FileIsMime(path) != 1 || !mf.ReadMailFields(path, false, out importance, out receiptTo, out notice)) return null;
-            return new Mail(importance, mf.ExtRead, mf.ExtAtt, mf.ExtFrom, mf.ExtToAll, mf.ExtSbj, App.EncodeString(mf.ExtMsg), mf.ExtReceived,
-                mf.ExtSize, mf.ExtCategories, "", "", "", "", "", Path.GetFileName(path), mailBox, folder, folderHeader);
+            return mf.Dispatcher.Invoke(() =>
+            {
+                string importance, receiptTo;
+                bool notice;
+                if (App.FileIsMime(path) != 1 || !mf.ReadMailFields(path, false, out importance, out receiptTo, out notice)) return null;
+                return new Mail(importance, mf.ExtRead, mf.ExtAtt, mf.ExtFrom, mf.ExtToAll, mf.ExtSbj, App.EncodeString(mf.ExtMsg), mf.ExtReceived,
+                    mf.ExtSize, mf.ExtCategories, "", "", "", "", "", Path.GetFileName(path), mailBox, folder, folderHeader);
+            });
         }
     }
 }
