@@ -538,9 +538,9 @@ namespace PridaTix
 
         // ОТКРЫТИЕ ПАПКИ
         void mailfolders_PreviewMouseDown(object sender, MouseButtonEventArgs e) {
-            // Новое нажатие левой кнопки снимает защиту OpenFolder от повторного входа (isSelItem),
-            // чтобы выбранная щелчком папка открылась.
-            if(e.ChangedButton == MouseButton.Left) isSelItem = false;
+            // Новое нажатие левой или правой кнопки снимает защиту OpenFolder от повторного входа
+            // (isSelItem), чтобы выбранная щелчком папка открылась.
+            if(e.ChangedButton == MouseButton.Left || e.ChangedButton == MouseButton.Right) isSelItem = false;
         }
 
         // ИМПОРТ ПИСЕМ

@@ -323,10 +323,10 @@ namespace PridaTix
             }
         }
 
-        // Releasing a click on a row shows it in the reading pane.
+        // Releasing a click on a row shows it in the reading pane; the list menu acts on it too.
         private void MListMouseUp(object sender, MouseButtonEventArgs e)
         {
-            if (e.ChangedButton == MouseButton.Left)
+            if (e.ChangedButton == MouseButton.Left || e.ChangedButton == MouseButton.Right)
             {
                 QuickMailPreview();
             }
@@ -360,18 +360,19 @@ namespace PridaTix
 
         #region Reading pane
 
+        // The pane goes to the chosen place; mPreview_ChangeStatus ticks the place items and saves it.
         private void mprvRight_Click(object sender, RoutedEventArgs e)
         {
-            mPreview.IsChecked = true;
-            prvMoveToRight(1);
-            SavePreviewPlace();
+            prvPlace = "right";
+            if (mPreview.IsChecked == true) mPreview_ChangeStatus();
+            else mPreview.IsChecked = true;
         }
 
         private void mprvBottom_Click(object sender, RoutedEventArgs e)
         {
-            mPreview.IsChecked = true;
-            prvMoveToBottom();
-            SavePreviewPlace();
+            prvPlace = "bottom";
+            if (mPreview.IsChecked == true) mPreview_ChangeStatus();
+            else mPreview.IsChecked = true;
         }
 
         private void mprvNone_Click(object sender, RoutedEventArgs e)
@@ -474,9 +475,16 @@ namespace PridaTix
             WorkTableResize();
         }
 
+        // The press tunnels through the mailbox item to the folder under the mouse: only that one
+        // becomes the context item.
         private void PreviewFolderMouseDown(object sender, MouseButtonEventArgs e)
         {
-            if (e.RightButton == MouseButtonState.Pressed)
+            DependencyObject node = e.OriginalSource as DependencyObject;
+            while (node != null && !(node is RadTreeViewItem))
+            {
+                node = node is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(node) : LogicalTreeHelper.GetParent(node);
+            }
+            if (e.RightButton == MouseButtonState.Pressed && node == sender)
             {
                 SetContextItem(sender);
             }
