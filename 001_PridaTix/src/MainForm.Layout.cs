@@ -31,6 +31,9 @@ namespace PridaTix
 
             // BuildLayout may run only once per window (it adds the "UsersView" resource).
             BuildLayout();
+            // BuildLayout gives the ribbon no images: no icon set is current yet, so OpenSession's
+            // OpenThemeIcons loads the profile's one, the default set too.
+            App.Theme_Icons = "";
             SetLayoutCaptions();
             SetLayoutKeys();
             PlacePreviewParts();
