@@ -771,10 +771,11 @@ namespace PridaTix
                 string Password =  App.InputDialogue(msg, "Введите название группы:", "");
                 if (Password.Length > 0)
                 {
-                    // The group name becomes a folder name under the current address book path;
-                    // for example, "Work" under C:\AB gives C:\AB\Work\. An existing folder counts
-                    // as a duplicate group.
-                    string Path1 = App.AddressBookPath + "\\" + Password + "\\";
+                    // The group name becomes a folder name under the current address book path,
+                    // or, from the context menu, under the group pressed (ContextItem2, where the
+                    // node goes); for example, "Work" under C:\AB gives C:\AB\Work\. An existing
+                    // folder counts as a duplicate group.
+                    string Path1 = (sender is RadMenuItem && ContextItem2 != null ? ContextItem2.Tag.ToString() : App.AddressBookPath + "\\") + Password + "\\";
                     if (!Directory.Exists(Path1))
                     {
                         Directory.CreateDirectory(Path1);
