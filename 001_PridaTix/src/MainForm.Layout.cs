@@ -150,7 +150,7 @@ namespace PridaTix
         /// header frame above the message frame, the header boxes in HeaderFrameR1..R3 (date and
         /// sender share the first), the body in MainFrameC2 (column 0) beside the attachments in
         /// MainFrameC1 (column 1, which AttInPreview opens), the attachment buttons above the
-        /// tiles, and under the body Splitter3 with the quick-reply panel.
+        /// tiles, under the body Splitter3 with the quick-reply panel, and the work table's splitters.
         /// </summary>
         private void PlacePreviewParts()
         {
@@ -180,6 +180,27 @@ namespace PridaTix
             Splitter3.VerticalAlignment = VerticalAlignment.Top;
             Grid.SetRow(prvMailMessage.Children[2], 1);
             ((Border)prvMailMessage.Children[2]).Margin = new Thickness(0, 4, 0, 0);
+
+            // The list in the work table's first cell; the splitters on the border of the pane's
+            // column (right) or row (bottom), shown by WorkTableResize.
+            Grid.SetRow(dp2, 0);
+            Grid.SetColumn(dp2, 0);
+            Grid.SetColumn(WortTableCSplitter, 1);
+            Grid.SetRow(WortTableCSplitter, 0);
+            Grid.SetRowSpan(WortTableCSplitter, 2);
+            WortTableCSplitter.Width = 4;
+            WortTableCSplitter.HorizontalAlignment = HorizontalAlignment.Left;
+            WortTableCSplitter.VerticalAlignment = VerticalAlignment.Stretch;
+            WortTableCSplitter.ResizeDirection = GridResizeDirection.Columns;
+            WortTableCSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndCurrent;
+            Grid.SetRow(WortTableRSplitter, 1);
+            Grid.SetColumn(WortTableRSplitter, 0);
+            Grid.SetColumnSpan(WortTableRSplitter, 2);
+            WortTableRSplitter.Height = 4;
+            WortTableRSplitter.VerticalAlignment = VerticalAlignment.Top;
+            WortTableRSplitter.HorizontalAlignment = HorizontalAlignment.Stretch;
+            WortTableRSplitter.ResizeDirection = GridResizeDirection.Rows;
+            WortTableRSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndCurrent;
         }
 
         /// <summary>

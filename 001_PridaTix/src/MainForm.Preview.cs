@@ -580,32 +580,14 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Lays out the work table after a placement change or resize: the splitters sit on the
-        /// border of the pane's row or column and are shown only where they can be dragged, and
-        /// the pane can never take the whole table from the list.
+        /// Lays out the work table after a placement change or resize: the splitters (placed once by
+        /// PlacePreviewParts) are shown only where they can be dragged, and the pane can never take
+        /// the whole table from the list.
         /// </summary>
         private void WorkTableResize()
         {
             try
             {
-                Grid.SetRow(dp2, 0);
-                Grid.SetColumn(dp2, 0);
-                Grid.SetColumn(WortTableCSplitter, 1);
-                Grid.SetRow(WortTableCSplitter, 0);
-                Grid.SetRowSpan(WortTableCSplitter, 2);
-                WortTableCSplitter.Width = 4;
-                WortTableCSplitter.HorizontalAlignment = HorizontalAlignment.Left;
-                WortTableCSplitter.VerticalAlignment = VerticalAlignment.Stretch;
-                WortTableCSplitter.ResizeDirection = GridResizeDirection.Columns;
-                WortTableCSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndCurrent;
-                Grid.SetRow(WortTableRSplitter, 1);
-                Grid.SetColumn(WortTableRSplitter, 0);
-                Grid.SetColumnSpan(WortTableRSplitter, 2);
-                WortTableRSplitter.Height = 4;
-                WortTableRSplitter.VerticalAlignment = VerticalAlignment.Top;
-                WortTableRSplitter.HorizontalAlignment = HorizontalAlignment.Stretch;
-                WortTableRSplitter.ResizeDirection = GridResizeDirection.Rows;
-                WortTableRSplitter.ResizeBehavior = GridResizeBehavior.PreviousAndCurrent;
                 bool shown = prvBar.Visibility == Visibility.Visible;
                 WortTableCSplitter.Visibility = shown && WortTableCSplitter.IsHitTestVisible ? Visibility.Visible : Visibility.Collapsed;
                 WortTableRSplitter.Visibility = shown && WortTableRSplitter.IsHitTestVisible ? Visibility.Visible : Visibility.Collapsed;
