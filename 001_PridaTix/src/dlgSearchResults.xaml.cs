@@ -82,26 +82,17 @@ namespace PridaTix
             thread.Start();
         }
 
-        /// <summary>The rows of the search dialog as the Condition elements dlgSearch2 saves for a search folder.</summary>
+        /// <summary>The complete rows of the search dialog, as dlgSearch2 saves them for a search folder.</summary>
         List<XElement> ReadConditions()
         {
             List<XElement> list = new List<XElement>();
             if (SearchsList == null) return list;
             foreach (UIElement row in SearchsList.Children)
             {
-                Grid g = row as Grid;
-                if (g == null) continue;
-                XElement c = new XElement("Condition", new XElement("SearchText", ""), new XElement("SearchMailBox", ""),
-                    new XElement("SearchFolder", ""), new XElement("SearchField", -1), new XElement("SearchCriterion", -1));
-                foreach (UIElement w in g.Children)
-                {
-                    ComboBox cb = w as ComboBox;
-                    FrameworkElement sel = cb == null ? null : cb.SelectedItem as FrameworkElement;
-                    if (w.Uid == "SearchText" && w is TextBox) c.SetElementValue(w.Uid, ((TextBox)w).Text);
-                    else if ((w.Uid == "SearchMailBox" || w.Uid == "SearchFolder") && sel != null) c.SetElementValue(w.Uid, sel.Uid);
-                    else if ((w.Uid == "SearchField" || w.Uid == "SearchCriterion") && cb != null) c.SetElementValue(w.Uid, cb.SelectedIndex);
-                }
-                list.Add(c);
+                XElement c = null;
+                // A row without a choice yet is passed over.
+                try { if (row is Grid) c = dlgSearch2.RowCondition((Grid)row); } catch { }
+                if (c != null) list.Add(c);
             }
             return list;
         }

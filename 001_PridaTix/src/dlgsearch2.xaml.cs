@@ -769,6 +769,64 @@ namespace PridaTix
             return success;
         }
 
+        /// <summary>
+        /// The search-folder condition of one row of SearchsList, or null while its mailbox,
+        /// folder, field or period is unset; dlgSearchResults searches with the same rows.
+        /// </summary>
+        internal static XElement RowCondition(Grid g)
+        {
+            String searchText = "";
+            String searchMailBox = "";
+            String searchFolder = "";
+            int searchField = -1;
+            int searchCriterion = -1;
+
+            foreach (UIElement w in g.Children)
+            {
+                if (w.Uid == "SearchText")
+                {
+                    searchText = ((TextBox)(TextBox)w).Text;
+                }
+                else
+                    if (w.Uid == "SearchMailBox")
+                    {
+                        // The Uids are saved, not the display text: "[all]" or the
+                        // mailbox address, and "[all]" or the folder's fEvent value.
+                        searchMailBox = ((RibbonComboBoxItem)((RibbonComboBox)(RibbonComboBox)w).SelectedItem).Uid;
+                    }
+                    else
+                        if (w.Uid == "SearchFolder")
+                        {
+                            searchFolder = ((RibbonComboBoxItem)((RibbonComboBox)(RibbonComboBox)w).SelectedItem).Uid;
+                        }
+                        else
+                            if (w.Uid == "SearchField")
+                            {
+                                searchField = ((RibbonComboBox)(RibbonComboBox)w).SelectedIndex;
+                            }
+                            else
+                                if (w.Uid == "SearchCriterion")
+                                {
+                                    searchCriterion = ((RibbonComboBox)(RibbonComboBox)w).SelectedIndex;
+                                }
+            }
+
+            // A row is saved only when the mailbox, folder, field and period are all
+            // set. The text may be empty.
+            if ((searchMailBox.Length > 0) && (searchFolder.Length > 0) && (searchField >= 0) && (searchCriterion >= 0))
+            {
+                return new XElement("Condition", new object[]
+                {
+                    new XElement("SearchText", searchText),
+                    new XElement("SearchMailBox", searchMailBox),
+                    new XElement("SearchFolder", searchFolder),
+                    new XElement("SearchField", searchField.ToString()),
+                    new XElement("SearchCriterion", searchCriterion.ToString())
+                });
+            }
+            return null;
+        }
+
         private bool CreateSearchFolder()
         {
             try
@@ -915,54 +973,9 @@ namespace PridaTix
                     try { g = (Grid)(Grid)u; } catch (Exception exc) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №554:   " + exc.Message); }
                     if (g != null)
                     {
-                        String searchText = "";
-                        String searchMailBox = "";
-                        String searchFolder = "";
-                        int searchField = -1;
-                        int searchCriterion = -1;
-
-                        foreach (UIElement w in g.Children)
+                        XElement condition = RowCondition(g);
+                        if (condition != null)
                         {
-                            if (w.Uid == "SearchText")
-                            {
-                                searchText = ((TextBox)(TextBox)w).Text;
-                            }
-                            else
-                                if (w.Uid == "SearchMailBox")
-                                {
-                                    // The Uids are saved, not the display text: "[all]" or the
-                                    // mailbox address, and "[all]" or the folder's fEvent value.
-                                    searchMailBox = ((RibbonComboBoxItem)((RibbonComboBox)(RibbonComboBox)w).SelectedItem).Uid;
-                                }
-                                else
-                                    if (w.Uid == "SearchFolder")
-                                    {
-                                        searchFolder = ((RibbonComboBoxItem)((RibbonComboBox)(RibbonComboBox)w).SelectedItem).Uid;
-                                    }
-                                    else
-                                        if (w.Uid == "SearchField")
-                                        {
-                                            searchField = ((RibbonComboBox)(RibbonComboBox)w).SelectedIndex;
-                                        }
-                                        else
-                                            if (w.Uid == "SearchCriterion")
-                                            {
-                                                searchCriterion = ((RibbonComboBox)(RibbonComboBox)w).SelectedIndex;
-                                            }
-                        }
-
-                        // A row is saved only when the mailbox, folder, field and period are all
-                        // set. The text may be empty.
-                        if ((searchMailBox.Length > 0) && (searchFolder.Length > 0) && (searchField >= 0) && (searchCriterion >= 0))
-                        {
-                            XElement condition = new XElement("Condition", new object[]
-                            {
-                                new XElement("SearchText", searchText),
-                                new XElement("SearchMailBox", searchMailBox),
-                                new XElement("SearchFolder", searchFolder),
-                                new XElement("SearchField", searchField.ToString()),
-                                new XElement("SearchCriterion", searchCriterion.ToString())
-                            });
                             if (xmlmsgDoc == null)
                                 xmlmsgDoc = new XDocument(new XElement("SearchFolder", condition));
                             else
