@@ -111,16 +111,6 @@ namespace PridaTix
             }
             try
             {
-                // Start values of the flags that the first folder load, the first activation and
-                // the first visit of the mail section consume.
-                FirstInitSection = "";
-                doFirstOpenFolders = true;
-                doFirstSoft = true;
-                fstActivated = true;
-                canCheckCmdLines = true;
-                FirstState = true;
-                ChgMailTo = true;
-
                 // The code page comes first: the session reads text files with it.
                 OpenCodePage();
                 OpenSession();
