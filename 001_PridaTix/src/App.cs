@@ -1143,9 +1143,10 @@ namespace PridaTix
                 }
 
                 // Show also runs when the file is absent, as long as a layer already exists from
-                // before.
+                // before. The layer is put on top, as Inform does, so the main window does not cover it.
                 if (noteslayer != null)
                 {
+                    noteslayer.Topmost = true;
                     noteslayer.Show();
                 }
             }

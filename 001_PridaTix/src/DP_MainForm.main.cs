@@ -292,6 +292,10 @@ namespace PridaTix
                             }
                         }
                     }
+                    // The all-contacts list is rebuilt, as deleting a group does, so moved contacts
+                    // are found under their new paths.
+                    isInitedAllContacts = false;
+                    InitAllContacts();
                 }
             }
             catch (Exception x)

@@ -1,9 +1,11 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using dp = DP_WPF.Controls;
 using tk = Telerik.Windows.Controls;
 
@@ -1369,7 +1371,7 @@ namespace PridaTix
             replyPanel.Children.Add(QuickReply);
 
             // VoiceReply is an Image, which has no Click event, so it reacts to MouseDown instead.
-            VoiceReply = new Image();
+            VoiceReply = new Image { Source = new BitmapImage(new Uri("/graphics/mic16.png", UriKind.Relative)) };
             VoiceReply.MouseDown += VoiceReply_Click;
             replyPanel.Children.Add(VoiceReply);
 

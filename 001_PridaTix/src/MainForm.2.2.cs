@@ -240,7 +240,7 @@ namespace PridaTix
                                 var mailFile = myMailObj.File;
                                 if (mailFile.Length > 0)
                                 {
-                                    mailFile = App.getMailFolderPath(xmlFolderName, App.myMailBoxName, false) +
+                                    mailFile = App.getMailFolderPath(myMailObj.Folder, myMailObj.MailBox, false) +
                                                "\\files\\" + mailFile;
                                 }
                                 // Attachments are listed only when the stored mail file exists.

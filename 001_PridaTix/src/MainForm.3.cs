@@ -166,7 +166,7 @@ namespace PridaTix
                     }
                     else
                     {
-                        fileName = localListView ? App.getMailFolderPath(xmlFolderName, opnMailObj.MailBox) + "\\files\\" + fileName : fileName;
+                        fileName = localListView ? App.getMailFolderPath(opnMailObj.Folder, opnMailObj.MailBox) + "\\files\\" + fileName : fileName;
                     }
 
                     if (maxSizeMBForExtract > 0)

@@ -80,7 +80,7 @@ namespace PridaTix
                     // The indexes refer to positions in the sorted or filtered default view, not
                     // in the raw ItemsSource.
                     var mail = (Mail)viewSource.GetItemAt(index);
-                    App.ShowMailHeader(main ? App.getMailFolderPath(xmlFolderName, mail.MailBox, false) +"\\files\\" + mail.File : mail.File, mail.From, "");
+                    App.ShowMailHeader(main ? App.getMailFolderPath(mail.Folder, mail.MailBox, false) +"\\files\\" + mail.File : mail.File, mail.From, "");
                 }
             }
             catch (Exception ex)

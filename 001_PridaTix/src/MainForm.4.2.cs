@@ -28,7 +28,7 @@ namespace PridaTix
                 return;
             }
             var dest = App.GetReplyAddress(
-                App.getMailFolderPath(xmlFolderName, myMailObj.MailBox, false) + "\\files\\" + myMailObj.File,
+                App.getMailFolderPath(myMailObj.Folder, myMailObj.MailBox, false) + "\\files\\" + myMailObj.File,
                 myMailObj.From);
             if (App.SendQuickReply(myMailObj.MailBox, myMailObj.Subject, myMailObj.From, dest,
                                    App.DecodeString(myMailObj.Message), richText.Text, myMailObj.Received))

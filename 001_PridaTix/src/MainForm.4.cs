@@ -472,12 +472,11 @@ namespace PridaTix
             try
             {
                 // A null _objListView means the call comes from the main window and uses its list,
-                // current letter and folder. Otherwise the passed-in list and letter are used, and
-                // the folder is taken from the letter.
+                // current letter. Otherwise the passed-in list and letter are used. Each letter's
+                // file is found under its own folder and mailbox.
                 bool isMainWindow = _objListView == null;
                 MailDragDropManager objListView = isMainWindow ? myListView : _objListView;
                 Mail objMailObj = isMainWindow ? myMailObj : _objMailObj;
-                string currFolder = isMainWindow ? xmlFolderName : objMailObj.Folder;
                 if (objListView == null || objMailObj == null)
                 {
                     return;
@@ -593,7 +592,7 @@ namespace PridaTix
 
                         // In the main window a letter's File is only a name inside its folder's
                         // files directory. In other windows it is already a full path.
-                        string fromMail = isMainWindow ? App.getMailFolderPath(currFolder, mailBox, false) + "\\files\\" + fileName : fileName;
+                        string fromMail = isMainWindow ? App.getMailFolderPath(getMailObj.Folder, mailBox, false) + "\\files\\" + fileName : fileName;
                         if (App.SafeFileExists(fromMail))
                         {
                             string toFolder = App.getMailFolderPath("outbox", mailBox);
@@ -818,7 +817,7 @@ namespace PridaTix
                         }
                         else
                         {
-                            fileName = isMainWindow ? App.getMailFolderPath(currFolder, getMailObj.MailBox, false) + "\\files\\" + getMailObj.File : getMailObj.File;
+                            fileName = isMainWindow ? App.getMailFolderPath(getMailObj.Folder, getMailObj.MailBox, false) + "\\files\\" + getMailObj.File : getMailObj.File;
                         }
                         // The final argument tells EditMailFile whether exactly one letter is
                         // being handled.

@@ -796,7 +796,7 @@ namespace PridaTix
 				bool CurMgr = (_objListView == null);
 				MailDragDropManager xmgr = (_objListView == null) ? this.myListView : _objListView;
 				Mail xMail = (_objListView == null) ? this.myMailObj : _objMailObj;
-				string curFolder = (_objListView == null) ? xmlFolderName : xMail.Folder;
+				string curFolder = (_objListView == null && (xMail == null || xMail.Read == "rss")) ? xmlFolderName : xMail.Folder;
 				if (xmgr == null || xMail == null) { return; }
 				// In Drafts, opening a message from the current list opens it in the editor
 				// instead of the viewer. RSS items are excluded from this.
@@ -830,9 +830,9 @@ namespace PridaTix
 						if (cMail.File.Length > 0)
 						{
 							string eFile = cMail.File;
-							if (CurMgr != false && xMail.Read != "rss") { eFile = App.getMailFolderPath(curFolder, cMail.MailBox, false) + "\\files\\" + cMail.File; }
+							if (CurMgr != false && xMail.Read != "rss") { eFile = App.getMailFolderPath(cMail.Folder, cMail.MailBox, false) + "\\files\\" + cMail.File; }
 							OpenEmailFile(eFile, cMail.Importance, cMail.Read, cMail.Attachment, cMail.From, cMail.To, cMail.Subject, App.DecodeString(cMail.Message), cMail.Received, cMail.Size,
-							              cMail.Categories, cMail.Flag, cMail.Charset1, cMail.Charset2, cMail.Field1, cMail.Field2, false, true, xMail.MailBox, curFolder, (idxes.Count == 1)
+							              cMail.Categories, cMail.Flag, cMail.Charset1, cMail.Charset2, cMail.Field1, cMail.Field2, false, true, cMail.MailBox, xMail.Read == "rss" ? curFolder : cMail.Folder, (idxes.Count == 1)
 							             );
 							if (!CurMgr) { MarkAsReadMailObj(xmgr, cMail); }
 						}

@@ -389,7 +389,7 @@ namespace PridaTix
                             extEditMode = true;         // не читать первоначальный файл, т.к. работаем с внешним приложением 
                             // An attachment missing from the temp folder triggers re-extraction of
                             // the whole current message, which is then re-checked.
-                            if(!App.SafeFileExists(oFile)) ExtractEmail(App.getMailFolderPath(xmlFolderName, myMailObj.MailBox, false) + "\\files\\" + myMailObj.File,
+                            if(!App.SafeFileExists(oFile)) ExtractEmail(App.getMailFolderPath(myMailObj.Folder, myMailObj.MailBox, false) + "\\files\\" + myMailObj.File,
                                                                                                                           App.TempMailPath, "preview", true);
                             if(App.SafeFileExists(oFile) && App.isFilePrintable(bt.Uid)) App.PrintFile(oFile);
                         }

@@ -367,7 +367,7 @@ namespace PridaTix
                         // the folder's files subdirectory; an external list supplies a full path
                         // as is.
                         if (isMainForm)
-                            eml = App.getMailFolderPath(xmlFolderName, m.MailBox, false) + "\\files\\" + m.File;
+                            eml = App.getMailFolderPath(m.Folder, m.MailBox, false) + "\\files\\" + m.File;
 
                         App.SaveMailMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, m, eml, App.TempMailPath, m.Subject, m.From, m.To, m.Received, m.Read == "rss", true);
                     }

@@ -392,7 +392,8 @@ namespace PridaTix
 
                 myListView_Header.Text = "Папка поиска  —  " + SelectedSearchFolder.HeaderStringFormat;
 
-                // During startup (isLoad false) only the state is set, and no list is loaded.
+                // During startup (isLoad false) only the state is set; the start loads the list
+                // once it sets isLoad.
                 if (isLoad)
                 {
                     LoadMailList(SelItem, -1);
@@ -550,7 +551,9 @@ namespace PridaTix
                                         if (!SF)
                                         {
                                             // Загрузка списка сообщений выбранной папки
-                                            MailsInFolder = Mail.LoadMailList(LFilePath, App.myMailBoxName, FolderNamel, FolderHeader, QuickLoad, doRepair, true);
+                                            // Each row keeps the folder name as the folder list holds it (fEvent), as a
+                                            // search folder's rows do, so its file is found under its own folder.
+                                            MailsInFolder = Mail.LoadMailList(LFilePath, App.myMailBoxName, FolderName, FolderHeader, QuickLoad, doRepair, true);
                                         }
                                         else
                                         {

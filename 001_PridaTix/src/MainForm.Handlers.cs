@@ -34,7 +34,7 @@ namespace PridaTix
         private List<Mail> dragMails = new List<Mail>();
         private List<int> dragIndexes = new List<int>();
         private string SelTree = "";
-        private string SelItem = "";
+        internal string SelItem = "";
         public bool fstMsgCrypt;
         public string LastCreatedMailbox = "";
         public bool canOpenSearchFolder = true;

@@ -178,6 +178,7 @@ namespace PridaTix
             Grid.SetRow(Splitter3, 1);
             Splitter3.Height = 4;
             Splitter3.VerticalAlignment = VerticalAlignment.Top;
+            Splitter3.HorizontalAlignment = HorizontalAlignment.Stretch;
             Grid.SetRow(prvMailMessage.Children[2], 1);
             ((Border)prvMailMessage.Children[2]).Margin = new Thickness(0, 4, 0, 0);
 

@@ -703,6 +703,11 @@ namespace PridaTix
                 try
                 {
                     App.mainform.isLoad = true;
+                    // A search folder restored by LoadSearchFolders loaded no list while isLoad was false.
+                    if (App.mainform.SF)
+                    {
+                        App.mainform.LoadMailList(App.mainform.SelItem, -1);
+                    }
                 }
                 catch (Exception ex)
                 {
