@@ -1371,7 +1371,7 @@ namespace PridaTix
             replyPanel.Children.Add(QuickReply);
 
             // VoiceReply is an Image, which has no Click event, so it reacts to MouseDown instead.
-            VoiceReply = new Image { Source = new BitmapImage(new Uri("/graphics/mic16.png", UriKind.Relative)) };
+            VoiceReply = new Image { Source = new BitmapImage(new Uri("/graphics/mic16.png", UriKind.Relative)), Width = 24, Height = 24 };
             VoiceReply.MouseDown += VoiceReply_Click;
             replyPanel.Children.Add(VoiceReply);
 

@@ -370,8 +370,8 @@ namespace PridaTix
                             // Unread mail outside Drafts is marked read by ReadTimer after half a
                             // second, so quickly scrolling through the list leaves messages
                             // unread.
-                            if (myMailObj.Read.ToLower().IndexOf("false") >= 0 && XMLFolderName != null &&
-                                XMLFolderName.ToLower() != "drafts")
+                            if (myMailObj.Read.ToLower().IndexOf("false") >= 0 &&
+                                myMailObj.Folder.ToLower() != "drafts")
                             {
                                 ReadTimer.Interval = TimeSpan.FromSeconds(0.5);
                                 ReadTimer.Start();

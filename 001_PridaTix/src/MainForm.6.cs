@@ -800,7 +800,7 @@ namespace PridaTix
 				if (xmgr == null || xMail == null) { return; }
 				// In Drafts, opening a message from the current list opens it in the editor
 				// instead of the viewer. RSS items are excluded from this.
-				if (CurMgr && xMail != null && xMail.Read != "rss" && XMLFolderName == "drafts")
+				if (CurMgr && xMail != null && xMail.Read != "rss" && curFolder == "drafts")
 				{
 					EditMailMessage("drafts", false, _objListView, _objMailObj);
 					return;
