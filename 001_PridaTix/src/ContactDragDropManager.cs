@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using Telerik.Windows.Controls.DragDrop;
 
 namespace PridaTix
@@ -10,10 +9,8 @@ namespace PridaTix
     /// the address book trees and the list accepts drops; MainForm.InitDragAB attaches the
     /// DragQuery/DropQuery/DropInfo handlers.
     /// </summary>
-    public class ContactDragDropManager : ListView
+    public class ContactDragDropManager : DragSelectListView
     {
-        ListViewItem deferredItem;
-
         public ContactDragDropManager()
         {
             RadDragAndDropManager.SetAllowDrop(this, true);
@@ -22,29 +19,6 @@ namespace PridaTix
         protected override DependencyObject GetContainerForItemOverride()
         {
             return new ContactListViewItem();
-        }
-
-        protected override bool IsItemItsOwnContainerOverride(object item)
-        {
-            return item is ListViewItem;
-        }
-
-        protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
-        {
-            base.PrepareContainerForItemOverride(element, item);
-            RadDragAndDropManager.SetAllowDrag(element, true);
-        }
-
-        protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
-        {
-            deferredItem = DragSelection.Press(this, e);
-            base.OnPreviewMouseLeftButtonDown(e);
-        }
-
-        protected override void OnPreviewMouseLeftButtonUp(MouseButtonEventArgs e)
-        {
-            DragSelection.Release(this, ref deferredItem);
-            base.OnPreviewMouseLeftButtonUp(e);
         }
     }
 
