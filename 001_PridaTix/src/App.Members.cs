@@ -124,15 +124,11 @@ namespace PridaTix
         /// </summary>
         private static void FillRuleDialogue(dlgRule dlg)
         {
-            if (dlg.RuleObject.Items.Count == 0) dlg.RuleObject.Items.Add("Входящие письма");
-            if (dlg.RuleСondition.Items.Count == 0)
-            {
-                dlg.RuleСondition.Items.Add("Содержит");
-                dlg.RuleСondition.Items.Add("Не содержит");
-            }
-            if (dlg.RuleSearchField.Items.Count == 0)
-                foreach (string f in new[] { "Любое поле", "Тема", "Текст письма", "Отправитель", "Получатели", "Вложения", "Дата" })
-                    dlg.RuleSearchField.Items.Add(f);
+            dlg.RuleObject.Items.Add("Входящие письма");
+            dlg.RuleСondition.Items.Add("Содержит");
+            dlg.RuleСondition.Items.Add("Не содержит");
+            foreach (string f in new[] { "Любое поле", "Тема", "Текст письма", "Отправитель", "Получатели", "Вложения", "Дата" })
+                dlg.RuleSearchField.Items.Add(f);
             dlg.RuleObject.SelectedIndex = 0;
             dlg.RuleСondition.SelectedIndex = 0;
             dlg.RuleSearchField.SelectedIndex = 0;
