@@ -79,7 +79,6 @@ namespace PridaTix
             if (mailbox == null) return;
             bool changed = App.myMailBoxName.ToLower() != mailbox.ToLower();
             App.myMailBoxName = mailbox;
-            LastmyMailBoxName = mailbox;
             MarkSelectedMailBox();
             if (changed && mailbox.Length > 0) InitCrypt(mailbox, !isOpening);
             if (isOpening || mailbox.Length == 0) return;
