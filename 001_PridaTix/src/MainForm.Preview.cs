@@ -658,7 +658,7 @@ namespace PridaTix
             }
         }
 
-        /// <summary>File type icon of an attachment, by extension (the set App.btnAtt_Click uses).</summary>
+        /// <summary>File type icon of an attachment, by extension (its own groups; those of App.btnAtt_Click differ).</summary>
         private static string PrvAttIcon(string name)
         {
             string ext = App.ExtractFileExt(name).TrimStart('.').ToLower();
