@@ -179,8 +179,7 @@ namespace PridaTix
                 string importance, receiptTo;
                 bool notice;
                 if (App.FileIsMime(path) != 1 || !mf.ReadMailFields(path, false, out importance, out receiptTo, out notice)) return null;
-                return new Mail(importance, mf.ExtRead, mf.ExtAtt, mf.ExtFrom, mf.ExtToAll, mf.ExtSbj, App.EncodeString(mf.ExtMsg), mf.ExtReceived,
-                    mf.ExtSize, mf.ExtCategories, "", "", "", "", "", Path.GetFileName(path), mailBox, folder, folderHeader);
+                return mf.MailFromExt(importance, mf.ExtRead, Path.GetFileName(path), mailBox, folder, folderHeader);
             });
         }
     }

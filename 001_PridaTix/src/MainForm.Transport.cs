@@ -491,9 +491,8 @@ namespace PridaTix
                         stored++;
                         if (isNewEMail && read.ToLower().IndexOf("false") >= 0)
                         {
-                            NewMessages.Add(new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived,
-                                                     ExtSize, ExtCategories, "", "", "", "", "", App.ExtractFileName(stFile), MbName, folder,
-                                                     App.getMailFolderHeader(folder, MbName)));
+                            NewMessages.Add(MailFromExt(importance, read, App.ExtractFileName(stFile), MbName, folder,
+                                                        App.getMailFolderHeader(folder, MbName)));
                             _NewMessages++;
                             NewMessagesMBAdd(MbName);
                         }
@@ -611,6 +610,16 @@ namespace PridaTix
         }
 
         /// <summary>
+        /// A mail list row from the letter ReadMailFields left in the Ext* fields (the message text
+        /// encoded as messages.xml keeps it; flag, charsets and extra fields empty).
+        /// </summary>
+        internal Mail MailFromExt(string importance, string read, string file, string mailBox, string folder, string folderHeader)
+        {
+            return new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
+                            ExtCategories, "", "", "", "", "", file, mailBox, folder, folderHeader);
+        }
+
+        /// <summary>
         /// The first address in the value of a header line ("" when the header is absent).
         /// header is the lower-cased header block.
         /// </summary>
@@ -643,8 +652,7 @@ namespace PridaTix
             else File.Copy(file, target);
             if (!App.SafeFileExists(target)) return "";
 
-            XElement elm = new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
-                                    ExtCategories, "", "", "", "", "", App.ExtractFileName(target), "", "", "").ToElement();
+            XElement elm = MailFromExt(importance, read, App.ExtractFileName(target), "", "", "").ToElement();
             string xmlFile = destPath + "messages.xml";
             XDocument xdoc = null;
             try
@@ -805,8 +813,7 @@ namespace PridaTix
                         EmptyDeletedFolder(MbName);
                         break;
                     case 13: // перенаправить письмо
-                        Mail m = new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
-                                          ExtCategories, "", "", "", "", "", file, MbName, folder, "");
+                        Mail m = MailFromExt(importance, read, file, MbName, folder, "");
                         return val.Length > 0 && App.RedirectOriginalMessage(m, val, false);
                 }
             }
