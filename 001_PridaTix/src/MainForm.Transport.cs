@@ -347,10 +347,10 @@ namespace PridaTix
         #region Простое письмо в исходящие
 
         /// <summary>
-        /// Queues a plain text letter from the mailbox in its outbox (quick reply, auto-reply).
-        /// Sending is left to the caller.
+        /// Queues a plain text letter from the mailbox in its outbox (quick reply, auto-reply, or
+        /// with attachments the forwarding rule). Sending is left to the caller.
         /// </summary>
-        public bool CreateSimpleMessage(string MbName, string Subject, string ToEmails, string Text)
+        public bool CreateSimpleMessage(string MbName, string Subject, string ToEmails, string Text, List<string> attachments = null)
         {
             try
             {
@@ -362,7 +362,7 @@ namespace PridaTix
                 if (!Directory.Exists(outFiles)) return false;
                 string fileName = outFiles + App.SetNumExt(outFiles, "M_tdm");
                 return NewMail.CreateEmail(fileName, outFolder + "messages.xml", App.NewMailEncoding, Subject, Text, Text, "",
-                                           new List<string>(), new List<string>(), "", MbName, "", "", "", to, "", "",
+                                           attachments ?? new List<string>(), new List<string>(), "", MbName, "", "", "", to, "", "",
                                            "none", "", "Normal", "false", false, false, false);
             }
             catch (Exception ex)
@@ -829,15 +829,10 @@ namespace PridaTix
         {
             string to = App.StringsToString(App.StrToEmails(toEmails)).Replace(">", "").Replace("<", "").Replace(" ", "");
             if (to.Length == 0) return false;
-            string outFolder = App.AddSlashPath(App.getMailFolderPath("outbox", MbName));
-            string outFiles = outFolder + "files\\";
-            if (!Directory.Exists(outFiles)) Directory.CreateDirectory(outFiles);
             string att = App.AddSlashPath(App.TempPath) + App.SetNumNameFile(App.TempPath, App.StringToFilename(ExtSbj.Length > 0 ? ExtSbj : "message") + ".eml");
             File.Copy(file, att, true);
             string text = ExtFrom + Environment.NewLine + ExtReceived + Environment.NewLine + ExtSbj;
-            bool ok = NewMail.CreateEmail(outFiles + App.SetNumExt(outFiles, "M_tdm"), outFolder + "messages.xml", App.NewMailEncoding,
-                                          App.AddTagToSubject(ExtSbj, App.Tag_Fw), text, text, "", new List<string> { att }, new List<string>(),
-                                          "", MbName, "", "", "", to, "", "", "none", "", "Normal", "false", false, false, false);
+            bool ok = CreateSimpleMessage(MbName, App.AddTagToSubject(ExtSbj, App.Tag_Fw), toEmails, text, new List<string> { att });
             App.WaitForDeleteFile(att);
             return ok;
         }
