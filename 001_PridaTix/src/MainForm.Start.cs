@@ -557,7 +557,6 @@ namespace PridaTix
         {
             // One-shot; the quick preview reopens a collapsed pane and skips a mail already shown.
             PreviewTimer.Stop();
-            PreviewTime = 0;
             try
             {
                 QuickMailPreview();
@@ -576,7 +575,6 @@ namespace PridaTix
         private void ReadTimerEvent(object sender, EventArgs e)
         {
             ReadTimer.Stop();
-            ReadTime = 0;
             try
             {
                 if (myMailObj != null && myListView.SelectedItems.Count == 1 && myListView.SelectedItem == (object)myMailObj)

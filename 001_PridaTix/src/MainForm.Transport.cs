@@ -55,7 +55,7 @@ namespace PridaTix
         public List<string> NewMessagesMB = new List<string>();
         /// <summary>Mailboxes whose outbox is to be sent once the running session stops.</summary>
         public List<string> RepeatTransportSendMB = new List<string>();
-        /// <summary>Letters stored by the last ParseMessages call; -1 while the transport waits for it.</summary>
+        /// <summary>Set to -1 by the transport before it has the received letters parsed; nothing reads it.</summary>
         public int countParsedMessages;
         private bool parseRunning;
 
@@ -206,7 +206,6 @@ namespace PridaTix
         {
             try
             {
-                if (transpForm == null) transpForm = new TranspForm();
                 try
                 {
                     if (transpForm.Owner == null && IsLoaded) transpForm.Owner = this;
@@ -229,7 +228,7 @@ namespace PridaTix
         {
             try
             {
-                if (transpForm != null && transpForm.IsVisible && !transpForm.ManualOpened) transpForm.Hide();
+                if (transpForm.IsVisible && !transpForm.ManualOpened) transpForm.Hide();
             }
             catch (Exception ex)
             {
@@ -515,7 +514,6 @@ namespace PridaTix
                 }
             }
             if (ShowProgress && files.Count > 1) App.InformHide();
-            countParsedMessages = stored;
             parseRunning = false;
             if (needSend) QueueOutboxSend(MbName);
             if (stored > 0)
