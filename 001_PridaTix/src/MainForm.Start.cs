@@ -69,7 +69,7 @@ namespace PridaTix
         internal DispatcherTimer FlashTimer;
         /// <summary>While it runs, SetContextItem reuses the folder menu state it worked out.</summary>
         internal DispatcherTimer CtxItemTimer;
-        /// <summary>Selects the mail kept in fixSelectedMail once the list has settled.</summary>
+        /// <summary>Never started (list loads only stop it), so it has no tick handler.</summary>
         internal DispatcherTimer FixTimer;
         /// <summary>Delay before the reading pane shows the selected mail.</summary>
         internal DispatcherTimer PreviewTimer;
@@ -83,7 +83,7 @@ namespace PridaTix
             ActionTimer = NewTimer(0.5, ActionTimerEvent);
             FlashTimer = NewTimer(0.5, FlashTimerEvent);
             CtxItemTimer = NewTimer(0.3, CtxItemTimerEvent);
-            FixTimer = NewTimer(0.3, FixTimerEvent);
+            FixTimer = new DispatcherTimer();
             PreviewTimer = NewTimer(0.3, PreviewTimerEvent);
             ReadTimer = NewTimer(0.5, ReadTimerEvent);
         }
@@ -532,25 +532,6 @@ namespace PridaTix
         {
             // One-shot: the next SetContextItem works the menu state out again.
             CtxItemTimer.Stop();
-        }
-
-        private void FixTimerEvent(object sender, EventArgs e)
-        {
-            FixTimer.Stop();
-            try
-            {
-                // Every list load resets fixSelectedMail to -1, so only a selection requested for
-                // the list now shown is made.
-                if (fixSelectedMail >= 0 && fixSelectedMail < myListView.Items.Count)
-                {
-                    ScrollToMailItem(fixSelectedMail);
-                }
-            }
-            catch (Exception ex)
-            {
-                if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №2417:   " + ex.Message);
-            }
-            fixSelectedMail = -1;
         }
 
         private void PreviewTimerEvent(object sender, EventArgs e)
