@@ -393,24 +393,20 @@ namespace PridaTix
                         main.isShowed = true;
                         main.RefreshElement();
                         main.InvalidateVisual();
-                        try
-                        {
-                            // The splash is closed only after the main window is shown, so the
-                            // screen is never left without a window in between.
-                            if (splash != null)
-                            {
-                                splash.Close();
-                            }
-                        }
-                        catch
-                        {
-                        }
                     }
                 }
-                else
+                // The splash is closed only after the main window is shown, so the screen is never
+                // left without a window in between. Without canShow (auto-login and Windows-user
+                // logon) ShowMainForm has already shown the main window.
+                try
                 {
-                    // Автовход и вход пользователя Windows: главное окно уже показано в ShowMainForm.
-                    try { if (splash != null) splash.Close(); } catch { }
+                    if (splash != null)
+                    {
+                        splash.Close();
+                    }
+                }
+                catch
+                {
                 }
             }
             catch (Exception e3)
