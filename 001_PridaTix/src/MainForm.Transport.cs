@@ -55,7 +55,7 @@ namespace PridaTix
         public List<string> NewMessagesMB = new List<string>();
         /// <summary>Mailboxes whose outbox is to be sent once the running session stops.</summary>
         public List<string> RepeatTransportSendMB = new List<string>();
-        /// <summary>Letters stored by the last ParseMessages call; -1 while the transport waits for it.</summary>
+        /// <summary>Set to -1 by the transport before it has the received letters parsed; nothing reads it.</summary>
         public int countParsedMessages;
         private bool parseRunning;
 
@@ -206,7 +206,6 @@ namespace PridaTix
         {
             try
             {
-                if (transpForm == null) transpForm = new TranspForm();
                 try
                 {
                     if (transpForm.Owner == null && IsLoaded) transpForm.Owner = this;
@@ -229,7 +228,7 @@ namespace PridaTix
         {
             try
             {
-                if (transpForm != null && transpForm.IsVisible && !transpForm.ManualOpened) transpForm.Hide();
+                if (transpForm.IsVisible && !transpForm.ManualOpened) transpForm.Hide();
             }
             catch (Exception ex)
             {
@@ -347,10 +346,10 @@ namespace PridaTix
         #region Простое письмо в исходящие
 
         /// <summary>
-        /// Queues a plain text letter from the mailbox in its outbox (quick reply, auto-reply).
-        /// Sending is left to the caller.
+        /// Queues a plain text letter from the mailbox in its outbox (quick reply, auto-reply, or
+        /// with attachments the forwarding rule). Sending is left to the caller.
         /// </summary>
-        public bool CreateSimpleMessage(string MbName, string Subject, string ToEmails, string Text)
+        public bool CreateSimpleMessage(string MbName, string Subject, string ToEmails, string Text, List<string> attachments = null)
         {
             try
             {
@@ -362,7 +361,7 @@ namespace PridaTix
                 if (!Directory.Exists(outFiles)) return false;
                 string fileName = outFiles + App.SetNumExt(outFiles, "M_tdm");
                 return NewMail.CreateEmail(fileName, outFolder + "messages.xml", App.NewMailEncoding, Subject, Text, Text, "",
-                                           new List<string>(), new List<string>(), "", MbName, "", "", "", to, "", "",
+                                           attachments ?? new List<string>(), new List<string>(), "", MbName, "", "", "", to, "", "",
                                            "none", "", "Normal", "false", false, false, false);
             }
             catch (Exception ex)
@@ -491,9 +490,8 @@ namespace PridaTix
                         stored++;
                         if (isNewEMail && read.ToLower().IndexOf("false") >= 0)
                         {
-                            NewMessages.Add(new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived,
-                                                     ExtSize, ExtCategories, "", "", "", "", "", App.ExtractFileName(stFile), MbName, folder,
-                                                     App.getMailFolderHeader(folder, MbName)));
+                            NewMessages.Add(MailFromExt(importance, read, App.ExtractFileName(stFile), MbName, folder,
+                                                        App.getMailFolderHeader(folder, MbName)));
                             _NewMessages++;
                             NewMessagesMBAdd(MbName);
                         }
@@ -516,7 +514,6 @@ namespace PridaTix
                 }
             }
             if (ShowProgress && files.Count > 1) App.InformHide();
-            countParsedMessages = stored;
             parseRunning = false;
             if (needSend) QueueOutboxSend(MbName);
             if (stored > 0)
@@ -611,6 +608,16 @@ namespace PridaTix
         }
 
         /// <summary>
+        /// A mail list row from the letter ReadMailFields left in the Ext* fields (the message text
+        /// encoded as messages.xml keeps it; flag, charsets and extra fields empty).
+        /// </summary>
+        internal Mail MailFromExt(string importance, string read, string file, string mailBox, string folder, string folderHeader)
+        {
+            return new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
+                            ExtCategories, "", "", "", "", "", file, mailBox, folder, folderHeader);
+        }
+
+        /// <summary>
         /// The first address in the value of a header line ("" when the header is absent).
         /// header is the lower-cased header block.
         /// </summary>
@@ -643,8 +650,7 @@ namespace PridaTix
             else File.Copy(file, target);
             if (!App.SafeFileExists(target)) return "";
 
-            XElement elm = new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
-                                    ExtCategories, "", "", "", "", "", App.ExtractFileName(target), "", "", "").ToElement();
+            XElement elm = MailFromExt(importance, read, App.ExtractFileName(target), "", "", "").ToElement();
             string xmlFile = destPath + "messages.xml";
             XDocument xdoc = null;
             try
@@ -805,8 +811,7 @@ namespace PridaTix
                         EmptyDeletedFolder(MbName);
                         break;
                     case 13: // перенаправить письмо
-                        Mail m = new Mail(importance, read, ExtAtt, ExtFrom, ExtToAll, ExtSbj, App.EncodeString(ExtMsg), ExtReceived, ExtSize,
-                                          ExtCategories, "", "", "", "", "", file, MbName, folder, "");
+                        Mail m = MailFromExt(importance, read, file, MbName, folder, "");
                         return val.Length > 0 && App.RedirectOriginalMessage(m, val, false);
                 }
             }
@@ -822,15 +827,10 @@ namespace PridaTix
         {
             string to = App.StringsToString(App.StrToEmails(toEmails)).Replace(">", "").Replace("<", "").Replace(" ", "");
             if (to.Length == 0) return false;
-            string outFolder = App.AddSlashPath(App.getMailFolderPath("outbox", MbName));
-            string outFiles = outFolder + "files\\";
-            if (!Directory.Exists(outFiles)) Directory.CreateDirectory(outFiles);
             string att = App.AddSlashPath(App.TempPath) + App.SetNumNameFile(App.TempPath, App.StringToFilename(ExtSbj.Length > 0 ? ExtSbj : "message") + ".eml");
             File.Copy(file, att, true);
             string text = ExtFrom + Environment.NewLine + ExtReceived + Environment.NewLine + ExtSbj;
-            bool ok = NewMail.CreateEmail(outFiles + App.SetNumExt(outFiles, "M_tdm"), outFolder + "messages.xml", App.NewMailEncoding,
-                                          App.AddTagToSubject(ExtSbj, App.Tag_Fw), text, text, "", new List<string> { att }, new List<string>(),
-                                          "", MbName, "", "", "", to, "", "", "none", "", "Normal", "false", false, false, false);
+            bool ok = CreateSimpleMessage(MbName, App.AddTagToSubject(ExtSbj, App.Tag_Fw), toEmails, text, new List<string> { att });
             App.WaitForDeleteFile(att);
             return ok;
         }
