@@ -1,6 +1,5 @@
 // Replacement for the DP_Archive zip library (not served): password-protected zip writing and
 // reading on top of SharpZipLib, only the members PridaTix uses.
-using System;
 using System.Collections;
 using System.IO;
 using SharpZip = ICSharpCode.SharpZipLib.Zip;
@@ -60,98 +59,19 @@ namespace DP_Archive.Zip
         }
     }
 
-    /// <summary>A deflate zip written to a stream, ZipCrypto-encrypted when a password is set.</summary>
-    public class ZipOutputStream : Stream
+    /// <summary>
+    /// A deflate zip written to a stream, ZipCrypto-encrypted when a password is set. Finish
+    /// writes the central directory; the base stream stays open until Close.
+    /// </summary>
+    public class ZipOutputStream : SharpZip.ZipOutputStream
     {
-        private readonly SharpZip.ZipOutputStream m_pStream;
-
-        public ZipOutputStream(Stream baseStream)
+        public ZipOutputStream(Stream baseStream) : base(baseStream)
         {
-            m_pStream = new SharpZip.ZipOutputStream(baseStream);
-        }
-
-        public string Password
-        {
-            set { m_pStream.Password = value; }
-        }
-
-        /// <summary>Compression level 0 (store) to 9 (best).</summary>
-        public void SetLevel(int level)
-        {
-            m_pStream.SetLevel(level);
         }
 
         public void PutNextEntry(ZipEntry entry)
         {
-            m_pStream.PutNextEntry(entry.m_pEntry);
-        }
-
-        public void CloseEntry()
-        {
-            m_pStream.CloseEntry();
-        }
-
-        /// <summary>Writes the central directory; the base stream stays open until Close.</summary>
-        public void Finish()
-        {
-            m_pStream.Finish();
-        }
-
-        public override bool CanRead
-        {
-            get { return false; }
-        }
-
-        public override bool CanSeek
-        {
-            get { return false; }
-        }
-
-        public override bool CanWrite
-        {
-            get { return m_pStream.CanWrite; }
-        }
-
-        public override long Length
-        {
-            get { return m_pStream.Length; }
-        }
-
-        public override long Position
-        {
-            get { return m_pStream.Position; }
-            set { throw new NotSupportedException(); }
-        }
-
-        public override void Write(byte[] buffer, int offset, int count)
-        {
-            m_pStream.Write(buffer, offset, count);
-        }
-
-        public override void Flush()
-        {
-            m_pStream.Flush();
-        }
-
-        public override int Read(byte[] buffer, int offset, int count)
-        {
-            throw new NotSupportedException();
-        }
-
-        public override long Seek(long offset, SeekOrigin origin)
-        {
-            throw new NotSupportedException();
-        }
-
-        public override void SetLength(long value)
-        {
-            throw new NotSupportedException();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) m_pStream.Dispose();
-            base.Dispose(disposing);
+            base.PutNextEntry(entry.m_pEntry);
         }
     }
 
