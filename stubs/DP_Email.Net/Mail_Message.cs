@@ -141,26 +141,26 @@ namespace DP_Email.Net.Mail
         public Mail_t_MailboxList From
         {
             get { return new Mail_t_MailboxList(m_pMessage.From); }
-            set { Assign(m_pMessage.From, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.From; }
+            set { Assign(m_pMessage.From, value); }
         }
 
         /// <summary>The recipients; assigning an empty list removes the field.</summary>
         public Mail_t_AddressList To
         {
             get { return new Mail_t_AddressList(m_pMessage.To); }
-            set { Assign(m_pMessage.To, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.To; }
+            set { Assign(m_pMessage.To, value); }
         }
 
         public Mail_t_AddressList Cc
         {
             get { return new Mail_t_AddressList(m_pMessage.Cc); }
-            set { Assign(m_pMessage.Cc, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.Cc; }
+            set { Assign(m_pMessage.Cc, value); }
         }
 
         public Mail_t_AddressList Bcc
         {
             get { return new Mail_t_AddressList(m_pMessage.Bcc); }
-            set { Assign(m_pMessage.Bcc, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.Bcc; }
+            set { Assign(m_pMessage.Bcc, value); }
         }
 
         public Mail_t_AddressList ReplyTo
@@ -278,12 +278,18 @@ namespace DP_Email.Net.Mail
             return m_pMessage.BodyParts.OfType<TextPart>().FirstOrDefault(p => !p.IsAttachment && (html ? p.IsHtml : p.IsPlain));
         }
 
-        private static void Assign(InternetAddressList target, InternetAddressList source)
+        /// <summary>
+        /// Gives the field target the addresses of value (none when null) and binds value to the
+        /// field, so that a later Add on value changes the message.
+        /// </summary>
+        private static void Assign(InternetAddressList target, Mail_t_List value)
         {
+            InternetAddressList source = value == null ? null : value.m_pList;
             if (ReferenceEquals(target, source)) return;
             InternetAddress[] items = source == null ? new InternetAddress[0] : source.ToArray();
             target.Clear();
             target.AddRange(items);
+            if (value != null) value.m_pList = target;
         }
 
         private static void EncodeParameters(ParameterList parameters, Encoding charset)

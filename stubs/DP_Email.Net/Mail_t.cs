@@ -54,18 +54,39 @@ namespace DP_Email.Net.Mail
     }
 
     /// <summary>An address list bound to a message field; Add changes the message.</summary>
-    public class Mail_t_AddressList : IEnumerable<Mail_t_Address>
+    public abstract class Mail_t_List
     {
         internal InternetAddressList m_pList;
 
-        public Mail_t_AddressList()
+        internal Mail_t_List()
         {
             m_pList = new InternetAddressList();
         }
 
-        internal Mail_t_AddressList(InternetAddressList list)
+        internal Mail_t_List(InternetAddressList list)
         {
             m_pList = list;
+        }
+
+        /// <summary>
+        /// The header-ready list, e.g. "=?utf-8?B?...?= &lt;a@b.c&gt;, d@e.f", as pasted into
+        /// Disposition-Notification-To and the like.
+        /// </summary>
+        public override string ToString()
+        {
+            return m_pList.ToString(FormatOptions.Default, true);
+        }
+    }
+
+    /// <summary>The list of a To, Cc, Bcc or Reply-To field.</summary>
+    public class Mail_t_AddressList : Mail_t_List, IEnumerable<Mail_t_Address>
+    {
+        public Mail_t_AddressList()
+        {
+        }
+
+        internal Mail_t_AddressList(InternetAddressList list) : base(list)
+        {
         }
 
         public int Count
@@ -91,38 +112,22 @@ namespace DP_Email.Net.Mail
         {
             return GetEnumerator();
         }
-
-        /// <summary>The header-ready list, e.g. "=?utf-8?B?...?= &lt;a@b.c&gt;, d@e.f".</summary>
-        public override string ToString()
-        {
-            return m_pList.ToString(FormatOptions.Default, true);
-        }
     }
 
-    /// <summary>A mailbox list bound to the From field; Add changes the message.</summary>
-    public class Mail_t_MailboxList
+    /// <summary>The mailbox list of the From field.</summary>
+    public class Mail_t_MailboxList : Mail_t_List
     {
-        internal InternetAddressList m_pList;
-
         public Mail_t_MailboxList()
         {
-            m_pList = new InternetAddressList();
         }
 
-        internal Mail_t_MailboxList(InternetAddressList list)
+        internal Mail_t_MailboxList(InternetAddressList list) : base(list)
         {
-            m_pList = list;
         }
 
         public void Add(Mail_t_Mailbox mailbox)
         {
             m_pList.Add(mailbox.m_pAddress);
-        }
-
-        /// <summary>The header-ready list, as pasted into Disposition-Notification-To and the like.</summary>
-        public override string ToString()
-        {
-            return m_pList.ToString(FormatOptions.Default, true);
         }
     }
 }
