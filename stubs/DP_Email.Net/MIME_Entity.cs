@@ -167,13 +167,12 @@ namespace DP_Email.Net.MIME
         /// </summary>
         public static MIME_Entity CreateAttachment(string file)
         {
-            byte[] data = File.ReadAllBytes(file);
             MimePart part = new MimePart(MimeTypes.GetMimeType(file));
-            part.Content = new MimeContent(new MemoryStream(data, false));
             part.ContentDisposition = new ContentDisposition(MimeKit.ContentDisposition.Attachment);
-            part.ContentTransferEncoding = ContentEncoding.Base64;
             part.FileName = Path.GetFileName(file);
-            return new MIME_Entity(part, null);
+            MIME_Entity entity = new MIME_Entity(part, null);
+            ((MIME_b_SinglepartBase)entity.Body).SetDataFromFile(file, MIME_TransferEncodings.Base64);
+            return entity;
         }
     }
 
