@@ -127,21 +127,21 @@ namespace DP_Email.Net.MIME
         /// <summary>The raw header block, one "Name: value" per line.</summary>
         internal virtual string HeaderText()
         {
-            if (Node == null) return "";
-            using (MemoryStream ms = new MemoryStream())
-            {
-                Node.Headers.WriteTo(FormatOptions.Default, ms);
-                return TextCharset.GetString(ms.ToArray());
-            }
+            return Node == null ? "" : WrittenText(ms => Node.Headers.WriteTo(FormatOptions.Default, ms));
         }
 
         /// <summary>The header block, an empty line and the body as written.</summary>
         public override string ToString()
         {
-            if (Node == null) return "";
+            return Node == null ? "" : WrittenText(ms => Node.WriteTo(FormatOptions.Default, ms));
+        }
+
+        /// <summary>What write puts into a stream, read back as text in TextCharset.</summary>
+        internal string WrittenText(Action<Stream> write)
+        {
             using (MemoryStream ms = new MemoryStream())
             {
-                Node.WriteTo(FormatOptions.Default, ms);
+                write(ms);
                 return TextCharset.GetString(ms.ToArray());
             }
         }

@@ -240,23 +240,15 @@ namespace DP_Email.Net.Mail
 
         internal override string HeaderText()
         {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                m_pMessage.WriteTo(FormatOptions.Default, ms, true);
-                string text = TextCharset.GetString(ms.ToArray());
-                // The block ends with the empty line that separates it from the body; drop that.
-                return text.EndsWith("\r\n\r\n") ? text.Substring(0, text.Length - 2) : text;
-            }
+            string text = WrittenText(ms => m_pMessage.WriteTo(FormatOptions.Default, ms, true));
+            // The block ends with the empty line that separates it from the body; drop that.
+            return text.EndsWith("\r\n\r\n") ? text.Substring(0, text.Length - 2) : text;
         }
 
         /// <summary>The whole message as text.</summary>
         public override string ToString()
         {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                m_pMessage.WriteTo(FormatOptions.Default, ms);
-                return TextCharset.GetString(ms.ToArray());
-            }
+            return WrittenText(ms => m_pMessage.WriteTo(FormatOptions.Default, ms));
         }
 
         public override void Dispose()
