@@ -86,14 +86,10 @@ namespace DP_Email.Net.MIME
         /// <summary>The Content-ID with its angle brackets, e.g. "&lt;pic.png@0000002&gt;".</summary>
         public string ContentID
         {
-            get
-            {
-                string id = Node == null ? m_ContentID : Node.ContentId;
-                return string.IsNullOrEmpty(id) ? null : "<" + id + ">";
-            }
+            get { return Bracketed(Node == null ? m_ContentID : Node.ContentId); }
             set
             {
-                m_ContentID = value == null ? null : value.Trim().TrimStart('<').TrimEnd('>');
+                m_ContentID = Unbracketed(value);
                 if (Node != null) Node.ContentId = m_ContentID;
             }
         }
@@ -144,6 +140,18 @@ namespace DP_Email.Net.MIME
                 write(ms);
                 return TextCharset.GetString(ms.ToArray());
             }
+        }
+
+        /// <summary>An id such as a Content-ID in its angle brackets; null or "" gives null.</summary>
+        internal static string Bracketed(string id)
+        {
+            return string.IsNullOrEmpty(id) ? null : "<" + id + ">";
+        }
+
+        /// <summary>An id without surrounding spaces and angle brackets; null stays null.</summary>
+        internal static string Unbracketed(string id)
+        {
+            return id == null ? null : id.Trim().TrimStart('<').TrimEnd('>');
         }
 
         public virtual void Dispose()

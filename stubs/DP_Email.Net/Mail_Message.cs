@@ -128,8 +128,8 @@ namespace DP_Email.Net.Mail
         /// <summary>The Message-ID with its angle brackets.</summary>
         public string MessageID
         {
-            get { return string.IsNullOrEmpty(m_pMessage.MessageId) ? null : "<" + m_pMessage.MessageId + ">"; }
-            set { m_pMessage.MessageId = value == null ? null : value.Trim().TrimStart('<').TrimEnd('>'); }
+            get { return Bracketed(m_pMessage.MessageId); }
+            set { m_pMessage.MessageId = Unbracketed(value); }
         }
 
         public string MimeVersion
