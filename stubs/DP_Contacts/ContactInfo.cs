@@ -2,6 +2,7 @@
 // An editable view of one contact (the contact card binds to it); SaveToSource copies the
 // edits back into the contact, CommitChanges on the contact then writes the file.
 using System.ComponentModel;
+using System.Linq;
 
 namespace DP_Contacts
 {
@@ -27,8 +28,7 @@ namespace DP_Contacts
             HomeFax = Pick(contact.PhoneNumbers, HomeFaxLabels);
             WorkAddress = Pick(contact.Addresses, WorkLabels);
             HomeAddress = Pick(contact.Addresses, HomeLabels);
-            int job = contact.Positions.Find(WorkLabels);
-            Job = job >= 0 ? contact.Positions[job] : contact.Positions.Default;
+            Job = contact.Positions.FirstOrDefault(p => p.HasLabels(WorkLabels)) ?? contact.Positions.Default;
             CertID = new PhoneNumber { Number = contact.CertID };
             UserTile = new PhotoBuilder(contact.Photo);
             // A new or cleared picture shows at once in what is bound to UserTile.
@@ -77,9 +77,9 @@ namespace DP_Contacts
 
         private static T Pick<T>(ContactValueCollection<T> items, string[] labels) where T : ContactValue, new()
         {
-            int index = items.Find(labels);
-            if (index >= 0) return items[index];
-            T item = new T();
+            T item = items.FirstOrDefault(i => i.HasLabels(labels));
+            if (item != null) return item;
+            item = new T();
             item.LabelList.AddRange(labels);
             return item;
         }

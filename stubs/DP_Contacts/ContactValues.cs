@@ -205,9 +205,8 @@ namespace DP_Contacts
             get { return ContactValue.FromXml<T>(Elements()[index]); }
         }
 
-        private int DefaultIndex()
+        private static int DefaultIndex(List<T> items)
         {
-            List<T> items = this.ToList();
             int preferred = items.FindIndex(i => i.HasLabels(new[] { Labels.Preferred }));
             return preferred >= 0 ? preferred : (items.Count > 0 ? 0 : -1);
         }
@@ -216,18 +215,20 @@ namespace DP_Contacts
         {
             get
             {
-                int index = DefaultIndex();
-                return index >= 0 ? this[index] : new T();
+                List<T> items = this.ToList();
+                int index = DefaultIndex(items);
+                return index >= 0 ? items[index] : new T();
             }
             set
             {
                 if (value == null) return;
-                int index = DefaultIndex();
+                List<T> items = this.ToList();
+                int index = DefaultIndex(items);
                 T item = new T();
                 item.CopyFrom(value);
                 if (index >= 0 && item.LabelList.Count == 0)
                 {
-                    item.LabelList.AddRange(this[index].LabelList);
+                    item.LabelList.AddRange(items[index].LabelList);
                 }
                 Replace(index, item);
             }
