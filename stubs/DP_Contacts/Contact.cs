@@ -12,6 +12,7 @@ namespace DP_Contacts
     {
         private static readonly XNamespace C = ContactValue.C;
         private static readonly XNamespace Ext = "urn:dp-contacts:extended";
+        private const string TimeFormat = "yyyy-MM-ddTHH:mm:ss.fffZ";
 
         internal XDocument Document { get; private set; }
         internal ContactManager Manager { get; set; }
@@ -30,7 +31,7 @@ namespace DP_Contacts
         {
             XDocument doc = new XDocument(new XDeclaration("1.0", "utf-8", null),
                 new XElement(C + "contact", new XAttribute(XNamespace.Xmlns + "c", C.NamespaceName), new XAttribute(C + "Version", "1"),
-                    new XElement(C + "CreationDate", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ")),
+                    new XElement(C + "CreationDate", DateTime.UtcNow.ToString(TimeFormat)),
                     new XElement(C + "Extended"),
                     new XElement(C + "ContactIDCollection",
                         new XElement(C + "ContactID", new XAttribute(C + "ElementID", Guid.NewGuid().ToString()),
@@ -112,12 +113,7 @@ namespace DP_Contacts
                 XElement old = PhotoElement();
                 if (old != null) old.Remove();
                 if (value.Equals(default(Photo))) return;
-                XElement coll = Document.Root.Element(C + "PhotoCollection");
-                if (coll == null)
-                {
-                    coll = new XElement(C + "PhotoCollection");
-                    Document.Root.Add(coll);
-                }
+                XElement coll = RootElement("PhotoCollection");
                 XElement photo = new XElement(C + "Photo", new XAttribute(C + "ElementID", Guid.NewGuid().ToString()));
                 if (value.Data != null)
                 {
@@ -130,6 +126,19 @@ namespace DP_Contacts
                 photo.Add(new XElement(C + "LabelCollection", new XElement(C + "Label", Labels.UserTile)));
                 coll.Add(photo);
             }
+        }
+
+        // The root's first child element of that name; a new empty one is added at the end when
+        // there is none.
+        internal XElement RootElement(string name)
+        {
+            XElement element = Document.Root.Element(C + name);
+            if (element == null)
+            {
+                element = new XElement(C + name);
+                Document.Root.Add(element);
+            }
+            return element;
         }
 
         private XElement PhotoElement()
@@ -151,12 +160,7 @@ namespace DP_Contacts
             }
             set
             {
-                XElement ext = Document.Root.Element(C + "Extended");
-                if (ext == null)
-                {
-                    ext = new XElement(C + "Extended");
-                    Document.Root.Add(ext);
-                }
+                XElement ext = RootElement("Extended");
                 XElement cert = ext.Element(Ext + "CertID");
                 if (cert != null) cert.Remove();
                 if (!string.IsNullOrEmpty(value)) ext.Add(new XElement(Ext + "CertID", value));
@@ -177,10 +181,7 @@ namespace DP_Contacts
                 }
                 Path = Manager.NewContactPath(this);
             }
-            XElement modified = Document.Root.Element(C + "ModificationDate");
-            string now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
-            if (modified != null) modified.Value = now;
-            else Document.Root.Add(new XElement(C + "ModificationDate", now));
+            RootElement("ModificationDate").Value = DateTime.UtcNow.ToString(TimeFormat);
             string temp = Path + ".tmp";
             Document.Save(temp);
             if (File.Exists(Path)) File.Replace(temp, Path, null);

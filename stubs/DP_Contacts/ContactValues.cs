@@ -242,13 +242,7 @@ namespace DP_Contacts
         // Puts the item at index (or appends it when index < 0); an empty item removes it.
         internal void Replace(int index, T item)
         {
-            XElement root = _contact.Document.Root;
-            XElement coll = root.Element(ContactValue.C + _collection);
-            if (coll == null)
-            {
-                coll = new XElement(ContactValue.C + _collection);
-                root.Add(coll);
-            }
+            XElement coll = _contact.RootElement(_collection);
             XElement old = index >= 0 ? coll.Elements(ContactValue.C + _item).ElementAt(index) : null;
             XElement fresh = item.IsEmpty ? null : item.ToXml(_item);
             if (old != null)
