@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Parts.Tests
 {
-	// Mono keeps the event log in the folder named by MONO_EVENTLOG_TYPE=local:<folder> (set by .ci/run).
+	// Mono keeps the event log in the folder named by MONO_EVENTLOG_TYPE=local:<folder> (set by tests/run.sh).
 	public class SelleRiaTests
 	{
 		static readonly Type program = Type.GetType("SelleRia.Program, SelleRia", true);
