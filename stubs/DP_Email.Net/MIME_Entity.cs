@@ -86,14 +86,10 @@ namespace DP_Email.Net.MIME
         /// <summary>The Content-ID with its angle brackets, e.g. "&lt;pic.png@0000002&gt;".</summary>
         public string ContentID
         {
-            get
-            {
-                string id = Node == null ? m_ContentID : Node.ContentId;
-                return string.IsNullOrEmpty(id) ? null : "<" + id + ">";
-            }
+            get { return Bracketed(Node == null ? m_ContentID : Node.ContentId); }
             set
             {
-                m_ContentID = value == null ? null : value.Trim().TrimStart('<').TrimEnd('>');
+                m_ContentID = Unbracketed(value);
                 if (Node != null) Node.ContentId = m_ContentID;
             }
         }
@@ -127,23 +123,35 @@ namespace DP_Email.Net.MIME
         /// <summary>The raw header block, one "Name: value" per line.</summary>
         internal virtual string HeaderText()
         {
-            if (Node == null) return "";
-            using (MemoryStream ms = new MemoryStream())
-            {
-                Node.Headers.WriteTo(FormatOptions.Default, ms);
-                return TextCharset.GetString(ms.ToArray());
-            }
+            return Node == null ? "" : WrittenText(ms => Node.Headers.WriteTo(FormatOptions.Default, ms));
         }
 
         /// <summary>The header block, an empty line and the body as written.</summary>
         public override string ToString()
         {
-            if (Node == null) return "";
+            return Node == null ? "" : WrittenText(ms => Node.WriteTo(FormatOptions.Default, ms));
+        }
+
+        /// <summary>What write puts into a stream, read back as text in TextCharset.</summary>
+        internal string WrittenText(Action<Stream> write)
+        {
             using (MemoryStream ms = new MemoryStream())
             {
-                Node.WriteTo(FormatOptions.Default, ms);
+                write(ms);
                 return TextCharset.GetString(ms.ToArray());
             }
+        }
+
+        /// <summary>An id such as a Content-ID in its angle brackets; null or "" gives null.</summary>
+        internal static string Bracketed(string id)
+        {
+            return string.IsNullOrEmpty(id) ? null : "<" + id + ">";
+        }
+
+        /// <summary>An id without surrounding spaces and angle brackets; null stays null.</summary>
+        internal static string Unbracketed(string id)
+        {
+            return id == null ? null : id.Trim().TrimStart('<').TrimEnd('>');
         }
 
         public virtual void Dispose()
@@ -167,13 +175,12 @@ namespace DP_Email.Net.MIME
         /// </summary>
         public static MIME_Entity CreateAttachment(string file)
         {
-            byte[] data = File.ReadAllBytes(file);
             MimePart part = new MimePart(MimeTypes.GetMimeType(file));
-            part.Content = new MimeContent(new MemoryStream(data, false));
             part.ContentDisposition = new ContentDisposition(MimeKit.ContentDisposition.Attachment);
-            part.ContentTransferEncoding = ContentEncoding.Base64;
             part.FileName = Path.GetFileName(file);
-            return new MIME_Entity(part, null);
+            MIME_Entity entity = new MIME_Entity(part, null);
+            ((MIME_b_SinglepartBase)entity.Body).SetDataFromFile(file, MIME_TransferEncodings.Base64);
+            return entity;
         }
     }
 

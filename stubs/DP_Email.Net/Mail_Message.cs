@@ -128,8 +128,8 @@ namespace DP_Email.Net.Mail
         /// <summary>The Message-ID with its angle brackets.</summary>
         public string MessageID
         {
-            get { return string.IsNullOrEmpty(m_pMessage.MessageId) ? null : "<" + m_pMessage.MessageId + ">"; }
-            set { m_pMessage.MessageId = value == null ? null : value.Trim().TrimStart('<').TrimEnd('>'); }
+            get { return Bracketed(m_pMessage.MessageId); }
+            set { m_pMessage.MessageId = Unbracketed(value); }
         }
 
         public string MimeVersion
@@ -141,26 +141,26 @@ namespace DP_Email.Net.Mail
         public Mail_t_MailboxList From
         {
             get { return new Mail_t_MailboxList(m_pMessage.From); }
-            set { Assign(m_pMessage.From, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.From; }
+            set { Assign(m_pMessage.From, value); }
         }
 
         /// <summary>The recipients; assigning an empty list removes the field.</summary>
         public Mail_t_AddressList To
         {
             get { return new Mail_t_AddressList(m_pMessage.To); }
-            set { Assign(m_pMessage.To, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.To; }
+            set { Assign(m_pMessage.To, value); }
         }
 
         public Mail_t_AddressList Cc
         {
             get { return new Mail_t_AddressList(m_pMessage.Cc); }
-            set { Assign(m_pMessage.Cc, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.Cc; }
+            set { Assign(m_pMessage.Cc, value); }
         }
 
         public Mail_t_AddressList Bcc
         {
             get { return new Mail_t_AddressList(m_pMessage.Bcc); }
-            set { Assign(m_pMessage.Bcc, value == null ? null : value.m_pList); if (value != null) value.m_pList = m_pMessage.Bcc; }
+            set { Assign(m_pMessage.Bcc, value); }
         }
 
         public Mail_t_AddressList ReplyTo
@@ -240,23 +240,15 @@ namespace DP_Email.Net.Mail
 
         internal override string HeaderText()
         {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                m_pMessage.WriteTo(FormatOptions.Default, ms, true);
-                string text = TextCharset.GetString(ms.ToArray());
-                // The block ends with the empty line that separates it from the body; drop that.
-                return text.EndsWith("\r\n\r\n") ? text.Substring(0, text.Length - 2) : text;
-            }
+            string text = WrittenText(ms => m_pMessage.WriteTo(FormatOptions.Default, ms, true));
+            // The block ends with the empty line that separates it from the body; drop that.
+            return text.EndsWith("\r\n\r\n") ? text.Substring(0, text.Length - 2) : text;
         }
 
         /// <summary>The whole message as text.</summary>
         public override string ToString()
         {
-            using (MemoryStream ms = new MemoryStream())
-            {
-                m_pMessage.WriteTo(FormatOptions.Default, ms);
-                return TextCharset.GetString(ms.ToArray());
-            }
+            return WrittenText(ms => m_pMessage.WriteTo(FormatOptions.Default, ms));
         }
 
         public override void Dispose()
@@ -278,12 +270,18 @@ namespace DP_Email.Net.Mail
             return m_pMessage.BodyParts.OfType<TextPart>().FirstOrDefault(p => !p.IsAttachment && (html ? p.IsHtml : p.IsPlain));
         }
 
-        private static void Assign(InternetAddressList target, InternetAddressList source)
+        /// <summary>
+        /// Gives the field target the addresses of value (none when null) and binds value to the
+        /// field, so that a later Add on value changes the message.
+        /// </summary>
+        private static void Assign(InternetAddressList target, Mail_t_List value)
         {
+            InternetAddressList source = value == null ? null : value.m_pList;
             if (ReferenceEquals(target, source)) return;
             InternetAddress[] items = source == null ? new InternetAddress[0] : source.ToArray();
             target.Clear();
             target.AddRange(items);
+            if (value != null) value.m_pList = target;
         }
 
         private static void EncodeParameters(ParameterList parameters, Encoding charset)
