@@ -15,10 +15,16 @@ namespace Telerik.Windows
 
         protected override void InvokeEventHandler(Delegate genericHandler, object genericTarget)
         {
-            EventHandler<RadRoutedEventArgs> handler = genericHandler as EventHandler<RadRoutedEventArgs>;
+            InvokeHandler<RadRoutedEventArgs>(genericHandler, genericTarget);
+        }
+
+        /// <summary>Calls an EventHandler&lt;T&gt; with these arguments; any other handler goes to RoutedEventArgs.</summary>
+        protected void InvokeHandler<T>(Delegate genericHandler, object genericTarget) where T : RadRoutedEventArgs
+        {
+            EventHandler<T> handler = genericHandler as EventHandler<T>;
             if (handler != null)
             {
-                handler(genericTarget, this);
+                handler(genericTarget, (T)this);
             }
             else
             {

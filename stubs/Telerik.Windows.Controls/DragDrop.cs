@@ -54,15 +54,7 @@ namespace Telerik.Windows.Controls.DragDrop
 
         protected override void InvokeEventHandler(Delegate genericHandler, object genericTarget)
         {
-            EventHandler<DragDropQueryEventArgs> handler = genericHandler as EventHandler<DragDropQueryEventArgs>;
-            if (handler != null)
-            {
-                handler(genericTarget, this);
-            }
-            else
-            {
-                base.InvokeEventHandler(genericHandler, genericTarget);
-            }
+            InvokeHandler<DragDropQueryEventArgs>(genericHandler, genericTarget);
         }
 
         public DragDropOptions Options { get; private set; }
@@ -81,15 +73,7 @@ namespace Telerik.Windows.Controls.DragDrop
 
         protected override void InvokeEventHandler(Delegate genericHandler, object genericTarget)
         {
-            EventHandler<DragDropEventArgs> handler = genericHandler as EventHandler<DragDropEventArgs>;
-            if (handler != null)
-            {
-                handler(genericTarget, this);
-            }
-            else
-            {
-                base.InvokeEventHandler(genericHandler, genericTarget);
-            }
+            InvokeHandler<DragDropEventArgs>(genericHandler, genericTarget);
         }
 
         public DragDropOptions Options { get; private set; }
