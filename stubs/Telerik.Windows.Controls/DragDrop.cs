@@ -14,8 +14,6 @@ namespace Telerik.Windows.Controls.DragDrop
     {
         None,
         DragQuery,
-        DragComplete,
-        DragCancel,
         DropDestinationQuery,
         DropSourceQuery,
         DropPossible,
@@ -37,7 +35,7 @@ namespace Telerik.Windows.Controls.DragDrop
 
         public DragStatus Status { get; internal set; }
 
-        /// <summary>Shown next to the mouse while dragging (a UIElement, or any object shown as text).</summary>
+        /// <summary>Shown next to the mouse while dragging when it is a UIElement.</summary>
         public object DragCue { get; set; }
 
         /// <summary>Kept for callers; the stand-in draws no arrow.</summary>
@@ -87,15 +85,13 @@ namespace Telerik.Windows.Controls.DragDrop
     /// there only keeps the tree from moving the item itself at the drop. Over an element with
     /// AllowDrop (or such a tree) it raises DropQuery (DropDestinationQuery) on the target and
     /// DragQuery (DropSourceQuery) on the source, then DropInfo (DropPossible / DropImpossible) when
-    /// the answer changes. A drop raises DropInfo (DropComplete) on the target and DragInfo
-    /// (DragComplete) on the source; a drag that ends otherwise raises DragInfo (DragCancel). All
-    /// four events bubble.
+    /// the answer changes. A drop raises DropInfo (DropComplete) on the target. All three events
+    /// bubble.
     /// </summary>
     public static class RadDragAndDropManager
     {
         public static readonly RoutedEvent DragQueryEvent = Register("DragQuery", typeof(EventHandler<DragDropQueryEventArgs>));
         public static readonly RoutedEvent DropQueryEvent = Register("DropQuery", typeof(EventHandler<DragDropQueryEventArgs>));
-        public static readonly RoutedEvent DragInfoEvent = Register("DragInfo", typeof(EventHandler<DragDropEventArgs>));
         public static readonly RoutedEvent DropInfoEvent = Register("DropInfo", typeof(EventHandler<DragDropEventArgs>));
 
         public static readonly DependencyProperty AllowDragProperty = DependencyProperty.RegisterAttached("AllowDrag",
@@ -128,11 +124,6 @@ namespace Telerik.Windows.Controls.DragDrop
         private static RoutedEvent Register(string name, Type handlerType)
         {
             return EventManager.RegisterRoutedEvent(name, RoutingStrategy.Bubble, handlerType, typeof(RadDragAndDropManager));
-        }
-
-        /// <summary>Runs the static constructor, which hooks the mouse and WPF drag events.</summary>
-        internal static void Initialize()
-        {
         }
 
         public static bool GetAllowDrag(DependencyObject element)
@@ -272,7 +263,7 @@ namespace Telerik.Windows.Controls.DragDrop
             DragDropOptions options = new DragDropOptions(source);
             options.Status = DragStatus.DragQuery;
             cancel = false;
-            if (Query(DragQueryEvent, source, options) != true || cancel)
+            if (Query(DragQueryEvent, source, options) != true)
             {
                 return;
             }
@@ -297,11 +288,6 @@ namespace Telerik.Windows.Controls.DragDrop
                 {
                     cuePopup.IsOpen = false;
                     cuePopup.Child = null;
-                }
-                if (options.Status != DragStatus.DragComplete)
-                {
-                    options.Status = DragStatus.DragCancel;
-                    Info(DragInfoEvent, source, options);
                 }
             }
         }
@@ -353,8 +339,6 @@ namespace Telerik.Windows.Controls.DragDrop
             }
             options.Status = DragStatus.DropComplete;
             Info(DropInfoEvent, options.Destination, options);
-            options.Status = DragStatus.DragComplete;
-            Info(DragInfoEvent, options.Source, options);
         }
 
         private static DragDropEffects Effect(DragEventArgs e)
@@ -420,13 +404,6 @@ namespace Telerik.Windows.Controls.DragDrop
         private static void MoveItem(RadTreeViewItem item, FrameworkElement target)
         {
             RadTreeViewItem targetItem = target as RadTreeViewItem;
-            for (RadTreeViewItem node = targetItem; node != null; node = node.ParentItem)
-            {
-                if (node == item)
-                {
-                    return;
-                }
-            }
             ItemsControl from = item.Parent as ItemsControl;
             ItemsControl into = targetItem == null || targetItem.DropPosition == DropPosition.Inside ? target as ItemsControl : targetItem.Parent as ItemsControl;
             if (from == null || into == null)
@@ -475,7 +452,8 @@ namespace Telerik.Windows.Controls.DragDrop
         private static void MoveCue(DragDropOptions options, UIElement relativeTo, DragEventArgs e)
         {
             PresentationSource presentation = relativeTo == null ? null : PresentationSource.FromVisual(relativeTo);
-            if (options.DragCue == null || presentation == null)
+            UIElement cue = options.DragCue as UIElement;
+            if (cue == null || presentation == null)
             {
                 return;
             }
@@ -483,8 +461,7 @@ namespace Telerik.Windows.Controls.DragDrop
             {
                 cuePopup = new Popup { AllowsTransparency = true, IsHitTestVisible = false, Placement = PlacementMode.Absolute };
             }
-            UIElement cue = options.DragCue as UIElement ?? new TextBlock { Text = options.DragCue.ToString(), Background = SystemColors.InfoBrush };
-            if (options.DragCue is UIElement ? cuePopup.Child != cue : !(cuePopup.Child is TextBlock))
+            if (cuePopup.Child != cue)
             {
                 cuePopup.Child = null;
                 cue.IsHitTestVisible = false;

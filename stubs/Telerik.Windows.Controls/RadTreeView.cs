@@ -21,7 +21,6 @@ namespace Telerik.Windows.Controls
 
         static RadTreeView()
         {
-            RadDragAndDropManager.Initialize();
             EventManager.RegisterClassHandler(typeof(RadTreeView), RadDragAndDropManager.DragQueryEvent, new EventHandler<DragDropQueryEventArgs>(OnQuery));
             EventManager.RegisterClassHandler(typeof(RadTreeView), RadDragAndDropManager.DropQueryEvent, new EventHandler<DragDropQueryEventArgs>(OnQuery));
         }
