@@ -169,10 +169,6 @@ namespace Telerik.Windows.Controls
             {
                 current.IsSelected = false;
             }
-            if (e.Action == NotifyCollectionChangedAction.Add && e.NewItems[0] is TreeViewItem)
-            {
-                ((TreeViewItem)e.NewItems[0]).IsSelected = true;
-            }
         }
 
         // The tree answers drag and drop queries about its own items first (class handler), so

@@ -199,7 +199,6 @@ namespace Telerik.Windows.Controls
         private void OnOptionClick(object sender, RoutedEventArgs e)
         {
             SetCheckState(checkState == ToggleState.On ? ToggleState.Off : ToggleState.On, true, true);
-            UpdateOption();
         }
 
         private void UpdateOption()
