@@ -128,56 +128,40 @@ namespace Telerik.Windows.Controls
 
         private void Attach(UIElement item)
         {
-            if (item is RadialBar)
+            RadialIndicator indicator = item as RadialIndicator;
+            if (indicator != null)
             {
-                ((RadialBar)item).Scale = owner;
-            }
-            else if (item is Needle)
-            {
-                ((Needle)item).Scale = owner;
+                indicator.Scale = owner;
             }
             if (owner != null)
             {
                 owner.InvalidateVisual();
             }
         }
+    }
 
-        internal static void OnValueChanged(RadialScale scale)
+    /// <summary>An indicator of a RadialScale; a change of Value redraws the scale it is in.</summary>
+    public abstract class RadialIndicator : Control
+    {
+        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(double), typeof(RadialIndicator),
+            new PropertyMetadata(0.0, (d, e) => ((RadialIndicator)d).Scale?.InvalidateVisual()));
+
+        internal RadialScale Scale;
+
+        public double Value
         {
-            if (scale != null)
-            {
-                scale.InvalidateVisual();
-            }
+            get { return (double)GetValue(ValueProperty); }
+            set { SetValue(ValueProperty, value); }
         }
     }
 
     /// <summary>A bar along the scale from Min up to Value.</summary>
-    public class RadialBar : Control
+    public class RadialBar : RadialIndicator
     {
-        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(double), typeof(RadialBar),
-            new PropertyMetadata(0.0, (d, e) => IndicatorList.OnValueChanged(((RadialBar)d).Scale)));
-
-        internal RadialScale Scale;
-
-        public double Value
-        {
-            get { return (double)GetValue(ValueProperty); }
-            set { SetValue(ValueProperty, value); }
-        }
     }
 
     /// <summary>A needle pointing at Value.</summary>
-    public class Needle : Control
+    public class Needle : RadialIndicator
     {
-        public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(double), typeof(Needle),
-            new PropertyMetadata(0.0, (d, e) => IndicatorList.OnValueChanged(((Needle)d).Scale)));
-
-        internal RadialScale Scale;
-
-        public double Value
-        {
-            get { return (double)GetValue(ValueProperty); }
-            set { SetValue(ValueProperty, value); }
-        }
     }
 }
