@@ -6,25 +6,17 @@ using System.Windows.Controls;
 namespace Telerik.Windows.Controls
 {
     /// <summary>
-    /// Context menu. The attached ContextMenu property hands the menu to the element's own
-    /// FrameworkElement.ContextMenu, so a right click on the element opens it.
+    /// Context menu. SetContextMenu hands the menu to the element's own FrameworkElement.ContextMenu,
+    /// so a right click on the element opens it.
     /// </summary>
     public class RadContextMenu : ContextMenu
     {
-        private static readonly DependencyProperty AttachedMenuProperty = DependencyProperty.RegisterAttached("ContextMenu",
-            typeof(RadContextMenu), typeof(RadContextMenu), new PropertyMetadata(null, OnContextMenuChanged));
-
         public static void SetContextMenu(DependencyObject element, RadContextMenu value)
         {
-            element.SetValue(AttachedMenuProperty, value);
-        }
-
-        private static void OnContextMenuChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            FrameworkElement element = d as FrameworkElement;
-            if (element != null)
+            FrameworkElement target = element as FrameworkElement;
+            if (target != null)
             {
-                element.ContextMenu = (ContextMenu)e.NewValue;
+                target.ContextMenu = value;
             }
         }
     }
