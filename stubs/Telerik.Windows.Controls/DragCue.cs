@@ -11,6 +11,8 @@ namespace Telerik.Windows.Controls.TreeView
     /// </summary>
     public class TreeViewDragCue : ContentControl
     {
+        private readonly Border box;
+        private readonly TextBlock caption;
         private bool isDropPossible;
         private object dragTooltipContent;
         private object dragActionContent;
@@ -19,6 +21,16 @@ namespace Telerik.Windows.Controls.TreeView
         public TreeViewDragCue()
         {
             IsHitTestVisible = false;
+            caption = new TextBlock { Foreground = SystemColors.InfoTextBrush };
+            box = new Border
+            {
+                Background = SystemColors.InfoBrush,
+                BorderBrush = SystemColors.ActiveBorderBrush,
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(4, 2, 4, 2),
+                Child = caption
+            };
+            Content = box;
             Refresh();
         }
 
@@ -67,15 +79,8 @@ namespace Telerik.Windows.Controls.TreeView
         {
             string where = (Convert.ToString(dragActionContent) + " " + Convert.ToString(dragTooltipContent)).Trim();
             string text = Convert.ToString(preview) + (where.Length > 0 ? Environment.NewLine + where : "");
-            Content = new Border
-            {
-                Background = SystemColors.InfoBrush,
-                BorderBrush = SystemColors.ActiveBorderBrush,
-                BorderThickness = new Thickness(1),
-                Padding = new Thickness(4, 2, 4, 2),
-                Opacity = isDropPossible ? 1 : 0.6,
-                Child = new TextBlock { Text = (isDropPossible ? "" : "\u2715 ") + text, Foreground = SystemColors.InfoTextBrush }
-            };
+            box.Opacity = isDropPossible ? 1 : 0.6;
+            caption.Text = (isDropPossible ? "" : "\u2715 ") + text;
         }
     }
 }
