@@ -102,7 +102,6 @@ namespace DP_Sound_Recorder.Audio
             w.RecordingStopped += pump.RecordingStopped;
             waveIn = w;
             deviceNumber = deviceIndex;
-            sampleAggregator.NotificationCount = recordingFormat.SampleRate / 10;
             FindVolumeControl();
             w.StartRecording();
             RecordingState = RecordingState.Monitoring;

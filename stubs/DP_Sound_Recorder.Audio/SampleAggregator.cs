@@ -17,17 +17,17 @@ namespace DP_Sound_Recorder.Audio
 
     /// <summary>
     /// Collects samples (-1..1) and raises MaximumCalculated with the block's extremes every
-    /// NotificationCount samples.
+    /// NotificationCount samples (a tenth of a second of AudioRecorder's 44100 Hz).
     /// </summary>
     public class SampleAggregator
     {
+        private const int NotificationCount = 4410;
+
         private float maxValue;
         private float minValue;
         private int count;
 
         public event EventHandler<MaxSampleEventArgs> MaximumCalculated;
-
-        internal int NotificationCount { get; set; } = 4410;
 
         internal void Add(float[] samples)
         {
@@ -36,7 +36,7 @@ namespace DP_Sound_Recorder.Audio
                 maxValue = Math.Max(maxValue, value);
                 minValue = Math.Min(minValue, value);
                 count++;
-                if (count >= NotificationCount && NotificationCount > 0)
+                if (count >= NotificationCount)
                 {
                     EventHandler<MaxSampleEventArgs> h = MaximumCalculated;
                     if (h != null) h(this, new MaxSampleEventArgs(minValue, maxValue));
