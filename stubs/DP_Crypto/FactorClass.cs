@@ -1,9 +1,8 @@
 // Stand-in for the DP_Crypto library (the certified crypto provider, not served): only the
 // members PridaTix uses. No provider is present: no mailbox is initialised, no certificate is
 // found, built, exported or shown, and signing/encryption report failure. The journal is real:
-// it is kept in memory for the current operation and appended to CryptLog.txt in PathLogs.
+// every entry is appended to CryptLog.txt in PathLogs.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using DP_Contacts;
@@ -20,29 +19,24 @@ namespace DP_Crypto
         {
             public static readonly Logs log = new Logs();
 
-            private readonly List<string> _entries = new List<string>();
+            private readonly object sync = new object();
 
             internal static string FilePath
             {
                 get { return Path.Combine(logFolder, "CryptLog.txt"); }
             }
 
-            /// <summary>Starts a new operation: forgets the entries kept in memory (the file stays).</summary>
+            /// <summary>Starts a new operation; the journal keeps no entries in memory, and the file stays.</summary>
             public void Clear()
             {
-                lock (_entries)
-                {
-                    _entries.Clear();
-                }
             }
 
-            /// <summary>Adds an entry and appends it to the journal file.</summary>
+            /// <summary>Appends an entry to the journal file.</summary>
             public void AddAndSave(string text, EventLogEntryType kind)
             {
                 string entry = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + kind + "\t" + text;
-                lock (_entries)
+                lock (sync)
                 {
-                    _entries.Add(entry);
                     Directory.CreateDirectory(logFolder);
                     File.AppendAllText(FilePath, entry + Environment.NewLine);
                 }
@@ -79,8 +73,11 @@ namespace DP_Crypto
             get { return "no"; }
         }
 
-        /// <summary>The contact read from the certificate of the last buildid; null when none was read.</summary>
-        public Contact ImpContact { get; private set; }
+        /// <summary>The contact read from the certificate of the last buildid; without a provider none is read (null).</summary>
+        public Contact ImpContact
+        {
+            get { return null; }
+        }
 
         public bool IsMailBoxInited(string email)
         {
@@ -110,7 +107,6 @@ namespace DP_Crypto
         /// <summary>Installs the certificate file and returns its id; without a provider nothing is installed ("").</summary>
         public string buildid(string certFile)
         {
-            ImpContact = null;
             Logs.log.AddAndSave(NoProvider + " " + certFile, EventLogEntryType.Warning);
             return "";
         }
