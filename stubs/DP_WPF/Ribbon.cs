@@ -30,13 +30,6 @@ namespace DP_WPF.Controls
     [ContentProperty("Children")]
     public class RibbonBar : TabControl
     {
-        public static readonly DependencyProperty SizeProperty = DependencyProperty.RegisterAttached(
-            "Size", typeof(RibbonSize), typeof(RibbonBar), new PropertyMetadata(RibbonSize.Large));
-        public static readonly DependencyProperty MinSizeProperty = DependencyProperty.RegisterAttached(
-            "MinSize", typeof(RibbonSize), typeof(RibbonBar), new PropertyMetadata(RibbonSize.Small));
-        public static readonly DependencyProperty MaxSizeProperty = DependencyProperty.RegisterAttached(
-            "MaxSize", typeof(RibbonSize), typeof(RibbonBar), new PropertyMetadata(RibbonSize.Large));
-
         private RibbonTabItem looseTab;
         private bool canMinimize;
 
@@ -79,19 +72,19 @@ namespace DP_WPF.Controls
             get { return canMinimize; }
         }
 
+        /// <summary>
+        /// Size, MinSize and MaxSize of a ribbon control. Inert: the stand-in shows each control at one size.
+        /// </summary>
         public static void SetSize(DependencyObject element, RibbonSize value)
         {
-            element.SetValue(SizeProperty, value);
         }
 
         public static void SetMinSize(DependencyObject element, RibbonSize value)
         {
-            element.SetValue(MinSizeProperty, value);
         }
 
         public static void SetMaxSize(DependencyObject element, RibbonSize value)
         {
-            element.SetValue(MaxSizeProperty, value);
         }
 
         protected override void AddChild(object value)
@@ -190,8 +183,6 @@ namespace DP_WPF.Controls
     {
         public static readonly DependencyProperty TitleProperty = DependencyProperty.Register(
             "Title", typeof(string), typeof(RibbonGroup), new PropertyMetadata(null, (d, e) => ((RibbonGroup)d).title.Text = (string)e.NewValue));
-        public static readonly DependencyProperty ImageProperty = DependencyProperty.Register(
-            "Image", typeof(System.Windows.Media.ImageSource), typeof(RibbonGroup));
         public static readonly RoutedEvent ExecuteLauncherEvent = EventManager.RegisterRoutedEvent(
             "ExecuteLauncher", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RibbonGroup));
 
@@ -231,13 +222,9 @@ namespace DP_WPF.Controls
         }
 
         /// <summary>
-        /// Icon of the group when it is shown collapsed.
+        /// Icon of the group when it is shown collapsed; the stand-in never collapses a group, so it is only kept.
         /// </summary>
-        public System.Windows.Media.ImageSource Image
-        {
-            get { return (System.Windows.Media.ImageSource)GetValue(ImageProperty); }
-            set { SetValue(ImageProperty, value); }
-        }
+        public System.Windows.Media.ImageSource Image { get; set; }
 
         protected override void AddChild(object value)
         {
