@@ -18,23 +18,21 @@ namespace Google.GData.Client
         public bool AutoPaging { get; set; }
     }
 
+    /// <summary>A feed of results; GetContacts is refused before any is read, so none is ever built.</summary>
     public class Feed<T> where T : class
     {
-        private readonly List<T> _entries;
-
-        internal Feed(IEnumerable<T> entries)
+        private Feed()
         {
-            _entries = new List<T>(entries);
         }
 
         public int TotalResults
         {
-            get { return _entries.Count; }
+            get { return 0; }
         }
 
         public IEnumerable<T> Entries
         {
-            get { return _entries; }
+            get { return new T[0]; }
         }
     }
 }
