@@ -21,7 +21,6 @@ namespace Telerik.Windows.Controls
 
         static RadTreeView()
         {
-            RadDragAndDropManager.Initialize();
             EventManager.RegisterClassHandler(typeof(RadTreeView), RadDragAndDropManager.DragQueryEvent, new EventHandler<DragDropQueryEventArgs>(OnQuery));
             EventManager.RegisterClassHandler(typeof(RadTreeView), RadDragAndDropManager.DropQueryEvent, new EventHandler<DragDropQueryEventArgs>(OnQuery));
         }
@@ -169,10 +168,6 @@ namespace Telerik.Windows.Controls
             if (current != null && !selectedItems.Contains(current))
             {
                 current.IsSelected = false;
-            }
-            if (e.Action == NotifyCollectionChangedAction.Add && e.NewItems[0] is TreeViewItem)
-            {
-                ((TreeViewItem)e.NewItems[0]).IsSelected = true;
             }
         }
 
