@@ -431,9 +431,7 @@ namespace PridaTix {
                 try {
                     string _searchStr = _wordwheel.Text;
                     foreach (Contact c in App.mainform.AllContacts) {
-                        // A contact without a default name or address throws here, which ends the
-                        // whole search loop early; the matches found so far are still shown.
-                        if (c.Path.IndexOf(ABPath) == 0 && (c.Names.Default.FormattedName.IndexOf(_searchStr, StringComparison.OrdinalIgnoreCase) >= 0 || c.EmailAddresses.Default.Address.IndexOf(_searchStr, StringComparison.OrdinalIgnoreCase) >= 0)) {
+                        if (c.Path.IndexOf(ABPath) == 0 && ((c.Names.Default != null && c.Names.Default.FormattedName != null && c.Names.Default.FormattedName.IndexOf(_searchStr, StringComparison.OrdinalIgnoreCase) >= 0) || (c.EmailAddresses.Default != null && c.EmailAddresses.Default.Address != null && c.EmailAddresses.Default.Address.IndexOf(_searchStr, StringComparison.OrdinalIgnoreCase) >= 0))) {
                             contacts.Add(c);
                         }
                     }
@@ -446,8 +444,8 @@ namespace PridaTix {
 
         /// <summary>
         /// Hides each row that matches neither the name nor the default address, and shows the
-        /// others. Rows with no generated container are left as they are. Because _i stays 0, the
-        /// return value is true whenever the list has any items, not only when something matches.
+        /// others. Rows with no generated container are left as they are. _i counts the hidden rows,
+        /// so the return value is true only when at least one row is not hidden.
         /// </summary>
         private bool ACFilterWordwheel(string keyword) {
             if (AllContactsPanel.Items.Count == 0) return false;
@@ -457,12 +455,16 @@ namespace PridaTix {
             foreach (Contact c in AllContactsPanel.Items) {
                 ListViewItem lvi = AllContactsPanel.ItemContainerGenerator.ContainerFromItem(c) as ListViewItem;
                 if (lvi != null) {
-                    bool peek = (c.Names.Default.FormattedName.IndexOf(searchStr, StringComparison.OrdinalIgnoreCase) < 0 &&
-                        c.EmailAddresses.Default.Address.IndexOf(searchStr, StringComparison.OrdinalIgnoreCase) < 0);
+                    bool peek = true;
+                    try { peek = c.Names.Default.FormattedName.IndexOf(searchStr, StringComparison.OrdinalIgnoreCase) < 0; } catch { }
+                    if (peek) {
+                        try { peek = c.EmailAddresses.Default.Address.IndexOf(searchStr, StringComparison.OrdinalIgnoreCase) < 0; } catch { }
+                    }
                     // Rows are changed only when they are a non-match or are not already fully
                     // shown, which avoids needless layout updates.
                     if (peek || lvi.Visibility != Visibility.Visible || lvi.Opacity != 1) {
                         if (peek) {
+                            _i++;
                             // Hidden rows are deselected so that Return or a click cannot add a
                             // contact the user cannot see.
                             lvi.IsSelected = false;
