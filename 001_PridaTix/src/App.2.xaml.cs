@@ -363,6 +363,7 @@ namespace PridaTix {
                     // run without prompts or a visible Word window.
                     Microsoft.Office.Interop.Word.Application word = new Microsoft.Office.Interop.Word.Application();
                     try {
+                    try {
                         word.DisplayAlerts = WdAlertLevel.wdAlertsNone;
                     } catch (Exception exception) {
                         if (DebugMode) {
@@ -381,7 +382,9 @@ namespace PridaTix {
                     // Only FileName and FileFormat are given, so Word overwrites outPath using the
                     // format chosen above.
                     document.SaveAs(ref outFile, ref fileFormat, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing);
+                    } finally {
                     ((Microsoft.Office.Interop.Word._Application)word).Quit(ref saveChanges, ref missing, ref missing);
+                    }
                     // Success is judged by the output file existing, not by the COM calls. Any
                     // exception before this point leaves flag false.
                     flag = SafeFileExists(outPath);
@@ -585,6 +588,7 @@ namespace PridaTix {
                     num = 12;
                     document.Save(path + ConfigFileName);
                     num = 13;
+                    return true;
                 } catch (Exception exception) {
                     // The failing file is copied to ConfigFileName + ".backup", replacing any
                     // older backup, before it is deleted for the retry.
@@ -809,9 +813,10 @@ namespace PridaTix {
             string str = "";
             if (SafeFileExists(filename)) {
                 try {
-                    StreamReader reader = new StreamReader(filename, fileEncoding);
+                    using (StreamReader reader = new StreamReader(filename, fileEncoding)) {
                     str = reader.ReadToEnd();
                     reader.Dispose();
+                    }
                 } catch {
                     try {
                         // The copy goes in the same folder as the original, under a numbered name,
@@ -820,10 +825,11 @@ namespace PridaTix {
                         string fileName = ExtractFileName(filename);
                         string copyPath = AddSlashPath(directoryName) + SetNumNameFile(directoryName, fileName);
                         File.Copy(filename, copyPath, true);
-                        StreamReader copyReader = new StreamReader(copyPath, fileEncoding);
+                        using (StreamReader copyReader = new StreamReader(copyPath, fileEncoding)) {
                         str = copyReader.ReadToEnd();
                         copyReader.Close();
                         copyReader.Dispose();
+                        }
                         // The temporary copy is removed after reading, so repeated failures do not
                         // leave copies behind.
                         WaitForDeleteFile(copyPath);
