@@ -1033,10 +1033,11 @@ namespace PridaTix
                                     str4 = "";
                                 }
                                 mainform.extEditMode = true;
-                                // Extraction runs only when the file is not already in the
-                                // temporary folder, so a repeated click reuses the earlier copy.
-                                if (str4.Length > 0 && !SafeFileExists(str4))
+                                // Any earlier copy with the same name is removed first, so the
+                                // file is always extracted from this message.
+                                if (str4.Length > 0)
                                 {
+                                    WaitForDeleteFile(str4);
                                     mainform.ExtractEmail(tag, TempMailPath, "preview", true);
                                 }
                             }
@@ -1173,7 +1174,8 @@ namespace PridaTix
                 if (SafeFileExists(filepath))
                 {
                     fileEncoding = getFileEncoding(filepath);
-                    StreamReader SR = new StreamReader(filepath, fileEncoding);
+                    using (StreamReader SR = new StreamReader(filepath, fileEncoding))
+                    {
                     for (string str = SR.ReadLine(); str != null; str = SR.ReadLine())
                     {
                         string str2 = str;
@@ -1188,11 +1190,13 @@ namespace PridaTix
                     }
                     SR.Close();
                     SR.Dispose();
+                    }
                 }
                 // The whole file is read into memory before this point because FileMode.Create
                 // truncates it on open.
-                FileStream fs = new FileStream(filepath, FileMode.Create);
-                StreamWriter outStream = new StreamWriter(fs, fileEncoding);
+                using (FileStream fs = new FileStream(filepath, FileMode.Create))
+                using (StreamWriter outStream = new StreamWriter(fs, fileEncoding))
+                {
                 foreach (string line in arrayLines)
                 {
                     outStream.WriteLine(line);
@@ -1200,6 +1204,7 @@ namespace PridaTix
                 outStream.Close();
                 outStream.Dispose();
                 fs.Dispose();
+                }
             }
             catch (Exception exception)
             {
