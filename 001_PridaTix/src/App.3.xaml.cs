@@ -12,6 +12,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Mail;
@@ -163,7 +164,8 @@ namespace PridaTix
                 // Existing lines are read with the encoding that getFileEncoding reports but
                 // written back with DP_Encoding, so an insert can change the file's encoding.
                 var enc = getFileEncoding(filepath);
-                var original = new StreamReader(filepath, enc);
+                using (var original = new StreamReader(filepath, enc))
+                {
                 string currentLine;
                 while ((currentLine = original.ReadLine()) != null)
                 {
@@ -171,6 +173,7 @@ namespace PridaTix
                 }
                 original.Close();
                 original.Dispose();
+                }
                 // The index is zero-based: 0 puts str before the first line, and an index at or
                 // past the line count appends it, so 10 on a 3-line file adds a fourth line. A
                 // negative index makes Insert throw into the catch before anything is rewritten,
@@ -185,8 +188,9 @@ namespace PridaTix
                 }
                 // FileMode.Create truncates the file before all lines are written back. Every
                 // line, the last one included, ends with the writer's line terminator.
-                var file = new FileStream(filepath, FileMode.Create);
-                var writer = new StreamWriter(file, DP_Encoding);
+                using (var file = new FileStream(filepath, FileMode.Create))
+                using (var writer = new StreamWriter(file, DP_Encoding))
+                {
                 foreach (string line in lines)
                 {
                     writer.WriteLine(line);
@@ -194,6 +198,7 @@ namespace PridaTix
                 writer.Close();
                 writer.Dispose();
                 file.Dispose();
+                }
             }
             catch (Exception excp)
             {
@@ -225,7 +230,7 @@ namespace PridaTix
                     ret = source.Substring(0, n1);
                 }
                 int n3 = source.Length - 1;
-                if (n2 < n3)
+                if (n2 <= n3)
                 {
                     ret = ret + source.Substring(n2, n3 - n2 + 1);
                 }
@@ -384,7 +389,7 @@ namespace PridaTix
             {
                 try
                 {
-                    return (Convert.ToDouble(s.Replace(".", ",")));
+                    return (Convert.ToDouble(s.Replace(",", "."), CultureInfo.InvariantCulture));
                 }
                 catch
                 {
@@ -405,8 +410,9 @@ namespace PridaTix
             {
                 if (filepath.Length > 0)
                 {
-                    var file = new FileStream(filepath, FileMode.Create);
-                    var writer = new StreamWriter(file, code);
+                    using (var file = new FileStream(filepath, FileMode.Create))
+                    using (var writer = new StreamWriter(file, code))
+                    {
                     writer.Write(str);
                     try
                     {
@@ -451,6 +457,7 @@ namespace PridaTix
                         {
                             DebugMsg("СОБЫТИЕ №67:   " + excp.Message);
                         }
+                    }
                     }
                     return (true);
                 }
@@ -671,6 +678,10 @@ namespace PridaTix
                     char head = buffer[i];
                     if (head == '=')
                     {
+                        if (i + 1 >= buffer.Length)
+                        {
+                            break;
+                        }
                         if (buffer[i + 1] == '\r' || buffer[i + 1] == '\n')
                         {
                             i += 2; continue;
