@@ -162,12 +162,14 @@ namespace PridaTix
                 Encoding targetEncoding=App.DP_Encoding;
                 if(App.SafeFileExists(filepath)){App.WaitForDeleteFile(filepath);}
                 if(App.SafeFileExists(filepath) || lines.Count==0)return;
-                FileStream fs=new FileStream(filepath, FileMode.Create);
-                StreamWriter sw=new StreamWriter(fs, targetEncoding);
+                using(FileStream fs=new FileStream(filepath, FileMode.Create))
+                using(StreamWriter sw=new StreamWriter(fs, targetEncoding))
+                {
                 foreach(string item in lines){sw.WriteLine(item);}
-                // Closing the writer flushes the buffered text into the file. The early return and
-                // any exception skip this, so the stream is never closed on those paths.
+                // Closing the writer flushes the buffered text into the file. An exception skips
+                // this, and the using blocks then close the stream.
                 sw.Close();sw.Dispose();fs.Dispose();
+                }
             }
             catch(Exception exc){if(App.DebugMode){DebugMsg("СОБЫТИЕ №265:   "+exc.Message);}}
         }
@@ -182,10 +184,12 @@ namespace PridaTix
                 Encoding targetEncoding=App.DP_Encoding;
                 if(App.SafeFileExists(filepath)){App.WaitForDeleteFile(filepath);}
                 if(App.SafeFileExists(filepath) || lines.Count==0)return;
-                FileStream fs=new FileStream(filepath, FileMode.Create);
-                StreamWriter sw=new StreamWriter(fs, targetEncoding);
+                using(FileStream fs=new FileStream(filepath, FileMode.Create))
+                using(StreamWriter sw=new StreamWriter(fs, targetEncoding))
+                {
                 foreach(string item in lines){sw.WriteLine(item+"<BR>");}
                 sw.Close();sw.Dispose();fs.Dispose();
+                }
             }
             catch(Exception exc){if(App.DebugMode){DebugMsg("СОБЫТИЕ №266:   "+exc.Message);}}
         }
@@ -525,9 +529,11 @@ namespace PridaTix
                 if(App.SafeFileExists(filename))
                 {
                     StreamReader src=new StreamReader(filename, Encoding.Default);
+                    try{
                     string line;
                     while((line = src.ReadLine()) != null){list.Add(line);}
                     src.Close();src.Dispose();src=null;
+                    }finally{if(src!=null){src.Dispose();}}
                 }
             }
             catch(Exception exc){if(App.DebugMode){DebugMsg("СОБЫТИЕ №277:   "+exc.Message);}}
@@ -784,11 +790,11 @@ namespace PridaTix
                 if(Directory.Exists(uRootProfile+"Profiles\\"+uLogin+"\\" ))
                 {
                     try{
-                    // The whole Profiles folder is deleted when the merge reports success, or when
-                    // it holds no loose files and at most one subfolder.
+                    // The whole Profiles folder is deleted only when the merge reports success and
+                    // it holds no loose files and no subfolder other than this login's own.
                     if(MoveFolder(uRootProfile+"Profiles\\"+uLogin+"\\", uRootProfile)
-                    || (Directory.GetFiles(uRootProfile+"Profiles\\").Count()==0
-                    && Directory.GetDirectories(uRootProfile+"Profiles\\").Count()<=1))
+                    && (Directory.GetFiles(uRootProfile+"Profiles\\").Count()==0
+                    && Directory.GetDirectories(uRootProfile+"Profiles\\").Count()<=(Directory.Exists(uRootProfile+"Profiles\\"+uLogin+"\\")?1:0)))
                         Directory.Delete(uRootProfile+"Profiles\\", true);}
                     catch(Exception exc){if(App.DebugMode){DebugMsg("СОБЫТИЕ №299:   "+exc.Message);}}
                 }
