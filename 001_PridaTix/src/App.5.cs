@@ -507,8 +507,8 @@ namespace PridaTix
             try
             {
                 string regKey = @"http\shell\open\command";
-                RegistryKey key = Registry.ClassesRoot.OpenSubKey(regKey, false);
-                return App.UnprintableRemove(((string)key.GetValue(null, null)).Split('"')[1]);
+                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(regKey, false))
+                    return App.UnprintableRemove(((string)key.GetValue(null, null)).Split('"')[1]);
             }
             catch (Exception ex)
             {
@@ -554,7 +554,9 @@ namespace PridaTix
             {
                 System.Security.Principal.NTAccount a = new System.Security.Principal.NTAccount(user);
                 System.Security.Principal.SecurityIdentifier b = (System.Security.Principal.SecurityIdentifier)a.Translate(typeof(System.Security.Principal.SecurityIdentifier));
-                string glb = App.UnprintableRemove(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + b.ToString()).GetValue("ProfileImagePath").ToString() + "\\");
+                string glb;
+                using (RegistryKey pk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + b.ToString()))
+                    glb = App.UnprintableRemove(pk.GetValue("ProfileImagePath").ToString() + "\\");
                 if (NameOS == "Windows 7" || NameOS == "Windows Vista")
                     UserAppData = App.AddSlashPath(glb) + @"AppData\Roaming";
                 else UserAppData = App.AddSlashPath(glb) + @"Application Data";
