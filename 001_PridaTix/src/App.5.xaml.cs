@@ -750,11 +750,14 @@ namespace PridaTix
 										}
 										// Closing the writer also flushes the text, so nothing is
 										// lost before the method returns.
-										StreamWriter wr = new StreamWriter(textFile, NewMailEncoding);
+										using (textFile)
+										using (StreamWriter wr = new StreamWriter(textFile, NewMailEncoding))
+										{
 										wr.WriteLine(str);
 										wr.Close();
 										wr.Dispose();
 										textFile.Dispose();
+										}
 										return true;
 								}
 						}
@@ -1153,10 +1156,12 @@ namespace PridaTix
 														{
 																// The character at a boundary is not added to the
 																// token just finished; a "." starts the next token.
-																// At the last position, the token is tested before
-																// that last character is appended.
+																// At the last position, a final character other than
+																// "." is appended before the token is tested.
 																if (zaatmask.Substring(j, 1) == "." || j == zaatmask.Length - 1)
 																{
+																		if (zaatmask.Substring(j, 1) != ".")
+																				s += zaatmask.Substring(j, 1);
 																		s = RemoveSpaces(s);
 																		if (s.IndexOf(".") < 0)
 																		{
