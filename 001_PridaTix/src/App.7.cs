@@ -41,7 +41,7 @@ namespace PridaTix
                            catch { }
                            try
                            {
-                               if (result) pop.Disconnect();
+                               if (pop.IsConnected) pop.Disconnect();
                            }
                            catch { }
                            break;
@@ -69,7 +69,7 @@ namespace PridaTix
                            catch (Exception)
                            {
                            }
-                           try { if (result) smtp.Disconnect(); }
+                           try { if (smtp.IsConnected) smtp.Disconnect(); }
                            catch { }
                            break;
                    }
@@ -215,6 +215,7 @@ namespace PridaTix
                 //ЕСЛИ ПЕЧАТЬ, ТО УДАЛЯЕМ ВСЕ КАРТИНЫ И ТАБЛИЦЫ И ДРУГОЕ, ЧТО НЕ ТЕКСТ, ССЫЛКИ И ФОРМУЛЫ В HTML ВЕРСИИ ЛИСТА
                 bool isPrintHtml = filepath.IndexOf("print.html") >= 0;
 
+                using (objReader)
                 while ((sLine = objReader.ReadLine()) != null)
                 {
                     if (isPrintHtml)
@@ -239,9 +240,10 @@ namespace PridaTix
                             //## Вставляем стиль для всего текста в начале "<body"
                             arFileText.Add(sTagHtml + " " + TagHtmlStyle + ">" + str);
                             //## Если после есть текст еще то запоминаем его
-                            if (sFirstPart.Length + sTagHtml.Length < sLine.Length)
+                            int point_end = sLine.IndexOf('>', point_find);
+                            if (point_end + 1 < sLine.Length)
                             {
-                                    arFileText.Add(sLine.Substring(sFirstPart.Length, sLine.Length - sFirstPart.Length));
+                                    arFileText.Add(point_end >= 0 ? sLine.Substring(point_end + 1) : sLine.Substring(point_find));
                             }
                             was_insert_tag = true;
                        
@@ -282,7 +284,7 @@ namespace PridaTix
 
                 myHtmlText += RemoveEndLineBreaks(sb.ToString()); 
                 WaitForDeleteFile(filepath);
-                TextToFile(SmartHtml(HtmlCharsetRemove(myHtmlText.Replace("<html>", "".Replace("<html >", "").Replace("<HTML>", "").Replace("<HTML >", "").Replace("</html>", "").Replace("</html >", "").Replace("</HTML>", "").Replace("</HTML >", ""))).Replace(OpenForRead2.ToUpper(), "<a href=\"" + OpenForRead2.ToUpper() + "\">" + OpenForRead2.ToUpper() + "</a>")), filepath, Encoding.UTF8);
+                TextToFile(SmartHtml(HtmlCharsetRemove(myHtmlText.Replace("<html>", "").Replace("<html >", "").Replace("<HTML>", "").Replace("<HTML >", "").Replace("</html>", "").Replace("</html >", "").Replace("</HTML>", "").Replace("</HTML >", "")).Replace(OpenForRead2.ToUpper(), "<a href=\"" + OpenForRead2.ToUpper() + "\">" + OpenForRead2.ToUpper() + "</a>")), filepath, Encoding.UTF8);
            }
             catch (Exception err2){if (DebugMode) DebugMsg("СОБЫТИЕ №200:   " + err2.Message);}
        }
@@ -425,7 +427,8 @@ namespace PridaTix
                        int Point3 = L_myHtml.IndexOf('"', Point1);
                        int Point4 = L_myHtml.IndexOf('>', Point1);
                        int Point5 = L_myHtml.IndexOf(' ', Point1);
-                       int Point7 = Point2;
+                       int Point7 = myHtml.Length;
+                       if (Point2 > Point1 && Point2 < Point7) Point7 = Point2;
                        if (Point3 > Point1 && Point3 < Point7) Point7 = Point3;
                        if (Point4 > Point1 && Point4 < Point7) Point7 = Point4;
                        if (Point5 > Point1 && Point5 < Point7) Point7 = Point5;
@@ -491,15 +494,20 @@ namespace PridaTix
                 {
                     try
                     {
+                        ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificate;
                         ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
-                        WebClient webClient = new WebClient();
-                        webClient.Headers.Add("user-agent", "Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; WOW64; Trident/5.0)");
-                        Stream stream = webClient.OpenRead(url);
-                        StreamReader reader = new StreamReader(stream);
-                        s = reader.ReadToEnd();
-                        stream.Close();
-                        reader.Close();
+                        ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        using (WebClient webClient = new WebClient())
+                        {
+                            webClient.Headers.Add("user-agent", "Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; WOW64; Trident/5.0)");
+                            using (Stream stream = webClient.OpenRead(url))
+                            using (StreamReader reader = new StreamReader(stream))
+                            {
+                                s = reader.ReadToEnd();
+                                stream.Close();
+                                reader.Close();
+                            }
+                        }
                     }
                     catch (Exception er)
                     {
@@ -525,7 +533,7 @@ namespace PridaTix
             {
                 if (contactsManager != null)
                 {
-                    foreach (Contact currContact in contactsManager.SelectedItems)
+                    foreach (Contact currContact in contactsManager.SelectedItems.Cast<Contact>().ToList())
                     {
                         var container = contactsManager.ItemContainerGenerator.ContainerFromItem(currContact) as System.Windows.Controls.ListViewItem;
                         if (container.IsSelected && container.Visibility != Visibility.Visible)
@@ -543,7 +551,7 @@ namespace PridaTix
             {
                 if (contactsManager != null)
                 {
-                    foreach (Contact currContact in contactsManager.SelectedItems)
+                    foreach (Contact currContact in contactsManager.SelectedItems.Cast<Contact>().ToList())
                     {
                         var container = contactsManager.ItemContainerGenerator.ContainerFromItem(currContact) as System.Windows.Controls.ListViewItem;
                         if (container.IsSelected && container.Visibility != Visibility.Visible)
