@@ -193,7 +193,12 @@ namespace PridaTix
                     // therefore comes from UserChoice.
                     try
                     {
-                        keyMailToId = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\mailto\\UserChoice");
+                        RegistryKey keyUserChoice = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\Shell\\Associations\\UrlAssociations\\mailto\\UserChoice");
+                        if (keyMailToId != null)
+                        {
+                            keyMailToId.Close();
+                        }
+                        keyMailToId = keyUserChoice;
                     }
                     catch
                     {
@@ -453,7 +458,8 @@ namespace PridaTix
 
         /// <summary>
         /// Builds a count with the matching Russian noun form. Counts up to 20 are decided on the
-        /// whole number, and larger counts on their last digit. For example, 1 gives the singular,
+        /// whole number, and larger counts on their last digit, except that counts ending in 11 to
+        /// 19 keep the default plural. For example, 1 gives the singular,
         /// 3 and 22 give the form for two to four, and 12 and 25 keep the default plural.
         /// </summary>
         public static string CountFoldersToText(int emls)
@@ -478,6 +484,7 @@ namespace PridaTix
                     // Only the last digit of the decimal text is parsed. 21 gives 1 and therefore
                     // the singular form.
                     int c = StrToInt(f.Substring(f.Length - 1));
+                    if ((emls % 100 >= 11) && (emls % 100 <= 19)) c = 0;
 
                     if (c == 1)
                     {
@@ -519,6 +526,7 @@ namespace PridaTix
                 {
                     string f = emls.ToString();
                     int c = StrToInt(f.Substring(f.Length - 1));
+                    if ((emls % 100 >= 11) && (emls % 100 <= 19)) c = 0;
 
                     if (c == 1)
                     {
@@ -628,7 +636,7 @@ namespace PridaTix
                             WarningDialogue("Профиль DioPost не был экспортирован!");
                         }
                     }
-                    return true;
+                    return sRes;
                 }
                 catch (Exception e)
                 {
@@ -734,7 +742,7 @@ namespace PridaTix
                         WarningDialogue("Каталог профиля DioPost не был экспортирован!");
                     }
                 }
-                return true;
+                return cres;
             }
             catch (Exception e)
             {
