@@ -393,7 +393,10 @@ namespace PridaTix
                             bi.EndInit();
                             bi.StreamSource.Dispose();
                         }
-                        catch { }
+                        catch
+                        {
+                            if (bi != null && bi.StreamSource != null) { bi.StreamSource.Dispose(); }
+                        }
                     }
                 }
             }
@@ -753,7 +756,8 @@ namespace PridaTix
                     // All old lines are read and the reader is closed before the file is reopened
                     // with FileMode.Create, which truncates it. Reversing this order would lose
                     // the content or collide with the open read handle.
-                    System.IO.StreamReader file = new System.IO.StreamReader(filepath, fileEncoding);
+                    using (System.IO.StreamReader file = new System.IO.StreamReader(filepath, fileEncoding))
+                    {
                     string previewLine;
                     while ((previewLine = file.ReadLine()) != null)
                     {
@@ -761,10 +765,12 @@ namespace PridaTix
                     }
                     file.Close();
                     file.Dispose();
+                    }
                 }
 
-                FileStream nfile = new FileStream(filepath, FileMode.Create);
-                StreamWriter npfile = new StreamWriter(nfile, fileEncoding);
+                using (FileStream nfile = new FileStream(filepath, FileMode.Create))
+                using (StreamWriter npfile = new StreamWriter(nfile, fileEncoding))
+                {
                 foreach (string line in Lines)
                 {
                     // WriteLine ends every entry, including the last, with the writer's newline
@@ -774,6 +780,7 @@ namespace PridaTix
                 npfile.Close();
                 npfile.Dispose();
                 nfile.Dispose();
+                }
 
             }
             catch (Exception ex)
@@ -965,7 +972,7 @@ namespace PridaTix
                         // The end index starts at the next single quote and moves to any earlier
                         // double quote, '>' or space after the value. For charset=utf-8' followed
                         // by '>', the name read is "utf-8".
-                        int sej = sei;
+                        int sej = sei >= 0 ? sei : int.MaxValue;
                         if (seii > si && seii < sej)
                         {
                             sej = seii;
