@@ -925,15 +925,15 @@ namespace PridaTix
             var result = htmlContent.Replace("<br>", " <br> ").Replace("<BR>", " <BR> ");
             try
             {
-                Regex regex = new System.Text.RegularExpressions.Regex(@"(http:\/\/([\w.]+\/?)\S*)", RegexOptions.IgnoreCase | RegexOptions.Compiled
+                Regex regex = new System.Text.RegularExpressions.Regex(@"(http:\/\/([\w.]+\/?)[^\s""]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled
                                  | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
                 result = regex.Replace(result, "<a href=\"$1\">$1</a>");
 
-                Regex regexS = new System.Text.RegularExpressions.Regex(@"(https:\/\/([\w.]+\/?)\S*)", RegexOptions.IgnoreCase | RegexOptions.Compiled
+                Regex regexS = new System.Text.RegularExpressions.Regex(@"(https:\/\/([\w.]+\/?)[^\s""]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled
                                  | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
                 result = regexS.Replace(result, "<a href=\"$1\">$1</a>");
 
-                Regex regexFTP = new System.Text.RegularExpressions.Regex(@"(ftp:\/\/([\w.]+\/?)\S*)", RegexOptions.IgnoreCase | RegexOptions.Compiled
+                Regex regexFTP = new System.Text.RegularExpressions.Regex(@"(ftp:\/\/([\w.]+\/?)[^\s""]*)", RegexOptions.IgnoreCase | RegexOptions.Compiled
                                  | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
                 result = regexFTP.Replace(result, "<a href=\"$1\">$1</a>");
 
@@ -1065,7 +1065,7 @@ namespace PridaTix
 
         /// <summary>
         /// Replaces the whole document of the box with the file content read as plain text. The
-        /// file's existence is checked first, so OpenOrCreate never creates it here.
+        /// file's existence is checked first, and it is opened for reading only.
         /// </summary>
         public static void RichTextBoxLoad(string fileName, System.Windows.Controls.RichTextBox richTextBox)
         {
@@ -1076,10 +1076,16 @@ namespace PridaTix
                     if (SafeFileExists(fileName))
                     {
                         TextRange documentTextRange = new TextRange(richTextBox.Document.ContentStart, richTextBox.Document.ContentEnd);
-                        FileStream myfileStream = new FileStream(fileName, FileMode.OpenOrCreate);
-                        documentTextRange.Load(myfileStream, System.Windows.DataFormats.Text);
-                        myfileStream.Close();
-                        myfileStream.Dispose();
+                        FileStream myfileStream = new FileStream(fileName, FileMode.Open, System.IO.FileAccess.Read);
+                        try
+                        {
+                            documentTextRange.Load(myfileStream, System.Windows.DataFormats.Text);
+                        }
+                        finally
+                        {
+                            myfileStream.Close();
+                            myfileStream.Dispose();
+                        }
                     }
                 }
             }
@@ -1174,7 +1180,7 @@ namespace PridaTix
                             // Both characters after "=" must match the hex pattern after
                             // uppercasing; otherwise the "=" is kept literally and scanning moves
                             // on by one character.
-                            Regex r = new Regex(@"^[A-F|0-9]+[A-F|0-9]+$");
+                            Regex r = new Regex(@"^[A-F0-9]+[A-F0-9]+$");
                             Match m = r.Match(ST.ToUpper());
                             if (m.Success)
                             {
