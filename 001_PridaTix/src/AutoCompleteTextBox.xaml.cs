@@ -114,11 +114,16 @@ namespace PridaTix
                         if (emails.Count() > 0) // If User = Email
                         {
                             string lastEmail = emails[emails.Count() - 1];
+                            // StrToEmails lists a repeated address only once, so the address that
+                            // ends last in the text is taken.
+                            foreach (string email in emails)
+                                if (text.ToLower().LastIndexOf(email.ToLower()) + email.Length > text.ToLower().LastIndexOf(lastEmail.ToLower()) + lastEmail.Length)
+                                    lastEmail = email;
                             if (lastEmail.IndexOf("@") > 0) // If User = Last Email
                             {
-                                // This finds the first occurrence, so if the last address also
-                                // appears earlier, the tail is cut from that earlier spot.
-                                int i = text.ToLower().IndexOf(lastEmail.ToLower());
+                                // This finds the last occurrence, so the tail is cut after the
+                                // final address even if it also appears earlier.
+                                int i = text.ToLower().LastIndexOf(lastEmail.ToLower());
                                 if (i >= 0)
                                 {
                                     if (i + lastEmail.Length <= text.Length - 1)
@@ -150,7 +155,10 @@ namespace PridaTix
                     {
                         // Если адрес уже указан - не вставляем его еще раз.
                         if (strText.ToLower().IndexOf(strValue.ToLower()) == 0 || strText.ToLower().IndexOf(";" + strValue.ToLower()) >= 0 || strText.ToLower().IndexOf("," + strValue.ToLower()) >= 0 || strText.ToLower().IndexOf(" " + strValue.ToLower()) >= 0)
+                        {
+                            insertText = false;
                             return;
+                        }
 
                         strText += "; ";
                     }
@@ -200,9 +208,8 @@ namespace PridaTix
             try
             {
                 FocusManager.SetFocusedElement(this, this.textBox); // textBox set focus
-                // The caret is placed at Length - 1, which is -1 on empty text; the catch swallows
-                // the resulting exception.
-                this.textBox.CaretIndex = this.textBox.Text.Length - 1;
+                // The caret is placed at the end of the text.
+                this.textBox.CaretIndex = this.textBox.Text.Length;
             }
             catch { }
         }
