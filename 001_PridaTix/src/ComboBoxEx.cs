@@ -11,12 +11,16 @@ namespace PridaTix
     {
 
       base.OnApplyTemplate();
-      // Handlers are attached on each template application; if the template is applied again,
-      // AdjustWidth runs more than once per event.
+      // Handlers are detached before being attached, so AdjustWidth runs once per event
+      // even if the template is applied again.
+      this.Loaded -= new RoutedEventHandler(AdjustWidth);
       this.Loaded += new RoutedEventHandler(AdjustWidth);
       var panel = this.Parent as FrameworkElement;
       if (null != panel)
+      {
+        panel.SizeChanged -= AdjustWidth;
         panel.SizeChanged += AdjustWidth;
+      }
     }
 
     /// <summary>
@@ -32,7 +36,10 @@ namespace PridaTix
         panel.SizeChanged -= AdjustWidth;
       panel = this.Parent as FrameworkElement;
       if (null != panel)
+      {
+        panel.SizeChanged -= AdjustWidth;
         panel.SizeChanged += AdjustWidth;
+      }
     }
 
     private double GetParentWidth()
@@ -42,6 +49,8 @@ namespace PridaTix
         Grid parentGrid = this.Parent as Grid;
         // Uses the column's width, not the grid's; Grid.Column defaults to 0.
         int columnNumber = (int)this.GetValue(Grid.ColumnProperty);
+        if (parentGrid.ColumnDefinitions.Count == 0)
+          return parentGrid.ActualWidth;
         return parentGrid.ColumnDefinitions[columnNumber].ActualWidth;
       }
       var panel = this.Parent as Panel;
@@ -55,9 +64,9 @@ namespace PridaTix
       double maxWith = 0.0;
       foreach (object item in this.Items)
       {
-        // The cast throws if Items holds anything other than ComboBoxItem; text-only Content is
+        // Items that are not ComboBoxItem are measured directly; text-only Content is
         // not a UIElement and counts as width 0.
-        UIElement uiElement = ((ComboBoxItem)item).Content as UIElement;
+        UIElement uiElement = (item is ComboBoxItem ? ((ComboBoxItem)item).Content : item) as UIElement;
         if (null != uiElement)
         {
           uiElement.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
