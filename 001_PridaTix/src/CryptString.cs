@@ -100,6 +100,9 @@ namespace PridaTix
                             {
                                 App.DebugMsg("СОБЫТИЕ №370:   " + ex.Message);
                             }
+                            outStream.Close();
+                            File.Delete(outFile);
+                            return false;
                         }
                     }
                     try
