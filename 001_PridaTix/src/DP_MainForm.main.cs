@@ -126,9 +126,10 @@ namespace PridaTix
                     catch (Exception x)
                     {
                         if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1007:   " + x.Message); }
+                        e.QueryResult = false;
+                        return;
                     }
-                    // This line is also reached after an exception in the checks above, which is
-                    // only logged.
+                    // This line is reached only when the checks above pass without an exception.
                     e.QueryResult = true;
                     return;
                 }
@@ -656,6 +657,7 @@ namespace PridaTix
                                                     else if (fax.Length > 0)
                                                     {
                                                         phone = fax;
+                                                        contactInfo.WorkPhone.Number = phone;
                                                         fax = "";
                                                     }
 
