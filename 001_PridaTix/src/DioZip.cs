@@ -68,8 +68,8 @@ namespace PridaTix
 
                         try
                         {
-                            // ProcessNextFile calls itself once per file, so the call depth grows
-                            // with the number of files in the list.
+                            // ProcessNextFile goes through the files in the list one after
+                            // another.
                             retVal = ProcessNextFile();   // start zipping
                         }
                         catch (System.Exception ex1)
@@ -109,8 +109,8 @@ namespace PridaTix
 
         /// <summary>
         /// Files come before subfolders in each folder, and the recursion goes depth first. A
-        /// folder is added as "path/" only when no file has been found yet in this call and it has
-        /// no subfolders, so the archive can keep empty folders.
+        /// folder is added as "path/" only when no file has been found in it and it has no
+        /// subfolders, so the archive can keep empty folders.
         /// </summary>
         private static ArrayList GenerateFileList(List<string> Pathes)
         {
@@ -118,15 +118,13 @@ namespace PridaTix
 
             try
             {
-                // One flag covers the whole call, so after any file has been added, later empty
-                // folders in the same list are not marked.
-                bool isEmpty = true;
-
                 if (Pathes.Count == 0)
                     return fList;
 
                 foreach (string Dir in Pathes)
                 {
+                    bool isEmpty = true;
+
                     try
                     {
 
@@ -207,12 +205,13 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Each call archives entry number nFile, counted from 1, and then calls itself for the
+        /// Each call archives entry number nFile, counted from 1, and then goes on to the
         /// next one. Returns true when it runs past the last entry, and false on cancel or on a
         /// copy failure.
         /// </summary>
         public static bool ProcessNextFile()
         {
+        NextFile:
             try
             {
                 bool retVal = true;
@@ -361,9 +360,9 @@ namespace PridaTix
                                         App.InformHide();
                                         try
                                         {
+                                            fileStreamIn.Close();
                                             oZipStream.CloseEntry();
                                             oZipStream.Close();
-                                            fileStreamIn.Close();
                                         }
                                         catch { }
 
@@ -380,6 +379,12 @@ namespace PridaTix
                                         }
                                     }
                                 }
+                            }
+                            else
+                            {
+                                ZipEntry zdirEntry = new ZipEntry(qName.EndsWith("/") ? qName : qName + "/");
+                                oZipStream.PutNextEntry(zdirEntry);
+                                oZipStream.CloseEntry();
                             }
                         }
                     }
@@ -410,7 +415,7 @@ namespace PridaTix
                 }
             }
 
-            return ProcessNextFile();
+            goto NextFile;
         }
 
         private static bool IsInsideFolder(string folder, string path)
@@ -652,7 +657,7 @@ namespace PridaTix
                                 try
                                 {
                                     byte[] dataBuffer = new byte[4096 * 1];
-                                    Stream zipStream = zf.GetInputStream(zipEntry);
+                                    using (Stream zipStream = zf.GetInputStream(zipEntry))
                                     using (FileStream fs = File.Create(sDiskPath))
                                     {
                                         StreamUtils.Copy(zipStream, fs, dataBuffer);
@@ -661,9 +666,11 @@ namespace PridaTix
                                 }
                                 catch (Exception ex_copy)
                                 {
-                                    // Matched against English message text: a file locked by
-                                    // another process is skipped, and the unpack goes on.
-                                    if (ex_copy.Message.IndexOf("because it is being used by another process") < 0)
+                                    // Matched against English message text or the sharing-violation
+                                    // error code: a file locked by another process is skipped, and
+                                    // the unpack goes on.
+                                    if (ex_copy.Message.IndexOf("because it is being used by another process") < 0 &&
+                                        (System.Runtime.InteropServices.Marshal.GetHRForException(ex_copy) & 0xFFFF) != 32)
                                     {
                                         try { UnZipFinish(HostedWindow, false, outputFolder, ShowWarningMessages); } catch { }
 
@@ -700,11 +707,6 @@ namespace PridaTix
 
                     break;
                 }
-
-                // The archive is deleted only after every entry has been processed without an
-                // early return.
-                if (deleteZipFile)
-                    App.WaitForDeleteFile(archiveFilenameIn);
             }
             catch (Exception exAll2)
             {
@@ -746,6 +748,11 @@ namespace PridaTix
                     }
                 }
             }
+
+            // The archive is deleted only after every entry has been processed without an
+            // early return, and after it has been closed.
+            if (deleteZipFile)
+                App.WaitForDeleteFile(archiveFilenameIn);
 
             UnZipFinish(HostedWindow, true, outputFolder, ShowWarningMessages);
             App.InformHide();
