@@ -103,12 +103,13 @@ namespace PridaTix
                                     {
                                         ZipEntry zfileEntryZIP = new ZipEntry(qName);
                                         oZipStreamZIP.PutNextEntry(zfileEntryZIP);
-                                        FileStream fileStreamInZIP = File.OpenRead(zfileZIP);
-
-                                        byte[] dataBufferZIP = new byte[4096 * 1];
-                                        StreamUtils.Copy(fileStreamInZIP, oZipStreamZIP, dataBufferZIP);
-                                        oZipStreamZIP.CloseEntry();
-                                        fileStreamInZIP.Close();
+                                        using (FileStream fileStreamInZIP = File.OpenRead(zfileZIP))
+                                        {
+                                            byte[] dataBufferZIP = new byte[4096 * 1];
+                                            StreamUtils.Copy(fileStreamInZIP, oZipStreamZIP, dataBufferZIP);
+                                            oZipStreamZIP.CloseEntry();
+                                            fileStreamInZIP.Close();
+                                        }
                                     }
 
                                     #endregion
@@ -150,13 +151,13 @@ namespace PridaTix
 
             try
             {
-                bool isEmpty = true;
-
                 if (Pathes.Count == 0)
                     return fList;
 
                 foreach (string Dir in Pathes)
                 {
+                    bool isEmpty = true;
+
                     try
                     {
 
@@ -358,7 +359,7 @@ namespace PridaTix
                             }
 
                             byte[] dataBuffer = new byte[4096 * 1];
-                            Stream zipStream = zf.GetInputStream(zipEntry);
+                            using (Stream zipStream = zf.GetInputStream(zipEntry))
                             using (FileStream fs = File.Create(sDiskPath))
                             {
                                 StreamUtils.Copy(zipStream, fs, dataBuffer);
@@ -368,9 +369,6 @@ namespace PridaTix
                     }
                     catch { }
                 }
-
-                if (deleteZipFile)
-                    App.WaitForDeleteFile(archiveFilenameIn);
 
                 if (zf != null)
                 {
@@ -387,6 +385,9 @@ namespace PridaTix
                         }
                     }
                 }
+
+                if (deleteZipFile)
+                    App.WaitForDeleteFile(archiveFilenameIn);
 
                 return true;
             }
