@@ -409,7 +409,7 @@ namespace PridaTix
         {
             bool ok = true;
             HideUsets(); 
-            if (SendToText.Length == 0)
+            if (SendToText.Length == 0 && SendBCopyText.Length == 0)
             {
                 ok = false;
                 SendTo_UnsetText.Text = "Не указан адрес получателя!";
@@ -700,7 +700,7 @@ namespace PridaTix
                         elClass.ToLower().IndexOf("textblock") >= 0)
                     {
                         TextBlock elementobj = (TextBlock)item;
-                        elementobj.Margin = new Thickness(lft, dltTop + 5 + text_count * 30, 0, 0);
+                        elementobj.Margin = new Thickness(lft + 40, dltTop + 5 + text_count * 30, 0, 0);
                         text_count += 1;
                     }
                 }
@@ -957,7 +957,6 @@ namespace PridaTix
         /// </summary>
         private void TextBoxChanged(object sender, TextChangedEventArgs e)
         {
-            if (comboContacts) return;
             try
             {
                 if (SendSubject.Text.Length > 0)
@@ -973,6 +972,7 @@ namespace PridaTix
                 }
             }
             catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №640:   " + ex.Message); }
+            if (comboContacts) return;
             HideUsets();
             isChanged = true;
             if (AC == false) return;
@@ -1621,9 +1621,9 @@ namespace PridaTix
             else
             {
                 spell = false;
+                isSended = false;
                 if (ShowMessageWindow)
                 {
-                    isSended = false;
                     ShowInTaskbar = true;
                     try { Show(); }
                     catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №653:   " + ex.Message); }
@@ -1727,6 +1727,7 @@ namespace PridaTix
             //Удаляем временный файл
             if (App.DoEmptyTemp == true) App.EmptyFolder(App.AddSlashPath(MailDir), true);
             if (App.mainform.ListIsMail && mAddressBook.IsChecked == true) SaveContacts();
+            ActionTimer.Stop();
             return true;
         }
 
@@ -1853,7 +1854,7 @@ namespace PridaTix
 
         /// <summary>
         /// Reapplies pending HTML at idle priority, once the editor can accept it; a failed attempt
-        /// is retried at once in the loop, and it only stops after the content is accepted.
+        /// ends the loop and leaves the content pending in HtmlOnReady.
         /// </summary>
         public void HtmlDocumentReady()
         {
@@ -1881,7 +1882,7 @@ namespace PridaTix
                     }
                     catch
                     {
-                        continue;
+                        break;
                     }
                 }
                 return;
