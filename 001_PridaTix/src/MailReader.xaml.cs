@@ -913,6 +913,7 @@ namespace PridaTix
             {
                 if (App.SafeFileExists(eMailTextFile) == false)
                 {
+                    mMailCoding.Visibility = Visibility.Hidden;
                     return;
                 }
 
