@@ -473,6 +473,7 @@ namespace PridaTix
 				if (TranspTaskList.Count > 0 || TranspBreak || wasTranspBreak)
 				{
 					string transplog = "";
+					bool hasTask = TranspTaskList.Count > 0;
 					if (TranspTaskList.Count > 0)
 					{
 						foreach (string task in TranspTaskList)
@@ -485,7 +486,7 @@ namespace PridaTix
 					// An identical line arriving twice in a row is dropped. LastTLog is cleared
 					// when the next task starts, so that task's first line is not taken for a
 					// repeat.
-					if (transplog == LastTLog)
+					if (hasTask && transplog == LastTLog)
 						return;
 
 					LastTLog = transplog;
