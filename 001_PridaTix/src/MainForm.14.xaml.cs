@@ -141,7 +141,7 @@ namespace PridaTix
                             }
                             else
                             {
-                                login = UserInfo;
+                                login = (fi > 0) ? UserInfo.Substring(0, fi) : UserInfo;
                                 password = App.InputPassword("Вход на " + server, "Введите пароль для " + UserInfo + ":");
                             }
                         }
@@ -243,7 +243,7 @@ namespace PridaTix
                                             // The header's text form begins with "Subject: ", so
                                             // that prefix is removed before decoding; if decoding
                                             // gives nothing, the parsed Subject property is used.
-                                            string _s = App.RemoveEndLineBreaks(mail.Header.GetFirst("Subject").ToString());
+                                            string _s = mail.Header.GetFirst("Subject") == null ? "" : App.RemoveEndLineBreaks(mail.Header.GetFirst("Subject").ToString());
                                             try
                                             {
                                                 if (_s.Length >= subject.Length)
@@ -367,6 +367,8 @@ namespace PridaTix
                         // The last "rss" child and the last "channel" under it are kept. A
                         // document without them throws on a null node, which the outer catch logs
                         // before cleanup.
+                        nodeRss = null;
+                        nodeChannel = null;
                         for (int i = 0; i < rssDoc.ChildNodes.Count; i++)
                         {
                             if (rssDoc.ChildNodes[i].Name == "rss")
@@ -597,6 +599,9 @@ namespace PridaTix
                     App.InformDialogue(mDm + " невозможен!", "Невозможно создать каталог по следующему пути:   «" + folderpath + "»");
                     return;
                 }
+
+                if (_contactManager == null)
+                    OpenAddressBook();
 
                 int countadd = 0;
 
