@@ -114,7 +114,7 @@ namespace PridaTix
                             is_parent = child.ParentItem.Tag.ToString();
                             // A folder whose parent is the mailbox root itself is stored with an
                             // empty fParent, which marks it as a top-level folder of that mailbox.
-                            if (is_parent.ToLower() == MBName.ToLower())
+                            if (child.ParentItem.ParentItem == null && is_parent.ToLower() == child.ParentItem.Uid.ToLower())
                             {
                                 is_parent = "";
                             }
@@ -197,9 +197,9 @@ namespace PridaTix
                                     is_doc = XDocument.Load(path_mailfolders);
                                     is_doc.Element("folders").Add(outEl);
                                 }
-                                // Retries the save until it succeeds; any exception from Save is
-                                // swallowed and the write is attempted again, so a file that stays
-                                // locked keeps this loop running.
+                                // Saves the record; an exception from Save is logged and the write
+                                // is not attempted again, so a locked file does not keep the loop
+                                // running.
                                 while (true)
                                 {
                                     try
@@ -207,7 +207,11 @@ namespace PridaTix
                                         is_doc.Save(path_mailfolders);
                                         break;
                                     }
-                                    catch { }
+                                    catch (Exception ex)
+                                    {
+                                        if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1023:   " + ex.Message); }
+                                        break;
+                                    }
                                 }
                             }
 
@@ -252,7 +256,11 @@ namespace PridaTix
                                         is_doc.Save(path_mailboxes);
                                         break;
                                     }
-                                    catch { }
+                                    catch (Exception ex)
+                                    {
+                                        if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1023:   " + ex.Message); }
+                                        break;
+                                    }
                                 }
                                 // If the save produced no new file, the backup is copied back; in
                                 // either case the backup is removed afterwards.
