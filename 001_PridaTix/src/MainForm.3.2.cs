@@ -391,6 +391,7 @@ namespace PridaTix
                 }
                 catch (Exception ex)
                 {
+                    err = true;
                     if (App.DebugMode)
                     {
                         App.DebugMsg("СОБЫТИЕ №1393:   " + ex.Message);
@@ -460,9 +461,8 @@ namespace PridaTix
                         massage = "Все выбранные контакты успешно экспортированы!";
                     }
                 }
-                // The result dialog is shown only when nothing failed and ShowMsg is true, so
-                // error messages are built but never shown.
-                if (!err & ShowMsg)
+                // The result dialog is shown only when ShowMsg is true.
+                if (ShowMsg)
                 {
                     App.InformDialogue(head + " завершен", massage);
                 }
