@@ -60,7 +60,7 @@ namespace PridaTix
                         // decoded message text instead.
                         if (Item.File.Length == 0 || (Item.File.ToLower().IndexOf("http") < 0 && Item.File.ToLower().IndexOf("ftp") < 0 && Item.File.ToLower().IndexOf("file:") < 0))
                         {
-                            if (Item.File.Length > 0)
+                            if (Item.File.Length > 0 || !string.IsNullOrEmpty(Item.Message))
                             {
                                 // HFile is a single shared temporary path, so each feed item
                                 // overwrites the previous one; the old file is removed first so a
@@ -837,8 +837,7 @@ namespace PridaTix
 
                     if (isUpdate)
                     {
-                        // Retries the save until it succeeds, so a file that stays locked keeps
-                        // this loop running.
+                        // Saves once; a failed save is reported to the user.
                         while (true)
                         {
                             try
@@ -847,7 +846,11 @@ namespace PridaTix
                                 tDoc.Save(strFileName);
                                 break;
                             }
-                            catch { }
+                            catch
+                            {
+                                App.WarningInform("Не удалось сохранить список папок!");
+                                break;
+                            }
                         }
 
                         // Обновить список писем в папке
