@@ -260,7 +260,7 @@ namespace PridaTix
                         {
                             while (true)
                             {
-                                try { doc.Save(xmlfile); break; } catch { }
+                                try { doc.Save(xmlfile); break; } catch { throw; }
                             }
                             XMLFolderName = "inbox";
                             UpdateFolders(true);
@@ -270,7 +270,7 @@ namespace PridaTix
                     try { dialog.Close(); } catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1053:   " + ex.Message); }
                 }
             }
-            catch { }
+            catch (Exception ex) { MessageBox.Show(ex.Message, "Создание новой почтовой папки", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
         #endregion
 
@@ -343,12 +343,11 @@ namespace PridaTix
 
                             if (isMoved)
                             {
-                                // Saving is retried with no limit until it succeeds. If the file
-                                // stays locked or read-only, this loop blocks the UI thread
-                                // forever.
+                                // Saving is tried once. If the file is locked or read-only, the
+                                // tree is rebuilt from the unchanged file.
                                 while (true)
                                 {
-                                    try { doc.Save(xmlfile); break; } catch { }
+                                    try { doc.Save(xmlfile); break; } catch { break; }
                                 }
                             }
                         }
@@ -484,7 +483,7 @@ namespace PridaTix
                             {
                                 while (true)
                                 {
-                                    try { doc.Save(xmlfile); break; } catch { }
+                                    try { doc.Save(xmlfile); break; } catch { break; }
                                 }
                             }
                         }
@@ -657,15 +656,15 @@ namespace PridaTix
                     {
                         while (true)
                         {
-                            try { doc.Save(xmlfile); break; } catch { }
+                            try { doc.Save(xmlfile); break; } catch { throw; }
                         }
                         XMLFolderName = "inbox";
                         UpdateFolders(true);
                     }
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            { MessageBox.Show(ex.Message, "Удаление почтовой папки", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
         #endregion
         #region <Вкл/Выкл mailto>
@@ -691,6 +690,7 @@ namespace PridaTix
         private bool MailToSet(bool ismailto)
         {
             bool mailto = false;
+            bool chg = ChgMailTo;
             // Nothing changes until the window has loaded, or when CurrentUser is non-empty. In
             // those cases the method returns false, and the caller reverts the checkbox.
             if (!isLoad || App.CurrentUser.Length > 0) return mailto;
@@ -711,7 +711,7 @@ namespace PridaTix
                 }
             }
             catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1058:   " + ex.Message); }
-            ChgMailTo = true;
+            ChgMailTo = chg;
             return mailto;
         }
         private void mMailTo_Unchecked(object sender, RoutedEventArgs e)
