@@ -88,7 +88,7 @@ namespace PridaTix
 
         /// <summary>
         /// True when any address parsed from contactEmail equals any contact's default address
-        /// after lowercasing. Here only the contact side has brackets and spaces removed. An empty
+        /// after lowercasing. Both sides have brackets and spaces removed. An empty
         /// input or an empty contact list gives false.
         /// </summary>
         public bool isContactEmailExists(string contactEmail)
@@ -122,7 +122,7 @@ namespace PridaTix
                                 string singleContactEmail = itemCont.Replace(">", "").Replace("<", "").Replace(" ", "");
                                 foreach (string email in emails)
                                 {
-                                    if (singleContactEmail == email)
+                                    if (singleContactEmail == email.Replace(">", "").Replace("<", "").Replace(" ", ""))
                                     {
                                         return true;
                                     }
@@ -695,6 +695,7 @@ namespace PridaTix
                                         msg.From.Add(new Mail_t_Mailbox(NewMail.EncodeStr(forwardByName, App.NewMailEncoding), mailBox));
 
                                         msg.ToFile(toFolderMailFile, null, App.NewMailEncoding);
+                                        msg.Dispose();
 
                                         if (App.SafeFileExists(toFolderMailFile))
                                         {
@@ -727,35 +728,17 @@ namespace PridaTix
                                             {
                                                 XDocument XMLFile = XDocument.Load(toFolderXMLFilePath);
                                                 XMLFile.Element("folder").Add(xelFolder);
-                                                // The save is retried with no limit and every
-                                                // failure is swallowed, so a file that stays locked
-                                                // keeps this loop, and the UI thread, here until a
-                                                // save succeeds.
-                                                while (true)
-                                                {
-                                                    try
-                                                    {
-                                                        XMLFile.Save(toFolderXMLFilePath);
-                                                        break;
-                                                    }
-                                                    catch { }
-                                                }
+                                                // A failed save is left to the per-letter catch
+                                                // below, so that letter is not counted.
+                                                XMLFile.Save(toFolderXMLFilePath);
                                             }
                                             else
                                             {
                                                 XDocument XMLFile = new XDocument(new XElement("folder", xelFolder));
-                                                // Same unbounded retry as above, for the case where
+                                                // Same single save as above, for the case where
                                                 // the outbox index does not exist yet and is created
                                                 // holding only this letter.
-                                                while (true)
-                                                {
-                                                    try
-                                                    {
-                                                        XMLFile.Save(toFolderXMLFilePath);
-                                                        break;
-                                                    }
-                                                    catch { }
-                                                }
+                                                XMLFile.Save(toFolderXMLFilePath);
                                                 // A letter whose index entry could not be confirmed
                                                 // is not counted, even though its file is already
                                                 // written to the outbox folder.
