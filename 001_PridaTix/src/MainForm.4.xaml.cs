@@ -245,10 +245,10 @@ namespace PridaTix
 
                         // A message is created only if the archive file actually exists, so a
                         // failed zip leaves no message behind.
-                        if (App.SafeFileExists(App.TempPath + App.ArchiveAttName))
+                        if (App.SafeFileExists(App.TempPath + App.StringToFilename(App.ArchiveAttName)))
                         {
                             List<string> attList = new List<string>();
-                            attList.Add(App.TempPath + App.ArchiveAttName);
+                            attList.Add(App.TempPath + App.StringToFilename(App.ArchiveAttName));
 
                             CreateMessageWithContent("", "content", App.myMailBoxName, App.HaveAttach, attList, true, App.HaveAttach, "", "", "", App.DateToStr(DateTime.Now), "", "", false, true);
                         }
@@ -883,8 +883,8 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Compares only each contact's default address, ignoring case. Any exception, such as a
-        /// contact with no default address, makes the result false.
+        /// Compares only each contact's default address, ignoring case. A contact whose address
+        /// cannot be read, such as one with no default address, is skipped.
         /// </summary>
         public bool IsContactExists(string ContactEmail)
         {
@@ -894,9 +894,15 @@ namespace PridaTix
 
                 foreach (Contact contact in AllContacts)
                 {
-                    if (contact.EmailAddresses.Default.Address.ToLower() == email)
+                    try
                     {
-                        return true;
+                        if (contact.EmailAddresses.Default.Address.ToLower() == email)
+                        {
+                            return true;
+                        }
+                    }
+                    catch
+                    {
                     }
                 }
             }
@@ -1223,6 +1229,8 @@ namespace PridaTix
                 else
                 {
                     ContactManager c = new ContactManager(ContactPath, false);
+                    try
+                    {
 
                     Contact newContact = c.CreateContact();
                     newContact.Names.Default = ((Name)(App.UnprintableRemove(ContactName)));
@@ -1274,9 +1282,12 @@ namespace PridaTix
 
                     CertToDuplicates(newContact);
 
-                    c.Dispose();
-
                     return true;
+                    }
+                    finally
+                    {
+                        c.Dispose();
+                    }
                 }
             }
             catch (Exception e)
