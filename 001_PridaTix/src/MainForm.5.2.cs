@@ -58,11 +58,11 @@ namespace PridaTix
                 try
                 {
                     SetValue(ScaleValueProperty, value);
-                    ApplicationScaleTransform.ScaleX = value;
-                    ApplicationScaleTransform.ScaleY = value;
+                    ApplicationScaleTransform.ScaleX = ScaleValue;
+                    ApplicationScaleTransform.ScaleY = ScaleValue;
                     // The top margin of -25 px is scaled too, so the offset stays in step with the
                     // enlarged or shrunk content. At a scale of 1.5 it is -37.5.
-                    LayoutRoot.Margin = new Thickness(0, -25*value, 0, 0);
+                    LayoutRoot.Margin = new Thickness(0, -25*ScaleValue, 0, 0);
 
                     if (transpForm != null)
                     {
