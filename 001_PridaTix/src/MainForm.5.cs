@@ -73,7 +73,7 @@ namespace PridaTix
                                                                 // The local copy lets "one" be turned into the
                                                                 // status value "true" while varParam keeps the
                                                                 // caller's original word. The skip test further down
-                                                                // still compares against varParam.
+                                                                // compares against vParam.
                                                                 string vParam = varParam;
                                                                 bool isCaptionRefresh = false;
                                                                 List<int> hasSelectedIndexes = new List<int>();
@@ -131,6 +131,7 @@ namespace PridaTix
                                                                     // index that nothing changed.
                                                                     int n = 0;
                                                                     bool hasConfirmed = false;
+                                                                    string confirmedMailBox = "";
 
                                                                     XDocument xdoc = null;
                                                                     string oldMailBox = "", oldFolder = "", xmlFileName = "";
@@ -139,13 +140,16 @@ namespace PridaTix
                                                                     ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(objListView.ItemsSource);
                                                                     foreach (var idx in hasSelectedIndexes)
                                                                     {
+                                                                        Mail mail = null;
+                                                                        string prevRead = null, prevCategories = null;
+                                                                        bool unreadCounted = false;
                                                                         try
                                                                         {
                                                                             // GetItemAt reads from the same view the indexes
                                                                             // came from. If an index is out of range, the
                                                                             // exception is swallowed by the per-item catch and
                                                                             // only that message is skipped.
-                                                                            Mail mail = (Mail)lcv.GetItemAt(idx);
+                                                                            mail = (Mail)lcv.GetItemAt(idx);
                                                                             // Search results hold a full path, while the folder
                                                                             // index stores only the file name. The name is
                                                                             // extracted so it matches the File element.
@@ -154,7 +158,7 @@ namespace PridaTix
                                                                             // requested word is skipped. It then raises no wait
                                                                             // notice and does not change n or the unread
                                                                             // counter.
-                                                                            if (mail == null || mail.Read.ToLower().IndexOf(varParam.ToLower()) >= 0)
+                                                                            if (mail == null || mail.Read.ToLower().IndexOf(vParam.ToLower()) >= 0)
                                                                             {
                                                                                 continue;
                                                                             }
@@ -185,10 +189,9 @@ namespace PridaTix
                                                                             {
                                                                                 if (xmlFileName != "" && n > 0)
                                                                                 {
-                                                                                    // The save is retried until it succeeds, for example
-                                                                                    // while another reader still holds the file. Because
-                                                                                    // this runs on the UI thread, the window stays
-                                                                                    // blocked for as long as the file stays locked.
+                                                                                    // The save is tried once. A failure, for example
+                                                                                    // while another reader still holds the file, goes to
+                                                                                    // the per-item catch so the UI thread is not blocked.
                                                                                     while (true)
                                                                                     {
                                                                                         try
@@ -198,11 +201,13 @@ namespace PridaTix
                                                                                         }
                                                                                         catch
                                                                                         {
+                                                                                            throw;
                                                                                         }
                                                                                     }
                                                                                 }
 
                                                                                 n = 0;
+                                                                                xmlLst = null;
                                                                                 oldMailBox = mail.MailBox;
                                                                                 oldFolder = mail.Folder;
                                                                                 // Each folder keeps its own index file named
@@ -219,6 +224,8 @@ namespace PridaTix
 
                                                                             if (mail != null)
                                                                             {
+                                                                                prevRead = mail.Read;
+                                                                                prevCategories = mail.Categories;
                                                                                 // ConfirmRead runs only for messages that are still
                                                                                 // unread. Its true result is latched in
                                                                                 // hasConfirmed, which then stays true for the rest
@@ -229,6 +236,7 @@ namespace PridaTix
                                                                                                     mail.From) && !hasConfirmed)
                                                                                     {
                                                                                         hasConfirmed = true;
+                                                                                        confirmedMailBox = oldMailBox;
                                                                                     }
                                                                                     // Categories are cleared in memory for every message
                                                                                     // that was unread. In the index file they are
@@ -257,6 +265,7 @@ namespace PridaTix
                                                                                 // every message that gets here. ShowUnreads at the
                                                                                 // end shows the new count.
                                                                                 MailFolder.Unread--;
+                                                                                unreadCounted = true;
                                                                                 foreach (XElement mailItem in xmlLst)
                                                                                 {
                                                                                     // File names are compared exactly, with case,
@@ -277,6 +286,17 @@ namespace PridaTix
                                                                         }
                                                                         catch
                                                                         {
+                                                                            // A message whose index entry could not be written
+                                                                            // gets its previous state back in memory.
+                                                                            if (prevRead != null)
+                                                                            {
+                                                                                mail.Read = prevRead;
+                                                                                mail.Categories = prevCategories;
+                                                                            }
+                                                                            if (unreadCounted)
+                                                                            {
+                                                                                MailFolder.Unread++;
+                                                                            }
                                                                         }
                                                                     }
                                                                     // If no message needed changing, the flag was never
@@ -300,6 +320,7 @@ namespace PridaTix
                                                                             }
                                                                             catch
                                                                             {
+                                                                                throw;
                                                                             }
                                                                         }
                                                                     }
@@ -328,12 +349,12 @@ namespace PridaTix
                                                                     // canDoScanFolders is turned off for that run.
                                                                     if (hasConfirmed)
                                                                     {
-                                                                        App.MailBoxUpdation = oldMailBox;
+                                                                        App.MailBoxUpdation = confirmedMailBox;
                                                                         App.UpdateCurrentMailList = "outbox";
                                                                         if (!App.OfflineMode)
                                                                         {
                                                                             canDoScanFolders = false;
-                                                                            App.StartSendReceiveMailBox = oldMailBox;
+                                                                            App.StartSendReceiveMailBox = confirmedMailBox;
                                                                             App.StartSendReceive = true;
                                                                         }
                                                                     }
@@ -579,9 +600,11 @@ namespace PridaTix
                                                                     bool hasSelect = false;
                                                                     foreach (var idx in hasSelectedIndexes)
                                                                     {
+                                                                        Mail mail = null;
+                                                                        string prevSubject = null, prevImportance = null;
                                                                         try
                                                                         {
-                                                                            Mail mail = (Mail)lcv.GetItemAt(idx);
+                                                                            mail = (Mail)lcv.GetItemAt(idx);
                                                                             string fn = (localListView) ? mail.File : App.ExtractFileName(mail.File);
                                                                             if (mail == null)
                                                                             {
@@ -607,8 +630,8 @@ namespace PridaTix
                                                                             {
                                                                                 if (xmlFileName != "" && n > 0)
                                                                                 {
-                                                                                    // The save is retried without limit until the file
-                                                                                    // can be written, and the UI thread waits meanwhile.
+                                                                                    // The save is tried once. A failure goes to the
+                                                                                    // per-item catch so the UI thread is not blocked.
                                                                                     while (true)
                                                                                     {
                                                                                         try
@@ -618,11 +641,13 @@ namespace PridaTix
                                                                                         }
                                                                                         catch
                                                                                         {
+                                                                                            throw;
                                                                                         }
                                                                                     }
                                                                                 }
 
                                                                                 n = 0;
+                                                                                xmlLst = null;
                                                                                 oldMailBox = mail.MailBox;
                                                                                 oldFolder = mail.Folder;
                                                                                 xmlFileName = App.getMailFolderPath(mail.Folder, oldMailBox, false)
@@ -631,6 +656,8 @@ namespace PridaTix
                                                                                 xmlLst = xdoc.Elements("folder").Elements("mail").Select(mail1 => mail1);
                                                                             }
 
+                                                                            prevSubject = mail.Subject;
+                                                                            prevImportance = mail.Importance;
                                                                             // An empty but non-null subject passes this test and
                                                                             // would be written as empty.
                                                                             if (newSubject != null)
@@ -646,10 +673,6 @@ namespace PridaTix
                                                                                 (ListCollectionView)
                                                                                 CollectionViewSource.GetDefaultView(
                                                                                     objListView.ItemsSource);
-                                                                            if (canrefresh)
-                                                                            {
-                                                                                lcvList.Refresh();
-                                                                            }
                                                                             foreach (XElement mailItem in xmlLst)
                                                                             {
                                                                                 // An entry is matched by its exact file name. Only
@@ -671,7 +694,18 @@ namespace PridaTix
                                                                         }
                                                                         catch
                                                                         {
+                                                                            if (prevSubject != null)
+                                                                            {
+                                                                                mail.Subject = prevSubject;
+                                                                                mail.Importance = prevImportance;
+                                                                            }
                                                                         }
+                                                                    }
+                                                                    // The view is re-sorted once after all items are
+                                                                    // changed, so the positions stay valid during the pass.
+                                                                    if (canrefresh)
+                                                                    {
+                                                                        lcv.Refresh();
                                                                     }
                                                                     // This saves the last loaded index file, which no
                                                                     // folder switch flushed.
@@ -686,6 +720,7 @@ namespace PridaTix
                                                                             }
                                                                             catch
                                                                             {
+                                                                                throw;
                                                                             }
                                                                         }
                                                                     }
@@ -1300,8 +1335,8 @@ namespace PridaTix
                                         if (SelectedSearchFolder.HeaderStringFormat.ToLower() == sfNameTrue.ToLower())
                                         {
                                             xmlSF.Element("Message_List_Fields_Width").Value = fldWidths;
-                                            // The save is retried until the file can be written,
-                                            // and the first matching entry ends the search.
+                                            // The save is tried once; a failure goes to the per-entry
+                                            // catch, and a saved entry ends the search.
                                             while (true)
                                             {
                                                 try
@@ -1311,6 +1346,7 @@ namespace PridaTix
                                                 }
                                                 catch
                                                 {
+                                                    throw;
                                                 }
                                             }
                                             break;
