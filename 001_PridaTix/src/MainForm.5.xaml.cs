@@ -40,7 +40,7 @@ namespace PridaTix
                             hText = App.myMailBoxName;
                         }
 
-                        if (header.Length > 0)
+                        if (header.Length > 0 && App.myMailBoxName.Length > 0)
                         {
                             hText = hText + "  —  " + header;
                         }
@@ -1001,7 +1001,7 @@ namespace PridaTix
                         }
                         if (eResult)
                         {
-                            // The save is retried until it stops throwing.
+                            // A failed save is passed on to the outer handler.
                             while (true)
                             {
                                 try
@@ -1011,6 +1011,7 @@ namespace PridaTix
                                 }
                                 catch
                                 {
+                                    throw;
                                 }
                             }
                         }
@@ -1078,6 +1079,7 @@ namespace PridaTix
                                 }
                                 catch
                                 {
+                                    throw;
                                 }
                             }
                             // The feed tree is rebuilt from the saved file.
