@@ -229,6 +229,7 @@ namespace PridaTix
 								// One outbox message is created per file, each with a single
 								// attachment. The file name, date-time and date tags in the
 								// subject and body are filled in for each file separately.
+								MailFileName = OutFolderPath + App.SetNumExt(OutFolderPath, fPref);
 								if (NewMail.CreateEmail(MailFileName, MailList, App.NewMailEncoding,
 								                        xSubject2, xMessage, xMessage, "", new List<string> { tAttachment }, new List<string>(), FromName, FromEmail, "",
 								                        "", "", To_Address, "",  "",
@@ -772,6 +773,7 @@ namespace PridaTix
 						    && ExtCategories.Length == 0 && ExtFlag.Length == 0 && ExtCharset1.Length == 0 && ExtCharset2.Length == 0
 						    && ExtField1.Length == 0 && ExtField2.Length == 0)
 						{
+							App.InformHide();
 							App.InformDialogue("Внимание!", "Указанный файл не является EML-файлом письма!");
 							return;
 						}
