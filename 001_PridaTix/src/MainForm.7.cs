@@ -121,7 +121,7 @@ namespace PridaTix
                                                             if(isAttsFile) App.WaitForDeleteFile(mCont);
                                                         } else if(isAttsFile && App.ExtractFileExt(mCont.ToLower()) == ".dio" && App.ExtractFileNameWithoutExt(mCont.ToLower()).IndexOf("attlist") >= 0) {
                                                             string line;
-                                                            StreamReader rf = new StreamReader(mCont, App.getFileEncoding(mCont));
+                                                            using(StreamReader rf = new StreamReader(mCont, App.getFileEncoding(mCont))) {
                                                             while((line = rf.ReadLine()) != null) {
                                                                 if(line.Length > 0) {
                                                                     if(!(App.SafeFileExists(line) || Directory.Exists(line)) && tPath != "") {
@@ -130,10 +130,9 @@ namespace PridaTix
                                                                             line = uPrf + line.Substring(sInd);
                                                                         }
                                                                     }
-                                                                    // This tests fExists of the list file itself, not of
-                                                                    // each line, so a line whose path is missing after
-                                                                    // remapping is still added to fils.
-                                                                    if(fExists) {
+                                                                    // Each line is tested after remapping, so a line whose
+                                                                    // path is missing is not added to fils.
+                                                                    if(App.SafeFileExists(line) || Directory.Exists(line)) {
                                                                         if(App.MailEditor.ToLower() == "html") {
                                                                             if(App.ExtractFileExt(line.ToLower()) == ".htm" || App.ExtractFileExt(line.ToLower()) == ".html") {
                                                                                 string fCont = App.SmartHtml(App.ReplaceBaseRefInHtml(App.TextFromFile(line)));
@@ -149,6 +148,7 @@ namespace PridaTix
                                                             }
                                                             rf.Close();
                                                             rf.Dispose();
+                                                            }
                                                             App.WaitForDeleteFile(mCont);
                                                         } else {
                                                             fils.Add(mCont);
@@ -387,9 +387,9 @@ namespace PridaTix
                         if(uidType.Length > 0) {
                             string oFile = App.AddSlashPath(App.TempMailPath) + bt.Uid;
                             extEditMode = true;         // не читать первоначальный файл, т.к. работаем с внешним приложением 
-                            // An attachment missing from the temp folder triggers re-extraction of
-                            // the whole current message, which is then re-checked.
-                            if(!App.SafeFileExists(oFile)) ExtractEmail(App.getMailFolderPath(myMailObj.Folder, myMailObj.MailBox, false) + "\\files\\" + myMailObj.File,
+                            // Any earlier copy with the same name is removed and the whole current
+                            // message is extracted again, then the file is re-checked.
+                            App.WaitForDeleteFile(oFile); ExtractEmail(App.getMailFolderPath(myMailObj.Folder, myMailObj.MailBox, false) + "\\files\\" + myMailObj.File,
                                                                                                                           App.TempMailPath, "preview", true);
                             if(App.SafeFileExists(oFile) && App.isFilePrintable(bt.Uid)) App.PrintFile(oFile);
                         }
