@@ -121,12 +121,11 @@ namespace PridaTix
                                 }
                                 else
                                 {
-                                    cIncomMailSrvName = UserData;
+                                    cIncomMailSrvName = (ZpLocation > 0) ? UserData.Substring(0, ZpLocation) : UserData;
                                     // When the URL carries only a user name (no colon, or a colon
                                     // at either end), myCharset2 is used as the password. With
                                     // "user:secret", the name is "user" and the password is
-                                    // "secret"; with "user:" the whole string "user:" becomes the
-                                    // name.
+                                    // "secret"; with "user:" the name is "user".
                                     cIncomMailSrvPassword = myCharset2;
                                 }
                             }
@@ -174,7 +173,8 @@ namespace PridaTix
                                                 string eFile = App.TempPath + App.SetNumNameFile(App.TempPath, currentUID + ".eml");
                                                 FileStream fStream = new FileStream(eFile, FileMode.CreateNew);
                                                 Stream mStream = new MemoryStream(message.Size);
-
+                                                try
+                                                {
                                                 // Copy message to stream.
                                                 message.MessageToStream(mStream);
 
@@ -185,9 +185,12 @@ namespace PridaTix
 
                                                 // Copy mStream to fStream.
                                                 Net_Utils.StreamCopy(mStream, fStream, 4000);
-
+                                                }
+                                                finally
+                                                {
                                                 mStream.Dispose();
                                                 fStream.Dispose();
+                                                }
 
                                                 if (App.SafeFileExists(eFile))
                                                 {
@@ -320,7 +323,7 @@ namespace PridaTix
                             // The extension is taken without its leading dot, in lower case, and
                             // is then cut off the name. "msg.eml" gives the extension "eml" and
                             // the name "msg".
-                            fileExt = App.ExtractFileExt(fileName).Substring(1).ToLower();
+                            fileExt = App.ExtractFileExt(fileName).TrimStart('.').ToLower();
                         }
                         if (fileExt.Length > 0)
                         {
@@ -1080,9 +1083,8 @@ namespace PridaTix
                                             if (mail.Element("File").Value == App.ExtractFileName(EmailFile))
                                             {
                                                 mail.Remove();
-                                                // The save is retried until it succeeds, which
-                                                // blocks this method while the index file cannot be
-                                                // written.
+                                                // The save is tried once; when the index file
+                                                // cannot be written, the entry stays in it.
                                                 while(isDeleted == false)
                                                 {
                                                     try
@@ -1090,7 +1092,7 @@ namespace PridaTix
                                                         xmlFile.Save(XMLFileName);
                                                         isDeleted = true;
                                                     }
-                                                    catch { }
+                                                    catch { break; }
                                                 }
                                                 break;
                                             }                                        
