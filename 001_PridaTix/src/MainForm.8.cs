@@ -315,6 +315,7 @@ namespace PridaTix
                                     IEnumerable<XElement> resurs =
                                         from c in XDocument.Load(fullPathToResursFile).Elements("resurses").Elements("resurs")
                                         select c;
+                                    string baseInboxFolder = pathToInboxFolder, baseOutboxFolder = pathToOutboxFolder;
                                     int j = 0;
                                     foreach (XElement item in resurs)
                                     {
@@ -366,13 +367,12 @@ namespace PridaTix
                                             }
                                             // The TM and files subfolders are appended only after
                                             // the base folders were created, so they need their
-                                            // own create-and-check pass further on. Since
-                                            // pathToInboxFolder is modified here, a second
-                                            // resource in the same mailbox would append to an
-                                            // already-extended path; the break after success keeps
-                                            // that from happening.
-                                            pathToInboxFolder = App.AddSlashPath(pathToInboxFolder) + "TM";
-                                            pathToOutboxFolder = App.AddSlashPath(pathToOutboxFolder) + "files";
+                                            // own create-and-check pass further on. The suffixes
+                                            // are appended to the base paths saved before the
+                                            // resource loop, so every resource starts from the
+                                            // same folders.
+                                            pathToInboxFolder = App.AddSlashPath(baseInboxFolder) + "TM";
+                                            pathToOutboxFolder = App.AddSlashPath(baseOutboxFolder) + "files";
                                             #endregion
 
                                             regparm = "1";
@@ -503,12 +503,11 @@ namespace PridaTix
 
                                             #region Новый пароль в сценарий
                                             scena = item.Element("scen").Value;
-                                            if (scena.Length > 0)
+                                            if (scena.Length > 0 && pasw.Length > 0)
                                             {
                                                 // The scenario may carry the stored encoded
-                                                // password; it is swapped for the plain one. If pasw
-                                                // is empty, String.Replace throws and the catch
-                                                // below skips this resource.
+                                                // password; it is swapped for the plain one. With
+                                                // no stored password there is nothing to swap.
                                                 scena = scena.Replace(pasw, notchangepasw);
                                                 item.Element("scen").Value = scena;
                                             }
@@ -573,7 +572,7 @@ namespace PridaTix
                                                 // mailbox in the order of mailboxes.xml; that order
                                                 // has to match TaskList, whose items are added in
                                                 // the same pass.
-                                                r.Element("resurses").Add(new XElement("resurs", item));
+                                                r.Element("resurses").Add(item);
                                                 r.Save(ResFile);
                                             }
                                             else
@@ -1018,11 +1017,9 @@ namespace PridaTix
                     }
                     else
                     {
-                        // NumTranspKanal is not assigned on this branch, so the code shown is the
-                        // value left over from an earlier session, not the status that just
-                        // failed.
+                        // The code shown is the status that DP_InitTranspN just returned.
                         DiagState("transp", 2, "Транспортная подсистема не готова к работе!" + Environment.NewLine +
-                            "Код возврата: " + NumTranspKanal + Environment.NewLine + "Время события: " + DateTime.Now.ToString());
+                            "Код возврата: " + status + Environment.NewLine + "Время события: " + DateTime.Now.ToString());
                         Connecting = false;
                     }
                 }

@@ -124,8 +124,7 @@ namespace PridaTix
 
         /// <summary>
         /// Fills RsOut with the resource of the mailbox from the session file. The file holds one
-        /// resurs per mailbox (later ones nested one level deeper, as MakeTranspResFile adds them),
-        /// so every resurs with a matching name child is a candidate and the first one wins. When
+        /// resurs per mailbox, so every resurs with a matching name child is a candidate and the first one wins. When
         /// the session file cannot be read, the mailbox's own mailresource.xml is used.
         /// </summary>
         private void GetParamResurs(string mailbox)
