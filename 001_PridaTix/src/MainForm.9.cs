@@ -795,9 +795,8 @@ namespace PridaTix
 					int subFCount = (folders.Count - 1);
 					string xVal = "";
 
-					// The counts and size come from the folder currently open in the list, through
-					// xmlFolderName.
-					string fldPath = App.getMailFolderPath(this.xmlFolderName, mbName, false);
+					// The counts and size come from the right-clicked folder, through its Tag.
+					string fldPath = App.getMailFolderPath(((System.Windows.FrameworkElement)this.ContextItem).Tag.ToString(), mbName, false);
 					int mCount = 0;
 					int mUnreads = 0;
 					List<string> Senders = new List<string>();
