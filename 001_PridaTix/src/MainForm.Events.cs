@@ -575,8 +575,10 @@ namespace PridaTix
                                         // stays and the selection-restore block below is skipped.
                                         // For a search folder LFilePath and XMLFileName hold
                                         // whatever the last scanned folder left in them, so the
-                                        // check uses that folder's path and file time.
+                                        // check uses that folder's path and file time, together
+                                        // with the search folder that was loaded last.
                                         okLoad = oldMailsInFolder == null || LastXMLFilePath.ToLower() != LFilePath.ToLower() || 
+                                        (SF && !string.Equals(LastXMLFolderName, FolderName, StringComparison.OrdinalIgnoreCase)) || 
                                         MailsInFolder.Count == 0 || oldMailsInFolder.Count != MailsInFolder.Count || 
                                         XMLFileTime != LastXMLFileTime;
                                         if (okLoad)
