@@ -581,8 +581,8 @@ namespace PridaTix
                                 }
                             }
 
-                            // Retries until the save succeeds. It never gives up, so a file that
-                            // stays locked keeps this loop, and the UI thread, busy.
+                            // A failed save is passed on to the outer catch, so nothing further
+                            // is written.
                             while (true)
                             {
                                 try
@@ -590,7 +590,7 @@ namespace PridaTix
                                     xmailbox.Save(boxPath + "mailbox.xml");
                                     break;
                                 }
-                                catch { }
+                                catch { throw; }
                             }
 
                             string titleboxfile = App.MailFolderPath + "mailboxes.xml";
@@ -633,6 +633,7 @@ namespace PridaTix
                                 }
                                 catch
                                 {
+                                    throw;
                                 }
                             }
 
