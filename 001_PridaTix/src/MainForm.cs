@@ -880,8 +880,8 @@ namespace PridaTix
             try
             {
                 // The contact panel refuses to be a drop target for its own drags; only the source
-                // query is answered, so dragging out of the list still works.
-                if (e.Options.Status == DragStatus.DropSourceQuery)
+                // query is not answered, so dragging out of the list still works.
+                if (e.Options.Status == DragStatus.DropDestinationQuery)
                 {
                     e.QueryResult = false;
                     e.Handled = true;
