@@ -382,6 +382,7 @@ namespace PridaTix
 			}
 			catch
 			{
+				throw;
 			}
 		}
 
@@ -517,8 +518,10 @@ namespace PridaTix
 						// case-insensitive substring of the name or e-mail. An empty search text
 						// restores the full collection instead.
 						if ((contact.Path.IndexOf(path) == 0) &&
-							(((contact.Names.Default.FormattedName.IndexOf(text, StringComparison.OrdinalIgnoreCase)) >= 0) ||
-							  (contact.EmailAddresses.Default.Address.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)))
+							(((contact.Names.Default != null && contact.Names.Default.FormattedName != null &&
+							   contact.Names.Default.FormattedName.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)) ||
+							  (contact.EmailAddresses.Default != null && contact.EmailAddresses.Default.Address != null &&
+							   contact.EmailAddresses.Default.Address.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)))
 							contactsFiltered.Add(contact);
 					}
 				}
