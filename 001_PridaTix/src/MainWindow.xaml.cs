@@ -142,6 +142,7 @@ namespace PridaTix
                 Msg(Exv.Message, "");
                 stopBackground = true;
                 Current.Shutdown();
+                return;
             }
 
             // CMDLINE keeps the arguments before the ks23 branch may clear cmd, and RestartApp
@@ -534,7 +535,11 @@ namespace PridaTix
             }
             catch
             {
-                res = UnprintableRemove((string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\Mail").GetValue(""));
+                RegistryKey mailKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\Mail");
+                if (mailKey != null)
+                {
+                    res = UnprintableRemove((string)mailKey.GetValue(""));
+                }
             }
             return res;
         }
@@ -1232,14 +1237,20 @@ namespace PridaTix
                 {
                     System.Net.Sockets.TcpClient sk = new System.Net.Sockets.TcpClient();
 
-                    sk.Connect(host, StrToInt(port, 389));
-                    res = sk.Connected;
                     try
                     {
-                        sk.Close();
+                        sk.Connect(host, StrToInt(port, 389));
+                        res = sk.Connected;
                     }
-                    catch
+                    finally
                     {
+                        try
+                        {
+                            sk.Close();
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
             }
