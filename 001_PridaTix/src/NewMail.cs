@@ -446,7 +446,11 @@ namespace PridaTix
 
             // Create_Message returns null when an attachment or inline file cannot be read even
             // through a temp copy.
-            if (message == null) return false;
+            if (message == null)
+            {
+                if (mCrypt | mSign) App.mainform.InitCrypt(App.myMailBoxName);
+                return false;
+            }
 
             //Save message to file.
             message.ToFile(SavePath_File, null, SaveEncoding);
@@ -523,7 +527,12 @@ namespace PridaTix
                         }
 
                     }
-                    catch { result = false; }
+                    catch
+                    {
+                        result = false;
+                        writeFlagsText = (mCrypt ? "_crypt" : "") + (mSign ? "_sign" : "") + "_bad";
+                        EMailMessage = "ВНИМАНИЕ! " + Environment.NewLine + "Невозможно выполнить " + mAct + " письма!";
+                    }
 
                     if (mCrypt | mSign)
                     {
@@ -571,13 +580,13 @@ namespace PridaTix
                             }
                         }
 
-                        // The temp file is moved only when the target path is free. Otherwise only
-                        // a new numbered name is chosen.
+                        // When the target path is taken, a new numbered name is chosen before the
+                        // temp file is moved.
                         if (App.SafeFileExists(SavePath_File))
                         {
                             SavePath_File = App.AddSlashPath(Path.GetDirectoryName(SavePath_File)) + App.SetNumNameFile(Path.GetDirectoryName(SavePath_File), fileNameOrig);
                         }
-                        else
+                        if (!App.SafeFileExists(SavePath_File))
                         {
                             try { File.Move(tempPath, SavePath_File); }
                             catch (Exception ex) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1752:   " + ex.Message); } }
@@ -659,17 +668,19 @@ namespace PridaTix
                         xdoc.Element("folder").Add(elm);
                         while (true)
                         {
-                            // The save is retried until it succeeds, and the loop exits only on
-                            // success.
+                            // The save is retried while the file is busy. Other errors end the
+                            // loop and fail the call.
                             try { xdoc.Save(SavePath_XML); break; }
-                            catch { }
+                            catch (DirectoryNotFoundException) { throw; }
+                            catch (PathTooLongException) { throw; }
+                            catch (IOException) { }
                         }
                     }
                     else
                     {
                         XDocument xdoc = new XDocument(new XElement("folder", elm));
 
-                        while (true) { try { xdoc.Save(SavePath_XML); break; } catch { } }
+                        while (true) { try { xdoc.Save(SavePath_XML); break; } catch (DirectoryNotFoundException) { throw; } catch (PathTooLongException) { throw; } catch (IOException) { } }
                     }
 
                     // The final result depends on the index file existing, not on the message
@@ -766,10 +777,11 @@ namespace PridaTix
                     || st_color != richTextBox.SelectionColor
                     || st_bgcolor != richTextBox.SelectionBackColor)
                     {
-                        // The run spans from i up to the character whose style differs. Angle
-                        // brackets are escaped and newlines become <br/>.
+                        // The run spans from i up to the character whose style differs. Ampersands
+                        // and angle brackets are escaped and newlines become <br/>.
                         string text_span = 
                             richTextBox.Text.Substring(i, richTextBox.SelectionStart - i)
+                            .Replace("&", "&amp;")
                             .Replace("<", "&lt;")
                             .Replace(">", "&gt;")
                             .Replace("\n", "<br/>");
