@@ -174,12 +174,20 @@ namespace PridaTix
         {
             // Handlers are detached from the old recorder before it is replaced so its late events
             // cannot update this window.
-            recorder.SampleAggregator.MaximumCalculated -= new EventHandler<DP_Sound_Recorder.Audio.MaxSampleEventArgs>(recorder_MaximumCalculated);
-            recorder.Stopped -= new EventHandler(recorder_Stopped);
+            ReleaseRecorder();
             recorder = new DP_Sound_Recorder.Audio.AudioRecorder();
             recorder.SampleAggregator.MaximumCalculated += new EventHandler<DP_Sound_Recorder.Audio.MaxSampleEventArgs>(recorder_MaximumCalculated);
             recorder.Stopped += new EventHandler(recorder_Stopped);
             GaugeSoundReady.Value = 0;
+        }
+
+        private void ReleaseRecorder()
+        {
+            recorder.SampleAggregator.MaximumCalculated -= new EventHandler<DP_Sound_Recorder.Audio.MaxSampleEventArgs>(recorder_MaximumCalculated);
+            recorder.Stopped -= new EventHandler(recorder_Stopped);
+            // Stop ends a recording and closes its file and device; a recorder that is only
+            // monitoring closes its device when it is finalized.
+            try { recorder.Stop(); } catch { }
         }
 
         private void SelectDevice(object sender, Telerik.Windows.RadRoutedEventArgs e) {
@@ -332,7 +340,7 @@ namespace PridaTix
             {
                 if (recordingDevice >= 0) this.recorder.BeginMonitoring(recordingDevice);
             }
-            catch { }
+            catch { throw; }
         }
 
         public double MicrophoneLevel {
@@ -399,7 +407,8 @@ namespace PridaTix
                 ShowFinish();
                 // Monitoring is restarted so the gauge and auto-start keep working after a
                 // recording that did not close the dialog.
-                this.BeginMonitoring(this.SelectedIndex);
+                try { this.BeginMonitoring(this.SelectedIndex); }
+                catch { }
             }
         }
 
@@ -451,6 +460,7 @@ namespace PridaTix
                         isRecording = false;
                     }
                 }
+                else isRecording = false;
             }
             catch
             {
@@ -523,6 +533,8 @@ namespace PridaTix
         {
             // A full collection runs on close so that resources held by released recorders are
             // finalized.
+            ReleaseRecorder();
+            recorder = null;
             try { GC.Collect(); GC.WaitForPendingFinalizers(); }
             catch (Exception ext)
             {
