@@ -133,10 +133,10 @@ namespace PridaTix
                         wccompressor.Items.Add(item);
                     }
                 }
-                // Applied only when the remembered index falls inside the list. isLoaded is still
+                // Applied only when the remembered compressor is in the list. isLoaded is still
                 // false, so the SelectionChanged handler ignores this change.
-                if ((idWCCompressor >= 0) && (idWCCompressor <= wccompressor.Items.Count - 1))
-                    wccompressor.SelectedIndex = idWCCompressor;
+                if (ListPosOfTag(wccompressor.Items, idWCCompressor) >= 0)
+                    wccompressor.SelectedIndex = ListPosOfTag(wccompressor.Items, idWCCompressor);
 
                 for (int i = 0; i < filters.AudioCompressors.Count; i++)
                 {
@@ -153,8 +153,8 @@ namespace PridaTix
                         sndcompressor.Items.Add(item);
                     }
                 }
-                if ((idSNDCompressor >= 0) && (idSNDCompressor <= sndcompressor.Items.Count - 1))
-                    sndcompressor.SelectedIndex = idSNDCompressor;
+                if (ListPosOfTag(sndcompressor.Items, idSNDCompressor) >= 0)
+                    sndcompressor.SelectedIndex = ListPosOfTag(sndcompressor.Items, idSNDCompressor);
 
                 // From here on, selection events in the lists and the checkbox are acted on.
                 isLoaded = true;
@@ -268,7 +268,8 @@ namespace PridaTix
                             WCRecorder_Dispose_Device();
                             try
                             {
-                                WCRecorder_Init_Device(id, idSNDRecorder);
+                                if (!WCRecorder_Init_Device(id, idSNDRecorder))
+                                    throw new InvalidOperationException();
                                 // The index is stored only after the device opens, so the rollback
                                 // below can still reach the last working camera.
                                 idWCRecorder = id;
@@ -340,7 +341,8 @@ namespace PridaTix
                             WCRecorder_Dispose_Device();
                             try
                             {
-                                WCRecorder_Init_Device(idWCRecorder, id);
+                                if (!WCRecorder_Init_Device(idWCRecorder, id))
+                                    throw new InvalidOperationException();
                                 idSNDRecorder = id;
                                 idWCCompressor = WC_Set_Compressor(idWCCompressor);
                                 idSNDCompressor = SND_Set_Compressor(idSNDCompressor);
@@ -908,12 +910,9 @@ namespace PridaTix
                     NoVideoDevices();
                     return;
                 }
-                int i = idWCCompressor;
-                if (idWCCompressor < 0 || idWCCompressor >= wccompressor.Items.Count)
-                    i = 0;
-                idWCCompressor = i;
+                int i = ListPosOfTag(wccompressor.Items, idWCCompressor);
 
-                if (wccompressor.Items.Count - 1 >= i)
+                if (i >= 0)
                     if (wccompressor.SelectedIndex != i)
                         wccompressor.SelectedIndex = i;
             }
@@ -930,12 +929,9 @@ namespace PridaTix
                     NoVideoDevices();
                     return;
                 }
-                int i = idSNDCompressor;
-                if (idSNDCompressor < 0 || idSNDCompressor >= sndcompressor.Items.Count)
-                    i = 0;
-                idSNDCompressor = i;
+                int i = ListPosOfTag(sndcompressor.Items, idSNDCompressor);
 
-                if (sndcompressor.Items.Count - 1 >= i)
+                if (i >= 0)
                     if (sndcompressor.SelectedIndex != i)
                         sndcompressor.SelectedIndex = i;
             }
@@ -1048,12 +1044,23 @@ namespace PridaTix
             AdjustDialogue("audio capture");
         }
 
+        private int ListPosOfTag(System.Collections.IList items, int tag)
+        {
+            for (int k = 0; k < items.Count; k++)
+            {
+                var item = items[k] as RibbonComboBoxItem;
+                if (item != null && App.StrToInt(item.Tag.ToString()) == tag)
+                    return k;
+            }
+            return -1;
+        }
+
         private void wccompressor_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!isLoaded)
                 return;
 
-            int id = wccompressor.SelectedIndex;
+            int id = wccompressor.SelectedIndex >= 0 ? App.StrToInt(((RibbonComboBoxItem)wccompressor.Items[wccompressor.SelectedIndex]).Tag.ToString()) : -1;
             try
             {
                 // UpdateSelections sets SelectedIndex and raises this handler again. The
@@ -1091,7 +1098,7 @@ namespace PridaTix
             if (!isLoaded)
                 return;
 
-            int id = sndcompressor.SelectedIndex;
+            int id = sndcompressor.SelectedIndex >= 0 ? App.StrToInt(((RibbonComboBoxItem)sndcompressor.Items[sndcompressor.SelectedIndex]).Tag.ToString()) : -1;
             try
             {
                 if (id != idSNDCompressor)
