@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Windows.Interop;
 using HtmlAgilityPack;
 
@@ -61,7 +62,7 @@ namespace PridaTix
                 {
                     this.Method1_MailHost(filter);
                     this.Method4_Phones(filter);
-                    this.Method5_VkPhoto(this.nameBest);
+                    this.Method5_VkPhoto(this.GetBestName());
                     this.Method6_Spokeo(filter);
                     this.Method8_GImages(filter);
                     this.nameBest = this.GetBestName();
@@ -481,7 +482,7 @@ namespace PridaTix
                     string day = this.birthday;
                     string month = "";
                     string year = "";
-                    index = this.age.IndexOf(" ");
+                    index = this.birthday.IndexOf(" ");
                     if (index > 0)
                     {
                         day = this.birthday.Substring(0, index).Replace(" ", "");
@@ -705,38 +706,38 @@ namespace PridaTix
                 string html = "";
 
                 html = "<html><meta charset=windows-1251><body>";
-                html += "<h1>" + SearchSocial.nameBest + "</h1>";
+                html += "<h1>" + WebUtility.HtmlEncode(SearchSocial.nameBest) + "</h1>";
                 html += "<p>E-mail: <a href=mailto:" + filter + ">" + filter + "</a></p>";
                 if (!string.IsNullOrEmpty(SearchSocial.age))
                 {
-                    html += "<p><b>" + SearchSocial.age + "</b></p>";
+                    html += "<p><b>" + WebUtility.HtmlEncode(SearchSocial.age) + "</b></p>";
                 }
                 if (!string.IsNullOrEmpty(SearchSocial.birthday))
                 {
-                    html += "<p>День рождения: <b>" + SearchSocial.birthday + "</b></p>";
+                    html += "<p>День рождения: <b>" + WebUtility.HtmlEncode(SearchSocial.birthday) + "</b></p>";
                 }
                 foreach (var s in SearchSocial.phones)
                 {
-                    html += "<p>Тел.: <b>" + s + "</b></p>";
+                    html += "<p>Тел.: <b>" + WebUtility.HtmlEncode(s) + "</b></p>";
                 }
                 foreach (var s in SearchSocial.addresses)
                 {
-                    html += "<p>Адрес: <b>" + s + "</b></p>";
+                    html += "<p>Адрес: <b>" + WebUtility.HtmlEncode(s) + "</b></p>";
                 }
                 foreach (var s in SearchSocial.schools)
                 {
-                    html += "<p>Образование: <b>" + s + "</b></p>";
+                    html += "<p>Образование: <b>" + WebUtility.HtmlEncode(s) + "</b></p>";
                 }
                 foreach (var s in SearchSocial.companies)
                 {
-                    html += "<p>Место работы: <b>" + s + "</b></p>";
+                    html += "<p>Место работы: <b>" + WebUtility.HtmlEncode(s) + "</b></p>";
                 }
                 if (SearchSocial.photos.Count > 0)
                 {
                     html += "<br><p>";
                     foreach (var s in SearchSocial.photos)
                     {
-                        html += "<img src=\"" + s + "\" />&nbsp;&nbsp;";
+                        html += "<img src=\"" + WebUtility.HtmlEncode(s) + "\" />&nbsp;&nbsp;";
                     }
                     html += "</p>";
                 }
@@ -751,7 +752,11 @@ namespace PridaTix
                 }
                 App.InformHide();
             }
-            catch { }
+            catch
+            {
+                App.InformHide();
+                App.InformDialogue("Не удалось сформировать или открыть результат поиска!");
+            }
             App.InformHide();
         }
     }
