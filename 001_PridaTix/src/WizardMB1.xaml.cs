@@ -1007,6 +1007,7 @@ namespace PridaTix
 
                     // The "tip" code is mapped back to the type node header, which is then found
                     // by header text.
+                    ResID = "";
                     ResType = resurs.Element("tip").Value;
                     switch (ResType)
                     {
@@ -1296,11 +1297,11 @@ namespace PridaTix
                 string folderType = SelectedItem.Uid;
 
                 int j = 0;
-                // The last FolderType item whose Tag contains the Uid wins. If nothing matches,
+                // The last FolderType item whose Tag equals the Uid wins. If nothing matches,
                 // index 0 (inbox) is used.
                 for (int i = 0; i < FolderType.Items.Count; i++)
                 {
-                    if (((RibbonComboBoxItem)FolderType.Items.GetItemAt(i)).Tag.ToString().IndexOf(folderType) >= 0)
+                    if (((RibbonComboBoxItem)FolderType.Items.GetItemAt(i)).Tag.ToString() == folderType)
                         j = i;
                 }
 
@@ -1400,6 +1401,8 @@ namespace PridaTix
                 // recognise. The Uid is what the type checks on page 3 count.
                 if (!App.IsSystemFolder(((RibbonComboBoxItem)FolderType.SelectedItem).Tag.ToString()))
                     FolderItem.Uid = FolderName.Text;
+                else
+                    FolderItem.Uid = ((RibbonComboBoxItem)FolderType.SelectedItem).Tag.ToString();
 
                 FolderItem.MouseDoubleClick += new MouseButtonEventHandler(FolderDoubleClick);
                 FolderItem.IsExpanded = false;
@@ -1526,9 +1529,9 @@ namespace PridaTix
                 {
                     RadTreeViewItem folder = (RadTreeViewItem)ic.GetItemAt(i);
 
-                    // Folders with an empty type or a null or empty Tag are not written, and
+                    // Folders with an empty type or a null Tag are not written, and
                     // neither are their subfolders.
-                    if (!string.IsNullOrEmpty(folder.Uid) && folder.Tag != null && !string.IsNullOrEmpty(folder.Tag.ToString()))
+                    if (!string.IsNullOrEmpty(folder.Uid) && folder.Tag != null)
                     {
                         XDocument folders;
 
@@ -1795,7 +1798,7 @@ namespace PridaTix
                                     .Elements("resurs")
                                     .Where(resurs => resurs.Element("name").Value == ResName && resurs.Element("tip").Value == ResID);
 
-                        foreach (XElement Rz in ft) Rz.Remove();
+                        foreach (XElement Rz in ft.ToList()) Rz.Remove();
                     }
                     catch
                     {
@@ -1913,9 +1916,9 @@ namespace PridaTix
 
                         Temp = "";
 
-                        // Login script for non-SMTP types. It embeds the login and the password
-                        // encoded by App.EncodeString.
-                        if (ResID != "5")
+                        // Login script for non-SMTP types, written only to the per-mailbox file.
+                        // It embeds the login and the password encoded by App.EncodeString.
+                        if (ResID != "5" && NeedSave)
                         {
                             Temp = "10,=>," + Login.Text + ",=>," + App.EncodeString(Password.Password) + ",GE =>,#zsd,mail,";
                         }
@@ -2390,8 +2393,6 @@ namespace PridaTix
                 ContactCert = "";
 
 
-                // After this, CanFinish treats the address as already configured.
-                App.myMailBoxes.Add(OBSH_FromEmail.Text.ToLower());
                 App.mainform.CreateContactWithCert(OBSH_FromName.Text, OBSH_FromEmail.Text, ContactCert);
 
                 string MailGlobalsFile = MailBoxAppPath + @"\mailresource.xml";
@@ -2491,6 +2492,9 @@ namespace PridaTix
                 }
 
                 NewMailBoxes.Save(boxesPath);
+
+                // After this, CanFinish treats the address as already configured.
+                App.myMailBoxes.Add(OBSH_FromEmail.Text.ToLower());
 
                 return true;
             }
