@@ -162,9 +162,10 @@ namespace PridaTix {
         }
 
         private void UnsetFlash(string ControlName) {
-            // One storyboard is shared by the flash and the hide animations. Stopping it first
-            // lets a later call retarget the single animation to another line.
-            MoveObj1Animation.Stop(this);
+            // Each call builds its own storyboard and animation, so several lines can flash or
+            // hide at the same time without retargeting one another.
+            MoveObj1Animation = new Storyboard();
+            MoveObj1 = new DoubleAnimation();
             MoveObj1.From = UnsetMin;
             MoveObj1.To = UnsetMax;
             MoveObj1.Duration = new Duration(TimeSpan.FromSeconds(0.2));
@@ -174,14 +175,15 @@ namespace PridaTix {
             MoveObj1.RepeatBehavior = new RepeatBehavior(3d);
             Storyboard.SetTargetName(MoveObj1, ControlName);
             Storyboard.SetTargetProperty(MoveObj1, new PropertyPath(UIElement.OpacityProperty));
-            // The same DoubleAnimation instance is added to the storyboard's Children on every
-            // call, and the storyboard is then begun targeting only ControlName.
+            // The new DoubleAnimation is added to the new storyboard's Children, and the
+            // storyboard is then begun targeting only ControlName.
             MoveObj1Animation.Children.Add(MoveObj1);
             MoveObj1Animation.Begin(this);
         }
 
         private void UnsetHide(string ControlName) {
-            MoveObj1Animation.Stop(this);
+            MoveObj1Animation = new Storyboard();
+            MoveObj1 = new DoubleAnimation();
             // The opacity animates from a near-zero value down to 0 over 0.1 s, so the line ends
             // up hidden whatever its opacity was before.
             MoveObj1.From = 1e-06;
@@ -252,7 +254,7 @@ namespace PridaTix {
                     }
                     return;
                 }
-                if (Step != OldStep) {
+                if (Step != OldStep && Step < TabProperties.Items.Count) {
                     TabProperties.SelectedIndex = Step;
                     if (Step == 0) {
                         btnPrevCap.Text = "Отменить";
