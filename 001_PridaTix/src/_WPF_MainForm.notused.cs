@@ -191,9 +191,11 @@ namespace PridaTix
 
                                             if (App.SafeFileExists(tempFile))
                                             {
+                                                string prevEmlFileX = emlFileX;
                                                 emlFileX = tempFile;
                                                 try { mailMessage.Dispose(); }
                                                 catch { }
+                                                if (prevEmlFileX.ToLower() != emlFile2.ToLower()) App.WaitForDeleteFile(prevEmlFileX);
 
                                                 // continue re-enters the loop with emlFileX pointing
                                                 // at the extracted body. A forwarded message nested
@@ -248,6 +250,7 @@ namespace PridaTix
                                 if (String.IsNullOrEmpty(mailMessage.Subject) || mailMessage.Subject.IndexOf("SMTP-MAILER notification") != 0)
                                 {
                                     mailMessage.Dispose();
+                                    if (emlFileX.ToLower() != emlFile2.ToLower()) App.WaitForDeleteFile(emlFileX);
 
                                     // emlFileX now names an extracted file. The cleanup at the end
                                     // deletes it because it differs from emlFile2.
@@ -862,8 +865,6 @@ namespace PridaTix
                                                             string zipFile = App.TempPath + App.SetNumNameFile(App.TempPath, "tempfile.zip");
                                                             if (CryptString.Decrypt(attFile, zipFile, DioTask.tsk))
                                                             {
-                                                                App.WaitForDeleteFile(attFile);
-
                                                                 string fldName = App.AddSlashPath(App.TempPath + App.ExtractFileName(zipFile) + ".files");
                                                                 try
                                                                 {
@@ -880,6 +881,7 @@ namespace PridaTix
                                                                         {
                                                                             attachName = newZipFile;
                                                                             App.WaitForDeleteFile(zipFile);
+                                                                            App.WaitForDeleteFile(attFile);
                                                                         }
                                                                         else System.IO.File.Move(attFile, tmpPath + attachName);
                                                                     }
@@ -994,7 +996,9 @@ namespace PridaTix
 
                                             foreach (string s2 in filesTNEF)
                                             {
-                                                if (purpose == "preview") SetPrvAttPathFile(s2, tmpPath + s2);
+                                                string s2File = System.IO.Path.IsPathRooted(s2) ? s2 : tmpPath + s2;
+                                                string s2Name = System.IO.Path.GetFileName(s2File);
+                                                if (purpose == "preview") SetPrvAttPathFile(s2Name, s2File);
 
                                                 if (!OnlySaveAttachments)
                                                 {
@@ -1003,8 +1007,8 @@ namespace PridaTix
                                                     // not HTML or App.ShowHtmlAtt is set.
                                                     if (contentIsntHTML || String.IsNullOrEmpty(ent.ContentID) || App.ShowHtmlAtt)
                                                     {
-                                                        this.prvAttList.Add(s2);
-                                                        AttsOpenMail.Add(tmpPath + s2);
+                                                        this.prvAttList.Add(s2Name);
+                                                        AttsOpenMail.Add(s2File);
 
                                                         savedAtt += 1;
                                                         // savedAtt wraps around within 0..3, for example
@@ -1231,12 +1235,12 @@ namespace PridaTix
                                         uue = App.RemoveEndLineBreaks(MessageBody.Substring(uuePos + KOL_SCENA_STR));
 
 
-                                        // The search starts at uuePos inside a string that has
-                                        // already been cut after uuePos. Both terminators,
+                                        // The search starts at the beginning of the string that
+                                        // has already been cut after uuePos. Both terminators,
                                         // "\nend\n" and "\nend\r", are five characters long, and
                                         // the +4 skip keeps the last character, the "\n" or "\r".
-                                        int endPosChechUUEnoCod = uue.ToLower().IndexOf("\nend\n", uuePos);
-                                        if (endPosChechUUEnoCod < 0) endPosChechUUEnoCod = uue.ToLower().IndexOf("\nend\r", uuePos);
+                                        int endPosChechUUEnoCod = uue.ToLower().IndexOf("\nend\n");
+                                        if (endPosChechUUEnoCod < 0) endPosChechUUEnoCod = uue.ToLower().IndexOf("\nend\r");
 
                                         if (endPosChechUUEnoCod > 0)
                                         {
