@@ -88,12 +88,14 @@ namespace PridaTix
                                 {
                                     if (DebugMode)
                                         DebugMsg("СОБЫТИЕ №329:   " + ex.Message);
+                                    throw;
                                 }
                                 try { keyMailToId.SetValue("Progid", ""); }
                                 catch (Exception ex)
                                 {
                                     if (DebugMode)
                                         DebugMsg("СОБЫТИЕ №330:   " + ex.Message);
+                                    throw;
                                 }
 
                                 ret = true;
@@ -129,12 +131,14 @@ namespace PridaTix
                                 {
                                     if (DebugMode)
                                         DebugMsg("СОБЫТИЕ №334:   " + ex.Message);
+                                    throw;
                                 }
                                 try { keyMailToId.SetValue("Progid", OldClient_MailtoID); }
                                 catch (Exception ex)
                                 {
                                     if (DebugMode)
                                         DebugMsg("СОБЫТИЕ №335:   " + ex.Message);
+                                    throw;
                                 }
 
                                 ret = true;
@@ -278,6 +282,8 @@ namespace PridaTix
                     Regex.Replace(
                     Regex.Replace(
                     Regex.Replace(
+                    Regex.Replace(
+                    Regex.Replace(
                     Regex.Replace(input ?? "", @"\<script(.*?)\>(.*?)\<\/script(.*?)\>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline),
                     @"\<style(.*?)\>(.*?)\<\/style(.*?)\>", "", RegexOptions.IgnoreCase | RegexOptions.Singleline),
                     "onblur=", "", RegexOptions.IgnoreCase),
@@ -298,7 +304,9 @@ namespace PridaTix
                     "onmousemove=", "", RegexOptions.IgnoreCase),
                     "onmouseout=", "", RegexOptions.IgnoreCase),
                     "onmouseup=", "", RegexOptions.IgnoreCase),
-                    "onreset=", ""
+                    "onreset=", ""),
+                    @"\bon\w+\s*=(?=[^<>]*>)", "", RegexOptions.IgnoreCase),
+                    @"(java|vb)script\s*:", "", RegexOptions.IgnoreCase
                 );        
         }
 
@@ -610,6 +618,7 @@ namespace PridaTix
                         }
                         IsNotifyOk = true;
                     }
+                    else break;
                 }
                 catch
                 {
@@ -624,6 +633,8 @@ namespace PridaTix
                         if (DebugMode)
                             DebugMsg("СОБЫТИЕ №344:   " + ex.Message);
                     }
+
+                    break;
                 }
             }
 
@@ -634,8 +645,8 @@ namespace PridaTix
             , System.Drawing.Printing.PrintPageEventArgs ev)
         {
             System.Drawing.Rectangle marBounds = ev.MarginBounds;
-            System.Drawing.Image img = System.Drawing.Image.FromFile(PubFileName);
-            ev.Graphics.DrawImage(img, marBounds);
+            using (System.Drawing.Image img = System.Drawing.Image.FromFile(PubFileName))
+                ev.Graphics.DrawImage(img, marBounds);
         }
 
         public static bool PrintFile(String FileName)
@@ -858,19 +869,19 @@ namespace PridaTix
                     {
                         String wpath = srcPath.ToLower().Replace("\\\\", "\\").Replace("/", "\\");
 
-                        if (wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.CommonMusic).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.CommonPictures).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.CommonVideos).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.Favorites).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.Fonts).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
-                            || wpath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.Personal).ToLower().Replace("\\\\", "\\").Replace("/", "\\")) >= 0
+                        if (PathInFolder(wpath, Environment.SpecialFolder.Desktop)
+                            || PathInFolder(wpath, Environment.SpecialFolder.CommonDesktopDirectory)
+                            || PathInFolder(wpath, Environment.SpecialFolder.CommonMusic)
+                            || PathInFolder(wpath, Environment.SpecialFolder.CommonPictures)
+                            || PathInFolder(wpath, Environment.SpecialFolder.CommonVideos)
+                            || PathInFolder(wpath, Environment.SpecialFolder.DesktopDirectory)
+                            || PathInFolder(wpath, Environment.SpecialFolder.Favorites)
+                            || PathInFolder(wpath, Environment.SpecialFolder.Fonts)
+                            || PathInFolder(wpath, Environment.SpecialFolder.MyMusic)
+                            || PathInFolder(wpath, Environment.SpecialFolder.MyPictures)
+                            || PathInFolder(wpath, Environment.SpecialFolder.MyVideos)
+                            || PathInFolder(wpath, Environment.SpecialFolder.CommonDocuments)
+                            || PathInFolder(wpath, Environment.SpecialFolder.Personal)
                             )
                         {
                             return true;// ALLOWED
@@ -896,6 +907,12 @@ namespace PridaTix
         }
 
   
+        private static bool PathInFolder(String wpath, Environment.SpecialFolder folder)
+        {
+            String fpath = Environment.GetFolderPath(folder).ToLower().Replace("\\\\", "\\").Replace("/", "\\");
+            return fpath.Length > 0 && wpath.IndexOf(fpath) >= 0;
+        }
+
         private static void PrintDocument(object sender, WindowsForms.WebBrowserDocumentCompletedEventArgs e)
         {
 
@@ -993,7 +1010,7 @@ namespace PridaTix
                     pos = res_param.IndexOf("\r");
                     if (pos < 0) pos = res_param.IndexOf("\n");
                     if (pos < 0) pos = res_param.IndexOf(Environment.NewLine);
-                    if (pos > 0) res_param = res_param.Substring(0, pos);
+                    if (pos >= 0) res_param = res_param.Substring(0, pos);
 
                     res_param = RemoveSpaces(RemoveEndLineBreaks(res_param));
                     return res_param;
