@@ -131,7 +131,7 @@ namespace PridaTix
                         break;
 
                     case Key.Escape:
-                        btnNo_Click();
+                        btnNo_Click(null, null);
                         break;
                 }
             }
@@ -220,6 +220,7 @@ namespace PridaTix
         //-----------------------------------------
         private void RibbonWindow_Closed(object sender, EventArgs e)
         {
+            ShowTimer.Stop();
         }
 
         //-----------------------------------------
