@@ -315,9 +315,14 @@ namespace PridaTix
                 switch (Event.SelectedIndex)
                 {
                     case 0:   // Перемещение письма в папку
-                        // This throws when no folder is selected; the outer catch swallows it, so
-                        // the dialog just stays open.
-                        val= (MailFolder.SelectedItem as RibbonComboBoxItem).Uid;
+                        // When no folder is selected the user is told and the dialog stays open.
+                        var selFolder = MailFolder.SelectedItem as RibbonComboBoxItem;
+                        if (selFolder == null)
+                        {
+                            App.InformDialogue("Внимание!", "Укажите значение параметра!");
+                            return;
+                        }
+                        val= selFolder.Uid;
                         break;
                     case 1:  // Показать текст
                     case 4:  // Ответ по шаблону
@@ -369,7 +374,9 @@ namespace PridaTix
 		private void MailFolder_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
         	// The shown path comes from the selected folder's id.
-        	var fldId=(MailFolder.SelectedItem as RibbonComboBoxItem).Uid;
+        	var fldItem=MailFolder.SelectedItem as RibbonComboBoxItem;
+        	if(fldItem==null) return;
+        	var fldId=fldItem.Uid;
 			MailFolderPath.Text=App.getMailFolderPath(fldId,myMailBoxName);
 			MailFolderPath.ToolTip=MailFolderPath.Text;
 		}
