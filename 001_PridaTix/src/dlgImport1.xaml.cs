@@ -156,7 +156,15 @@ namespace PridaTix
                 if (regKey == null)
                     return;
 
-                object regValue = regKey.GetValue(rName);
+                object regValue;
+                try
+                {
+                    regValue = regKey.GetValue(rName);
+                }
+                finally
+                {
+                    regKey.Close();
+                }
                 if (regValue == null)
                     return;
 
@@ -191,7 +199,7 @@ namespace PridaTix
             }
 
             // The dialog height depends on the scan result: 540 when folders were found, 215 when
-            // there are only contacts, and 190 when nothing was found.
+            // there are only contacts, and 190 when nothing was found, each times ScaleValue.
             if (FolderList.Items.Count > 0)
                 maxMailBar();
             else
@@ -203,12 +211,10 @@ namespace PridaTix
 
                 if (FolderList.Items.Count == 0)
                 {
-                    MinHeight = 215;
-                    MaxHeight = 215;
-                    Height = 215;
-                    // ActualHeight can still hold the old height until the next layout pass, so
-                    // the centring may use the height from before the change.
-                    Top = App.deskHeight / 2 - ActualHeight / 2;
+                    MinHeight = 215 * ScaleValue;
+                    MaxHeight = 215 * ScaleValue;
+                    Height = 215 * ScaleValue;
+                    Top = App.deskHeight / 2 - Height / 2;
                 }
             }
             else
@@ -226,9 +232,9 @@ namespace PridaTix
             iFolderList.Visibility = Visibility.Visible;
             MailBar.Height = new GridLength(1, GridUnitType.Star);
             MaxHeight = App.deskHeight;
-            MinHeight = 400;
-            Height = 540;
-            Top = App.deskHeight / 2 - ActualHeight / 2;
+            MinHeight = 400 * ScaleValue;
+            Height = Math.Min(540 * ScaleValue, App.deskHeight);
+            Top = App.deskHeight / 2 - Height / 2;
         }
         private void minMailBar()
         {
@@ -237,10 +243,10 @@ namespace PridaTix
             MailFolders.Visibility = Visibility.Collapsed;
             iFolderList.Visibility = Visibility.Collapsed;
             MailBar.Height = new GridLength(48, GridUnitType.Pixel);
-            MinHeight = 190;
-            MaxHeight = 190;
-            Height = 190;
-            Top = App.deskHeight / 2 - ActualHeight / 2;
+            MinHeight = 190 * ScaleValue;
+            MaxHeight = 190 * ScaleValue;
+            Height = 190 * ScaleValue;
+            Top = App.deskHeight / 2 - Height / 2;
         }
         private void maxAddressBook()
         {
@@ -302,6 +308,8 @@ namespace PridaTix
                             string secPath = "";
                             for (; i < data.Length; i++)
                             {
+                                if (i == data.Length - 1 && data[i] != '\r' && data[i] != '\n')
+                                    ln += data[i];
                                 // Data.Substring(i, 1) is always one character, so the "\r\n" test
                                 // never matches; a CRLF pair ends the line at '\r' and the '\n'
                                 // then closes an empty line that is skipped.
@@ -700,6 +708,7 @@ namespace PridaTix
                             // on to the report.
                             if (AddressBook.IsEnabled == false || AddressBook.IsChecked == false)
                             {
+                                App.InformHide();
                                 App.WarningDialogue("Не выбраны объекты для добавления!");
                                 SetBusy(false);
                                 return;
@@ -1021,10 +1030,9 @@ namespace PridaTix
                                     {
                                         App.InformHide();
                                         App.WarningDialogue("Содержимое ящика " + box + " не будет импортировано, т.к. Вы его не создали!");
-                                        // Break ends the loop over all mailboxes, not just this
-                                        // one, so any mailboxes after a declined one are not
-                                        // imported either.
-                                        break;
+                                        // Continue skips only this mailbox; the mailboxes after a
+                                        // declined one are still imported.
+                                        continue;
                                     }
 
                                     // CreateNewMailbox may create the mailbox under another
@@ -1094,17 +1102,18 @@ namespace PridaTix
                                                                             new XComment("Почтовый ящик"),
                                                                             new XElement("fMailBox", ""));
                                             xml.Element("folders").Add(folder);
-                                            // The save is retried with no limit and no delay while
-                                            // it throws, so a file that stays locked or cannot be
-                                            // written hangs the UI thread.
+                                            // While the save throws, the user is asked whether to
+                                            // try again; declining stops the import.
                                             while (true)
                                                 try
                                                 {
                                                     xml.Save(fldFile);
                                                     break;
                                                 }
-                                                catch
+                                                catch (Exception ex)
                                                 {
+                                                    if (!App.ConfirmDialogue(this.Title, "Не удалось сохранить список папок:\r\n" + ex.Message + "\r\nПовторить попытку?"))
+                                                        throw;
                                                 }
 
                                             ImportedFolders++;
@@ -1148,8 +1157,10 @@ namespace PridaTix
                             }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    BreakImport("Импорт прерван из-за ошибки:\r\n\"" + ex.Message + "\"");
+                    return;
                 }
                 App.InformHide();
 
