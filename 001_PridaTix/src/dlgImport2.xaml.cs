@@ -141,11 +141,14 @@ namespace PridaTix
                     {
                         // Read may return fewer bytes than the file length; the returned count is
                         // kept in index but the whole buffer is passed to Import.
-                        FileStream fstream = new FileStream(xfile, FileMode.Open, FileAccess.Read);
-                        int index = (int)fstream.Length;
-                        byte[] certData = new Byte[index];
-                        index = fstream.Read(certData, 0, index);
-                        fstream.Close();
+                        byte[] certData;
+                        using (FileStream fstream = new FileStream(xfile, FileMode.Open, FileAccess.Read))
+                        {
+                            int index = (int)fstream.Length;
+                            certData = new Byte[index];
+                            index = fstream.Read(certData, 0, index);
+                            fstream.Close();
+                        }
                         X509Certificate2 x509 = new X509Certificate2();
                         x509.Import(certData);
 
