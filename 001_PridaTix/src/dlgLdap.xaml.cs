@@ -337,9 +337,11 @@ namespace PridaTix
                         return false;
                     }
                 }
-                catch
+                catch (Exception er)
                 {
-
+                    App.InformHide();
+                    if (App.DebugMode) App.DebugMsg(er.Message);
+                    if (!App.DebugMode || !App.DebugShow) App.WarningDialogue(er.Message);
                 }
                 // Reached only when the native call or the import dialog throws. The progress
                 // message is hidden and the method returns false.
@@ -352,6 +354,24 @@ namespace PridaTix
                 return false;
             }
             return false;
+        }
+
+        private static string EscapeLdapValue(string value)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (char ch in value)
+            {
+                switch (ch)
+                {
+                    case '\\': sb.Append("\\5c"); break;
+                    case '*': sb.Append("\\2a"); break;
+                    case '(': sb.Append("\\28"); break;
+                    case ')': sb.Append("\\29"); break;
+                    case '\0': sb.Append("\\00"); break;
+                    default: sb.Append(ch); break;
+                }
+            }
+            return sb.ToString();
         }
 
         private void _filter_TextChanged(object sender, TextChangedEventArgs e)
@@ -369,21 +389,21 @@ namespace PridaTix
 
             List<string> filterStructure = new List<string>();
             // Each non-empty field becomes a substring match with '*' on both sides. Field text is
-            // inserted as typed.
-            if (!String.IsNullOrEmpty(_mail.Text)) filterStructure.Add("(mail=" + likeFirst + _mail.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_street.Text)) filterStructure.Add("(street=" + likeFirst + _street.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_cn.Text)) filterStructure.Add("(cn=" + likeFirst + _cn.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_givenName.Text)) filterStructure.Add("(givenName=" + likeFirst + _givenName.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_sn.Text)) filterStructure.Add("(sn=" + likeFirst + _sn.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_l.Text)) filterStructure.Add("(l=" + likeFirst + _l.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_st.Text)) filterStructure.Add("(st=" + likeFirst + _st.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_c.Text)) filterStructure.Add("(c=" + likeFirst + _c.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_o.Text)) filterStructure.Add("(o=" + likeFirst + _o.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_ou.Text)) filterStructure.Add("(ou=" + likeFirst + _ou.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_title.Text)) filterStructure.Add("(title=" + likeFirst + _title.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_INN.Text)) filterStructure.Add("(INN=" + likeFirst + _INN.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_OGRN.Text)) filterStructure.Add("(OGRN=" + likeFirst + _OGRN.Text + likeLast + ")");
-            if (!String.IsNullOrEmpty(_SNILS.Text)) filterStructure.Add("(SNILS=" + likeFirst + _SNILS.Text + likeLast + ")");
+            // escaped for the LDAP filter before it is inserted.
+            if (!String.IsNullOrEmpty(_mail.Text)) filterStructure.Add("(mail=" + likeFirst + EscapeLdapValue(_mail.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_street.Text)) filterStructure.Add("(street=" + likeFirst + EscapeLdapValue(_street.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_cn.Text)) filterStructure.Add("(cn=" + likeFirst + EscapeLdapValue(_cn.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_givenName.Text)) filterStructure.Add("(givenName=" + likeFirst + EscapeLdapValue(_givenName.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_sn.Text)) filterStructure.Add("(sn=" + likeFirst + EscapeLdapValue(_sn.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_l.Text)) filterStructure.Add("(l=" + likeFirst + EscapeLdapValue(_l.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_st.Text)) filterStructure.Add("(st=" + likeFirst + EscapeLdapValue(_st.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_c.Text)) filterStructure.Add("(c=" + likeFirst + EscapeLdapValue(_c.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_o.Text)) filterStructure.Add("(o=" + likeFirst + EscapeLdapValue(_o.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_ou.Text)) filterStructure.Add("(ou=" + likeFirst + EscapeLdapValue(_ou.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_title.Text)) filterStructure.Add("(title=" + likeFirst + EscapeLdapValue(_title.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_INN.Text)) filterStructure.Add("(INN=" + likeFirst + EscapeLdapValue(_INN.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_OGRN.Text)) filterStructure.Add("(OGRN=" + likeFirst + EscapeLdapValue(_OGRN.Text) + likeLast + ")");
+            if (!String.IsNullOrEmpty(_SNILS.Text)) filterStructure.Add("(SNILS=" + likeFirst + EscapeLdapValue(_SNILS.Text) + likeLast + ")");
             StringBuilder vs = new StringBuilder();
             foreach (string vl in filterStructure)
             {
