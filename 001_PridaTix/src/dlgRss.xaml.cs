@@ -65,8 +65,8 @@ namespace PridaTix
         double OrgWidth = 250;
         double OrgHeight = 640;
         /// <summary>
-        /// The fixed height of 230 is set after scaling and overrides the scaled height; the
-        /// expander handlers switch between 230 and 390.
+        /// A height of 230 times ScaleValue is set after scaling and overrides the scaled height; the
+        /// expander handlers switch between 230 and 390, both times ScaleValue.
         /// </summary>
         public dlgRss()
         {
@@ -74,7 +74,7 @@ namespace PridaTix
             OrgWidth = Width;
             OrgHeight = Height;
             ScaleValue = ((double)App.AppScale / 100.0);
-            this.Height = 230;
+            this.Height = 230 * ScaleValue;
 
         }
 
@@ -164,12 +164,12 @@ namespace PridaTix
         
         private void exParams_Expanded(object sender, RoutedEventArgs e)
         {
-            this.Height = 390;
+            this.Height = 390 * ScaleValue;
         }
 
         private void exParams_Collapsed(object sender, RoutedEventArgs e)
         {
-            this.Height = 230;
+            this.Height = 230 * ScaleValue;
         }
 
      }
