@@ -303,8 +303,9 @@ namespace PridaTix
 
                 else
                 {
-                    // When editing and no rules file exists, nothing is written, yet the code
-                    // still goes on to mark the rule as saved.
+                    // When editing, the rule counts as saved only if a matching stored rule was
+                    // written.
+                    bool ruleWritten = false;
                     if (File.Exists(xmlFile))
                     {
                         XDocument xdoc = XDocument.Load(xmlFile);
@@ -331,6 +332,7 @@ namespace PridaTix
                                     el.Element("SearchField").Value = RuleSearchField.SelectedIndex.ToString();
                                     el.Element("SearchText").Value = RuleSearchText.Text;
                                     xdoc.Save(xmlFile);
+                                    ruleWritten = true;
                                     break;
                                 }
                             }
@@ -339,6 +341,11 @@ namespace PridaTix
                                 if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №476:   " + e.Message);
                             }
                         }
+                    }
+                    if (!ruleWritten)
+                    {
+                        App.InformDialogue("Ошибка!", "Невозможно сохранить правило «" + RuleName + "»!");
+                        return;
                     }
                 }
 
@@ -350,6 +357,7 @@ namespace PridaTix
             catch (Exception e)
             {
                 if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №477:   " + e.Message);
+                App.InformDialogue("Ошибка!", "Невозможно сохранить правило! " + e.Message);
             }
         }
 
