@@ -721,6 +721,19 @@ namespace PridaTix
                         App.WaitForDeleteFile(Path);
                         xd0.Save(Path);
                         result = File.Exists(Path);
+                        if (result) {
+                            foreach (UIElement item in Rules.Children) {
+                                Grid row = item as Grid;
+                                if (row == null) {
+                                    continue;
+                                }
+                                foreach (UIElement child in row.Children) {
+                                    if (child.Uid == "RuleName") {
+                                        ((TextBox)child).Tag = ((TextBox)child).Text;
+                                    }
+                                }
+                            }
+                        }
                     }
                 }
 
