@@ -159,6 +159,7 @@ namespace PridaTix
 
         private void RibbonWindow_Closed(object sender, EventArgs e)
         {
+            _timer.Stop();
             try { GC.Collect(); GC.WaitForPendingFinalizers(); } catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №569:   " + ex.Message); }
         }
 
