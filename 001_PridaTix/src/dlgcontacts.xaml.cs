@@ -401,8 +401,8 @@ namespace PridaTix
                     // A row stays visible when the keyword occurs in either the name or the
                     // default address, ignoring case. An empty keyword matches every row.
                     bool behaviorCondition =
-                    (item.Names.Default.FormattedName.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0 &&
-                     (item.EmailAddresses.Default.Address.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0));
+                    ((item.Names.Default == null || (item.Names.Default.FormattedName ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) &&
+                     (item.EmailAddresses.Default == null || (item.EmailAddresses.Default.Address ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0));
 
                     if (behaviorCondition)
                     {
@@ -459,6 +459,7 @@ namespace PridaTix
                 // With no contact manager loaded, the list is emptied and no ItemsSource is set.
                 if (App.mainform._contactManager == null)
                 {
+                    _contactPanel.ItemsSource = null;
                     _contactPanel.Items.Clear();
                     return;
                 }
@@ -507,11 +508,10 @@ namespace PridaTix
                                             foreach (string ax in App.StrToEmails(email.Address))
                                             if (ax.Length > 0)
                                             {
-                                                // Duplicate check is a case-insensitive substring
-                                                // test on the whole list, so an address already
-                                                // contained inside a longer one is treated as
-                                                // present and not added again.
-                                                if (mailTo.Length <= 0 || mailTo.ToLower().IndexOf(ax.ToLower()) < 0)
+                                                // Case-insensitive match against each listed address,
+                                                // so an address already typed in any letter case is
+                                                // not appended a second time.
+                                                if (mailTo.Length <= 0 || !ContainsAddress(mailTo, ax))
                                                 {
                                                     if (mailTo.Length > 0)
                                                         mailTo = mailTo + ", ";
@@ -564,10 +564,10 @@ namespace PridaTix
                                             foreach (string ax in App.StrToEmails(email.Address))
                                             if (ax.Length > 0)
                                             {
-                                                // Case-insensitive substring test, so an address
-                                                // already typed in any letter case is not appended a
-                                                // second time.
-                                                if (mailTo.Length <= 0 || mailTo.ToLower().IndexOf(ax.ToLower()) < 0)
+                                                // Case-insensitive match against each listed address,
+                                                // so an address already typed in any letter case is
+                                                // not appended a second time.
+                                                if (mailTo.Length <= 0 || !ContainsAddress(mailTo, ax))
                                                 {
                                                     if (mailTo.Length > 0)
                                                         mailTo = mailTo + ", ";
@@ -592,6 +592,14 @@ namespace PridaTix
                 if (App.DebugMode)
                     App.DebugMsg("СОБЫТИЕ №455:   " + er.Message);
             }
+        }
+
+        private static bool ContainsAddress(string list, string address)
+        {
+            foreach (string part in App.StrToEmails(list))
+                if (string.Equals(part.Trim(), address.Trim(), StringComparison.OrdinalIgnoreCase))
+                    return true;
+            return false;
         }
 
         private void AddressList_TextChanged(object sender, TextChangedEventArgs e)
