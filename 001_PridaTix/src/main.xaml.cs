@@ -33,8 +33,8 @@ namespace PridaTix
                                 double dpiWidthFactor = M.M11;
                                 double dpiHeightFactor = M.M22;
 
-                                App.deskWidth = (int)(App.deskWidth - (App.deskWidth * (dpiWidthFactor - 1)));
-                                App.deskHeight = (int)(App.deskHeight - (App.deskHeight * (dpiHeightFactor - 1)));
+                                App.deskWidth = (int)(App.deskWidth / dpiWidthFactor);
+                                App.deskHeight = (int)(App.deskHeight / dpiHeightFactor);
                             }
                     }
                     catch { }
@@ -600,8 +600,8 @@ namespace PridaTix
                                 double dpiWidthFactor = M.M11;
                                 double dpiHeightFactor = M.M22;
 
-                                App.deskWidth = (int)(App.deskWidth - (App.deskWidth * (dpiWidthFactor - 1)));
-                                App.deskHeight = (int)(App.deskHeight - (App.deskHeight * (dpiHeightFactor - 1)));
+                                App.deskWidth = (int)(App.deskWidth / dpiWidthFactor);
+                                App.deskHeight = (int)(App.deskHeight / dpiHeightFactor);
                             }
 
                         if (App.mainform.Width >= App.deskWidth) App.mainform.Width = App.deskWidth - 1;
@@ -1154,14 +1154,14 @@ namespace PridaTix
 
         private bool KnownUser(string UsrName, string UserPsw)
         {
+            string OldUserName = App.UserName;
+            string OldUserPsw = App.UserPsw;
+            string OldProfilePath = App.ProfilePath;
+
             try
             {
                 if (UsrName.Length == 0)
                     return false;
-
-                string OldUserName = App.UserName;
-                string OldUserPsw = App.UserPsw;
-                string OldProfilePath = App.ProfilePath;
 
                 App.UserName = UsrName;
                 App.UserPsw = UserPsw;
@@ -1169,7 +1169,11 @@ namespace PridaTix
                 string tmpPath = App.SetProfilePath(App.ProfilesPath, App.UserName);
 
                 if (tmpPath == "[exit]")
+                {
+                    App.UserName = OldUserName;
+                    App.UserPsw = OldUserPsw;
                     return false;
+                }
                 else
                     App.ProfilePath = tmpPath;
 
@@ -1184,7 +1188,12 @@ namespace PridaTix
                         App.UserImg = UserPhoto;
 
                     if (App.SetProfilePath(App.ProfilesPath, App.UserName) == "[exit]")
+                    {
+                        App.UserName = OldUserName;
+                        App.UserPsw = OldUserPsw;
+                        App.ProfilePath = OldProfilePath;
                         return false;
+                    }
                     else
                         App.ProfilePath = tmpPath;
 
@@ -1202,6 +1211,9 @@ namespace PridaTix
             }
             catch
             {
+                App.UserName = OldUserName;
+                App.UserPsw = OldUserPsw;
+                App.ProfilePath = OldProfilePath;
                 return false;
             }
         }
