@@ -29,7 +29,7 @@ namespace SelleRia
                 if (String.IsNullOrEmpty(CustomEventLogName) || String.IsNullOrEmpty(AppName))
                         return;
 
-                if (!EventLog.SourceExists(CustomEventLogName))
+                if (!EventLog.SourceExists(AppName))
                 {
                     // Creating a source needs administrator rights; any failure is silently
                     // swallowed.
