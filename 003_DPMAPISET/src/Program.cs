@@ -173,6 +173,7 @@ namespace DP_MAPI_SET
 				}
 				catch
 				{
+					keyTypeMailto2 = null;
 				}
 
 				step++;
