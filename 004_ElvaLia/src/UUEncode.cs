@@ -143,7 +143,7 @@ namespace ElvaLia
 			s.Append ("begin 644 " + Path.GetFileName(Filename) + "\r\n");
 			
 
-			StreamReader sr = new StreamReader (StreamToEncode, Encoding.Default, true, _Buffer_size);
+			StreamReader sr = new StreamReader (StreamToEncode, Encoding.Default, false, _Buffer_size);
 
 			// Counts full 45-byte lines. For example, 100 bytes give 2 full lines and a 10-byte
 			// tail.
@@ -180,15 +180,20 @@ namespace ElvaLia
 
 		public string Encode (string FilenameToEncode) {
 			FileStream fs = new FileStream (FilenameToEncode, FileMode.Open, FileAccess.Read);
-			string result = Encode (fs, FilenameToEncode);
-			fs.Close ();
+			string result;
+			try {
+				result = Encode (fs, FilenameToEncode);
+			} finally {
+				fs.Close ();
+			}
 			return result;
 		}
 
 		public void Encode (Stream StreamToEncode, string Filename, string OutputFilename) {
 			int lineCount = checked((int)(StreamToEncode.Length / BlockSize));
-			StreamReader sr = new StreamReader (StreamToEncode, Encoding.Default, true, _Buffer_size);
+			StreamReader sr = new StreamReader (StreamToEncode, Encoding.Default, false, _Buffer_size);
 			StreamWriter sw = new StreamWriter (new FileStream (OutputFilename, FileMode.Create, FileAccess.Write), Encoding.Default, _Buffer_size);
+			try {
 
 			sw.Write ("begin 644 " + Path.GetFileName(Filename) + "\r\n");
 
@@ -210,7 +215,9 @@ namespace ElvaLia
 
 			sw.Write (EncodeLineLength (0) + "\r\nend\r\n");
 
-			sw.Close ();
+			} finally {
+				sw.Close ();
+			}
 		}
 
 		public void Encode (byte[] BinaryDataToEncode, string Filename, string OutputFilename) {
@@ -221,8 +228,11 @@ namespace ElvaLia
 
 		public void Encode (string FilenameToEncode, string OutputFilename) {
 			FileStream fs = new FileStream (FilenameToEncode, FileMode.Open, FileAccess.Read);
-			Encode (fs, FilenameToEncode, OutputFilename);
-			fs.Close ();
+			try {
+				Encode (fs, FilenameToEncode, OutputFilename);
+			} finally {
+				fs.Close ();
+			}
 		}
 
 		public string Decode (Stream StreamToDecode, string OutputPath) {
@@ -231,6 +241,7 @@ namespace ElvaLia
 			string dest_path = "";
 			bool is_decoding = false;
 			string l = sr.ReadLine ();			
+			try {
 			while (l != null) {
 				if (l.StartsWith ("begin ")) {
 					is_decoding = true;
@@ -249,6 +260,9 @@ namespace ElvaLia
 					// This list grows across calls and is never cleared here.
 					files.Add (dest_path);
 
+					if (sw != null) {
+						sw.Close ();
+					}
 					sw = new StreamWriter (new FileStream (dest_path, FileMode.Create, FileAccess.Write), Encoding.Default, _Buffer_size);
 				} else if (is_decoding) {
 					if ((string.Compare (l, "end", false) != 0) & ! (sw == null)) {
@@ -270,14 +284,23 @@ namespace ElvaLia
 					ProgressEvent (checked((int)StreamToDecode.Position), checked((int)StreamToDecode.Length), EventOperation.Decode);
 				}
 			}
+			} finally {
+				if (sw != null) {
+					sw.Close ();
+				}
+			}
 			// This is the path from the last begin line, or empty if none was found.
 			return dest_path;
 		}
 
 		public string Decode (string FilenameToDecode, string OutputPath) {
 			FileStream fs = new FileStream (FilenameToDecode, FileMode.Open, FileAccess.Read);
-			string result = Decode (fs, OutputPath);
-			fs.Close ();
+			string result;
+			try {
+				result = Decode (fs, OutputPath);
+			} finally {
+				fs.Close ();
+			}
 			return result;
 		}
 	}
