@@ -216,7 +216,7 @@ namespace ElvaLia
             int buffer = this._Buffer_size;
             byte[] data = new byte[buffer];
             Stream.Position = StartStreamPosition;
-            while (Stream.Position < EndStreamPosition)
+            while (Stream.Position <= EndStreamPosition)
             {
                 if (Stream.Position + buffer > EndStreamPosition)
                     buffer = (int)(EndStreamPosition - Stream.Position + 1);
@@ -371,7 +371,7 @@ namespace ElvaLia
 
                     }
                 }
-                else
+                else if (OutFileStream != null)
                 {
                     // if not =ybegin, =ypart or =yend, it's binary data
                     char[] chars = line.ToCharArray(); // Get all chars in string
