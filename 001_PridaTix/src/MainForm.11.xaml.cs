@@ -148,9 +148,7 @@ namespace PridaTix
                                             xmail.Element("Read").Value = eMailRead;
                                             xmail.Element("Message").Value = xbm;
                                             xmail.Element("Attachment").Value = xbf;
-                                            // Retries until the save succeeds, since the index
-                                            // file may be briefly locked by another writer. A save
-                                            // that keeps failing keeps this loop running.
+                                            // The save is tried once; a failure goes to the catch below.
                                             while (true)
                                             {
                                                 try
@@ -158,7 +156,7 @@ namespace PridaTix
                                                     xdoc.Save(xFilePath);
                                                     break;
                                                 }
-                                                catch { }
+                                                catch { throw; }
                                             }
                                             ChangeItemMessage(App.ExtractFileName(EmailFile), xbm);
                                             RefreshMailList(bFoldPath, true);
@@ -724,7 +722,7 @@ namespace PridaTix
                                                     }
                                                     else
                                                     {
-                                                        xUserName = xUserInfo;
+                                                        xUserName = (ii > 0) ? xUserInfo.Substring(0, ii) : xUserInfo;
                                                         xurlPass = Field2;
                                                     }
                                                 }

@@ -126,7 +126,7 @@ namespace PridaTix
                     {
                         {
                             try { xdoc.Save(App.RssPath); break; }
-                            catch { }
+                            catch { throw; }
                         }
                     }
 
