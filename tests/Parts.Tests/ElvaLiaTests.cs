@@ -35,6 +35,23 @@ namespace Parts.Tests
 		}
 
 		[Fact]
+		public void UUEncodeKeepsLeadingByteOrderMark()
+		{
+			byte[] data = new byte[] { 0xEF, 0xBB, 0xBF }.Concat(Data(100, 256)).ToArray();
+			string enc = Path.Combine(dir, "bom.uue");
+			var uu = new UUEncode();
+			uu.Encode(data, "bom.bin", enc);
+			Assert.Equal(data, File.ReadAllBytes(uu.Decode(enc, dir)));
+		}
+
+		[Fact]
+		public void UUDecodeWithoutEndLineKeepsData()
+		{
+			var text = new MemoryStream(System.Text.Encoding.ASCII.GetBytes("begin 644 abc.txt\r\n#86)C\r\n"));
+			Assert.Equal("abc", File.ReadAllText(new UUEncode().Decode(text, dir)));
+		}
+
+		[Fact]
 		public void UUDecodeRefusesNameOutsideOutputFolder()
 		{
 			string outDir = Path.Combine(dir, "out");
@@ -69,6 +86,25 @@ namespace Parts.Tests
 			Assert.True(file.IsCRCOK);
 			Assert.True(file.IsSizeOK);
 			Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "out", "data.bin")));
+		}
+
+		[Fact]
+		public void YencDecodesPartAfterHeaderLines()
+		{
+			byte[] data = Data(5000, 256);
+			Yenc.DecodedFile file = DecodeParts(2, s => "Subject: data.bin\r\n\r\n" + s, data);
+			Assert.True(file.IsCRCOK);
+			Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "out", "data.bin")));
+		}
+
+		[Fact]
+		public void YencOneBytePartGetsItsCrc()
+		{
+			// 7 bytes in 4 parts: the last part holds the one byte 42 ('*'), whose CRC-32 is 09B9265B.
+			string src = Path.Combine(dir, "data.bin");
+			File.WriteAllBytes(src, Data(7, 256));
+			new Yenc().Encode(src, 128, dir, 4);
+			Assert.Contains(" pcrc32=09B9265B ", File.ReadAllText(Path.Combine(dir, "data.bin.part3.yenc")));
 		}
 
 		[Fact]

@@ -26,6 +26,15 @@ namespace Parts.Tests
 		}
 
 		[Fact]
+		public void CreatesSecondSourceUnderExistingLog()
+		{
+			string log = "L" + Guid.NewGuid().ToString("N").Substring(0, 8), source = "S" + log;
+			Run(log, source);
+			Run(log, source + "2");
+			Assert.Equal(log, EventLog.LogNameFromSourceName(source + "2", "."));
+		}
+
+		[Fact]
 		public void WrongArgumentCountCreatesNothing()
 		{
 			string log = "L" + Guid.NewGuid().ToString("N").Substring(0, 8), source = "S" + log;
