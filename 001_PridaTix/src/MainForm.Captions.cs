@@ -6,7 +6,7 @@ namespace PridaTix
     public partial class MainForm
     {
         /// <summary>
-        /// The captions of the elements BuildLayout (MainForm.15.xaml.cs) creates without text.
+        /// The captions of the elements BuildLayout (MainForm.BuildLayout.cs) creates without text.
         /// Unnamed elements are reached through the collections of their named parents, in the
         /// order BuildLayout adds them. Icon-only places (quick-access bar, image buttons, narrow
         /// icon columns) carry a ToolTip instead.

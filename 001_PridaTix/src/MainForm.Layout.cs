@@ -15,7 +15,7 @@ namespace PridaTix
 {
     /// <summary>
     /// The main window's construction: InitializeComponent loads MainForm.xaml (the window
-    /// resources), BuildLayout (MainForm.15.xaml.cs) builds the element tree into the fields below,
+    /// resources), BuildLayout (MainForm.BuildLayout.cs) builds the element tree into the fields below,
     /// and the rest joins that tree to the code that uses it.
     /// </summary>
     public partial class MainForm : Window
@@ -205,7 +205,7 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Hooks WndProc (MainForm.4.xaml.cs) into the window's message loop as soon as the window
+        /// Hooks WndProc (MainForm.SaveSessionAndContacts.cs) into the window's message loop as soon as the window
         /// handle exists, so WM_COPYDATA from a second copy and WM_QUERYENDSESSION reach it.
         /// </summary>
         private void MainForm_SourceInitialized(object sender, EventArgs e)
@@ -227,7 +227,7 @@ namespace PridaTix
         /// <summary>
         /// The folder trees are looked up by name (LayoutRoot.FindName in LoadMailBoxes and
         /// LoadFolderList, MainForm.Debug.cs) and mailfolders.Name is kept as the selected tree
-        /// (MainForm.4.cs), so these elements carry their names and are registered in the window's
+        /// (MainForm.EditMessageAndCerts.cs), so these elements carry their names and are registered in the window's
         /// name scope, as x:Name would do.
         /// </summary>
         private void RegisterLayoutNames()
@@ -292,8 +292,8 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// The open folder's title and unread count. The code sets these (MainForm.5.xaml.cs,
-        /// MainForm.Events.cs, MainForm.5.cs) while the list header itself is myListView_Header.
+        /// The open folder's title and unread count. The code sets these (MainForm.OpenFolderAndMove.cs,
+        /// MainForm.Events.cs, MainForm.MarkSelectedMails.cs) while the list header itself is myListView_Header.
         /// </summary>
         internal class OpenedFolder
         {
@@ -303,7 +303,7 @@ namespace PridaTix
 
         internal OpenedFolder MailFolder = new OpenedFolder();
 
-        #region Elements built by BuildLayout (MainForm.15.xaml.cs), in the order it creates them
+        #region Elements built by BuildLayout (MainForm.BuildLayout.cs), in the order it creates them
 
         // BuildLayout
         internal Grid LayoutRoot;

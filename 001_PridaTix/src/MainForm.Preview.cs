@@ -26,7 +26,7 @@ namespace PridaTix
         public string ExtAtt = "", ExtFrom = "", ExtToAll = "", ExtSbj = "", ExtMsg = "", ExtDate = "", ExtReceived = "", ExtSize = "";
         public string ExtCategories = "", ExtFlag = "", ExtCharset1 = "", ExtCharset2 = "", ExtField1 = "", ExtField2 = "";
         public string ExtRead = "", ExtHeader = "";
-        /// <summary>Arguments of the last ExtractEmail call, kept for its repeat (MainForm.10.cs).</summary>
+        /// <summary>Arguments of the last ExtractEmail call, kept for its repeat (MainForm.ExtractEmail.cs).</summary>
         private string g_emlFile2 = "", g_tmpPath = "", g_purpose = "", g_myMessage = "";
         public string GlobalSMimeResultFile = "", MYMessage = "", OpenSMimeState = "";
         /// <summary>Attachments extracted for the open letter (full paths) and for the preview (names).</summary>

@@ -46,7 +46,7 @@ namespace PridaTix
         private string sc_email = "";
         /// <summary>Resource file of the session, written by MakeTranspResFile into MailFolderPath.</summary>
         private string xmlResName = "resurces.xml";
-        /// <summary>Status lamp images; MainForm.13 switches them with the icon set.</summary>
+        /// <summary>Status lamp images; MainForm.ThemeIcons.cs switches them with the icon set.</summary>
         public string SignalGreen = "graphics/SignalGreen32.png";
         public string SignalRed = "graphics/SignalRed32.png";
         public string SignalYellow = "graphics/SignalYellow32.png";

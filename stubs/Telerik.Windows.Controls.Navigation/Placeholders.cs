@@ -8,7 +8,7 @@ namespace Telerik.Windows.Controls.Navigation
     }
 }
 
-// Target of an unused alias (MainForm.10.xaml.cs); a namespace, so no type named Panel competes
+// Target of an unused alias (MainForm.TransportStatus.cs); a namespace, so no type named Panel competes
 // with System.Windows.Controls.Panel.
 namespace Telerik.Windows.Controls.Navigation.Panel
 {

@@ -7,7 +7,7 @@ using System.Windows.Markup;
 
 namespace Telerik.Windows.DragDrop
 {
-    // 001 imports this namespace (MainForm.7.cs) but uses no type from it.
+    // 001 imports this namespace (MainForm.MailToAndVcfImport.cs) but uses no type from it.
     internal static class Placeholder
     {
     }
@@ -15,7 +15,7 @@ namespace Telerik.Windows.DragDrop
 
 namespace Telerik.Windows.Controls.ListViewItem
 {
-    // Target of an unused alias (MainForm.3.xaml.cs). A namespace, not a type, so that files that
+    // Target of an unused alias (MainForm.FolderNewDeleteDrop.cs). A namespace, not a type, so that files that
     // import both System.Windows.Controls and Telerik.Windows.Controls still find one ListViewItem.
     internal static class Placeholder
     {

@@ -36,7 +36,7 @@ namespace PridaTix
     /// </summary>
     public partial class App : System.Windows.Application
     {
-        // static fields of App: App.8.cs and App.xaml.cs
+        // static fields of App: App.GlobalsAndLicense.cs and App.xaml.cs
 
         
 
