@@ -965,44 +965,44 @@ namespace PridaTix
                     if (si >= 0)
                     {
                         si += 8;
-                        int sei = ss.IndexOf("'", si);
-                        int seii = ss.IndexOf('"', si);
-                        int seiii = ss.IndexOf('>', si);
-                        int seiv = ss.IndexOf(' ', si);
+                        int quotePos = ss.IndexOf("'", si);
+                        int doubleQuotePos = ss.IndexOf('"', si);
+                        int tagEndPos = ss.IndexOf('>', si);
+                        int spacePos = ss.IndexOf(' ', si);
                         // The end index starts at the next single quote and moves to any earlier
                         // double quote, '>' or space after the value. For charset=utf-8' followed
                         // by '>', the name read is "utf-8".
-                        int sej = sei >= 0 ? sei : int.MaxValue;
-                        if (seii > si && seii < sej)
+                        int valueEnd = quotePos >= 0 ? quotePos : int.MaxValue;
+                        if (doubleQuotePos > si && doubleQuotePos < valueEnd)
                         {
-                            sej = seii;
+                            valueEnd = doubleQuotePos;
                         }
-                        if (seiii > si && seiii < sej)
+                        if (tagEndPos > si && tagEndPos < valueEnd)
                         {
-                            sej = seiii;
+                            valueEnd = tagEndPos;
                         }
-                        if (seiv > si && seiv < sej)
+                        if (spacePos > si && spacePos < valueEnd)
                         {
-                            sej = seiv;
+                            valueEnd = spacePos;
                         }
-                        if (sej > si)
+                        if (valueEnd > si)
                         {
-                            string tempCh2 = Result.Substring(si, sej - si);
+                            string charsetName = Result.Substring(si, valueEnd - si);
 
-                            System.Text.Encoding org_c = System.Text.Encoding.GetEncoding(htmlCode);
-                            System.Text.Encoding tmp_c = System.Text.Encoding.GetEncoding(tempCh2);
+                            System.Text.Encoding sourceEncoding = System.Text.Encoding.GetEncoding(htmlCode);
+                            System.Text.Encoding charsetEncoding = System.Text.Encoding.GetEncoding(charsetName);
 
-                            Result = ReEncode(org_c, tmp_c, Result);
+                            Result = ReEncode(sourceEncoding, charsetEncoding, Result);
 
                             if (htmlCode.ToLower() == "koi8-r" || htmlCode.ToLower() == "koi8_r")
                             {
-                                if (tempCh2.ToLower() == "windows-1251" || tempCh2.ToLower() == "windows_1251")
+                                if (charsetName.ToLower() == "windows-1251" || charsetName.ToLower() == "windows_1251")
                                 {
                                     // For this KOI8-R to Windows-1251 pair the conversion runs 18
                                     // more times, 19 in total.
                                     for (int i = 2; i < 20; i++)
                                     {
-                                        Result = ReEncode(org_c, tmp_c, Result);
+                                        Result = ReEncode(sourceEncoding, charsetEncoding, Result);
                                     }
                                 }
                             }
