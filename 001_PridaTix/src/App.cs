@@ -512,7 +512,7 @@ namespace PridaTix
                 return Result;
             }
 
-            string s200 = "";
+            string sizePart = "";
             try
             {
                 string addr = StrToEmails(EmailAddress)[0];
@@ -526,48 +526,48 @@ namespace PridaTix
                 }
 
                 int i = addr.IndexOf("@");
-                string ns1 = addr.Substring(0, i);
-                string ss1 = addr.Substring(i + 1);
+                string localPart = addr.Substring(0, i);
+                string domain = addr.Substring(i + 1);
                 // For "a.b@host" the check above passes, but the domain "host" has no dot. IndexOf
                 // returns -1, Substring throws, and the catch returns "".
-                string ss2 = ss1.Substring(0, ss1.IndexOf("."));
+                string domainHost = domain.Substring(0, domain.IndexOf("."));
 
                 // The domain lists are padded with spaces at both ends, and each domain is looked
                 // up as " domain ", so only whole domains match, never parts of longer ones.
-                string s000 = " mail.ru list.ru bk.ru inbox.ru ";
-                string s100 = " pochta.ru pochta.com qip.ru fromru.com front.ru hotbox.ru hotmail.ru krovatka.su land.ru mail15.com mail333.com newmail.ru nightmail.ru nm.ru pisem.net pochtamt.ru pop3.ru rbcmail.ru smtp.ru 5ballov.ru aeterna.ru ziza.ru memori.ru photofile.ru fotoplenka.ru aeterna.ru ";
-                string s300 = " rambler.ru lenta.ru myrambler.ru autorambler.ru ro.ru r0.ru ";
-                string s400 = " yandex.ru ya.ru ";
-                if (s000.IndexOf(" " + ss1.ToLower() + " ") >= 0)
+                string mailRuDomains = " mail.ru list.ru bk.ru inbox.ru ";
+                string qipDomains = " pochta.ru pochta.com qip.ru fromru.com front.ru hotbox.ru hotmail.ru krovatka.su land.ru mail15.com mail333.com newmail.ru nightmail.ru nm.ru pisem.net pochtamt.ru pop3.ru rbcmail.ru smtp.ru 5ballov.ru aeterna.ru ziza.ru memori.ru photofile.ru fotoplenka.ru aeterna.ru ";
+                string ramblerDomains = " rambler.ru lenta.ru myrambler.ru autorambler.ru ro.ru r0.ru ";
+                string yandexDomains = " yandex.ru ya.ru ";
+                if (mailRuDomains.IndexOf(" " + domain.ToLower() + " ") >= 0)
                 {
                     // For the first group the size text is added directly after "_avatar". "big"
                     // maps to no suffix, so size "small" gives "_avatarsmall" while "big" and ""
                     // both give "_avatar".
-                    s200 = size;
+                    sizePart = size;
                     if (size.ToLower() == "big")
                     {
-                        s200 = "";
+                        sizePart = "";
                     }
-                    Result = "http://avt.appsmail.ru/" + ss2 + "/" + ns1 + "/_avatar" + s200;
+                    Result = "http://avt.appsmail.ru/" + domainHost + "/" + localPart + "/_avatar" + sizePart;
                 }
                 else
-                    if (s100.IndexOf(" " + ss1.ToLower() + " ") >= 0)
+                    if (qipDomains.IndexOf(" " + domain.ToLower() + " ") >= 0)
                 {
                     Result = "http://in.avatars.qip.ru/" + addr;
                 }
                 else
-                    if (s300.IndexOf(" " + ss1.ToLower() + " ") >= 0)
+                    if (ramblerDomains.IndexOf(" " + domain.ToLower() + " ") >= 0)
                 {
                     // The third and fourth groups use a fixed size word and ignore the size
                     // argument. The second group uses the full address.
-                    s200 = "160x160";
-                    Result = "http://avatars.rambler.ru/" + s200 + "/" + addr;
+                    sizePart = "160x160";
+                    Result = "http://avatars.rambler.ru/" + sizePart + "/" + addr;
                 }
                 else
-                    if (s400.IndexOf(" " + ss1.ToLower() + " ") >= 0)
+                    if (yandexDomains.IndexOf(" " + domain.ToLower() + " ") >= 0)
                 {
-                    s200 = "normal";
-                    Result = "http://upics.yandex.net/get/" + ns1 + "/" + s200;
+                    sizePart = "normal";
+                    Result = "http://upics.yandex.net/get/" + localPart + "/" + sizePart;
                 }
 
                 // A built URL is passed through URLToUri and ResizePhoto to produce the returned
