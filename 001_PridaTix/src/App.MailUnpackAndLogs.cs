@@ -1136,10 +1136,10 @@ namespace PridaTix
 										{
 												return false;
 										}
-										string zaatmask = zattmask.ToLower();
+										string lowerMask = zattmask.ToLower();
 										// A plain substring test on the lower-cased mask: ".doc"
 										// is found in "*.txt;*.doc", so "a.doc" matches at once.
-										if (zaatmask.IndexOf(fext) >= 0)
+										if (lowerMask.IndexOf(fext) >= 0)
 										{
 												return true;
 										}
@@ -1150,7 +1150,7 @@ namespace PridaTix
 												// and at its final position. Each token has its
 												// spaces removed, gets a leading dot if it has none,
 												// and is tested as a substring of the extension.
-												for (int j = 0; j < zaatmask.Length; j++)
+												for (int j = 0; j < lowerMask.Length; j++)
 												{
 														if (s.Length > 0)
 														{
@@ -1158,10 +1158,10 @@ namespace PridaTix
 																// token just finished; a "." starts the next token.
 																// At the last position, a final character other than
 																// "." is appended before the token is tested.
-																if (zaatmask.Substring(j, 1) == "." || j == zaatmask.Length - 1)
+																if (lowerMask.Substring(j, 1) == "." || j == lowerMask.Length - 1)
 																{
-																		if (zaatmask.Substring(j, 1) != ".")
-																				s += zaatmask.Substring(j, 1);
+																		if (lowerMask.Substring(j, 1) != ".")
+																				s += lowerMask.Substring(j, 1);
 																		s = RemoveSpaces(s);
 																		if (s.IndexOf(".") < 0)
 																		{
@@ -1175,7 +1175,7 @@ namespace PridaTix
 																		continue;
 																}
 														}
-														s += zaatmask.Substring(j, 1);
+														s += lowerMask.Substring(j, 1);
 												}
 										}
 								}

@@ -941,11 +941,11 @@ public static string CountMailsToText(int emls)
             // Above 20 only the last digit decides, except that 11 to 19 in the last two digits
             // give писем: 21 gives письмо, 23 gives письма, and 25 and 111 give писем.
             string emlsStr = emls.ToString();
-            int fnEm = StrToInt(emlsStr.Substring(emlsStr.Length - 1));
-            if ((emls % 100 >= 11) && (emls % 100 <= 19)) fnEm = 0;
-            if (fnEm == 1)
+            int lastDigit = StrToInt(emlsStr.Substring(emlsStr.Length - 1));
+            if ((emls % 100 >= 11) && (emls % 100 <= 19)) lastDigit = 0;
+            if (lastDigit == 1)
                 str = "письмо";
-            else if (fnEm >= 2 && fnEm <= 4)
+            else if (lastDigit >= 2 && lastDigit <= 4)
                 str = "письма";
         }
 
@@ -973,11 +973,11 @@ public static string CountBoxesToText(int emls)
             // Above 20 the last digit decides, except for 11 to 19 in the last two digits, so 22
             // gives почтовых ящика and 27 and 112 give почтовых ящиков.
             string emlsStr = emls.ToString();
-            int fnEm = StrToInt(emlsStr.Substring(emlsStr.Length - 1));
-            if ((emls % 100 >= 11) && (emls % 100 <= 19)) fnEm = 0;
-            if (fnEm == 1)
+            int lastDigit = StrToInt(emlsStr.Substring(emlsStr.Length - 1));
+            if ((emls % 100 >= 11) && (emls % 100 <= 19)) lastDigit = 0;
+            if (lastDigit == 1)
                 str = "почтовый ящик";
-            else if (fnEm >= 2 && fnEm <= 4)
+            else if (lastDigit >= 2 && lastDigit <= 4)
                 str = "почтовых ящика";
         }
 
