@@ -77,13 +77,13 @@ namespace PridaTix {
                             // "=" padding, because padded base64 cannot be extended. An unpadded
                             // buffer is simply joined with the next payload.
                             if (str.Substring(index + 8, 3).ToUpper() == "?B?") {
-                                if ((pending.Length > 0) && (pending.Substring((int)(pending.Length - 1)) == "=")) {
+                                if ((pending.Length > 0) && (pending.Substring(pending.Length - 1) == "=")) {
                                     koi8ToWin = koi8ToWin + Encoding.GetEncoding("koi8-r").GetString(Convert.FromBase64String(pending));
                                     pending = "";
                                 }
                                 // The payload length is num minus its start: with index 0 and num
                                 // 15, this is Substring(11, 4).
-                                pending = pending + str.Substring((int)(index + 11), (int)(num - (index + 11)));
+                                pending = pending + str.Substring(index + 11, num - (index + 11));
                             } else if (str.Substring(index + 8, 3).ToUpper() == "?Q?") {
                                 // A Q word breaks any base64 run, so pending is flushed before the
                                 // whole word, including "=?" and "?=", is handed to
@@ -93,7 +93,7 @@ namespace PridaTix {
                                     koi8ToWin = koi8ToWin + Encoding.GetEncoding("koi8-r").GetString(Convert.FromBase64String(pending));
                                     pending = "";
                                 }
-                                koi8ToWin = koi8ToWin + Koi8FromQuotedPrintable(str.Substring(index, (int)((num + 2) - index)));
+                                koi8ToWin = koi8ToWin + Koi8FromQuotedPrintable(str.Substring(index, (num + 2) - index));
                             }
                             // Continue scanning after the closing "?=", which drops everything up
                             // to and including this word from str.
@@ -171,13 +171,13 @@ namespace PridaTix {
                         int num = str.ToLower().IndexOf("?=", index + 11);
                         if (num > index) {
                             if (str.Substring(index + 7, 3).ToUpper() == "?B?") {
-                                if ((pending.Length > 0) && (pending.Substring((int)(pending.Length - 1)) == "=")) {
+                                if ((pending.Length > 0) && (pending.Substring(pending.Length - 1) == "=")) {
                                     result = result + Encoding.GetEncoding("utf-8").GetString(Convert.FromBase64String(pending));
                                     pending = "";
                                 }
                                 // Joining unpadded chunks before decoding keeps a multi-byte UTF-8
                                 // character whole when its bytes are split across two B words.
-                                pending = pending + str.Substring((int)(index + 10), (int)(num - (index + 10)));
+                                pending = pending + str.Substring(index + 10, num - (index + 10));
                             } else if (str.Substring(index + 7, 3).ToUpper() == "?Q?") {
                                 if (pending.Length > 0) {
                                     result = result + Encoding.GetEncoding("utf-8").GetString(Convert.FromBase64String(pending));
@@ -185,7 +185,7 @@ namespace PridaTix {
                                 }
                                 // The whole encoded word, delimiters included, is passed on, since
                                 // MimeFieldToStr works on a complete encoded word.
-                                result = result + Utf8FromQuotedPrintable(str.Substring(index, (int)((num + 2) - index)));
+                                result = result + Utf8FromQuotedPrintable(str.Substring(index, (num + 2) - index));
                             }
                             str = str.Substring(num + 2);
                         } else {
@@ -1105,7 +1105,7 @@ namespace PridaTix {
         /// </summary>
         public static string AddSlashPath(string directory) {
             string str = directory;
-            if ((directory.Length > 0) && (directory.Substring((int)(directory.Length - 1), 1) != @"\")) {
+            if ((directory.Length > 0) && (directory.Substring(directory.Length - 1, 1) != @"\")) {
                 str = directory + @"\";
             }
             return str;
