@@ -200,8 +200,7 @@ namespace PridaTix
                 string str = StringsToString(StrToEmails(Address)).Replace(">", "").Replace("<", "").Replace(" ", "").ToLower();
                 // The lookup in myMailBoxes uses the normalised lower-case text, so entries stored
                 // there must be lower-case to match.
-                var flag2 = (str.Length <= 0 || myMailBoxes.IndexOf(str) >= 0 ? false : str != myMailBoxName.ToLower());
-                flag = flag2;
+                flag = (str.Length <= 0 || myMailBoxes.IndexOf(str) >= 0 ? false : str != myMailBoxName.ToLower());
             }
             catch (Exception exception)
             {

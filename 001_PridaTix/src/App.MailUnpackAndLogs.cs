@@ -289,8 +289,7 @@ namespace PridaTix
 				/// </summary>
 				public static string ReadFldHeader(string fldxml, string fldtype)
 				{
-						string fname0 = fldtype;
-						string result = fname0;
+						string result = fldtype;
 						try
 						{
 								if (fldtype.Length > 0 && SafeFileExists(fldxml))
