@@ -412,9 +412,9 @@ namespace PridaTix
                             // and the path is not empty; otherwise the default path stays.
                             if (!ks23 && (folder.Element("fExternalMode").Value == "1"))
                             {
-                                if (folder.Element("fExternalPath").Value.ToString().Length > 0)
+                                if (folder.Element("fExternalPath").Value.Length > 0)
                                 {
-                                    dsFolderPath = folder.Element("fExternalPath").Value.ToString();
+                                    dsFolderPath = folder.Element("fExternalPath").Value;
                                 }
                             }
 

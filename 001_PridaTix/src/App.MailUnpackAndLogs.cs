@@ -299,11 +299,11 @@ namespace PridaTix
 												// Only folder elements under a root named "folders"
 												// are searched, and the fEvent comparison is
 												// case-sensitive.
-												var xderoot = XDocument.Load(fldxml).Elements("folders").Elements("folder").Where(ft => ft.Element("fEvent").Value.ToString() == fldtype);
+												var xderoot = XDocument.Load(fldxml).Elements("folders").Elements("folder").Where(ft => ft.Element("fEvent").Value == fldtype);
 
 												foreach (XElement element in xderoot)
 												{
-														result = element.Element("fName").Value.ToString();
+														result = element.Element("fName").Value;
 														// When several entries share the same fEvent, the
 														// first one in document order wins.
 														break;
