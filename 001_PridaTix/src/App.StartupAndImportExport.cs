@@ -1060,25 +1060,25 @@ namespace PridaTix
             {
                 if (Directory.Exists(FolderPath))
                 {
-                    string fo = ExtractDirectoryName(FolderPath);
+                    string folderName = ExtractDirectoryName(FolderPath);
                     string messagesxml = AddSlashPath(FolderPath) + "messages.xml";
-                    bool fopr = false;
+                    bool importMessages = false;
                     // In this client's format only a directory that has its own messages.xml gets
                     // its files copied; in plain mode every directory has its .eml files parsed.
                     if (DioPostContent)
                     {
                         if (SafeFileExists(messagesxml))
                         {
-                            fopr = true;
+                            importMessages = true;
                         }
                     }
                     else
                     {
-                        fopr = true;
+                        importMessages = true;
                     }
 
-                    string fn = fo;
-                    string fo0 = fo;
+                    string fn = folderName;
+                    string dirName = folderName;
                     string parentfolderxml = "";
 
                     if (DioPostContent)
@@ -1098,7 +1098,7 @@ namespace PridaTix
 
                                 if (xmlfEvent.ToLower() == fn.ToLower())
                                 {
-                                    fo = xmlfolder.Element("fName").Value;
+                                    folderName = xmlfolder.Element("fName").Value;
                                     break;
                                 }
                             }
@@ -1124,16 +1124,16 @@ namespace PridaTix
                             if (xmlfEvent.ToLower() == fn.ToLower())
                             {
                                 ff++;
-                                fn = StringToFilename(fo0) + " " + ff.ToString();
+                                fn = StringToFilename(dirName) + " " + ff.ToString();
                                 goto cater;
                             }
                         }
                     }
 
-                    Inform("Подождите...", "Импорт папки «" + fo + "»");
+                    Inform("Подождите...", "Импорт папки «" + folderName + "»");
                     XElement xmlFolder = new XElement("folder",
                         new XComment("Название родительской папки"), new XElement("fParent", FolderParent),
-                        new XComment("Название папки"), new XElement("fName", fo),
+                        new XComment("Название папки"), new XElement("fName", folderName),
                         new XComment("Назначение папки"), new XElement("fEvent", fn),
                         new XComment("Пиктограмма"), new XElement("fPicture", "pack://application:,,,/Images/PridaTix/folder.png"),
                         new XComment("Показать вложенные папки"), new XElement("fExpand", "true"),
@@ -1179,7 +1179,7 @@ namespace PridaTix
                         return false;
                     }
 
-                    if (fopr)
+                    if (importMessages)
                     {
                         if (DioPostContent)
                         {
