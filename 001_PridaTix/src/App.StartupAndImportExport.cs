@@ -1269,17 +1269,17 @@ namespace PridaTix
         public static int IndexOfString(List<string> Source, string Value)
         {
             int res = -1;
-            string Name = Value.ToLower();
+            string lowerValue = Value.ToLower();
 
             try
             {
-                int colli = -1;
+                int index = -1;
                 foreach (string name in Source)
                 {
-                    colli++;
-                    if (name.ToLower() == Name)
+                    index++;
+                    if (name.ToLower() == lowerValue)
                     {
-                        res = colli;
+                        res = index;
                         break;
                     }
                 }
