@@ -76,24 +76,24 @@ namespace PridaTix
 												// file after a forwarded body is split off.
 												m = OpenMailFile(emlFile, false);
 												OrgHeader =m.Header.ToString();
-												string tst = "";
+												string headerText = "";
 												//--проверка на наличие заголовка пиьма (заготовка для проверки других выводов)
 												try
 												{
 														if (!String.IsNullOrEmpty(m.Subject))
 														{
-																tst += m.Subject;
+																headerText += m.Subject;
 														}
 												}
 												catch (Exception e) { if (DebugMode) DebugMsg("СОБЫТИЕ №190:   " + e.Message); } //--ДЛЯ ОТЛАДКИ!!!
 												try
 												{
-														tst += m.From.ToString();
+														headerText += m.From.ToString();
 												}
 												catch (Exception e) { if (DebugMode) DebugMsg("СОБЫТИЕ №191:   " + e.Message); } //--ДЛЯ ОТЛАДКИ!!!
 												try
 												{
-														tst += m.To.ToString();
+														headerText += m.To.ToString();
 												}
 												catch (Exception e) { if (DebugMode) DebugMsg("СОБЫТИЕ №192:   " + e.Message); } //--ДЛЯ ОТЛАДКИ!!!
 
@@ -101,7 +101,7 @@ namespace PridaTix
 												// whitespace, or the raw header is blank, the
 												// current file is not a usable message. The previous
 												// accepted file is returned instead.
-												if (tst.Replace(" ","").Replace("\n","").Replace("\r","").Replace(Environment.NewLine,"").Length == 0 ||
+												if (headerText.Replace(" ","").Replace("\n","").Replace("\r","").Replace(Environment.NewLine,"").Length == 0 ||
 														OrgHeader.Replace(" ","").Replace("\n","").Replace("\r","").Replace(Environment.NewLine,"").Length == 0
 													)
 												{
@@ -1084,8 +1084,8 @@ namespace PridaTix
 				public static bool CorrectEmail(string sEmail)
 				{
 						// можно и проще проверять, убираем угловые скобки и проверяем на соответствие маске
-						string em0 = StringsToString(StrToEmails(sEmail)).Replace(">", "").Replace("<", "").Replace(" ", "");
-						if (em0.Length < 3 || em0.IndexOf("@") <= 0 || (em0.IndexOf(".") <= 0 || em0.IndexOf(".") == em0.Length - 1 || em0.IndexOf("@") == em0.Length - 1))
+						string address = StringsToString(StrToEmails(sEmail)).Replace(">", "").Replace("<", "").Replace(" ", "");
+						if (address.Length < 3 || address.IndexOf("@") <= 0 || (address.IndexOf(".") <= 0 || address.IndexOf(".") == address.Length - 1 || address.IndexOf("@") == address.Length - 1))
 						{
 								return false;
 						}
