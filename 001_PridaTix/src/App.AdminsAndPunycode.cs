@@ -251,17 +251,17 @@ namespace PridaTix
                     int i=path.IndexOf("..\\");
                     if(i<0)i=path.IndexOf("../");
                     if(i>=0)
-                    { string sfix="";
-                        if(i>0)sfix=path.Substring(0, i);
+                    { string prefix="";
+                        if(i>0)prefix=path.Substring(0, i);
                         if(i+4<path.Length)
                         {
                             // For example, "a\..\b.txt" with i=2 first tries "a\b.txt". The i+4
                             // check makes sure at least two characters follow the segment.
-                            retPath=sfix+path.Substring(i+3);if(App.SafeFileExists(retPath)){return retPath;}
+                            retPath=prefix+path.Substring(i+3);if(App.SafeFileExists(retPath)){return retPath;}
                         }
                         // If that fails, the same example next tries "a\..\..\b.txt", one
                         // directory higher than the original.
-                        retPath=sfix+"..\\"+path.Substring(i);if(App.SafeFileExists(retPath)){return retPath;}
+                        retPath=prefix+"..\\"+path.Substring(i);if(App.SafeFileExists(retPath)){return retPath;}
                     }
                 }
             }catch(Exception exc){if(App.DebugMode){DebugMsg("СОБЫТИЕ №269:   "+exc.Message);}}
@@ -307,7 +307,7 @@ namespace PridaTix
                                 // When the label reaches the end of the text with no terminator,
                                 // the last character belongs to the label. For example, in
                                 // "a@xn--abc" the whole "xn--abc" is converted, while in
-                                // "<a@xn--abc>" the closing '>' is kept as the start of it2.
+                                // "<a@xn--abc>" the closing '>' is kept as the start of textAfter.
                                 if(j==text.Count()-1 &&
                                 !(lower.Substring(j, 1)=="\"")
                                 && !(lower.Substring(j, 1)=="'")
@@ -332,10 +332,10 @@ namespace PridaTix
                                     mod=mod.Substring(1);
                                 }
                                 
-                                string it1="";
-                                if(i>0){it1=text.Substring(0, i);}
-                                string it2="";
-                                // it2 keeps the terminator and everything after it. When the label
+                                string textBefore="";
+                                if(i>0){textBefore=text.Substring(0, i);}
+                                string textAfter="";
+                                // textAfter keeps the terminator and everything after it. When the label
                                 // ended at the last character without a terminator, nothing
                                 // follows it.
                                 if(j<text.Count()-1
@@ -345,10 +345,10 @@ namespace PridaTix
                                 || lower.Substring(j, 1)==" "
                                 )
                                 {
-                                    it2=text.Substring(j);
+                                    textAfter=text.Substring(j);
                                 }
                                 
-                                text=it1+mod+it2;
+                                text=textBefore+mod+textAfter;
                                 replaced=true;
                                 break;
                             }
