@@ -554,12 +554,12 @@ namespace PridaTix
             {
                 System.Security.Principal.NTAccount a = new System.Security.Principal.NTAccount(user);
                 System.Security.Principal.SecurityIdentifier b = (System.Security.Principal.SecurityIdentifier)a.Translate(typeof(System.Security.Principal.SecurityIdentifier));
-                string glb;
+                string profileFolder;
                 using (RegistryKey pk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + b.ToString()))
-                    glb = App.UnprintableRemove(pk.GetValue("ProfileImagePath").ToString() + "\\");
+                    profileFolder = App.UnprintableRemove(pk.GetValue("ProfileImagePath").ToString() + "\\");
                 if (NameOS == "Windows 7" || NameOS == "Windows Vista")
-                    UserAppData = App.AddSlashPath(glb) + @"AppData\Roaming";
-                else UserAppData = App.AddSlashPath(glb) + @"Application Data";
+                    UserAppData = App.AddSlashPath(profileFolder) + @"AppData\Roaming";
+                else UserAppData = App.AddSlashPath(profileFolder) + @"Application Data";
                 if (UserAppData.Length > 0)
                 {
                     UserAppData = App.AddSlashPath(UserAppData);
