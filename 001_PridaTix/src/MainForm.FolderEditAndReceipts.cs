@@ -197,13 +197,13 @@ namespace PridaTix
                         // Если письмо без HTML, но с {Charset}, то выполняем перекодировку
                         try
                         {
-                            string DBOdy = App.TextFromFile(bodyText, Encoding.Unicode);
-                            if (DBOdy.Length > 0)
+                            string plainBody = App.TextFromFile(bodyText, Encoding.Unicode);
+                            if (plainBody.Length > 0)
                             {
                                 // The old file is deleted first so the recoded text replaces it
                                 // rather than failing on an existing file.
                                 App.WaitForDeleteFile(bodyText);
-                                App.TextToFile(App.ReEncode(opnMailObj.Charset1, opnMailObj.Charset2, DBOdy), bodyText, Encoding.Unicode);
+                                App.TextToFile(App.ReEncode(opnMailObj.Charset1, opnMailObj.Charset2, plainBody), bodyText, Encoding.Unicode);
                             }
                         }
                         catch (Exception ex)

@@ -89,7 +89,7 @@ namespace PridaTix
                     App.RichTextBoxLoad(App.NotificationFile(box), form.Notification);
 
                     XDocument xmailbox = XDocument.Load(boxPath + "mailbox.xml");
-                    var mailmail =
+                    var globalItems =
                         from mailitem in
                           xmailbox.Elements("mailbox").Elements("global")
                         select mailitem;
@@ -97,7 +97,7 @@ namespace PridaTix
                     // Normally there is one <global>. If there are several, the last one wins. The
                     // query is enumerated again when saving, and on that pass it runs over the
                     // same xmailbox.
-                    foreach (XElement mailbox in mailmail)
+                    foreach (XElement mailbox in globalItems)
                     {
                         form.OBSH_FromEmail.Text = mailbox.Element("FromEmail").Value;
                         form.Title = "Параметры почтового ящика «" + mailbox.Element("FromEmail").Value + "»";
@@ -531,7 +531,7 @@ namespace PridaTix
                             // This enumerates the same XDocument loaded earlier, so the values are
                             // set in place. If any element is missing, the whole document is
                             // rebuilt from the form.
-                            foreach (XElement mailbox in mailmail)
+                            foreach (XElement mailbox in globalItems)
                             {
                                 try
                                 {
@@ -679,8 +679,8 @@ namespace PridaTix
                                     // For the other types they are "0" and "1111111111".
                                     if (socket == "5") lMyName = "1";
 
-                                    string likc = form.cmmTryTime.Text;//Время повтора
-                                    string likm = form.cmmTryCount.Text;//Кол-во попыток
+                                    string retryTime = form.cmmTryTime.Text;//Время повтора
+                                    string retryCount = form.cmmTryCount.Text;//Кол-во попыток
 
                                     string lh = "0";
                                     if (socket == "4") lh = form.TCP_Port.Text;
@@ -694,8 +694,8 @@ namespace PridaTix
                                     string dial = "0";//Автоподключение
                                     if (form.rasIs.IsChecked == true) dial = "1";
 
-                                    string klaw = "0"; //Разрывать соединение
-                                    if (form.rasBreak.IsChecked == true) klaw = "1";
+                                    string disconnect = "0"; //Разрывать соединение
+                                    if (form.rasBreak.IsChecked == true) disconnect = "1";
 
                                     string mCopy = "0"; //Копировать сообщения на почтовый сервер
                                     if (form.MailCopyServer.IsChecked == true)
@@ -709,7 +709,7 @@ namespace PridaTix
                                     // loading. Index 4 is retry time, 5 is retry count, 8 is
                                     // auto-dial, 9 is disconnect, 12 is auth, and 14 is the server
                                     // copy.
-                                    resur.Element("cfg").Value = "0," + socket + "," + lMyName + "," + likc + "," + likm + ",0," + lMyName + "," + dial + "," + klaw + "," + lh + "," + lg + "," + SMTPAuth+"," + lTimes + "," + mCopy;
+                                    resur.Element("cfg").Value = "0," + socket + "," + lMyName + "," + retryTime + "," + retryCount + ",0," + lMyName + "," + dial + "," + disconnect + "," + lh + "," + lg + "," + SMTPAuth+"," + lTimes + "," + mCopy;
 
                                     A = "";
                                     if (socket != "5") A = "10,=>,username,=>,password,GE =>,#zsd,mail,";

@@ -1135,7 +1135,7 @@ namespace PridaTix
             try
             {
                 string fldWidths = "";
-                int iwdt = 0;
+                int colWidth = 0;
                 foreach (var column in MailTable.Columns)
                 {
                     if (column.HeaderStringFormat == "colImp")
@@ -1145,10 +1145,10 @@ namespace PridaTix
                         // shown again. Math.Abs keeps the sign from flipping on repeated saves.
                         // For example, 120 becomes -120 when hidden and stays -120 after the next
                         // save.
-                        iwdt = (int) colImp.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int) colImp.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colImp_ActualWidth = iwdt;
+                            App.colImp_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1160,10 +1160,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colFlag")
                     {
-                        iwdt = (int)colFlag.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colFlag.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colFlag_ActualWidth = iwdt;
+                            App.colFlag_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1174,10 +1174,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colType")
                     {
-                        iwdt = (int)colType.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colType.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colType_ActualWidth = iwdt;
+                            App.colType_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1188,10 +1188,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colAtt")
                     {
-                        iwdt = (int)colAtt.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colAtt.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colAtt_ActualWidth = iwdt;
+                            App.colAtt_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1202,10 +1202,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colFrom")
                     {
-                        iwdt = (int)colFrom.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colFrom.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colFrom_ActualWidth = iwdt;
+                            App.colFrom_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1216,10 +1216,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colTo")
                     {
-                        iwdt = (int)colTo.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colTo.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colTo_ActualWidth = iwdt;
+                            App.colTo_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1230,10 +1230,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colSubject")
                     {
-                        iwdt = (int)colSubject.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colSubject.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colSubject_ActualWidth = iwdt;
+                            App.colSubject_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1244,10 +1244,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colFile")
                     {
-                        iwdt = (int)colFile.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colFile.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colFile_ActualWidth = iwdt;
+                            App.colFile_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1258,10 +1258,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colReceived")
                     {
-                        iwdt = (int)colReceived.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colReceived.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colReceived_ActualWidth = iwdt;
+                            App.colReceived_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1272,10 +1272,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colFSize")
                     {
-                        iwdt = (int)colFSize.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colFSize.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colFSize_ActualWidth = iwdt;
+                            App.colFSize_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1286,10 +1286,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colMailBox")
                     {
-                        iwdt = (int)colMailBox.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colMailBox.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colMailBox_ActualWidth = iwdt;
+                            App.colMailBox_ActualWidth = colWidth;
                         }
                         else
                         {
@@ -1300,10 +1300,10 @@ namespace PridaTix
                     else
                         if (column.HeaderStringFormat == "colFolderName")
                     {
-                        iwdt = (int)colFolderName.ActualWidth;
-                        if (iwdt != 0)
+                        colWidth = (int)colFolderName.ActualWidth;
+                        if (colWidth != 0)
                         {
-                            App.colFolderName_ActualWidth = iwdt;
+                            App.colFolderName_ActualWidth = colWidth;
                         } 
                         else
                         {

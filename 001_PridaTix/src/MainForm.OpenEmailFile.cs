@@ -87,8 +87,8 @@ namespace PridaTix
                         // Outgoing messages can be edited or read. A result of 1 opens the editor,
                         // a negative result cancels, and any other result falls through to normal
                         // reading.
-                        int ceR = App.ConfirmDialogue("Выберите действие", "Выберите режим открытия исходящего письма:", "Править", "Читать", "/graphics/filetype/email.png");
-                        if (ceR == 1)
+                        int openMode = App.ConfirmDialogue("Выберите действие", "Выберите режим открытия исходящего письма:", "Править", "Читать", "/graphics/filetype/email.png");
+                        if (openMode == 1)
                         {
                             // The message is reopened in the editor as a draft. If the editor
                             // refuses, the mail list is not refreshed.
@@ -96,7 +96,7 @@ namespace PridaTix
                             RefreshMailList(bFoldPath, true);
                             return;
                         }
-                        if (ceR < 0)
+                        if (openMode < 0)
                         {
                             return;
                         }

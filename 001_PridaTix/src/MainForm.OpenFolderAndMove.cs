@@ -548,22 +548,22 @@ namespace PridaTix
             
             try
             {
-                String textOpearion = "перемещение";
+                String textOperation = "перемещение";
 
                 // The wording follows the CopyMail field set by the drop query, while the move
                 // itself follows _CopyMail.
                 if (CopyMail)
                 {
-                    textOpearion = "копирование";
+                    textOperation = "копирование";
                 }
                 // Moving from "deleted" into "deleted" of the same mailbox is reported as
                 // deletion.
                 if (OutFolder.ToLower() == "deleted" && xmlFolderName.ToLower() == OutFolder.ToLower() && toMailBoxName.ToLower() == MailBoxName.ToLower())
                 {
-                    textOpearion = "удаление";
+                    textOperation = "удаление";
                 }
 
-                App.Inform("Подождите...", "Выполняется " + textOpearion + " писем...");
+                App.Inform("Подождите...", "Выполняется " + textOperation + " писем...");
 
                 if (isMainListWork && _CopyMail)
                 {
@@ -592,29 +592,29 @@ namespace PridaTix
                 // list still has items.
                 setMenuEnabled(false);
 
-                int resOpearion = 0;
+                int resOperation = 0;
                 String outFolderPath = App.getMailFolderPath(OutFolder, toMailBoxName);
                 try
                 {
                     // The fourth argument asks for the source messages to be removed, so a copy
                     // passes false. A positive result means not every message was handled.
-                    resOpearion = App.MoveMailMessages(eMails, OutFolder, !_CopyMail, toMailBoxName, outFolderPath, isMainListWork);
+                    resOperation = App.MoveMailMessages(eMails, OutFolder, !_CopyMail, toMailBoxName, outFolderPath, isMainListWork);
                 }
                 catch
                 {
                     // An exception from the move is turned into a positive result, so it takes the
                     // same warning path.
-                    resOpearion = KOL_SCENA_STR;
+                    resOperation = KOL_SCENA_STR;
                 }
 
-                if (resOpearion > 0)
+                if (resOperation > 0)
                 {
                     try
                     {
                         App.InformHide();
                         // The first letter of the operation word is upper-cased to start the
                         // sentence. The number shown after "1-" is the result code.
-                        App.WarningInform(textOpearion.Substring(0, 1).ToUpper() + textOpearion.Substring(1) + " письма было выполнено не полностью (ошибка №1-" + resOpearion.ToString() + ") !");
+                        App.WarningInform(textOperation.Substring(0, 1).ToUpper() + textOperation.Substring(1) + " письма было выполнено не полностью (ошибка №1-" + resOperation.ToString() + ") !");
                         return 5;
                     }
                     catch (Exception eXept)
