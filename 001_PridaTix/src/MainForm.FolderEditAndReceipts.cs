@@ -48,7 +48,7 @@ namespace PridaTix
                 ListCollectionView wCollection = (ListCollectionView)CollectionViewSource.GetDefaultView(wListView.ItemsSource);
                 for (int j = 0; j < indexes.Count; ++j)
                 {
-                    int i = (int)indexes[j];
+                    int i = indexes[j];
                     Mail Item = (Mail)wCollection.GetItemAt(i);
 
                     // Feed items carry Read == "rss" and are printed from their File field or

@@ -472,7 +472,7 @@ namespace PridaTix
                     try {
                         // The list reloads only for a search folder, for standard folders, or when
                         // the own mailbox received new mail; other folders are left as they are.
-                        if(SF) LoadMailList(((string)SelectedSearchFolder.Tag.ToString()), selIndex, false);
+                        if(SF) LoadMailList((SelectedSearchFolder.Tag.ToString()), selIndex, false);
                         else if(XMLFolderName.ToLower() == "inbox" || XMLFolderName.ToLower() == "outbox" || XMLFolderName.ToLower() == "sent" || XMLFolderName.ToLower() == "confirms")
                             LoadMailList(XMLFolderName, selIndex, false);
                         else foreach(string nm in NewMessagesMB) if(nm.ToLower() == App.myMailBoxName.ToLower()) {
