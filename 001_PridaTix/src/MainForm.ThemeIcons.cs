@@ -41,7 +41,7 @@ namespace PridaTix
                 // Every path below is relative and is appended to this pack URI. They must
                 // therefore name resources inside the application assembly, with forward slashes
                 // and no leading slash.
-                string a16 = "pack://application:,,,/"; // начало URI изображения тулбар
+                string packUriPrefix = "pack://application:,,,/"; // начало URI изображения тулбар
                 // пути расположения иконок по умолчанию - "iconset1" - встроено в сборку
                 string sendreceive16 = "graphics/sendreceive16.png";
                 string sendreceive32 = "graphics/sendreceive32.png";
@@ -273,10 +273,10 @@ namespace PridaTix
                         mTheme_Icons3.IsChecked = true;
                         break;
                 }
-                // From here every icon is loaded from a16 plus the chosen path. A missing resource
+                // From here every icon is loaded from packUriPrefix plus the chosen path. A missing resource
                 // stops the whole sequence at that point, through the catch below.
-                this.mSendReceive.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + sendreceive16);
-                this.mSendReceive.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + sendreceive32);
+                this.mSendReceive.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + sendreceive16);
+                this.mSendReceive.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + sendreceive32);
                 // The secondary send/receive entries reuse the image already loaded for
                 // mSendReceive instead of loading it again. They must therefore stay after the two
                 // lines above.
@@ -286,8 +286,8 @@ namespace PridaTix
                 mSendReceive4.Image = this.mSendReceive.SmallImage;
                 Bsendreceive.SmallImage = this.mSendReceive.SmallImage;
                 Bsendreceive.LargeImage = this.mSendReceive.LargeImage;
-                this.mNew.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + new16);
-                this.mNew.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + new32);
+                this.mNew.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + new16);
+                this.mNew.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + new32);
                 mNewMessage.Image = this.mNew.SmallImage;
                 mNewMessageText.Image = this.mNew.SmallImage;
                 mNewMessageWord.Image = this.mNew.SmallImage;
@@ -297,37 +297,37 @@ namespace PridaTix
                 tNewMessage.Image = this.mNewMessage.Image;
                 tNewMessageText.Image = this.mNewMessageText.Image;
                 tNewMessageWord.Image = this.mNewMessageWord.Image;
-                mReply2.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + reply16);
-                mReply2.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + reply32);
+                mReply2.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + reply16);
+                mReply2.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + reply32);
                 // Reply-all has no icon of its own and shows the reply image, loaded a second
                 // time.
-                mReplyAll.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + reply16);
-                mReplyAll.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + reply32);
-                this.mForward.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + forward16);
-                this.mForward.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + forward32);
+                mReplyAll.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + reply16);
+                mReplyAll.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + reply32);
+                this.mForward.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + forward16);
+                this.mForward.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + forward32);
                 mForward1.Image = this.mForward.SmallImage;
                 mForward2.Image = this.mForward.SmallImage;
                 mRedirect2.Image = this.mForward.SmallImage;
-                mFind.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + find16);
-                mFind.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + find32);
-                mContactMessages.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + ContactMessages16);
-                mContactMessages.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + ContactMessages32);
-                mPrint.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + print16);
-                mPrint.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + print32);
-                mDelete.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + delete16);
-                mDelete.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + delete32);
-                mOpenMail.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + open16);
-                mOpenMail.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + open32);
-                mSaveContact.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + AddContact16);
-                mSaveContact.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + AddContact32);
-                mSave.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + save16);
-                mSave.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + save32);
-                mMailHeader.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + header16);
-                mMailHeader.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + header32);
-                mSpam.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + spam16);
-                mSpam.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + spam32);
-                mNotSpam.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + notspam16);
-                mNotSpam.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + notspam32);
+                mFind.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + find16);
+                mFind.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + find32);
+                mContactMessages.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + ContactMessages16);
+                mContactMessages.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + ContactMessages32);
+                mPrint.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + print16);
+                mPrint.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + print32);
+                mDelete.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + delete16);
+                mDelete.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + delete32);
+                mOpenMail.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + open16);
+                mOpenMail.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + open32);
+                mSaveContact.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + AddContact16);
+                mSaveContact.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + AddContact32);
+                mSave.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + save16);
+                mSave.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + save32);
+                mMailHeader.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + header16);
+                mMailHeader.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + header32);
+                mSpam.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + spam16);
+                mSpam.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + spam32);
+                mNotSpam.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + notspam16);
+                mNotSpam.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + notspam32);
                 // The contact-mail button reuses the new-message images. The two context items
                 // below then copy from it, so mNew must be assigned before this point.
                 mContactMail.SmallImage = this.mNew.SmallImage;
@@ -336,20 +336,20 @@ namespace PridaTix
                 // that start with "cm" will not find them.
                 сmContactMail.Image = this.mContactMail.SmallImage;
                 сmGroupMail.Image = this.mContactMail.SmallImage;
-                mContactNew.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + AddNewContact16);
-                mContactNew.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + AddNewContact32);
-                mContactOpen.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + OpenContact16);
-                mContactOpen.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + OpenContact32);
-                mContactDelete.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + DeleteContact16);
-                mContactDelete.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + DeleteContact32);
-                mNewContactGroup.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + NewContactGroup16);
-                mNewContactGroup.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + NewContactGroup32);
-                mDeleteContactGroup.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + DeleteContactGroup16);
-                mDeleteContactGroup.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + DeleteContactGroup32);
-                this.mContactImport.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + ImportContacts16);
-                this.mContactImport.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + ImportContacts32);
-                this.mContactExport.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + ExportContacts16);
-                this.mContactExport.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + ExportContacts32);
+                mContactNew.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + AddNewContact16);
+                mContactNew.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + AddNewContact32);
+                mContactOpen.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + OpenContact16);
+                mContactOpen.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + OpenContact32);
+                mContactDelete.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + DeleteContact16);
+                mContactDelete.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + DeleteContact32);
+                mNewContactGroup.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + NewContactGroup16);
+                mNewContactGroup.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + NewContactGroup32);
+                mDeleteContactGroup.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + DeleteContactGroup16);
+                mDeleteContactGroup.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + DeleteContactGroup32);
+                this.mContactImport.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + ImportContacts16);
+                this.mContactImport.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + ImportContacts32);
+                this.mContactExport.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + ExportContacts16);
+                this.mContactExport.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + ExportContacts32);
                 mExportToEMail.Image = this.mNew.SmallImage;
                 // These gallery images copy the large icons of buttons assigned above. Each source
                 // button must be loaded before its copy.
@@ -357,79 +357,79 @@ namespace PridaTix
                 mGroup2_2.Image = this.mContactNew.LargeImage;
                 mGroup2_3.Image = this.mNewContactGroup.LargeImage;
                 mGroup2_4.Image = this.mContactImport.LargeImage;
-                mUserProfile.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + userinfo16);
-                mUserProfile.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + userinfo32);
-                mDioSetup.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + setup16);
-                mDioSetup.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + setup32);
-                mShowTranspLog.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + transpform16);
-                mShowTranspLog.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + transpform32);
-                mShowCryptLog.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + crypt16);
-                mShowCryptLog.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + crypt32);
-                mTheme_UI.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + theme16);
-                mTheme_UI.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + theme32);
-                mNewMailbox.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + mailbox16);
-                mNewMailbox.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + mailbox32);
-                mMailboxDelete.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + removemailbox16);
-                mMailboxDelete.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + removemailbox32);
-                mMailboxSettings.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + stamp16);
-                mMailboxSettings.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + stamp32);
-                mMailboxRules.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + rules16);
-                mMailboxRules.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + rules32);
-                mScanFolders.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + scanfolders16);
-                mScanFolders.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + scanfolders32);
-                msPreview.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + preview16);
-                msPreview.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + preview32);
-                mprvRight.Image = (ImageSource)App.URLToBitmapImage(a16 + prv_right16);
-                mprvBottom.Image = (ImageSource)App.URLToBitmapImage(a16 + prv_bottom16);
-                mprvNone.Image = (ImageSource)App.URLToBitmapImage(a16 + prv_none16);
-                mRssAdd.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + rssadd16);
-                mRssAdd.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + rssadd32);
-                mRssEdit.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + rssedit16);
-                mRssEdit.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + rssedit32);
-                mRssRemove.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + rssremove16);
-                mRssRemove.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + rssremove32);
-                mImport.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + import16);
-                mImport.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + import32);
+                mUserProfile.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + userinfo16);
+                mUserProfile.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + userinfo32);
+                mDioSetup.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + setup16);
+                mDioSetup.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + setup32);
+                mShowTranspLog.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + transpform16);
+                mShowTranspLog.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + transpform32);
+                mShowCryptLog.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + crypt16);
+                mShowCryptLog.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + crypt32);
+                mTheme_UI.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + theme16);
+                mTheme_UI.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + theme32);
+                mNewMailbox.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + mailbox16);
+                mNewMailbox.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + mailbox32);
+                mMailboxDelete.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + removemailbox16);
+                mMailboxDelete.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + removemailbox32);
+                mMailboxSettings.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + stamp16);
+                mMailboxSettings.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + stamp32);
+                mMailboxRules.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rules16);
+                mMailboxRules.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rules32);
+                mScanFolders.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + scanfolders16);
+                mScanFolders.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + scanfolders32);
+                msPreview.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + preview16);
+                msPreview.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + preview32);
+                mprvRight.Image = (ImageSource)App.URLToBitmapImage(packUriPrefix + prv_right16);
+                mprvBottom.Image = (ImageSource)App.URLToBitmapImage(packUriPrefix + prv_bottom16);
+                mprvNone.Image = (ImageSource)App.URLToBitmapImage(packUriPrefix + prv_none16);
+                mRssAdd.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rssadd16);
+                mRssAdd.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rssadd32);
+                mRssEdit.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rssedit16);
+                mRssEdit.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rssedit32);
+                mRssRemove.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rssremove16);
+                mRssRemove.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + rssremove32);
+                mImport.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + import16);
+                mImport.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + import32);
                 // The import and export sub-entries show the open-mail image. They must run after
                 // mOpenMail is set.
                 mImport_emls.Image = mOpenMail.SmallImage;
                 mImport_folders.Image = mOpenMail.SmallImage;
-                mExport.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + export16);
-                mExport.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + export32);
+                mExport.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + export16);
+                mExport.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + export32);
                 mExport_emls.Image = mOpenMail.SmallImage;
                 mExport_folders.Image = mOpenMail.SmallImage;
                 mExport_DioPostFolder.Image = mUserProfile.SmallImage;
                 // Opening an e-mail file uses the save icon paths.
-                mOpenEmailFile.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + save16);
-                mOpenEmailFile.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + save32);
-                mAttachSound.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + sound16);
-                mAttachSound.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + sound32);
-                mAttachVideo.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + video16);
-                mAttachVideo.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + video32);
-                mNewNote.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + note16);
-                mNewNote.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + note32);
+                mOpenEmailFile.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + save16);
+                mOpenEmailFile.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + save32);
+                mAttachSound.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + sound16);
+                mAttachSound.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + sound32);
+                mAttachVideo.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + video16);
+                mAttachVideo.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + video32);
+                mNewNote.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + note16);
+                mNewNote.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + note32);
                 mmNewNote.Image = this.mNewNote.SmallImage;
-                mmDeleteNotes.Image = (ImageSource)App.URLToBitmapImage(a16 + delete_notes16);
+                mmDeleteNotes.Image = (ImageSource)App.URLToBitmapImage(packUriPrefix + delete_notes16);
                 mGroup4_1.Image = mOpenMail.LargeImage;
                 mGroup4_2.Image = mDioSetup.LargeImage;
                 // The book and help entries have only 32-pixel paths, so the same file serves as
                 // both the small and the large image.
-                mPridaTixBook.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + book32);
-                mPridaTixBook.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + book32);
-                mHelpInterface.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + baloon_help32);
-                mHelpInterface.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + baloon_help32);
-                mHelpMailbox.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + mailbox_help32);
-                mHelpMailbox.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + mailbox_help32);
-                mHelpMail.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + transport_help32);
-                mHelpMail.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + transport_help32);
-                mHelpMailFolders.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + folders_help32);
-                mHelpMailFolders.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + folders_help32);
-                mHelpSpam.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + antispam_help32);
-                mHelpSpam.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + antispam_help32);
-                mHelpCrypto.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + crypto_help32);
-                mHelpCrypto.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + crypto_help32);
-                mHelpAddressBook.SmallImage = (ImageSource)App.URLToBitmapImage(a16 + addressbook_help32);
-                mHelpAddressBook.LargeImage = (ImageSource)App.URLToBitmapImage(a16 + addressbook_help32);
+                mPridaTixBook.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + book32);
+                mPridaTixBook.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + book32);
+                mHelpInterface.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + baloon_help32);
+                mHelpInterface.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + baloon_help32);
+                mHelpMailbox.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + mailbox_help32);
+                mHelpMailbox.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + mailbox_help32);
+                mHelpMail.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + transport_help32);
+                mHelpMail.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + transport_help32);
+                mHelpMailFolders.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + folders_help32);
+                mHelpMailFolders.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + folders_help32);
+                mHelpSpam.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + antispam_help32);
+                mHelpSpam.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + antispam_help32);
+                mHelpCrypto.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + crypto_help32);
+                mHelpCrypto.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + crypto_help32);
+                mHelpAddressBook.SmallImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + addressbook_help32);
+                mHelpAddressBook.LargeImage = (ImageSource)App.URLToBitmapImage(packUriPrefix + addressbook_help32);
                 // Both gallery images show the book icon and depend on mPridaTixBook being loaded
                 // first.
                 mGroup5_1.Image = mPridaTixBook.LargeImage;
