@@ -1067,7 +1067,7 @@ public void SecureTransp()
                 // still saved.
                 BreakTransp:
                     // 380
-                    bool sRerrerr = false;
+                    bool saveFailed = false;
                     try
                     {
                         // The old file is deleted first, and a new one is written only for a
@@ -1086,9 +1086,9 @@ public void SecureTransp()
                     }
                     catch
                     {
-                        sRerrerr = true;
+                        saveFailed = true;
                     }
-                    if (sRerrerr)
+                    if (saveFailed)
                         App.WaitForDeleteFile(OldListRcvFilePath);
                     // 380
                 }
