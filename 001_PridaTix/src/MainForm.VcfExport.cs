@@ -424,7 +424,7 @@ namespace PridaTix
                 }
 
                 App.InformHide();
-                var massage = "Экспорт завершен с ошибками!";
+                var resultMessage = "Экспорт завершен с ошибками!";
                 var msg1 = "В процессе экспорта возникли ошибки достпа, ";
                 // The message depends on how many contacts were exported (none, one, several) and
                 // whether any failed.
@@ -432,39 +432,39 @@ namespace PridaTix
                 {
                     if (err)
                     {
-                        massage = msg1 + "поэтому не удалось экспортировать ни одного контакта!";
+                        resultMessage = msg1 + "поэтому не удалось экспортировать ни одного контакта!";
                     }
                     else
                     {
-                        massage = "Не было экспортировано ни одного контакта!";
+                        resultMessage = "Не было экспортировано ни одного контакта!";
                     }
                 }
                 else if (n == 1)
                 {
                     if (err)
                     {
-                        massage = msg1 + "но все же удалось успешно экспортировать один контакт!";
+                        resultMessage = msg1 + "но все же удалось успешно экспортировать один контакт!";
                     }
                     else
                     {
-                        massage = "Выбранный контакт успешно экспортирован!";
+                        resultMessage = "Выбранный контакт успешно экспортирован!";
                     }
                 }
                 else
                 {
                     if (err)
                     {
-                        massage = msg1 + "но все же удалось успешно экспортировать некоторые контакты!";
+                        resultMessage = msg1 + "но все же удалось успешно экспортировать некоторые контакты!";
                     }
                     else
                     {
-                        massage = "Все выбранные контакты успешно экспортированы!";
+                        resultMessage = "Все выбранные контакты успешно экспортированы!";
                     }
                 }
                 // The result dialog is shown only when ShowMsg is true.
                 if (ShowMsg)
                 {
-                    App.InformDialogue(head + " завершен", massage);
+                    App.InformDialogue(head + " завершен", resultMessage);
                 }
             }
             catch
