@@ -838,7 +838,7 @@ namespace PridaTix
                 // folder before any contact is created.
                 if (doImportSST)
                 {
-                    string mDmK = "Импорт сертификатов пользователей";
+                    string keysCaption = "Импорт сертификатов пользователей";
                     string pkname = "keys.sst";
 
 
@@ -847,7 +847,7 @@ namespace PridaTix
 
                     #region ИМПОРТ КЛЮЧЕЙ ИЗ keys.sst
 
-                    ImportKeysSSTFromZenreNixCA(mDmK, fromkey, tokey, dlgShow);
+                    ImportKeysSSTFromZenreNixCA(keysCaption, fromkey, tokey, dlgShow);
 
                     #endregion
                 }
