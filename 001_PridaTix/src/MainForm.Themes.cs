@@ -129,7 +129,7 @@ namespace PridaTix
         if (TN.ToLower() == App.Theme_UI.ToLower() && App.Theme_Color.Length > 0) return;
 
         // Unknown names fall back to the current Theme_UI, so the switch below always reapplies a
-        // known theme. If Theme_UI is itself unknown, no case matches and odc and telerik keep
+        // known theme. If Theme_UI is itself unknown, no case matches and skinId and telerik keep
         // their previous values.
         if (TN.ToLower() != "blue" && TN.ToLower() != "gray" && TN.ToLower() != "gray2" && TN.ToLower() != "blue2")
         {
@@ -148,7 +148,7 @@ namespace PridaTix
         switch (App.Theme_UI.ToLower())
         {
           case "blue":
-            odc = SkinId.Blue;
+            skinId = SkinId.Blue;
             this.telerik = new Telerik.Windows.Controls.Office_BlueTheme();
 	    App.Theme_Color = "Blue";
 	    mTheme_Blue.IsChecked = true;
@@ -161,7 +161,7 @@ namespace PridaTix
           // blue2 and gray2 share the Blue and Black resource sets with blue and gray; they differ
           // only in skin, Telerik theme and the gray2 override below.
           case "blue2":
-            odc = SkinId.Windows7;
+            skinId = SkinId.Windows7;
             this.telerik = new Telerik.Windows.Controls.Windows7Theme();
 	    App.Theme_Color = "Blue";
             mTheme_Blue2.IsChecked = true;
@@ -171,7 +171,7 @@ namespace PridaTix
             break;
 
           case "gray":
-            odc = SkinId.BlackOffice;
+            skinId = SkinId.BlackOffice;
             this.telerik = new Telerik.Windows.Controls.Office_BlackTheme();
 	    App.Theme_Color = "Black";
             mTheme_Gray.IsChecked = true;
@@ -181,7 +181,7 @@ namespace PridaTix
             break;
 
           case "gray2":
-            odc = SkinId.BlueBar;
+            skinId = SkinId.BlueBar;
             this.telerik = new Telerik.Windows.Controls.Office_BlackTheme();
 	    App.Theme_Color = "Black";
             mTheme_Blue.IsChecked = false;
@@ -193,7 +193,7 @@ namespace PridaTix
 
         // The global skin and Telerik theme are set before the per-control calls, so those
         // controls end up with the same theme instance.
-        SkinManager.SkinId = odc;
+        SkinManager.SkinId = skinId;
         Telerik.Windows.Controls.StyleManager.ApplicationTheme = this.telerik;
 
         Telerik.Windows.Controls.StyleManager.SetTheme(this.searchfolders, this.telerik);

@@ -29,7 +29,7 @@ namespace PridaTix {
 
         public System.Windows.Forms.WebBrowser browser;
         private Telerik.Windows.Controls.RadTreeViewItem SelectedSearchFolder;
-        private DP_WPF.Controls.Classes.SkinId odc;
+        private DP_WPF.Controls.Classes.SkinId skinId;
         private XmlDocument rssDoc;
         private XmlNode nodeRss;
         private XmlNode nodeChannel;
