@@ -156,11 +156,11 @@ namespace PridaTix
 		/// </summary>
 		public void SetFactorPaths(string mailbox)
 		{
-			path2 = App.DioPostPath;
+			factorLibPath = App.DioPostPath;
 			factor.PathIni = App.GetPathINI(mailbox);
 			factor.PathTemp = App.TempPath;
 			factor.PathLogs = App.LogFolderPath;
-			factor.PathLib = path2;
+			factor.PathLib = factorLibPath;
 			factor.PathCRL = App.GetPathCRL();
 		}
 		/// <summary>

@@ -80,7 +80,7 @@ namespace PridaTix {
         private int GroupTime;
         private int FixTime;
         private Telerik.Windows.Controls.RadTreeViewItem SelectedMailFolder;
-        private string path2;
+        private string factorLibPath;
         private System.Collections.ObjectModel.ObservableCollection<Mail> MailsInFolder;
         private System.Collections.ObjectModel.ObservableCollection<Mail> oldMailsInFolder;
         private Mail myMailObj;
