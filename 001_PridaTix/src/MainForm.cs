@@ -101,7 +101,7 @@ namespace PridaTix
                 App.AppScale = App.StrToInt(App.getConfig("profile", "AppScale"), App.AppScale);
                 if (App.AppScale != 100)
                 {
-                    ScaleValue = (double)App.AppScale / 100.0;
+                    ScaleValue = App.AppScale / 100.0;
                 }
 
                 // Each flag is read in its own try block so that one failing key cannot skip the
