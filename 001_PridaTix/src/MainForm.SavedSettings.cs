@@ -24,22 +24,22 @@ namespace PridaTix
       {
          try
          {
-            string nom = App.getConfig("profile", "Preview_Place");
+            string configValue = App.getConfig("profile", "Preview_Place");
             // An empty setting means the preview pane goes at the bottom.
-            if (nom.Length == 0)
-               nom = "bottom";
+            if (configValue.Length == 0)
+               configValue = "bottom";
             // A narrow, tall desktop moves a right-hand preview pane to the bottom, and a wide,
             // short desktop moves a bottom pane to the right. Replace keeps the "_hide" suffix, so
             // "right_hide" on a 600x800 desktop becomes "bottom_hide", and the pane is still
             // placed and then hidden.
-            if (App.deskWidth < 700 && App.deskHeight > 700 && nom.IndexOf("right") >= 0)
-               nom = nom.Replace("right", "bottom");
-            else if (App.deskWidth > 700 && App.deskHeight < 700 && nom.IndexOf("bottom") >= 0)
-               nom = nom.Replace("bottom", "right");
+            if (App.deskWidth < 700 && App.deskHeight > 700 && configValue.IndexOf("right") >= 0)
+               configValue = configValue.Replace("right", "bottom");
+            else if (App.deskWidth > 700 && App.deskHeight < 700 && configValue.IndexOf("bottom") >= 0)
+               configValue = configValue.Replace("bottom", "right");
             int vLoaded = isLoaded;
-            if (nom.Length > 0)
+            if (configValue.Length > 0)
             {
-               prvPlace = nom;
+               prvPlace = configValue;
                // The "_hide" variants also pass through one of these position blocks. The pane is
                // placed first and hidden afterwards, so showing it again later puts it in the
                // saved position.
@@ -50,7 +50,7 @@ namespace PridaTix
                   mprvBottom.IsChecked = true;
                   mprvUpdateIsHitTestVisible();
                }
-               prvPlace = nom;
+               prvPlace = configValue;
                if (prvPlace == "right" || prvPlace == "right_hide")
                {
                   prvMoveToRight(0);
@@ -58,7 +58,7 @@ namespace PridaTix
                   mprvRight.IsChecked = true;
                   mprvUpdateIsHitTestVisible();
                }
-               prvPlace = nom;
+               prvPlace = configValue;
                // For a hidden pane every placement item is unchecked and the preview menu item is
                // cleared, so the menu matches the collapsed bar.
                if (prvPlace == "bottom_hide" || prvPlace == "right_hide")
@@ -93,11 +93,11 @@ namespace PridaTix
       {
          try
          {
-            string nom = "Normal";
+            string configValue = "Normal";
             // A minimized ribbon is stored as "Autohide" and any other state as "Normal".
             if (MenuRibbon.IsMinimized)
-               nom = "Autohide";
-            App.setConfig("profile", "MainMenu_State", nom);
+               configValue = "Autohide";
+            App.setConfig("profile", "MainMenu_State", configValue);
          }
          catch (Exception ex)
          {
@@ -109,7 +109,7 @@ namespace PridaTix
       {
          try
          {
-            string nom = App.getConfig("profile", "MainMenu_State");
+            string configValue = App.getConfig("profile", "MainMenu_State");
          }
          catch (Exception ex)
          {
@@ -121,10 +121,10 @@ namespace PridaTix
       {
          try
          {
-            string nom = "Top";
+            string configValue = "Top";
             if (MenuRibbon.ToolbarPlacement == QAPlacement.Bottom)
-               nom = "Bottom";
-            App.setConfig("profile", "MainMenu_Place", nom);
+               configValue = "Bottom";
+            App.setConfig("profile", "MainMenu_Place", configValue);
          }
          catch (Exception ex)
          {
@@ -138,8 +138,8 @@ namespace PridaTix
          {
             // The comparison ignores case. Any value other than "bottom", including an empty one,
             // leaves the placement unchanged.
-            string nom = App.getConfig("profile", "MainMenu_Place").ToLower();
-            if (nom == "bottom")
+            string configValue = App.getConfig("profile", "MainMenu_Place").ToLower();
+            if (configValue == "bottom")
                MenuRibbon.ToolbarPlacement = QAPlacement.Bottom;
          }
          catch (Exception ex)
