@@ -415,23 +415,23 @@ namespace PridaTix
 					{
 						foreach (string tdir in subdirs)
 						{
-							RadTreeViewItem new_tring_item = new RadTreeViewItem();
-							new_tring_item.Focusable = false;
-							new_tring_item.Header = App.ExtractFileName(tdir);
-							new_tring_item.Tag = App.AddSlashPath(tdir);
-							new_tring_item.IsExpanded = false;
-							new_tring_item.DefaultImageSrc = "/Images/PridaTix/vcard_group.png";
-							new_tring_item.Selected += new EventHandler<Telerik.Windows.RadRoutedEventArgs>(abook_group_Selected);
-							new_tring_item.PreviewMouseDown += new MouseButtonEventHandler(abook_group_PreviewMouseDown);
+							RadTreeViewItem groupItem = new RadTreeViewItem();
+							groupItem.Focusable = false;
+							groupItem.Header = App.ExtractFileName(tdir);
+							groupItem.Tag = App.AddSlashPath(tdir);
+							groupItem.IsExpanded = false;
+							groupItem.DefaultImageSrc = "/Images/PridaTix/vcard_group.png";
+							groupItem.Selected += new EventHandler<Telerik.Windows.RadRoutedEventArgs>(abook_group_Selected);
+							groupItem.PreviewMouseDown += new MouseButtonEventHandler(abook_group_PreviewMouseDown);
 							if (rootItem == null)
 							{
-								MyAddressBookGroups.Items.Add(new_tring_item);
+								MyAddressBookGroups.Items.Add(groupItem);
 							}
 							else
 							{
-								rootItem.Items.Add(new_tring_item);
+								rootItem.Items.Add(groupItem);
 							}
-							FillGroupsTree(new_tring_item, tdir);
+							FillGroupsTree(groupItem, tdir);
 						}
 					}
 				}
