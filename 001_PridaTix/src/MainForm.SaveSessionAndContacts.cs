@@ -362,7 +362,7 @@ namespace PridaTix
                     App.winShutdown = true;
                     Close();
                 }
-                else if (msg == 74) //  WM_COPYDATA 
+                else if (msg == App.WM_COPYDATA)
                 {
                     string str = "";
 
