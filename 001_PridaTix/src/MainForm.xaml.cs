@@ -29,7 +29,7 @@ namespace PridaTix {
 
         public System.Windows.Forms.WebBrowser browser;
         private Telerik.Windows.Controls.RadTreeViewItem SelectedSearchFolder;
-        private DP_WPF.Controls.Classes.SkinId odc;
+        private DP_WPF.Controls.Classes.SkinId skinId;
         private XmlDocument rssDoc;
         private XmlNode nodeRss;
         private XmlNode nodeChannel;
@@ -80,7 +80,7 @@ namespace PridaTix {
         private int GroupTime;
         private int FixTime;
         private Telerik.Windows.Controls.RadTreeViewItem SelectedMailFolder;
-        private string path2;
+        private string factorLibPath;
         private System.Collections.ObjectModel.ObservableCollection<Mail> MailsInFolder;
         private System.Collections.ObjectModel.ObservableCollection<Mail> oldMailsInFolder;
         private Mail myMailObj;
