@@ -80,7 +80,7 @@ namespace PridaTix
         // Using a DependencyProperty as the backing store for ScaleValue.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register(
                 "ScaleValue", typeof(double), typeof(dlgAttachOpen),
-                new UIPropertyMetadata((double)1.0, OnScaleValueChanged, OnCoerceScaleValue));
+                new UIPropertyMetadata(1.0, OnScaleValueChanged, OnCoerceScaleValue));
         
         // Get the [DependencyObject], that is able to provide an event registered instance in the context
         private static Object OnCoerceScaleValue(DependencyObject o, Object value)

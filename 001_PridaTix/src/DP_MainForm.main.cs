@@ -170,7 +170,7 @@ namespace PridaTix
                     {
                         string mess = "Перенос группы контактов";
                         string source_folder = ((RadTreeViewItem)(e.Options.Source)).Header.ToString();
-                        RadTreeViewItem r = (RadTreeViewItem)(e.Options.Destination as RadTreeViewItem);
+                        RadTreeViewItem r = e.Options.Destination as RadTreeViewItem;
                         // This applies the same before/after rule as the drop query, so the folder
                         // acted on matches the one that was validated.
                         if (r.DropPosition != DropPosition.Inside)

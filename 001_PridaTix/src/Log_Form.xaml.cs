@@ -34,7 +34,7 @@ namespace PridaTix
         // Using a DependencyProperty as the backing store for ScaleValue.  This enables animation, styling, binding, etc...
         public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register(
                 "ScaleValue", typeof(double), typeof(LogForm),
-                new UIPropertyMetadata((double)1.0, OnScaleValueChanged, OnCoerceScaleValue));
+                new UIPropertyMetadata(1.0, OnScaleValueChanged, OnCoerceScaleValue));
 
         #region ManuelScale
         private double OrgWidth = 250.0;

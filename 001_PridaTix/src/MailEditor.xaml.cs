@@ -1266,7 +1266,7 @@ namespace PridaTix
             IsEnabled = false;
             try
             {
-                List<string> SelectedFiles = App.dlgOpenFileNames((IntPtr)new WindowInteropHelper(this).Handle, "", "Все файлы (*.*)|*.*");
+                List<string> SelectedFiles = App.dlgOpenFileNames(new WindowInteropHelper(this).Handle, "", "Все файлы (*.*)|*.*");
                 if (SelectedFiles.Count > 0)
                 {
                     foreach (string item in SelectedFiles)
@@ -1324,7 +1324,7 @@ namespace PridaTix
                     IsEnabled = false;
                     // The trailing backslash is added even after a cancelled dialog, so a cancel
                     // gives a one-character path that the length check below rejects.
-                    try { src = App.dlgFolderPath((IntPtr)new WindowInteropHelper(this).Handle, "Путь к вкладываемой папке с файлами...") + "\\"; }
+                    try { src = App.dlgFolderPath(new WindowInteropHelper(this).Handle, "Путь к вкладываемой папке с файлами...") + "\\"; }
                     catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №646:   " + ex.Message); }
                     IsHitTestVisible = true;
                     IsEnabled = true;
@@ -1337,7 +1337,7 @@ namespace PridaTix
                 {
                     IsHitTestVisible = false;
                     IsEnabled = false;
-                    try { SelectedFiles = App.dlgOpenFileNames((IntPtr)new WindowInteropHelper(this).Handle, "", "Все файлы (*.*)|*.*"); }
+                    try { SelectedFiles = App.dlgOpenFileNames(new WindowInteropHelper(this).Handle, "", "Все файлы (*.*)|*.*"); }
                     catch (Exception ex) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №647:   " + ex.Message); }
                     IsHitTestVisible = true;
                     IsEnabled = true;

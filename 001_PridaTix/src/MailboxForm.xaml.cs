@@ -154,12 +154,12 @@ namespace PridaTix
                     return;
                 }
 
-                this.SetValue(ScaleValueProperty, (double)value);
+                this.SetValue(ScaleValueProperty, value);
                 this.ApplicationScaleTransform.ScaleX = value;
                 this.ApplicationScaleTransform.ScaleY = value;
 
-                double newWidth = (double)OrgWidth * value;
-                double newHeight = (double)OrgHeight * value;
+                double newWidth = OrgWidth * value;
+                double newHeight = OrgHeight * value;
                 // The scaled size is limited to the desktop. For example, 700 x 1.5 = 1050 on a
                 // 1024 px wide desktop gives 1024.
                 if (newWidth >= App.deskWidth) { newWidth = (double)App.deskWidth; }
@@ -197,7 +197,7 @@ namespace PridaTix
                     BitmapImage portImg = new BitmapImage(portUri);
                     commitem.Image = portImg;
 
-                    this.Modem_Port.Items.Add((RibbonComboBoxItem)commitem);
+                    this.Modem_Port.Items.Add(commitem);
                 }
             }
 
@@ -235,7 +235,7 @@ namespace PridaTix
                 BitmapImage resImg = new BitmapImage(resUri);
                 commitem.Image = resImg;
 
-                this.resType.Items.Add((RibbonComboBoxItem)commitem);
+                this.resType.Items.Add(commitem);
             }
         }
         #endregion

@@ -244,8 +244,8 @@ namespace PridaTix
             // which covers all monitors. Each side is only ever increased, never reduced.
             if ((deskWidth < 100) || (deskHeight < 100))
             {
-                int hw = (int)System.Windows.Forms.SystemInformation.VirtualScreen.Height;
-                int ww = (int)System.Windows.Forms.SystemInformation.VirtualScreen.Width;
+                int hw = System.Windows.Forms.SystemInformation.VirtualScreen.Height;
+                int ww = System.Windows.Forms.SystemInformation.VirtualScreen.Width;
                 if (hw > deskHeight)
                 {
                     deskHeight = hw;

@@ -1544,7 +1544,7 @@ namespace PridaTix
                             if (folder.ParentItem != null)
                                 try
                                 {
-                                    parentFolderName = ((RadTreeViewItem)folder.ParentItem).Tag.ToString();
+                                    parentFolderName = folder.ParentItem.Tag.ToString();
                                 }
                                 catch (Exception E)
                                 {

@@ -13,7 +13,7 @@ namespace PridaTix
 	public partial class dlgCoding : Window
 	{
 		/// <summary>DependencyProperty for Scale</summary>
-        public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register("ScaleValue", typeof(double), typeof(dlgCoding), new UIPropertyMetadata((double)1.0, new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
+        public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register("ScaleValue", typeof(double), typeof(dlgCoding), new UIPropertyMetadata(1.0, new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
         /// <summary>
         /// Cleared while the code itself sets a combo box's SelectedIndex, so the SelectionChanged
         /// handlers do not write back into the code text boxes and restart the update loop.

@@ -29,7 +29,7 @@ namespace PridaTix
         public bool canTopInfo = true;
 
         /// <summary>DependencyProperty for Scale</summary>
-        public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register("ScaleValue", typeof(double), typeof(dlgConfirm), new UIPropertyMetadata((double)1.0, new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
+        public static readonly DependencyProperty ScaleValueProperty = DependencyProperty.Register("ScaleValue", typeof(double), typeof(dlgConfirm), new UIPropertyMetadata(1.0, new PropertyChangedCallback(OnScaleValueChanged), new CoerceValueCallback(OnCoerceScaleValue)));
         /// <summary>
         /// Fires every second after load and pulls focus back to this dialog while it is visible.
         /// </summary>

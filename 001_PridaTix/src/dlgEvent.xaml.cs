@@ -120,8 +120,8 @@ namespace PridaTix
                 ApplicationScaleTransform.ScaleY = value;
                 // The window grows with the scale but is clamped to the desktop, e.g. 440 wide at
                 // 150% gives 660 unless the desktop is narrower.
-                double newWidth = (double)OrgWidth*value;
-                double newHeight = (double)OrgHeight*value;
+                double newWidth = OrgWidth*value;
+                double newHeight = OrgHeight*value;
                 if(newWidth>=App.deskWidth) newWidth=App.deskWidth;
                 if(newHeight>=App.deskHeight) newHeight=App.deskHeight;
                 this.Width=newWidth;

@@ -18,7 +18,7 @@ namespace PridaTix
     {
         public static readonly DependencyProperty ScaleValueProperty =
             DependencyProperty.Register("ScaleValue", typeof(double), typeof(dlgRule),
-            new UIPropertyMetadata((double)1.0, OnScaleValueChanged, OnCoerceScaleValue));
+            new UIPropertyMetadata(1.0, OnScaleValueChanged, OnCoerceScaleValue));
 
         public string myMailBoxName = App.myMailBoxName;
 

@@ -377,9 +377,9 @@ namespace PridaTix
                             try
                             {
                                 c.IsSelected = true;
-                                TaskList.SelectedItem = (RadTreeViewItem)c;
+                                TaskList.SelectedItem = c;
                                 folder_Selected(c, null);
-                                TaskList.BringItemIntoView((RadTreeViewItem)c);
+                                TaskList.BringItemIntoView(c);
                             }
                             catch { }
                             return;
@@ -401,9 +401,9 @@ namespace PridaTix
                     if (openView)
                     {
                         tmpFolder.IsSelected = true;
-                        TaskList.SelectedItem = (RadTreeViewItem)tmpFolder;
+                        TaskList.SelectedItem = tmpFolder;
                         folder_Selected(tmpFolder, null);
-                        TaskList.BringItemIntoView((RadTreeViewItem)tmpFolder);
+                        TaskList.BringItemIntoView(tmpFolder);
                     }
                 }
             }
@@ -693,9 +693,9 @@ namespace PridaTix
                             TaskList.Items.Remove(ScanFolder);
                             TaskList.Items.Insert(index - 1, ScanFolder);
                             ScanFolder.IsSelected = true;
-                            TaskList.SelectedItem = (RadTreeViewItem)ScanFolder;
+                            TaskList.SelectedItem = ScanFolder;
                             folder_Selected(ScanFolder, null);
-                            TaskList.BringItemIntoView((RadTreeViewItem)ScanFolder);
+                            TaskList.BringItemIntoView(ScanFolder);
                         }
                         catch { }
                         canApplyChanges = true;
@@ -746,9 +746,9 @@ namespace PridaTix
                             TaskList.Items.Remove(ScanFolder);
                             TaskList.Items.Insert(index + 1, ScanFolder);
                             ScanFolder.IsSelected = true;
-                            TaskList.SelectedItem = (RadTreeViewItem)ScanFolder;
+                            TaskList.SelectedItem = ScanFolder;
                             folder_Selected(ScanFolder, null);
-                            TaskList.BringItemIntoView((RadTreeViewItem)ScanFolder);
+                            TaskList.BringItemIntoView(ScanFolder);
                         }
                         catch { }
                         canApplyChanges = true;

@@ -283,7 +283,7 @@ namespace PridaTix
           RadTreeViewItem i = new RadTreeViewItem();
           i.DefaultImageSrc = "/graphics/rules16.png";
           i.IsChecked = rule.Enabled;
-          i.Header = (string)rule.Name;
+          i.Header = rule.Name;
           i.Tag = rule;
           i.Selected += new EventHandler<Telerik.Windows.RadRoutedEventArgs>(rule_Selected);
           i.PreviewMouseDown += this.item_PreviewMouseDown;
@@ -670,7 +670,7 @@ namespace PridaTix
           selObject = App.StrToInt(objectItem.Uid);
           RuleClass rule = (ruleSelected.Tag as RuleClass);
           rule.Name = fName.Text;
-          ruleSelected.Header = (string)rule.Name;
+          ruleSelected.Header = rule.Name;
           rule.SearchField = fSearchField.SelectedIndex;
           rule.Object = selObject;
           if (fSearchKind1_2.IsChecked == true) rule.SearchKind = (int)TextSearchKind.FullMatch;
@@ -944,7 +944,7 @@ namespace PridaTix
       try
       {
         EventsList.Items.Clear();
-        if (rule == null && ruleSelected != null) rule = (RuleClass)(ruleSelected.Tag as RuleClass);
+        if (rule == null && ruleSelected != null) rule = ruleSelected.Tag as RuleClass;
         if (rule != null && rule.Events != null && rule.Events.Count > 0)
         {
           foreach (RuleEvent @event in rule.Events)
@@ -956,7 +956,7 @@ namespace PridaTix
             {
               RadTreeViewItem item = new RadTreeViewItem();
               item.IsChecked = @event.Enabled;
-              item.Header = (string)str;
+              item.Header = str;
               item.Tag = @event;
               item.Selected += new EventHandler<Telerik.Windows.RadRoutedEventArgs>(event_Selected);
               item.PreviewMouseDown += this.item_PreviewMouseDown;

@@ -547,16 +547,16 @@ namespace PridaTix
                     Button b = (Button)sender;
                     if (b.Parent != null)
                     {
-                        Grid g = (Grid)(Grid)b.Parent;
+                        Grid g = (Grid)b.Parent;
                         if (g.Parent != null)
                         {
-                            Grid f = (Grid)(Grid)g.Parent;
+                            Grid f = (Grid)g.Parent;
                             if (f.Children.Count > 0)
                             {
                                 foreach (UIElement u in SearchsList.Children)
                                 {
                                     fi++;
-                                    if ((Grid)(Grid)u == f)
+                                    if ((Grid)u == f)
                                     {
                                         // When the clicked row is the last one, the loop breaks
                                         // out and the append below is used instead, because Insert
@@ -603,10 +603,10 @@ namespace PridaTix
                     Button b = (Button)sender;
                     if (b.Parent != null)
                     {
-                        Grid g = (Grid)(Grid)b.Parent;
+                        Grid g = (Grid)b.Parent;
                         if (g.Parent != null)
                         {
-                            Grid f = (Grid)(Grid)g.Parent;
+                            Grid f = (Grid)g.Parent;
                             if (f.Children.Count == 0) return;
                             // f is the row grid two levels above the delete button. Only that row
                             // is removed, by reference.
@@ -669,7 +669,7 @@ namespace PridaTix
                 if (box.Parent == null) return;
                 // The folder combo is looked up among the siblings in the same row by its Uid, so
                 // each row's folder list follows only its own mailbox.
-                Grid grid = (Grid)(Grid)box.Parent;
+                Grid grid = (Grid)box.Parent;
                 if (grid.Children.Count == 0) return;
                 foreach (UIElement u in grid.Children)
                 {
@@ -785,29 +785,29 @@ namespace PridaTix
             {
                 if (w.Uid == "SearchText")
                 {
-                    searchText = ((TextBox)(TextBox)w).Text;
+                    searchText = ((TextBox)w).Text;
                 }
                 else
                     if (w.Uid == "SearchMailBox")
                     {
                         // The Uids are saved, not the display text: "[all]" or the
                         // mailbox address, and "[all]" or the folder's fEvent value.
-                        searchMailBox = ((RibbonComboBoxItem)((RibbonComboBox)(RibbonComboBox)w).SelectedItem).Uid;
+                        searchMailBox = ((RibbonComboBoxItem)((RibbonComboBox)w).SelectedItem).Uid;
                     }
                     else
                         if (w.Uid == "SearchFolder")
                         {
-                            searchFolder = ((RibbonComboBoxItem)((RibbonComboBox)(RibbonComboBox)w).SelectedItem).Uid;
+                            searchFolder = ((RibbonComboBoxItem)((RibbonComboBox)w).SelectedItem).Uid;
                         }
                         else
                             if (w.Uid == "SearchField")
                             {
-                                searchField = ((RibbonComboBox)(RibbonComboBox)w).SelectedIndex;
+                                searchField = ((RibbonComboBox)w).SelectedIndex;
                             }
                             else
                                 if (w.Uid == "SearchCriterion")
                                 {
-                                    searchCriterion = ((RibbonComboBox)(RibbonComboBox)w).SelectedIndex;
+                                    searchCriterion = ((RibbonComboBox)w).SelectedIndex;
                                 }
             }
 
@@ -971,7 +971,7 @@ namespace PridaTix
                     Grid g = null;
                     // Every child of SearchsList is expected to be a row Grid. Anything else is
                     // skipped.
-                    try { g = (Grid)(Grid)u; } catch (Exception exc) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №554:   " + exc.Message); }
+                    try { g = (Grid)u; } catch (Exception exc) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №554:   " + exc.Message); }
                     if (g != null)
                     {
                         XElement condition = RowCondition(g);
