@@ -201,11 +201,11 @@ namespace PridaTix
                         // logged and the rest are still saved.
                         if (note.Uid == "info") continue;
                         if (!note.isActive) continue;
-                        string tit = note.title.Text.ToString();
-                        string txt = App.getRichText(note.notetext);
-                        int mlt = (int)note.Left;
-                        int mtp = (int)note.Top;
-                        App.CreateNote(tit, txt, false, false, mlt, mtp);
+                        string noteTitle = note.title.Text.ToString();
+                        string noteText = App.getRichText(note.notetext);
+                        int noteX = (int)note.Left;
+                        int noteY = (int)note.Top;
+                        App.CreateNote(noteTitle, noteText, false, false, noteX, noteY);
                     }
                     catch (Exception exc) { if (App.DebugMode) App.DebugMsg("СОБЫТИЕ №1762:   " + exc.Message); }
                 }

@@ -64,15 +64,15 @@ namespace PridaTix
 
                 // For example, a 480x540 window at a scale of 1.5 becomes 720x810 unless that
                 // exceeds the desktop, in which case it is limited to the desktop size.
-                double wct = OrgWidth * value;
-                double hct = OrgHeight * value;
-                if (wct >= App.deskWidth)
-                    wct = App.deskWidth;
-                if (hct >= App.deskHeight)
-                    hct = App.deskHeight;
+                double newWidth = OrgWidth * value;
+                double newHeight = OrgHeight * value;
+                if (newWidth >= App.deskWidth)
+                    newWidth = App.deskWidth;
+                if (newHeight >= App.deskHeight)
+                    newHeight = App.deskHeight;
 
-                Width = wct;
-                Height = hct;
+                Width = newWidth;
+                Height = newHeight;
             }
         }
         double OrgWidth = 250, OrgHeight = 640;

@@ -442,7 +442,7 @@ namespace PridaTix
                 {
                     if (RuleEvents.Children.Count > 1)
                     {
-                        int tt = -1;
+                        int rowIndex = -1;
                         Button tButton = (Button)sender;
                         if (tButton.Parent != null)
                         {
@@ -454,13 +454,13 @@ namespace PridaTix
                                 {
                                     foreach (UIElement child in RuleEvents.Children)
                                     {
-                                        tt++;
+                                        rowIndex++;
                                         if (child == thisEvent)
                                         {
-                                            if (tt + 1 == RuleEvents.Children.Count)
+                                            if (rowIndex + 1 == RuleEvents.Children.Count)
                                                 break;
 
-                                            RuleEvents.Children.Insert(tt + 1, wPanel);
+                                            RuleEvents.Children.Insert(rowIndex + 1, wPanel);
                                             return;
                                         }
                                     }
@@ -486,10 +486,10 @@ namespace PridaTix
                     return;
 
                 TextBox box = (TextBox)sender;
-                string tt = App.dlgOpenFileName(new System.Windows.Interop.WindowInteropHelper(this).Handle, "", "Все файлы (*.*)|*.*");
-                if (tt.Length > 0 && File.Exists(tt))
+                string path = App.dlgOpenFileName(new System.Windows.Interop.WindowInteropHelper(this).Handle, "", "Все файлы (*.*)|*.*");
+                if (path.Length > 0 && File.Exists(path))
                 {
-                    box.Text = tt;
+                    box.Text = path;
                 }
             }
             catch (Exception ttt)
@@ -506,10 +506,10 @@ namespace PridaTix
                     return;
 
                 TextBox box = (TextBox)sender;
-                string tt = App.AddSlashPath(App.dlgFolderPath(new System.Windows.Interop.WindowInteropHelper(this).Handle, "Укажите путь к папке..."));
-                if (tt.Length > 0 && Directory.Exists(tt))
+                string path = App.AddSlashPath(App.dlgFolderPath(new System.Windows.Interop.WindowInteropHelper(this).Handle, "Укажите путь к папке..."));
+                if (path.Length > 0 && Directory.Exists(path))
                 {
-                    box.Text = tt;
+                    box.Text = path;
                 }
             }
             catch (Exception ttt)
@@ -586,17 +586,17 @@ namespace PridaTix
                 if (thisEvent.Children.Count == 0)
                     return;
 
-                int tt = -1;
+                int rowIndex = -1;
                 foreach (UIElement child in RuleEvents.Children)
                 {
-                    tt++;
+                    rowIndex++;
                     if (child == thisEvent)
                     {
-                        if (tt > 0)
+                        if (rowIndex > 0)
                         {
                             WrapPanel VarSwap = thisEvent;
-                            RuleEvents.Children.RemoveAt(tt);
-                            RuleEvents.Children.Insert(tt - 1, VarSwap);
+                            RuleEvents.Children.RemoveAt(rowIndex);
+                            RuleEvents.Children.Insert(rowIndex - 1, VarSwap);
                         }
                         break;
                     }
@@ -629,17 +629,17 @@ namespace PridaTix
                 if (thisEvent.Children.Count == 0)
                     return;
 
-                int tt = -1;
+                int rowIndex = -1;
                 foreach (UIElement child in RuleEvents.Children)
                 {
-                    tt++;
+                    rowIndex++;
                     if (child == thisEvent)
                     {
-                        if (tt + 1 < RuleEvents.Children.Count)
+                        if (rowIndex + 1 < RuleEvents.Children.Count)
                         {
                             WrapPanel VarSwap = thisEvent;
-                            RuleEvents.Children.RemoveAt(tt);
-                            RuleEvents.Children.Insert(tt + 1, VarSwap);
+                            RuleEvents.Children.RemoveAt(rowIndex);
+                            RuleEvents.Children.Insert(rowIndex + 1, VarSwap);
                         }
                         break;
                     }
@@ -1101,9 +1101,9 @@ namespace PridaTix
                                             // A single unreadable or missing ID is logged and
                                             // skipped, so the maximum comes only from the entries
                                             // that parse.
-                                            int tt = App.StrToInt(events.Element("ID").Value);
-                                            if (tt > maxid)
-                                                maxid = tt;
+                                            int eventId = App.StrToInt(events.Element("ID").Value);
+                                            if (eventId > maxid)
+                                                maxid = eventId;
                                         }
                                         catch (Exception e)
                                         {
@@ -1128,9 +1128,9 @@ namespace PridaTix
                                 {
                                     try
                                     {
-                                        int tt = App.StrToInt(rules.Element("EventID").Value);
-                                        if (tt > maxid)
-                                            maxid = tt;
+                                        int eventId = App.StrToInt(rules.Element("EventID").Value);
+                                        if (eventId > maxid)
+                                            maxid = eventId;
                                     }
                                     catch (Exception e)
                                     {
@@ -1241,11 +1241,11 @@ namespace PridaTix
                                                                     RibbonComboBox current_Folder = (RibbonComboBox)childF;
                                                                     if (current_Folder.Items.Count > 0 && current_Folder.SelectedIndex >= 0 && current_Folder.Text.Length > 0)
                                                                     {
-                                                                        int ij = -1;
+                                                                        int itemIndex = -1;
                                                                         foreach (ComboBoxItem it in current_Folder.Items)
                                                                         {
-                                                                            ij++;
-                                                                            if (ij == current_Folder.SelectedIndex)
+                                                                            itemIndex++;
+                                                                            if (itemIndex == current_Folder.SelectedIndex)
                                                                             {
                                                                                 current_EventValue = it.Uid;
                                                                                 // This is an assignment inside the condition:
