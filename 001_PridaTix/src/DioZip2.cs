@@ -175,9 +175,7 @@ namespace PridaTix
                         {
                             if (!Directory.Exists(Dir)) continue;
 
-                            string dir10 = Dir;
-
-                            foreach (string file in Directory.GetFiles(dir10))  // add files
+                            foreach (string file in Directory.GetFiles(Dir))  // add files
                             {
                                 try
                                 {
@@ -196,10 +194,10 @@ namespace PridaTix
                             }
 
                             if (isEmpty &&
-                                Directory.GetDirectories(dir10).Length == 0)  // add empty folders
-                                fList.Add(dir10 + "/");
+                                Directory.GetDirectories(Dir).Length == 0)  // add empty folders
+                                fList.Add(Dir + "/");
 
-                            foreach (string folder in Directory.GetDirectories(dir10))  // recursion till the end
+                            foreach (string folder in Directory.GetDirectories(Dir))  // recursion till the end
                             {
                                 try
                                 {

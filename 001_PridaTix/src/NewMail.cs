@@ -1271,8 +1271,7 @@ namespace PridaTix
             string result = "";
             if (str.Length > 0 && code != null)
             {
-                string HTTPContent = str;
-                result = "=?" + code.HeaderName + "?B?" + App.ToBase64(HTTPContent, code) + "?=";
+                result = "=?" + code.HeaderName + "?B?" + App.ToBase64(str, code) + "?=";
             }
 
             return result;
