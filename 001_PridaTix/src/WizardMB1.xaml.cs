@@ -412,42 +412,42 @@ namespace PridaTix
                         // must appear exactly once; the first failure found sets the message.
                         if (Step > OldStep)
                         {
-                            int k = isFolderTypeExists(null, "inbox", 0);
+                            int k = CountFolderType(null, "inbox", 0);
                             if (k == 0) ErrorMsg = "Не назначена папка для входящих!";
                             else if (k > 1) ErrorMsg = "Две одинаковых папки для входящих!";
                             else
                             {
-                                k = isFolderTypeExists(null, "outbox", 0);
+                                k = CountFolderType(null, "outbox", 0);
                                 if (k == 0) ErrorMsg = "Не назначена папка для исходящих!";
                                 else if (k > 1) ErrorMsg = "Две одинаковых папки для исходящих!";
                                 else
                                 {
-                                    k = isFolderTypeExists(null, "sent", 0);
+                                    k = CountFolderType(null, "sent", 0);
                                     if (k == 0) ErrorMsg = "Не назначена папка для отправленных!";
                                     else if (k > 1) ErrorMsg = "Две одинаковых папки для отправленных!";
                                     else
                                     {
-                                        k = isFolderTypeExists(null, "deleted", 0);
+                                        k = CountFolderType(null, "deleted", 0);
                                         if (k == 0) ErrorMsg = "Не назначена папка для удаленных!";
                                         else if (k > 1) ErrorMsg = "Две одинаковых папки для удаленных!";
                                         else
                                         {
-                                            k = isFolderTypeExists(null, "drafts", 0);
+                                            k = CountFolderType(null, "drafts", 0);
                                             if (k == 0) ErrorMsg = "Не назначена папка для черновиков!";
                                             else if (k > 1) ErrorMsg = "Две одинаковых папки для черновиков!";
                                             else
                                             {
-                                                k = isFolderTypeExists(null, "confirms", 0);
+                                                k = CountFolderType(null, "confirms", 0);
                                                 if (k == 0) ErrorMsg = "Не назначена папка для заказных уведомлений!";
                                                 else if (k > 1) ErrorMsg = "Две одинаковых папки для заказных уведомлений!";
                                                 else
                                                 {
-                                                    k = isFolderTypeExists(null, "sentconfirms", 0);
+                                                    k = CountFolderType(null, "sentconfirms", 0);
                                                     if (k == 0) ErrorMsg = "Не назначена папка для отправленных уведомлений!";
                                                     else if (k > 1) ErrorMsg = "Две одинаковых папки для отправленных уведомлений!";
                                                     else
                                                     {
-                                                        k = isFolderTypeExists(null, "junk", 0);
+                                                        k = CountFolderType(null, "junk", 0);
                                                         if (k == 0) ErrorMsg = "Не назначена папка для спама!";
                                                         else if (k > 1) ErrorMsg = "Две одинаковых папки для спама!";
                                                     }
@@ -1475,12 +1475,12 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Counts the items whose Uid equals TypeName in the tree or subtree, adding to Ok. The
+        /// Counts the items whose Uid equals TypeName in the tree or subtree, adding to startCount. The
         /// children of a matching item are not searched. Page 3 requires a count of exactly 1.
         /// </summary>
-        public int isFolderTypeExists(RadTreeViewItem SearchItem, string TypeName, int Ok)
+        public int CountFolderType(RadTreeViewItem SearchItem, string TypeName, int startCount)
         {
-            int isOk = Ok;
+            int count = startCount;
             ItemCollection ic = MailFolders.Items;
             if (SearchItem != null) ic = SearchItem.Items;
 
@@ -1492,16 +1492,16 @@ namespace PridaTix
 
                     if (r.Uid == TypeName) 
                     {
-                        isOk++; 
+                        count++; 
                     }
                     else if (r.Items.Count > 0)
                     {
-                        isOk = isOk + isFolderTypeExists(r, TypeName, 0);
+                        count = count + CountFolderType(r, TypeName, 0);
                     }
                 }
             }
 
-            return isOk;
+            return count;
         }
 
         private void btnFolderDefault_Click(object sender, RoutedEventArgs e)
