@@ -73,7 +73,7 @@ namespace PridaTix
 
             Encoding w1251 = Encoding.GetEncoding(1251);
 
-            int phase = 0;
+            int phase = nickname;
             error = 0;
 
             if (!App.SafeFileExists(path_book))
@@ -175,7 +175,7 @@ namespace PridaTix
                     // text buffer reset for the next item.
                     case EOITEM:
                         {
-                            phase = 0;
+                            phase = nickname;
                             drow["parent"] = level;
                             adr_book.Rows.Add(drow);
                             drow = adr_book.NewRow();
@@ -191,31 +191,31 @@ namespace PridaTix
                             {
                                 switch (phase)
                                 {
-                                    case 0:
+                                    case nickname:
                                         {
                                             drow["name"] = onestr.ToString();
-                                            phase = 1;
+                                            phase = keyID;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
-                                    case 1:
+                                    case keyID:
                                         {
                                             drow["keyID"] = onestr.ToString();
-                                            phase = 2;
+                                            phase = address;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
-                                    case 2:
+                                    case address:
                                         {
                                             drow["email"] = onestr.ToString();
-                                            phase = 3;
+                                            phase = comment;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
-                                    case 3:
+                                    case comment:
                                         {
                                             drow["comment"] = onestr.ToString();
-                                            phase = 4;
+                                            phase = end;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
