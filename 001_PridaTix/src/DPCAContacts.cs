@@ -84,10 +84,10 @@ namespace PridaTix
             StringBuilder onestr = new StringBuilder("");
 
             //читаем файл адресной книги
-            byte[] phone;
+            byte[] bookBytes;
             try
             {
-                phone = File.ReadAllBytes(path_book);
+                bookBytes = File.ReadAllBytes(path_book);
             }
             catch (Exception er)
             {
@@ -96,12 +96,12 @@ namespace PridaTix
 
             //decode байтов в символы
 
-            char[] wimax;
+            char[] bookChars;
             try
             {
-                // Windows-1251 maps one byte to one char, so wimax[n] lines up with phone[n] in
+                // Windows-1251 maps one byte to one char, so bookChars[n] lines up with bookBytes[n] in
                 // the loop below.
-                wimax = w1251.GetChars(phone);
+                bookChars = w1251.GetChars(bookBytes);
             }
             catch (Exception er)
             {
@@ -140,9 +140,9 @@ namespace PridaTix
             // byte arrives, so text after the last such byte is not stored.
             DataRow drow = adr_book.NewRow();
 
-            for (n = 0; n < phone.Length; n++)
+            for (n = 0; n < bookBytes.Length; n++)
             {
-                switch (phone[n])
+                switch (bookBytes[n])
                 {
                     // Both of these bytes are dropped from the text.
                     case SL_R:
@@ -224,7 +224,7 @@ namespace PridaTix
                                 break;
                             }
                         }
-                    default: { onestr.Append(wimax[n]); break; }
+                    default: { onestr.Append(bookChars[n]); break; }
                 }
             }
 
