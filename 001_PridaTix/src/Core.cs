@@ -74,11 +74,10 @@ namespace PridaTix
 
             if (!string.IsNullOrEmpty(s))
             {
-                string sRus = s;
-                for (int i = 0; i < sRus.Length; i++)
+                for (int i = 0; i < s.Length; i++)
                 {
                     // The range а-я does not include ё, so ё/Ё are not counted.
-                    if (Regex.IsMatch(sRus[i].ToString(), "[а-я]$", RegexOptions.IgnoreCase))
+                    if (Regex.IsMatch(s[i].ToString(), "[а-я]$", RegexOptions.IgnoreCase))
                     {
                         nRusChars++;
                     }
