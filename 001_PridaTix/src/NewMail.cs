@@ -81,19 +81,19 @@ namespace PridaTix
                     // loop body ends in a break.
                     foreach (XElement element in XDocument.Load(fileName).Elements("mailbox").Elements("global"))
                     {
-                        string test = "";
+                        string cryptoAlg = "";
                         try
                         {
-                            test = element.Element("CryptoAlg").Value.ToLower();
+                            cryptoAlg = element.Element("CryptoAlg").Value.ToLower();
                         }
                         catch (Exception ex) { if (App.DebugMode) { App.DebugMsg("СОБЫТИЕ №1749:   " + ex.Message); } }
                         // A missing or empty CryptoAlg leaves both flags cleared.
-                        if (test.Length <= 0) break;
+                        if (cryptoAlg.Length <= 0) break;
                         // The word "encrypt" turns encryption on, but "encrypt0" overrides it. For
                         // example, "sign,encrypt0" gives sign = true and encrypt = false. The same
                         // rule applies to "sign" and "sign0" on the next line.
-                        MailCrypt_Encrypt = test.IndexOf("encrypt") >= 0 && test.IndexOf("encrypt0") < 0 ? true : false;
-                        MailCrypt_Sign = test.IndexOf("sign") >= 0 && test.IndexOf("sign0") < 0 ? true : false;
+                        MailCrypt_Encrypt = cryptoAlg.IndexOf("encrypt") >= 0 && cryptoAlg.IndexOf("encrypt0") < 0 ? true : false;
+                        MailCrypt_Sign = cryptoAlg.IndexOf("sign") >= 0 && cryptoAlg.IndexOf("sign0") < 0 ? true : false;
                         break;
                     }
                 }
@@ -1286,27 +1286,27 @@ namespace PridaTix
         /// </summary>
         public static string MakeReport(string errText)
         {
-            string fin_test = errText;
-            if(fin_test.Length > 0)
+            string report = errText;
+            if(report.Length > 0)
             {
                 string start = "детали:";
-                if (fin_test.Length > start.Length)
+                if (report.Length > start.Length)
                 {
-                    int i = fin_test.ToLower().IndexOf(start);
+                    int i = report.ToLower().IndexOf(start);
                     // A marker at the very end, or no marker at all, keeps the whole text.
-                    if (i >= 0 && (i + start.Length) < fin_test.Length)
+                    if (i >= 0 && (i + start.Length) < report.Length)
                     {
-                        fin_test = fin_test.Substring(i + start.Length);
+                        report = report.Substring(i + start.Length);
                     }
                 }
-                fin_test = App.RemoveEndLineBreaks(fin_test);
-                if (fin_test.Length > 0) 
+                report = App.RemoveEndLineBreaks(report);
+                if (report.Length > 0) 
                 {
-                    fin_test = "ОТЧЁТ:   " + fin_test;
+                    report = "ОТЧЁТ:   " + report;
                 }
             }
 
-            return fin_test;
+            return report;
         }
     }
 }
