@@ -73,7 +73,7 @@ namespace PridaTix
 
             Encoding w1251 = Encoding.GetEncoding(1251);
 
-            int phase = 0;
+            int phase = nickname;
             error = 0;
 
             if (!App.SafeFileExists(path_book))
@@ -84,10 +84,10 @@ namespace PridaTix
             StringBuilder onestr = new StringBuilder("");
 
             //читаем файл адресной книги
-            byte[] phone;
+            byte[] bookBytes;
             try
             {
-                phone = File.ReadAllBytes(path_book);
+                bookBytes = File.ReadAllBytes(path_book);
             }
             catch (Exception er)
             {
@@ -96,12 +96,12 @@ namespace PridaTix
 
             //decode байтов в символы
 
-            char[] wimax;
+            char[] bookChars;
             try
             {
-                // Windows-1251 maps one byte to one char, so wimax[n] lines up with phone[n] in
+                // Windows-1251 maps one byte to one char, so bookChars[n] lines up with bookBytes[n] in
                 // the loop below.
-                wimax = w1251.GetChars(phone);
+                bookChars = w1251.GetChars(bookBytes);
             }
             catch (Exception er)
             {
@@ -140,9 +140,9 @@ namespace PridaTix
             // byte arrives, so text after the last such byte is not stored.
             DataRow drow = adr_book.NewRow();
 
-            for (n = 0; n < phone.Length; n++)
+            for (n = 0; n < bookBytes.Length; n++)
             {
-                switch (phone[n])
+                switch (bookBytes[n])
                 {
                     // Both of these bytes are dropped from the text.
                     case SL_R:
@@ -175,7 +175,7 @@ namespace PridaTix
                     // text buffer reset for the next item.
                     case EOITEM:
                         {
-                            phase = 0;
+                            phase = nickname;
                             drow["parent"] = level;
                             adr_book.Rows.Add(drow);
                             drow = adr_book.NewRow();
@@ -191,31 +191,31 @@ namespace PridaTix
                             {
                                 switch (phase)
                                 {
-                                    case 0:
+                                    case nickname:
                                         {
                                             drow["name"] = onestr.ToString();
-                                            phase = 1;
+                                            phase = keyID;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
-                                    case 1:
+                                    case keyID:
                                         {
                                             drow["keyID"] = onestr.ToString();
-                                            phase = 2;
+                                            phase = address;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
-                                    case 2:
+                                    case address:
                                         {
                                             drow["email"] = onestr.ToString();
-                                            phase = 3;
+                                            phase = comment;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
-                                    case 3:
+                                    case comment:
                                         {
                                             drow["comment"] = onestr.ToString();
-                                            phase = 4;
+                                            phase = end;
                                             onestr = new StringBuilder("");
                                             break;
                                         }
@@ -224,7 +224,7 @@ namespace PridaTix
                                 break;
                             }
                         }
-                    default: { onestr.Append(wimax[n]); break; }
+                    default: { onestr.Append(bookChars[n]); break; }
                 }
             }
 
