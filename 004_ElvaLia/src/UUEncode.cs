@@ -20,7 +20,7 @@ namespace ElvaLia
 
 		public UUEncode () {
 			// The default buffer is 1 MiB.
-			this._Buffer_size = 1048576;
+			this._Buffer_size = (int)BufferSize.Large;
 			files = new List<string> ();
 		}
 

@@ -160,7 +160,7 @@ namespace ElvaLia
         {
             // 1 MiB. This is the chunk size for reads in crc32 and yEncode and the StreamReader
             // buffer in yDecode.
-            _Buffer_size = 1048576;
+            _Buffer_size = (int)BufferSize.Large;
         }
         public delegate void ProgressEventHandler(int Value, int Total, EventOperation Operation);
         private ProgressEventHandler ProgressEvent;
