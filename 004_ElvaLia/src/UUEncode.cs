@@ -57,7 +57,7 @@ namespace ElvaLia
 			if (Chars.Length % 3 != 0) {
 				// Pads with zero characters to a multiple of 3, so 4 characters become 6. The
 				// length character still says 4, so the decoder drops the padding.
-				Chars = (char[])Utils.CopyArray ((Array)Chars, new char[Chars.Length - 1 + (3 - Chars.Length % 3) + 1]);
+				Chars = (char[])Utils.CopyArray (Chars, new char[Chars.Length - 1 + (3 - Chars.Length % 3) + 1]);
 			}
 
 			for (i = 0; i <= Chars.Length - 1; i += 3) {

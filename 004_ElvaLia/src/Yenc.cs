@@ -524,7 +524,7 @@ namespace ElvaLia
                 {
                     // partLength is Length/Parts rounded up. For example, 10 bytes in 3 parts
                     // gives 4, and the ranges are 0-3, 4-7 and 8-9.
-                    partLength = (int)Math.Round((double)(Conversion.Int(StreamToEncode.Length / (double)Parts)));
+                    partLength = (int)Math.Round(Conversion.Int(StreamToEncode.Length / (double)Parts));
                 }
                 else
                 {
