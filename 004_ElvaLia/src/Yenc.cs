@@ -243,11 +243,11 @@ namespace ElvaLia
         /// The array follows Hashtable enumeration order, not the order parts or files were given
         /// in.
         /// </summary>
-        private Yenc.DecodedFile[] getDecodedFileArrayFromHastable(Hashtable Hastable)
+        private Yenc.DecodedFile[] getDecodedFileArrayFromHashtable(Hashtable table)
         {
-            Yenc.DecodedFile[] decodedFile = new Yenc.DecodedFile[Hastable.Count - 1 + 1];
+            Yenc.DecodedFile[] decodedFile = new Yenc.DecodedFile[table.Count - 1 + 1];
             int i = 0;
-            var enumerator = Hastable.GetEnumerator();
+            var enumerator = table.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 decodedFile[i] = (Yenc.DecodedFile)enumerator.Value;
@@ -421,7 +421,7 @@ namespace ElvaLia
                 line = reader.ReadLine();
             }
             OutFileStream.Close();
-            yDecodeRet = getDecodedFileArrayFromHastable(listOfFile);
+            yDecodeRet = getDecodedFileArrayFromHashtable(listOfFile);
             return yDecodeRet;
         }
         private string yEncode(ref System.IO.Stream Stream, int StartStreamPosition, int EndStreamPosition, int LineLength, yencVersion Version)
@@ -781,7 +781,7 @@ namespace ElvaLia
                 }
                 fs.Close();
             }
-            decodedFiles = getDecodedFileArrayFromHastable(listOfFile);
+            decodedFiles = getDecodedFileArrayFromHashtable(listOfFile);
             CheckDecodedIsOK(ref decodedFiles);
             DecodeRet = decodedFiles;
             return DecodeRet;
@@ -817,7 +817,7 @@ namespace ElvaLia
                 }
                 ms.Close();
             }
-            decodedFiles = getDecodedFileArrayFromHastable(listOfFile);
+            decodedFiles = getDecodedFileArrayFromHashtable(listOfFile);
             CheckDecodedIsOK(ref decodedFiles);
             DecodeRet = decodedFiles;
             return DecodeRet;
