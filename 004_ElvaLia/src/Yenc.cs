@@ -296,7 +296,7 @@ namespace ElvaLia
             Yenc.DecodedFile[] yDecodeRet = default(Yenc.DecodedFile[]);
             int posChar;
             System.IO.FileStream OutFileStream = null;
-            yHeader Data_ = default(yHeader);
+            yHeader header = default(yHeader);
             // Encoding.Default matches the writers in Encode and the Strings.Chr/Asc calls, so
             // byte values 128-255 go through the same system code page both ways.
             System.IO.StreamReader reader = new System.IO.StreamReader(inStream, System.Text.Encoding.Default, true, _Buffer_size);
@@ -308,65 +308,65 @@ namespace ElvaLia
                 {
                     if (line.StartsWith("=ybegin"))
                     {
-                        Data_.FromYBegin(line);
+                        header.FromYBegin(line);
                         if (OutFileStream != null)
                             OutFileStream.Close();
                         // OpenOrCreate does not truncate, so parts from separate messages or calls
                         // can each write into one file at their own offsets.
-                        OutFileStream = new System.IO.FileStream(GetOutputFilePath(OutputPath, Data_.Filename), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
+                        OutFileStream = new System.IO.FileStream(GetOutputFilePath(OutputPath, header.Filename), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                         // partBegin 0 means no =ypart has been parsed. Single-part messages carry
                         // none and start at offset 0. When a =ypart follows, it sets the real
                         // offset.
-                        if (Data_.partBegin == 0)
+                        if (header.partBegin == 0)
                             OutFileStream.Position = 0;
                         else
-                            OutFileStream.Position = Data_.partBegin - 1;
+                            OutFileStream.Position = header.partBegin - 1;
                     }
                     else if (line.StartsWith("=ypart"))
                     {
-                        Data_.FromYPart(line);
+                        header.FromYPart(line);
                         // Header offsets are 1-based, stream positions 0-based.
-                        OutFileStream.Position = Data_.partBegin - 1;
+                        OutFileStream.Position = header.partBegin - 1;
                     }
                     else if (line.StartsWith("=yend"))
                     {
-                        Data_.FromYEnd(line);
-                        if (listOfFile.ContainsKey(Data_.Filename))
+                        header.FromYEnd(line);
+                        if (listOfFile.ContainsKey(header.Filename))
                         {
-                            var decodedFile = (DecodedFile)listOfFile[Data_.Filename];
+                            var decodedFile = (DecodedFile)listOfFile[header.Filename];
                             // Only the first pcrc32 seen for a part number is recorded. This runs
                             // after all of the part's data lines are written. crc32 moves
                             // OutFileStream's position, and the next =ybegin or =ypart sets it
                             // again before more data is written.
-                            if (!string.IsNullOrEmpty(Data_.pCRC) && !decodedFile.PartsCRCOK.ContainsKey(Data_.Part))
+                            if (!string.IsNullOrEmpty(header.pCRC) && !decodedFile.PartsCRCOK.ContainsKey(header.Part))
                             {
                                 System.IO.Stream outStream = OutFileStream;
-                                var partCRC = crc32(ref outStream, Data_.partBegin - 1, Data_.partEnd - 1);
+                                var partCRC = crc32(ref outStream, header.partBegin - 1, header.partEnd - 1);
                                 OutFileStream = (System.IO.FileStream)outStream;
-                                decodedFile.PartsCRCOK.Add(Data_.Part, Data_.pCRC == partCRC);
+                                decodedFile.PartsCRCOK.Add(header.Part, header.pCRC == partCRC);
                             }
                             // DecodedFile is a struct, so decodedFile is a copy and has to be
                             // stored back. PartsCRCOK is a Hashtable held by reference, so
                             // additions to it survive anyway, but changes to the struct's own
                             // fields would be lost.
-                            listOfFile[Data_.Filename] = decodedFile;
+                            listOfFile[header.Filename] = decodedFile;
                         }
                         else
                         {
-                            var DecodedFile_ = new Yenc.DecodedFile(GetOutputFilePath(OutputPath, Data_.Filename));
+                            var newFile = new Yenc.DecodedFile(GetOutputFilePath(OutputPath, header.Filename));
                             // This is the total file size from =ybegin size=, not the part size in
                             // =yend.
-                            DecodedFile_.StatedSize = Data_.Size;
-                            if (!string.IsNullOrEmpty(Data_.pCRC) && !DecodedFile_.PartsCRCOK.ContainsKey(Data_.Part))
+                            newFile.StatedSize = header.Size;
+                            if (!string.IsNullOrEmpty(header.pCRC) && !newFile.PartsCRCOK.ContainsKey(header.Part))
                             {
                                 System.IO.Stream outStream = OutFileStream;
-                                var partCRC = crc32(ref outStream, Data_.partBegin - 1, Data_.partEnd - 1);
+                                var partCRC = crc32(ref outStream, header.partBegin - 1, header.partEnd - 1);
                                 OutFileStream = (System.IO.FileStream)outStream;
-                                DecodedFile_.PartsCRCOK.Add(Data_.Part, Data_.pCRC == partCRC);
+                                newFile.PartsCRCOK.Add(header.Part, header.pCRC == partCRC);
                             }
-                            if (Data_.CRC != "")
-                                DecodedFile_.StatedCRC = Data_.CRC;
-                            listOfFile.Add(Data_.Filename, DecodedFile_);
+                            if (header.CRC != "")
+                                newFile.StatedCRC = header.CRC;
+                            listOfFile.Add(header.Filename, newFile);
                         }
 
                     }
