@@ -220,23 +220,23 @@ namespace DP_MAPI_SET
 
 				step++;
 				bool NowSetting = false;
-				String userMailto = (string)keyTypeMailto1.GetValue("");
-				if(userMailto == null)
+				String currentMailtoCmd = (string)keyTypeMailto1.GetValue("");
+				if(currentMailtoCmd == null)
 				{
-					userMailto = "";
+					currentMailtoCmd = "";
 				}
 				step++;
-				if(userMailto.Length > 0)
+				if(currentMailtoCmd.Length > 0)
 				{
-					string userName = "";
+					string currentClient = "";
 					if(keyTypeMailCl != null)
 					{
 						try
 						{
-							userName = (string)keyTypeMailCl.GetValue("");
-							if(userName == null)
+							currentClient = (string)keyTypeMailCl.GetValue("");
+							if(currentClient == null)
 							{
-								userName = "";
+								currentClient = "";
 							}
 						}
 						catch
@@ -244,7 +244,7 @@ namespace DP_MAPI_SET
 						}
 					}
 					step++;
-					NowSetting = userName.ToLower() == App.AppName.ToLower() && userMailto.ToLower() == mailto_cmd.ToLower();
+					NowSetting = currentClient.ToLower() == App.AppName.ToLower() && currentMailtoCmd.ToLower() == mailto_cmd.ToLower();
 				}
 
 				step++;
