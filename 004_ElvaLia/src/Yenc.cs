@@ -293,7 +293,6 @@ namespace ElvaLia
         }
         private Yenc.DecodedFile[] yDecode(ref System.IO.Stream inStream, string OutputPath)
         {
-            Yenc.DecodedFile[] yDecodeRet = default(Yenc.DecodedFile[]);
             int posChar;
             System.IO.FileStream OutFileStream = null;
             yHeader header = default(yHeader);
@@ -421,8 +420,7 @@ namespace ElvaLia
                 line = reader.ReadLine();
             }
             OutFileStream.Close();
-            yDecodeRet = getDecodedFileArrayFromHashtable(listOfFile);
-            return yDecodeRet;
+            return getDecodedFileArrayFromHashtable(listOfFile);
         }
         private string yEncode(ref System.IO.Stream Stream, int StartStreamPosition, int EndStreamPosition, int LineLength, yencVersion Version)
         {
