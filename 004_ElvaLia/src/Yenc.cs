@@ -160,7 +160,7 @@ namespace ElvaLia
         {
             // 1 MiB. This is the chunk size for reads in crc32 and yEncode and the StreamReader
             // buffer in yDecode.
-            _Buffer_size = 1048576;
+            _Buffer_size = (int)BufferSize.Large;
         }
         public delegate void ProgressEventHandler(int Value, int Total, EventOperation Operation);
         private ProgressEventHandler ProgressEvent;
@@ -243,11 +243,11 @@ namespace ElvaLia
         /// The array follows Hashtable enumeration order, not the order parts or files were given
         /// in.
         /// </summary>
-        private Yenc.DecodedFile[] getDecodedFileArrayFromHastable(Hashtable Hastable)
+        private Yenc.DecodedFile[] getDecodedFileArrayFromHashtable(Hashtable table)
         {
-            Yenc.DecodedFile[] decodedFile = new Yenc.DecodedFile[Hastable.Count - 1 + 1];
+            Yenc.DecodedFile[] decodedFile = new Yenc.DecodedFile[table.Count - 1 + 1];
             int i = 0;
-            var enumerator = Hastable.GetEnumerator();
+            var enumerator = table.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 decodedFile[i] = (Yenc.DecodedFile)enumerator.Value;
@@ -293,10 +293,9 @@ namespace ElvaLia
         }
         private Yenc.DecodedFile[] yDecode(ref System.IO.Stream inStream, string OutputPath)
         {
-            Yenc.DecodedFile[] yDecodeRet = default(Yenc.DecodedFile[]);
             int posChar;
             System.IO.FileStream OutFileStream = null;
-            yHeader Data_ = default(yHeader);
+            yHeader header = default(yHeader);
             // Encoding.Default matches the writers in Encode and the Strings.Chr/Asc calls, so
             // byte values 128-255 go through the same system code page both ways.
             System.IO.StreamReader reader = new System.IO.StreamReader(inStream, System.Text.Encoding.Default, true, _Buffer_size);
@@ -308,65 +307,65 @@ namespace ElvaLia
                 {
                     if (line.StartsWith("=ybegin"))
                     {
-                        Data_.FromYBegin(line);
+                        header.FromYBegin(line);
                         if (OutFileStream != null)
                             OutFileStream.Close();
                         // OpenOrCreate does not truncate, so parts from separate messages or calls
                         // can each write into one file at their own offsets.
-                        OutFileStream = new System.IO.FileStream(GetOutputFilePath(OutputPath, Data_.Filename), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
+                        OutFileStream = new System.IO.FileStream(GetOutputFilePath(OutputPath, header.Filename), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite);
                         // partBegin 0 means no =ypart has been parsed. Single-part messages carry
                         // none and start at offset 0. When a =ypart follows, it sets the real
                         // offset.
-                        if (Data_.partBegin == 0)
+                        if (header.partBegin == 0)
                             OutFileStream.Position = 0;
                         else
-                            OutFileStream.Position = Data_.partBegin - 1;
+                            OutFileStream.Position = header.partBegin - 1;
                     }
                     else if (line.StartsWith("=ypart"))
                     {
-                        Data_.FromYPart(line);
+                        header.FromYPart(line);
                         // Header offsets are 1-based, stream positions 0-based.
-                        OutFileStream.Position = Data_.partBegin - 1;
+                        OutFileStream.Position = header.partBegin - 1;
                     }
                     else if (line.StartsWith("=yend"))
                     {
-                        Data_.FromYEnd(line);
-                        if (listOfFile.ContainsKey(Data_.Filename))
+                        header.FromYEnd(line);
+                        if (listOfFile.ContainsKey(header.Filename))
                         {
-                            var decodedFile = (DecodedFile)listOfFile[Data_.Filename];
+                            var decodedFile = (DecodedFile)listOfFile[header.Filename];
                             // Only the first pcrc32 seen for a part number is recorded. This runs
                             // after all of the part's data lines are written. crc32 moves
                             // OutFileStream's position, and the next =ybegin or =ypart sets it
                             // again before more data is written.
-                            if (!string.IsNullOrEmpty(Data_.pCRC) && !decodedFile.PartsCRCOK.ContainsKey(Data_.Part))
+                            if (!string.IsNullOrEmpty(header.pCRC) && !decodedFile.PartsCRCOK.ContainsKey(header.Part))
                             {
                                 System.IO.Stream outStream = OutFileStream;
-                                var partCRC = crc32(ref outStream, Data_.partBegin - 1, Data_.partEnd - 1);
+                                var partCRC = crc32(ref outStream, header.partBegin - 1, header.partEnd - 1);
                                 OutFileStream = (System.IO.FileStream)outStream;
-                                decodedFile.PartsCRCOK.Add(Data_.Part, Data_.pCRC == partCRC);
+                                decodedFile.PartsCRCOK.Add(header.Part, header.pCRC == partCRC);
                             }
                             // DecodedFile is a struct, so decodedFile is a copy and has to be
                             // stored back. PartsCRCOK is a Hashtable held by reference, so
                             // additions to it survive anyway, but changes to the struct's own
                             // fields would be lost.
-                            listOfFile[Data_.Filename] = decodedFile;
+                            listOfFile[header.Filename] = decodedFile;
                         }
                         else
                         {
-                            var DecodedFile_ = new Yenc.DecodedFile(GetOutputFilePath(OutputPath, Data_.Filename));
+                            var newFile = new Yenc.DecodedFile(GetOutputFilePath(OutputPath, header.Filename));
                             // This is the total file size from =ybegin size=, not the part size in
                             // =yend.
-                            DecodedFile_.StatedSize = Data_.Size;
-                            if (!string.IsNullOrEmpty(Data_.pCRC) && !DecodedFile_.PartsCRCOK.ContainsKey(Data_.Part))
+                            newFile.StatedSize = header.Size;
+                            if (!string.IsNullOrEmpty(header.pCRC) && !newFile.PartsCRCOK.ContainsKey(header.Part))
                             {
                                 System.IO.Stream outStream = OutFileStream;
-                                var partCRC = crc32(ref outStream, Data_.partBegin - 1, Data_.partEnd - 1);
+                                var partCRC = crc32(ref outStream, header.partBegin - 1, header.partEnd - 1);
                                 OutFileStream = (System.IO.FileStream)outStream;
-                                DecodedFile_.PartsCRCOK.Add(Data_.Part, Data_.pCRC == partCRC);
+                                newFile.PartsCRCOK.Add(header.Part, header.pCRC == partCRC);
                             }
-                            if (Data_.CRC != "")
-                                DecodedFile_.StatedCRC = Data_.CRC;
-                            listOfFile.Add(Data_.Filename, DecodedFile_);
+                            if (header.CRC != "")
+                                newFile.StatedCRC = header.CRC;
+                            listOfFile.Add(header.Filename, newFile);
                         }
 
                     }
@@ -421,8 +420,7 @@ namespace ElvaLia
                 line = reader.ReadLine();
             }
             OutFileStream.Close();
-            yDecodeRet = getDecodedFileArrayFromHastable(listOfFile);
-            return yDecodeRet;
+            return getDecodedFileArrayFromHashtable(listOfFile);
         }
         private string yEncode(ref System.IO.Stream Stream, int StartStreamPosition, int EndStreamPosition, int LineLength, yencVersion Version)
         {
@@ -524,7 +522,7 @@ namespace ElvaLia
                 {
                     // partLength is Length/Parts rounded up. For example, 10 bytes in 3 parts
                     // gives 4, and the ranges are 0-3, 4-7 and 8-9.
-                    partLength = (int)Math.Round((double)(Conversion.Int(StreamToEncode.Length / (double)Parts)));
+                    partLength = (int)Math.Round(Conversion.Int(StreamToEncode.Length / (double)Parts));
                 }
                 else
                 {
@@ -781,7 +779,7 @@ namespace ElvaLia
                 }
                 fs.Close();
             }
-            decodedFiles = getDecodedFileArrayFromHastable(listOfFile);
+            decodedFiles = getDecodedFileArrayFromHashtable(listOfFile);
             CheckDecodedIsOK(ref decodedFiles);
             DecodeRet = decodedFiles;
             return DecodeRet;
@@ -817,7 +815,7 @@ namespace ElvaLia
                 }
                 ms.Close();
             }
-            decodedFiles = getDecodedFileArrayFromHastable(listOfFile);
+            decodedFiles = getDecodedFileArrayFromHashtable(listOfFile);
             CheckDecodedIsOK(ref decodedFiles);
             DecodeRet = decodedFiles;
             return DecodeRet;
