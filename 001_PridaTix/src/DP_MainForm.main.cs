@@ -321,7 +321,7 @@ namespace PridaTix
         /// An empty string returns 0. Addresses are de-duplicated case-insensitively, and addresses
         /// that already exist as contacts are skipped.
         /// </summary>
-        public int NewContactsFromString(string Contacts, string ContactPath, bool ShowDialog, bool isAutoName, bool canDublicate = true)
+        public int NewContactsFromString(string Contacts, string ContactPath, bool ShowDialog, bool isAutoName, bool canDuplicate = true)
         {
             int c_count = 0;
             try
@@ -390,7 +390,7 @@ namespace PridaTix
 
                                     if (isNewContact(email))
                                     {
-                                        if (CreateContactAndSaveToFile(contact_name, email, ContactPath, "", ShowDialog, "", canDublicate))
+                                        if (CreateContactAndSaveToFile(contact_name, email, ContactPath, "", ShowDialog, "", canDuplicate))
                                         {
                                             c_count++;
                                             emaillist.Add(email.ToLower());

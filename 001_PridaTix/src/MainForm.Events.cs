@@ -445,7 +445,7 @@ namespace PridaTix
             // Kept true only for the time of the load and reset at the end of the method.
             App.CanUseCert_NoRequest = true;
             isMailListLoading = true;
-            UnreadsMarketingNow = false;
+            UnreadsMarkingNow = false;
             LastExtractedEmail = null;
 
             try

@@ -96,12 +96,12 @@ namespace PridaTix
                                                                     hasSelectedIndexes = SelectedItemIndexes(true, _objListView);
                                                                 }
 
-                                                                // UnreadsMarketingNow is set while a pass is writing
+                                                                // UnreadsMarkingNow is set while a pass is writing
                                                                 // to the indexes. A second call queued in the
                                                                 // meantime leaves here without doing anything, so
                                                                 // two passes never edit the same messages.xml at
                                                                 // once.
-                                                                if (UnreadsMarketingNow)
+                                                                if (UnreadsMarkingNow)
                                                                 {
                                                                     return;
                                                                 }
@@ -112,7 +112,7 @@ namespace PridaTix
                                                                     if (RSS)
                                                                     {
                                                                         isMarkRead = false;
-                                                                        UnreadsMarketingNow = false;
+                                                                        UnreadsMarkingNow = false;
                                                                         return;
                                                                     }
 
@@ -122,7 +122,7 @@ namespace PridaTix
                                                                     if (hasSelectedIndexes.Count == 0)
                                                                     {
                                                                         isMarkRead = false;
-                                                                        UnreadsMarketingNow = false;
+                                                                        UnreadsMarkingNow = false;
                                                                         return;
                                                                     }
                                                                     // n counts the index entries changed in the
@@ -166,7 +166,7 @@ namespace PridaTix
                                                                             // message that really needs changing. Refresh and
                                                                             // InvalidateVisual let it paint before the long
                                                                             // UI-thread loop goes on.
-                                                                            if (!UnreadsMarketingNow)
+                                                                            if (!UnreadsMarkingNow)
                                                                             {
                                                                                 App.Inform("Подождите...", "Выполняется обработка...", true);
                                                                                 try
@@ -178,7 +178,7 @@ namespace PridaTix
                                                                                 {
                                                                                 }
                                                                             }
-                                                                            UnreadsMarketingNow = true;
+                                                                            UnreadsMarkingNow = true;
                                                                             // Only one messages.xml is kept open at a time. When
                                                                             // the next message belongs to another mailbox or
                                                                             // folder, the open index is saved and the new one is
@@ -302,7 +302,7 @@ namespace PridaTix
                                                                     // If no message needed changing, the flag was never
                                                                     // set. The pass ends here without saving,
                                                                     // reselecting or showing counters.
-                                                                    if (!UnreadsMarketingNow)
+                                                                    if (!UnreadsMarkingNow)
                                                                     {
                                                                         isMarkRead = false;
                                                                         return;
@@ -475,7 +475,7 @@ namespace PridaTix
                                                                 // The guard is cleared before the notice closes, so
                                                                 // that a new request can run once this pass has
                                                                 // finished its UI work.
-                                                                UnreadsMarketingNow = false;
+                                                                UnreadsMarkingNow = false;
                                                                 App.InformHide();
                                                                 try
                                                                 {

@@ -666,7 +666,7 @@ namespace PridaTix
                     tmpMailObj = (Mail)_mailitem.Content;
                     
                     newMailObj = tmpMailObj;
-                    UnreadsMarketingNow = false;
+                    UnreadsMarkingNow = false;
                     objMailObj = newMailObj;
                     ReadySendReply = false;
 

@@ -921,11 +921,11 @@ namespace PridaTix
 
         /// <summary>
         /// Returns true only when a new contact was written. It returns false for an empty address,
-        /// for a duplicate when canDublicate is false, for an existing contact file (after updating
+        /// for a duplicate when canDuplicate is false, for an existing contact file (after updating
         /// that contact), for a cancelled dialog, for a folder that cannot be created, and on any
         /// error.
         /// </summary>
-        public bool CreateContactAndSaveToFile(string ContactName, string ContactEmail, string ContactPath, string ContactCert, bool ShowDialog, string ContactComment = "", bool canDublicate = true)
+        public bool CreateContactAndSaveToFile(string ContactName, string ContactEmail, string ContactPath, string ContactCert, bool ShowDialog, string ContactComment = "", bool canDuplicate = true)
         {
             try
             {
@@ -975,7 +975,7 @@ namespace PridaTix
 
                 ContactEmail = App.ReplaceLineBreaks(ContactEmail, " ");
 
-                if (!canDublicate && IsContactExists(ContactEmail))
+                if (!canDuplicate && IsContactExists(ContactEmail))
                 {
                     return false;
                 }

@@ -1003,7 +1003,7 @@ namespace PridaTix
             // shown, or while it cannot be shown. This keeps those states from overwriting the
             // normal bounds. A Left or Top of zero or less is also not saved.
             if (App.mainform.WindowState == System.Windows.WindowState.Minimized || App.mainform.WindowState == WindowState.Maximized ||
-               App.mainform.wasShowen == false || App.mainform.canShow == false || (int)Left <= 0 || (int)Top <= 0)
+               App.mainform.wasShown == false || App.mainform.canShow == false || (int)Left <= 0 || (int)Top <= 0)
                return;
             int newLeft = (int)Left;
             int newTop = (int)Top;

@@ -683,7 +683,7 @@ namespace PridaTix
 					newMailObj = (Mail)(_listViewItem.Content);
 					if (myMailObj != newMailObj)
 					{
-						this.UnreadsMarketingNow = false;
+						this.UnreadsMarkingNow = false;
 						myMailObj = newMailObj;
 						if (this.IsActive)
 						{

@@ -398,7 +398,7 @@ namespace PridaTix
             try
             {
                 canShow = true;
-                wasShowen = true;
+                wasShown = true;
                 Opacity = 1;
                 Visibility = Visibility.Visible;
                 if (WindowState == WindowState.Normal)

@@ -100,17 +100,17 @@ namespace PridaTix
 						IEnumerable<XElement> mails = from mail in doc.Elements("folder").Elements("mail")
 																				where mail.Element("File").Value.ToLower() == mfile
 																				select mail;
-						int readed=0;
+						int readCount=0;
 						foreach (XElement mail in mails)
 						{
-							readed += 1;
+							readCount += 1;
 							if (isConfCateg)
 								mail.Element("Categories").Value = "";
 							mail.Element("Read").Value = "true";
 						}
 						// The index is saved, and the unread counts refreshed, only when at least
 						// one entry matched.
-						if (readed > 0)
+						if (readCount > 0)
 						{
 							doc.Save(fileName);
 

@@ -50,8 +50,8 @@ namespace PridaTix {
         public bool grRoot;
         public bool CryptoInited;
         public bool CryptoEnabled;
-        public bool UnreadMarketingNow;
-        public bool UnreadsMarketingNow;
+        public bool UnreadMarkingNow;
+        public bool UnreadsMarkingNow;
         public bool isLoad;
         public bool isLoadFldWdt;
         public bool MaxMode;
@@ -59,7 +59,7 @@ namespace PridaTix {
         public bool wasTranspBreak;
         public bool wasTranspBroken;
         public bool ShowTr;
-        public bool wasShowen;
+        public bool wasShown;
         public bool wasTrErr;
         public bool wasTrErrs;
         public bool MakeMaximized;

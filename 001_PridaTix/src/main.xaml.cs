@@ -544,7 +544,7 @@ namespace PridaTix
                 {
                     if (App.mainform.canShow)
                     {
-                        App.mainform.wasShowen = true;
+                        App.mainform.wasShown = true;
                         try
                         {
                             App.mainform.OpenWindowPlace();
@@ -557,7 +557,7 @@ namespace PridaTix
                     }
                     else
                     {
-                        App.mainform.wasShowen = false;
+                        App.mainform.wasShown = false;
                         try
                         {
                             if (App.MinimizeToTray)
@@ -716,7 +716,7 @@ namespace PridaTix
                 }
 
                 this.ShowGauge(10);
-                if ((App.mainform.wasShowen) && (App.mainform.WindowState != System.Windows.WindowState.Minimized))
+                if ((App.mainform.wasShown) && (App.mainform.WindowState != System.Windows.WindowState.Minimized))
                     App.mainform.FirstState = false;
 
                 #region ПЕРВЫЙ ЗАПУСК И СИНХРОНИЗАЦИЯ
