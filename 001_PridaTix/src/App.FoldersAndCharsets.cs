@@ -611,7 +611,6 @@ namespace PridaTix {
                     }
                     return false;
                 }
-                return false;
             }
         }
 
