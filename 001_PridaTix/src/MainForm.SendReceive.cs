@@ -343,8 +343,8 @@ namespace PridaTix
                                             #region создание локальных каталогов
                                             try
                                             {
-                                                if (!Directory.Exists(pathToInboxFolder))
-                                                    Directory.CreateDirectory(pathToInboxFolder);
+                                                if (!Directory.Exists(baseInboxFolder))
+                                                    Directory.CreateDirectory(baseInboxFolder);
                                             }
                                             catch (Exception ex)
                                             {
@@ -355,8 +355,8 @@ namespace PridaTix
                                             }
                                             try
                                             {
-                                                if (!Directory.Exists(pathToOutboxFolder))
-                                                    Directory.CreateDirectory(pathToOutboxFolder);
+                                                if (!Directory.Exists(baseOutboxFolder))
+                                                    Directory.CreateDirectory(baseOutboxFolder);
                                             }
                                             catch (Exception ex)
                                             {
