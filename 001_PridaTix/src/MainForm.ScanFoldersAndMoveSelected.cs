@@ -147,7 +147,6 @@ namespace PridaTix
 							if (!Directory.Exists(OutFolderPath)) { Directory.CreateDirectory(OutFolderPath); }
 							if (!Directory.Exists(OutFolderPath)) { continue; }
 							string fPref = "M_tdm";
-							string MailFileName = OutFolderPath + App.SetNumExt(OutFolderPath, fPref);
 							string MailServerList = MailBoxPath + "mailbox.xml";
 							string FromName = "";
 							string FromEmail = "";
@@ -229,7 +228,7 @@ namespace PridaTix
 								// One outbox message is created per file, each with a single
 								// attachment. The file name, date-time and date tags in the
 								// subject and body are filled in for each file separately.
-								MailFileName = OutFolderPath + App.SetNumExt(OutFolderPath, fPref);
+								string MailFileName = OutFolderPath + App.SetNumExt(OutFolderPath, fPref);
 								if (NewMail.CreateEmail(MailFileName, MailList, App.NewMailEncoding,
 								                        xSubject2, xMessage, xMessage, "", new List<string> { tAttachment }, new List<string>(), FromName, FromEmail, "",
 								                        "", "", To_Address, "",  "",

@@ -473,7 +473,6 @@ namespace PridaTix
 				if (TranspTaskList.Count > 0 || TranspBreak || wasTranspBreak)
 				{
 					string transplog = "";
-					bool hasTask = TranspTaskList.Count > 0;
 					if (TranspTaskList.Count > 0)
 					{
 						foreach (string task in TranspTaskList)
@@ -482,12 +481,12 @@ namespace PridaTix
 							break;
 						}
 						TranspTaskList.RemoveAt(0);
+						// An identical line arriving twice in a row is dropped. LastTLog is cleared
+						// when the next task starts, so that task's first line is not taken for a
+						// repeat.
+						if (transplog == LastTLog)
+							return;
 					}
-					// An identical line arriving twice in a row is dropped. LastTLog is cleared
-					// when the next task starts, so that task's first line is not taken for a
-					// repeat.
-					if (hasTask && transplog == LastTLog)
-						return;
 
 					LastTLog = transplog;
 

@@ -879,8 +879,9 @@ namespace PridaTix
         {
             try
             {
-                // The contact panel refuses to be a drop target for its own drags; only the source
-                // query is not answered, so dragging out of the list still works.
+                // The contact panel refuses to be a drop target for its own drags: the destination
+                // query is answered false and the source query is left alone, so dragging out of
+                // the list still works.
                 if (e.Options.Status == DragStatus.DropDestinationQuery)
                 {
                     e.QueryResult = false;

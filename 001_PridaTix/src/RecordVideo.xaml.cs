@@ -135,8 +135,9 @@ namespace PridaTix
                 }
                 // Applied only when the remembered compressor is in the list. isLoaded is still
                 // false, so the SelectionChanged handler ignores this change.
-                if (ListPosOfTag(wccompressor.Items, idWCCompressor) >= 0)
-                    wccompressor.SelectedIndex = ListPosOfTag(wccompressor.Items, idWCCompressor);
+                int wcPos = ListPosOfTag(wccompressor.Items, idWCCompressor);
+                if (wcPos >= 0)
+                    wccompressor.SelectedIndex = wcPos;
 
                 for (int i = 0; i < filters.AudioCompressors.Count; i++)
                 {
@@ -153,8 +154,9 @@ namespace PridaTix
                         sndcompressor.Items.Add(item);
                     }
                 }
-                if (ListPosOfTag(sndcompressor.Items, idSNDCompressor) >= 0)
-                    sndcompressor.SelectedIndex = ListPosOfTag(sndcompressor.Items, idSNDCompressor);
+                int sndPos = ListPosOfTag(sndcompressor.Items, idSNDCompressor);
+                if (sndPos >= 0)
+                    sndcompressor.SelectedIndex = sndPos;
 
                 // From here on, selection events in the lists and the checkbox are acted on.
                 isLoaded = true;

@@ -757,7 +757,6 @@ namespace PridaTix
                 App.InformHide();
                 App.InformDialogue("Не удалось сформировать или открыть результат поиска!");
             }
-            App.InformHide();
         }
     }
 }

@@ -1397,8 +1397,8 @@ namespace PridaTix
                 FolderItem.Focusable = false;
                 FolderItem.Header = FolderName.Text;
 
-                // Uid is set to the folder name only for types that App.IsSystemFolder does not
-                // recognise. The Uid is what the type checks on page 3 count.
+                // Uid is the type tag for types that App.IsSystemFolder recognises, and the folder
+                // name otherwise. The Uid is what the type checks on page 3 count.
                 if (!App.IsSystemFolder(((RibbonComboBoxItem)FolderType.SelectedItem).Tag.ToString()))
                     FolderItem.Uid = FolderName.Text;
                 else
