@@ -668,11 +668,6 @@ namespace PridaTix
                                                                             {
                                                                                 mail.Importance = importance;
                                                                             }
-                                                                            int oldIdx = objListView.SelectedIndex;
-                                                                            ListCollectionView lcvList =
-                                                                                (ListCollectionView)
-                                                                                CollectionViewSource.GetDefaultView(
-                                                                                    objListView.ItemsSource);
                                                                             foreach (XElement mailItem in xmlLst)
                                                                             {
                                                                                 // An entry is matched by its exact file name. Only
