@@ -281,11 +281,10 @@ namespace PridaTix {
                         // An "=" in the last two positions is copied literally.
                         if (text.Equals("=") && ((i + 2) < input.Length)) {
                             string value = input.Substring(i + 1, 2);
-                            // Both characters must match the class, which accepts A-F, 0-9 and
-                            // "|". For example, "=4A" is read as byte 0x4A, decoded through
-                            // windows-1251, and i moves past both digits. An "=" followed by
-                            // anything else is kept as is.
-                            if (Regex.Match(value.ToUpper(), "^[A-F|0-9]+[A-F|0-9]+$").Success) {
+                            // Both characters must be hex digits, A-F or 0-9. For example, "=4A" is
+                            // read as byte 0x4A, decoded through windows-1251, and i moves past both
+                            // digits. An "=" followed by anything else is kept as is.
+                            if (Regex.Match(value.ToUpper(), "^[A-F0-9]+[A-F0-9]+$").Success) {
                                 Encoding encoding = Encoding.GetEncoding("windows-1251");
                                 message = message + encoding.GetString(new byte[] { Convert.ToByte(value, 0x10) });
                                 i += 2;
