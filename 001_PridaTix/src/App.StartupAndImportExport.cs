@@ -555,7 +555,8 @@ namespace PridaTix
 
         /// <summary>
         /// Zips the whole profile folder into one archive. When no file name is given, dialogs ask
-        /// for it, and only if the user makes no choice does the method return false. ShowInfoBox
+        /// for it. Returns the zip result, and false when no file is chosen, the target is
+        /// write-protected or an error occurs. ShowInfoBox
         /// is saved first and put back on every path that reaches the end of the zip block.
         /// </summary>
         public static bool ExportProfile(string FileName, string Password, bool ShowDialogs)
