@@ -528,12 +528,10 @@ namespace PridaTix
             try{
                 if(App.SafeFileExists(filename))
                 {
-                    StreamReader src=new StreamReader(filename, Encoding.Default);
-                    try{
+                    using(StreamReader src=new StreamReader(filename, Encoding.Default)){
                     string line;
                     while((line = src.ReadLine()) != null){list.Add(line);}
-                    src.Close();src.Dispose();src=null;
-                    }finally{if(src!=null){src.Dispose();}}
+                    }
                 }
             }
             catch(Exception exc){if(App.DebugMode){DebugMsg("СОБЫТИЕ №277:   "+exc.Message);}}

@@ -47,7 +47,7 @@ namespace PridaTix
       if (this.Parent is Grid)
       {
         Grid parentGrid = this.Parent as Grid;
-        // Uses the column's width, not the grid's; Grid.Column defaults to 0.
+        // Uses the column's width (the grid's when it has no columns); Grid.Column defaults to 0.
         int columnNumber = (int)this.GetValue(Grid.ColumnProperty);
         if (parentGrid.ColumnDefinitions.Count == 0)
           return parentGrid.ActualWidth;

@@ -204,8 +204,8 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Each call archives entry number nFile, counted from 1, and then goes on to the
-        /// next one. Returns true when it runs past the last entry, and false on cancel or on a
+        /// Archives entry number nFile, counted from 1, and then each entry after it in turn.
+        /// Returns true when it runs past the last entry, and false on cancel or on a
         /// copy failure.
         /// </summary>
         public static bool ProcessNextFile()
@@ -259,8 +259,8 @@ namespace PridaTix
 
                 string zfile = "";
             
-                // ArrayList offers no index lookup here, so the list is walked to reach the
-                // nFile-th item; this makes the whole run quadratic in the number of files.
+                // The list is walked to reach the nFile-th item; this makes the whole run
+                // quadratic in the number of files.
                 foreach (string zfile2 in ar)
                 {
                     try
