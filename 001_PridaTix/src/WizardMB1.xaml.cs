@@ -299,7 +299,10 @@ namespace PridaTix
         /// </summary>
         private void UnsetFlash(string ControlName)
         {
-            MoveObj1Animation.Stop(this);
+            // Each call builds its own storyboard and animation, so several lines can flash or
+            // hide at the same time without retargeting one another.
+            MoveObj1Animation = new Storyboard();
+            MoveObj1 = new DoubleAnimation();
             MoveObj1.From = UnsetMin;
             MoveObj1.To = UnsetMax;
             MoveObj1.Duration = new System.Windows.Duration(TimeSpan.FromSeconds(0.2));
@@ -317,7 +320,10 @@ namespace PridaTix
         /// </summary>
         private void UnsetHide(string ControlName)
         {
-            MoveObj1Animation.Stop(this);
+            // Each call builds its own storyboard and animation, so several lines can flash or
+            // hide at the same time without retargeting one another.
+            MoveObj1Animation = new Storyboard();
+            MoveObj1 = new DoubleAnimation();
             MoveObj1.From = 1e-06;
             MoveObj1.To = 0;
             MoveObj1.Duration = new System.Windows.Duration(TimeSpan.FromSeconds(0.1));
