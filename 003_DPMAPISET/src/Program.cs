@@ -162,13 +162,6 @@ namespace DP_MAPI_SET
 				step++;
 				try
 				{
-					keyTypeMailto2 = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto");
-				}
-				catch
-				{
-				}
-				try
-				{
 					keyTypeMailto2 = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\mailto\UserChoice");
 				}
 				catch
