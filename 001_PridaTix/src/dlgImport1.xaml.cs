@@ -708,9 +708,7 @@ namespace PridaTix
                             // on to the report.
                             if (AddressBook.IsEnabled == false || AddressBook.IsChecked == false)
                             {
-                                App.InformHide();
-                                App.WarningDialogue("Не выбраны объекты для добавления!");
-                                SetBusy(false);
+                                BreakImport("Не выбраны объекты для добавления!");
                                 return;
                             }
                         }

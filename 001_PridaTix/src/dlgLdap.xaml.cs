@@ -343,9 +343,6 @@ namespace PridaTix
                     if (App.DebugMode) App.DebugMsg(er.Message);
                     if (!App.DebugMode || !App.DebugShow) App.WarningDialogue(er.Message);
                 }
-                // Reached only when the native call or the import dialog throws. The progress
-                // message is hidden and the method returns false.
-                App.InformHide();
             }
             catch (Exception e)
             {

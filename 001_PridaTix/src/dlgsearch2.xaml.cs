@@ -864,7 +864,7 @@ namespace PridaTix
                     if (spName.Length == 0) return false;
                     else goodname = true;
                     spfileName = App.SearchFoldersPath + spName + ".xml";
-                    if (spName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) goodname = false;
+                    if (spName.IndexOfAny(App.charInvalidFileChars) >= 0) goodname = false;
 
                     // checking name on forbidden symbols
                     try { if (!App.SafeFileExists(spfileName)) { FileInfo c = new System.IO.FileInfo(spfileName); } }
