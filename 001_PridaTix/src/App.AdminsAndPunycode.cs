@@ -2,11 +2,11 @@
  * Shared static helpers on the application class move attachment files through save dialogs, write
  * string lists to text files and rewrite message HTML and address lists. Address helpers convert
  * domains between Unicode and the ASCII "xn--" form through IdnMapping, and they pull
- * de-duplicated addresses out of free text. Access helpers fill the shared AdminUsers array from
- * the local administrators group, load per-user access settings and derive the profile folder,
- * which also serves as the clock for the trial period. Almost every method catches its own
- * exceptions, logs them only when DebugMode is set, and returns its input or a neutral default
- * instead of throwing.
+ * de-duplicated addresses out of free text. Access helpers fill the shared AdminUsers array with
+ * the SIDs of the local administrators group's members, load per-user access settings and derive
+ * the profile folder, which also serves as the clock for the trial period. Almost every method
+ * catches its own exceptions, logs them only when DebugMode is set, and returns its input or a
+ * neutral default instead of throwing.
  */
 using System;
 using System.Collections.Generic;
@@ -605,7 +605,7 @@ namespace PridaTix
         }
 
         /// <summary>
-        /// Fills App.AdminUsers with the member names of the local administrators group, trying
+        /// Fills App.AdminUsers with the member SIDs of the local administrators group, trying
         /// localized group names in a fixed order. After the first group whose Members call
         /// enumerates without throwing, the later names are skipped.
         /// </summary>
@@ -631,7 +631,7 @@ namespace PridaTix
                                     // The array grows by one slot for each member. Since i starts
                                     // at 1 on every call, the first member truncates the array to
                                     // one element, so each call rebuilds the list from the start.
-                                    Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=memberEntry.Name;i++;
+                                    Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0).Value;i++;
                                 }
                             }
                             // This is reached only if enumeration finished without an exception. A
@@ -650,7 +650,7 @@ namespace PridaTix
                                 { if (sw.ElapsedMilliseconds > ms) {InformDialogue("Тайм-аут соединения с ActiveDirectory. Список пользователей возможно не содержит всех пользователей");break;}
                                     using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                                     {
-                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=memberEntry.Name;i++;
+                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0).Value;i++;
                                     }
                                 }
                                 admins=false;
@@ -667,7 +667,7 @@ namespace PridaTix
                                 { if (sw.ElapsedMilliseconds > ms) {InformDialogue("Тайм-аут соединения с ActiveDirectory. Список пользователей возможно не содержит всех пользователей");break;}
                                     using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                                     {
-                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=memberEntry.Name;i++;
+                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0).Value;i++;
                                     }
                                 }
                                 admins=false;
@@ -684,7 +684,7 @@ namespace PridaTix
                                 { if (sw.ElapsedMilliseconds > ms) {InformDialogue("Тайм-аут соединения с ActiveDirectory. Список пользователей возможно не содержит всех пользователей");break;}
                                     using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                                     {
-                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=memberEntry.Name;i++;
+                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0).Value;i++;
                                     }
                                 }
                                 admins=false;
@@ -701,7 +701,7 @@ namespace PridaTix
                                 { if (sw.ElapsedMilliseconds > ms) {InformDialogue("Тайм-аут соединения с ActiveDirectory. Список пользователей возможно не содержит всех пользователей");break;}
                                     using (DirectoryEntry memberEntry = new DirectoryEntry(member))
                                     {
-                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=memberEntry.Name;i++;
+                                        Array.Resize(ref AdminUsers, i);AdminUsers[i-1]=new SecurityIdentifier((byte[])memberEntry.Properties["objectSid"].Value, 0).Value;i++;
                                     }
                                 }
                                 admins=false;
@@ -734,17 +734,18 @@ namespace PridaTix
 
         /// <summary>
         /// When ks23 is false, everyone counts as an administrator. Otherwise the administrators
-        /// list is rebuilt and compared, without regard to case, to the account name of the current
-        /// Windows identity with its domain stripped. Any error gives false.
+        /// list is rebuilt and compared with the SID of the current Windows identity and the SIDs
+        /// of its groups, so a member group counts too. Any error gives false.
         /// </summary>
         public static bool IsAdmin()
         { if(!App.ks23)return true;
             try{
                 GetAdmins();
                 
+                WindowsIdentity current=WindowsIdentity.GetCurrent();
                 foreach(string admUser in AdminUsers)
                 {
-                    if(admUser.ToLower()==GetNameDirectory(WindowsIdentity.GetCurrent().Name).ToLower())
+                    if(admUser==current.User.Value || current.Groups.Any(g => g.Value==admUser))
                     {return true;}
                 }
                 
