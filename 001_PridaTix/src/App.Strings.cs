@@ -655,12 +655,8 @@ namespace PridaTix
                         res += s;
                         continue;
                     }
-                    // Any other character is replaced by "=", except in the last position, where
-                    // it is dropped.
-                    if (i + 2 <= ss.Length)
-                    {
-                        res += "=";
-                    }
+                    // Any other character is literal text and is kept as it is.
+                    res += s;
                 }
                 if (res.Length == 0)
                 {
