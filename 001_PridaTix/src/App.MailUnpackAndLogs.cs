@@ -250,24 +250,25 @@ namespace PridaTix
 						{
 								return encoded;
 						}
-						// One shared byte is reused by every match, so each escape is turned into
-						// text separately through the system's default ANSI encoding.
-						var buffer = new byte[1];
-						// Decodes encoded string replacing all occurrences of '=<newline>' or '=XX' 
-						// where X is hexadecimal digit with the corresponding character. 
-						return System.Text.RegularExpressions.Regex.Replace(encoded, "=(\r\n?|\n)|=([A-F0-9]{2})", m =>
+						// A run of escapes is turned into text as a whole through the system's
+						// default ANSI encoding, so a character written as several bytes stays one
+						// character.
+						// Decodes encoded string replacing all occurrences of '=<newline>' or a run
+						// of '=XX', where X is hexadecimal digit, with the corresponding characters.
+						return System.Text.RegularExpressions.Regex.Replace(encoded, "=(\r\n?|\n)|((?:=[A-F0-9]{2})+)", m =>
 						{
 								// For a soft line break ("=" followed by a newline), group 2 is
-								// empty, TryParse fails and the match is replaced by nothing,
-								// which joins the lines. The regex only matches upper-case hex
-								// digits.
-								if (!byte.TryParse(m.Groups[2].Value, System.Globalization.NumberStyles.HexNumber,
-								System.Globalization.CultureInfo.InvariantCulture, out buffer[0]))
+								// empty and the match is replaced by nothing, which joins the
+								// lines. The regex only matches upper-case hex digits.
+								if (m.Groups[2].Length == 0)
 								{
 										return String.Empty;
 								}
 								// Example: "a=20b" matches "=20", the byte 0x20 is parsed, and the
 								// result is "a b".
+								var buffer = new byte[m.Groups[2].Length / 3];
+								for (int i = 0; i < buffer.Length; i++)
+										buffer[i] = Convert.ToByte(m.Groups[2].Value.Substring(i * 3 + 1, 2), 16);
 								return System.Text.Encoding.Default.GetString(buffer);
 						}
 						);
