@@ -173,8 +173,9 @@ namespace PridaTix
                                 if (!Directory.Exists(MailFar)) continue;
                             }
                             // The target index is reloaded from disk and stays null when the file
-                            // is missing or cannot be parsed; in that case the first added entry
-                            // creates a new document.
+                            // is missing; in that case the first added entry creates a new
+                            // document. An index that cannot be read skips the message, which
+                            // stays where it is, and the next message tries the load again.
                             xDocNew = null;
                             if (SafeFileExists(xmlFile))
                             {
@@ -182,7 +183,7 @@ namespace PridaTix
                                 {
                                     xDocNew = XDocument.Load(xmlFile);
                                 }
-                                catch { }
+                                catch { continue; }
                             }
 
                             xmlMailBox = mail.MailBox;
@@ -242,9 +243,14 @@ namespace PridaTix
                                             mailFileName = SetNumName(MailFar, ExtractFileNameWithoutExt(eMailPath), ExtractFileExt(eMailPath));
                                         string mMail2 = MailFar + mailFileName;
                                         // A move removes the source file; a copy overwrites any
-                                        // file of the same target name.
-                                        if (DeleteOriginal) File.Move(eMailPath, mMail2);
-                                        else File.Copy(eMailPath, mMail2, true);
+                                        // file of the same target name. A message that fails to
+                                        // move or copy is skipped and keeps its source entry.
+                                        try
+                                        {
+                                            if (DeleteOriginal) File.Move(eMailPath, mMail2);
+                                            else File.Copy(eMailPath, mMail2, true);
+                                        }
+                                        catch (Exception msg) { if (DebugMode) DebugMsg("СОБЫТИЕ №2725:   " + msg.Message); continue; }
 
                                         string fExtMail = ExtractFileExt(eMailFile);
                                         // Companion files go along with a message file whose name
