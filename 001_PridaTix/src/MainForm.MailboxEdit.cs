@@ -219,9 +219,9 @@ namespace PridaTix
                     string name = "";
                     string pass = "";
 
-                    if (App.SafeFileExists(resurs_xml))
+                    // A mailbox without mailresource.xml still opens, with no resource to show.
                     {
-                        XDocument xresurs = XDocument.Load(resurs_xml);
+                        XDocument xresurs = App.SafeFileExists(resurs_xml) ? XDocument.Load(resurs_xml) : new XDocument(new XElement("resurses"));
                         var resurses =
                             from resours in
                               xresurs.Elements("resurses").Elements("resurs")
@@ -651,14 +651,14 @@ namespace PridaTix
                                 string pasw = form.Password.Password.ToString();
                                 string username = form.User.Text;
                                 string epasw = App.EncodeString(pasw);
-                                string socket = ((RibbonComboBoxItem)form.resType.SelectedItem).Tag.ToString();
+                                string socket = ((RibbonComboBoxItem)form.resType.SelectedItem)?.Tag.ToString();
 
                                 // Type "2" is saved as "4", the same as when loading.
                                 if (socket == "2") socket = "4";
 
-                                // resurses is only assigned inside the earlier file-exists branch,
-                                // so this depends on mailresource.xml having existed at load time.
-                                // xresurs is saved once for each resource.
+                                // resurses is empty when mailresource.xml did not exist at load
+                                // time; then no type is selected and nothing is saved. xresurs is
+                                // saved once for each resource.
                                 foreach (XElement resur in resurses)
                                 {
                                     resur.Element("tip").Value = socket;
