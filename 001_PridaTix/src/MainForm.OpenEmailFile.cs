@@ -39,8 +39,9 @@ namespace PridaTix
                                     bool doActiveFocus = true)
         {
             // FileIsMime returns 1 for a readable message, 2 for a file that is not a message and
-            // 0 for a missing file. Any other value returns silently, with no warning shown.
-            int CorrectMimeFileResult = App.FileIsMime(EmailFile);
+            // 0 for a missing file. Any other value returns silently, with no warning shown. A news
+            // or server item ("rss") may have no local message file, so it is not checked.
+            int CorrectMimeFileResult = _eMailRead == "rss" ? 1 : App.FileIsMime(EmailFile);
             if (CorrectMimeFileResult != 1)
             {
                 App.InformHide();
