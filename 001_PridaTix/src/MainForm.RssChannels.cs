@@ -450,9 +450,10 @@ namespace PridaTix
 
         public bool EditMailFile(string EmailFile, string EditMode, string myMailSubject, string myMailFrom, string myCharset1, string myCharset2, string myMailReceived, string myMailTo, bool isShiftPressed, bool doActiveFocus = true)
         {
-            // The overloads without a mailbox name pass an empty one. The mailbox name and message
-            // are passed through unchanged to CreateMessageWithContent.
-            return EditMailFile(EmailFile, EditMode, "", myMailSubject, myMailFrom, myCharset1, myCharset2, myMailReceived, myMailTo, isShiftPressed, doActiveFocus);
+            // The overloads without a mailbox name pass an empty one, and this one an empty
+            // message too. The mailbox name and message are passed through unchanged to
+            // CreateMessageWithContent.
+            return EditMailFile(EmailFile, EditMode, "", myMailSubject, myMailFrom, myCharset1, myCharset2, myMailReceived, myMailTo, "", isShiftPressed, doActiveFocus);
         }
         public bool EditMailFile(string EmailFile, string EditMode, string myMailSubject, string myMailFrom, string myCharset1, string myCharset2, string myMailReceived, string myMailTo, string myMailMessage, bool isShiftPressed, bool doActiveFocus = true)
         {
