@@ -110,7 +110,10 @@ public void SecureTransp()
             // Старый файл отсутствует. Проверяем исходящие, возожно, он там?
             string ListMsgRcvFilePath = OutBoxFolder + "listmsgrcv.sec";
             if (App.SafeFileExists(ListMsgRcvFilePath))
+            {
+                Directory.CreateDirectory(InBoxFolder);
                 File.Copy(ListMsgRcvFilePath, OldListRcvFilePath);
+            }
         }
 
         // The outbox, sent and confirmation folders and their "files" subfolders are created
@@ -299,10 +302,8 @@ public void SecureTransp()
                                 foreach (XElement mail in messages)
                                 {
                                     if (TranspBreak) goto BreakTransp;
-                                    // An entry without a File element throws here. The exception
-                                    // is caught per letter, so only this letter is reported as
-                                    // failed.
-                                    if (mail.Element("File").Value.ToLower() == extractedName)
+                                    // An entry without a File element matches no letter.
+                                    if (mail.Element("File")?.Value.ToLower() == extractedName)
                                     {
                                         string fileExt = App.ExtractFileExt(messageName);
                                         if (fileExt.Length > 1)
@@ -547,13 +548,14 @@ public void SecureTransp()
                                                      new XElement("Field2", mail.Element("Field2").Value),
                                                      new XElement("File", newFileName));
                                                 XDocument ds;
+                                                int saveAttempt = 0;
                                                 if (App.SafeFileExists(xPath))
                                                 {
                                                     ds = XDocument.Load(xPath);
                                                     ds.Element("folder").Add(mt);
-                                                    // These save loops retry with no delay or limit
-                                                    // until the file can be written, so a file that
-                                                    // stays locked keeps this thread busy.
+                                                    // These save loops retry every 100 ms. After 50
+                                                    // failed tries, a file that stays locked fails
+                                                    // the letter, and the catch below logs it.
                                                     while (true)
                                                     {
                                                         try
@@ -563,6 +565,8 @@ public void SecureTransp()
                                                         }
                                                         catch
                                                         {
+                                                            if (++saveAttempt >= 50) throw;
+                                                            Thread.Sleep(100);
                                                         }
                                                     }
                                                 }
@@ -578,11 +582,14 @@ public void SecureTransp()
                                                         }
                                                         catch
                                                         {
+                                                            if (++saveAttempt >= 50) throw;
+                                                            Thread.Sleep(100);
                                                         }
                                                     }
                                                 }
                                                 // Удаляем запись из messages.xml
                                                 mail.Remove();
+                                                saveAttempt = 0;
                                                 while (true)
                                                 {
                                                     try
@@ -592,6 +599,8 @@ public void SecureTransp()
                                                     }
                                                     catch
                                                     {
+                                                        if (++saveAttempt >= 50) throw;
+                                                        Thread.Sleep(100);
                                                     }
                                                 }
                                                 App.WaitForDeleteFile(messageName);
