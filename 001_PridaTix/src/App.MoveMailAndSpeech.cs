@@ -216,7 +216,7 @@ namespace PridaTix
                             if (xmlFolder.ToLower() == "deleted" && OutFolder.Length > 0 && OutFolder.ToLower() == xmlFolder.ToLower() && MailBoxName == xmlMailBox)
                             {
                                 WaitForDeleteFile(eMailPath);
-                                foreach (XElement xMailOne in xDocOld.Elements("folder").Elements("mail").Where(x => x.Element("File").Value == eMailFile))
+                                foreach (XElement xMailOne in xDocOld.Elements("folder").Elements("mail").Where(x => x.Element("File")?.Value == eMailFile))
                                 {
                                     xMailOne.Remove();
                                     break;
@@ -324,7 +324,7 @@ namespace PridaTix
                                         // The source entry is found by comparing the name part of
                                         // eMailFile with the File element, and only the first
                                         // match is removed.
-                                        foreach (XElement xMailOne in xDocOld.Elements("folder").Elements("mail").Where(x => x.Element("File").Value == Path.GetFileName(eMailFile)))
+                                        foreach (XElement xMailOne in xDocOld.Elements("folder").Elements("mail").Where(x => x.Element("File")?.Value == Path.GetFileName(eMailFile)))
                                         {
                                             xMailOne.Remove();
                                             break;

@@ -134,7 +134,7 @@ namespace PridaTix
                                     {
                                         // Matched by bare file name; only the first matching entry
                                         // is updated.
-                                        if (xmail.Element("File").Value == App.ExtractFileName(EmailFile))
+                                        if (xmail.Element("File")?.Value == App.ExtractFileName(EmailFile))
                                         {
                                             string xbm = "";
                                             string xbf = "\\";
