@@ -80,6 +80,8 @@ namespace PridaTix
             // prepended to the subject after RemoveSpaces.
             string ret = tag + ": " + RemoveSpaces(subject);
             int tag_skob_pos = s_lower.IndexOf(tag_lower + ":"); // возможно, тэг уже присутствует в строке
+            // The tag counts only as a word of its own, so "Feature: x" holds no "Re:".
+            if (tag_skob_pos > 0 && char.IsLetter(s_lower[tag_skob_pos - 1])) tag_skob_pos = -1;
             int skobka_pos = s_lower.IndexOf(tag_lower + "[");   // строка вида "Re[2]:...."
             // The plain "tag:" form is checked first, so it wins when a subject holds both forms.
             // The text after the colon is kept and anything before the tag is dropped: "Re: Hello"
@@ -1139,7 +1141,8 @@ namespace PridaTix
                             str = str + Text.Substring(i, 1);
                         }
                     }
-                    if (nComma > 1 && Num > nComma)
+                    // A field past the last one is empty: GetAtt(3, "mail.host,110") gives "".
+                    if (Text.IndexOf(",") >= 0 && Num >= nComma)
                     {
                         return ("");
                     }
