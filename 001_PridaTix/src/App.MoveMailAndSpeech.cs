@@ -310,12 +310,12 @@ namespace PridaTix
                                             if (xDocNew == null) xDocNew = new XDocument(new XElement("folder", xMailOne));
                                             else xDocNew.Element("folder").Add(xMailOne);
                                             // Junk to inbox takes the sender off the anti-spam
-                                            // list and any move into junk adds it. When
-                                            // AddToAntiSpam returns false, continue goes to the
-                                            // next message before the source entry removal below.
+                                            // list and any move into junk adds it. A sender that
+                                            // cannot be added (an own address) still leaves the
+                                            // moved message's source entry to the removal below.
                                             if (xmlFolder.ToLower() == "junk" && OutFolder.ToLower() == "inbox")
                                                 RemoveFromAntiSpam(mail.From);
-                                            else if (OutFolder.ToLower() == "junk" && !AddToAntiSpam(mail.From)) continue;
+                                            else if (OutFolder.ToLower() == "junk") AddToAntiSpam(mail.From);
                                         }
                                     }
 
