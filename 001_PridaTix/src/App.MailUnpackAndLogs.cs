@@ -65,8 +65,9 @@ namespace PridaTix
 								while (emlFile.Length > 0 && SafeFileExists(emlFile))
 								{
 										string ddir = TempPath;
-										// The temp name is built once from the original file name,
-										// so every unpacking step below writes to this same path.
+										// The temp name is built from the original file name, and
+										// each unpacking step gets a new one, so a deeper step does
+										// not overwrite the file an earlier step accepted.
 										string unpackPath = AddSlashPath(ddir) + SetNumNameFile(ddir, ExtractFileName(emlFile));
 										Mail_Message m;
 										while (true)
@@ -217,6 +218,7 @@ namespace PridaTix
 												// only moved to it once it passes the checks at the
 												// top of the loop.
 												emlFile = unpackPath;
+												unpackPath = AddSlashPath(ddir) + SetNumNameFile(ddir, ExtractFileName(emlFile));
 												try
 												{
 														m.Dispose();
