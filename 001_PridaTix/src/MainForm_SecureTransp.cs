@@ -404,12 +404,13 @@ public void SecureTransp()
                                         try
                                         {
                                             // Each recipient list is added in its own try block,
-                                            // so a bad address in To does not stop Cc or Bcc from
-                                            // being added. The envelope gets every To, Cc and Bcc
-                                            // address, while the file sent is unchanged.
+                                            // and each address too, so a bad address stops neither
+                                            // the addresses after it nor Cc or Bcc. The envelope
+                                            // gets every To, Cc and Bcc address, while the file
+                                            // sent is unchanged.
                                             if (message.To != null)
                                                 foreach (Mail_t_Address to in message.To)
-                                                    smtp.RcptTo(to.ToString());
+                                                    try { smtp.RcptTo(to.ToString()); } catch { }
                                         }
                                         catch
                                         {
@@ -418,7 +419,7 @@ public void SecureTransp()
                                         {
                                             if (message.Cc != null)
                                                 foreach (Mail_t_Address cc in message.Cc)
-                                                    smtp.RcptTo(cc.ToString());
+                                                    try { smtp.RcptTo(cc.ToString()); } catch { }
                                         }
                                         catch
                                         {
@@ -427,7 +428,7 @@ public void SecureTransp()
                                         {
                                             if (message.Bcc != null)
                                                 foreach (Mail_t_Address bcc in message.Bcc)
-                                                    smtp.RcptTo(bcc.ToString());
+                                                    try { smtp.RcptTo(bcc.ToString()); } catch { }
                                         }
                                         catch
                                         {
@@ -881,7 +882,9 @@ public void SecureTransp()
                                         // DIO 360 Дата получения письма ------------------
                                         if (checkDate.HasValue && (checkDate.HasValue))
                                         {
-                                            DateTime tD = Mail_Message.ParseFromByte(msg.HeaderToByte()).Date;
+                                            // A letter whose Date cannot be read counts as new.
+                                            DateTime tD = DateTime.Now;
+                                            try { tD = Mail_Message.ParseFromByte(msg.HeaderToByte()).Date; } catch { }
                                             if (tD.Date < checkDate.Value.Date)
                                             {
                                                 if (!msearch)
