@@ -453,10 +453,11 @@ namespace PridaTix
                 // Line breaks become list separators, so an address cannot run across a line end.
                 str=str.Replace(Environment.NewLine, ", ");
                 
-                // With IgnoreCase the character ranges match both letter cases. The domain before
-                // the final dot is 2 to 63 characters long, and the last part is 2 to 6 letters or
-                // dots.
-                string strRegex=@"\b[A-Z0-9А-Я._-]+@[A-Z0-9А-Я][A-Z0-9А-Я.-]{0,61}[A-Z0-9А-Я]\.[A-ZА-Я.]{2,6}\b";
+                // With IgnoreCase the character ranges match both letter cases. The name may hold
+                // "+" and "'", so "ivan+shop@gmail.com" is not cut to "shop@gmail.com". The domain
+                // before the final dot is 2 to 63 characters long, and the last part is 2 to 63
+                // letters, digits, dots or hyphens, as in ".digital" or ".xn--p1ai".
+                string strRegex=@"\b[A-Z0-9А-Я._+'-]+@[A-Z0-9А-Я][A-Z0-9А-Я.-]{0,61}[A-Z0-9А-Я]\.[A-Z0-9А-Я.-]{2,63}\b";
                 RegexOptions myRegexOptions=RegexOptions.IgnoreCase;
                 
                 MatchCollection matches=Regex.Matches(str, strRegex, myRegexOptions);
