@@ -213,8 +213,8 @@ namespace PridaTix {
                             if (!string.IsNullOrEmpty(email.Address)) {
                                 foreach (string e in App.StrToEmails(email.Address)) {
                                     if (_fixEmails.Count == 0 || _fixEmails.IndexOf(e.ToLower()) < 0) {
-                                        if (ABField.Length <= 0 || ABField.IndexOf(e) < 0) {
-                                            if (mailTo.Length <= 0 || mailTo.IndexOf(e) < 0) {
+                                        if (ABField.Length <= 0 || !dlgContacts.ContainsAddress(ABField, e)) {
+                                            if (mailTo.Length <= 0 || !dlgContacts.ContainsAddress(mailTo, e)) {
                                                 // The separator goes in only between addresses, so
                                                 // the list never starts with ", ".
                                                 if (mailTo.Length > 0 && e.Length > 0) mailTo += ", ";
@@ -253,8 +253,8 @@ namespace PridaTix {
                             if (!string.IsNullOrEmpty(email.Address)) {
                                 foreach (string e in App.StrToEmails(email.Address)) {
                                     if (_fixEmails.Count == 0 || _fixEmails.IndexOf(e.ToLower()) < 0) {
-                                        if (ABField.Length <= 0 || ABField.IndexOf(e) < 0) {
-                                            if (mailTo.Length <= 0 || mailTo.IndexOf(e) < 0) {
+                                        if (ABField.Length <= 0 || !dlgContacts.ContainsAddress(ABField, e)) {
+                                            if (mailTo.Length <= 0 || !dlgContacts.ContainsAddress(mailTo, e)) {
                                                 if (mailTo.Length > 0 && e.Length > 0) mailTo += ", ";
                                                 mailTo += e;
                                                 _fixEmails.Add(e.ToLower());
@@ -508,8 +508,8 @@ namespace PridaTix {
                             if (!string.IsNullOrEmpty(email.Address)) {
                                 foreach (string e in App.StrToEmails(email.Address)) {
                                     if (_fixEmails.Count == 0 || _fixEmails.IndexOf(e.ToLower()) < 0) {
-                                        if (ABField.Length <= 0 || ABField.IndexOf(e) < 0) {
-                                            if (mailTo.Length <= 0 || mailTo.IndexOf(e) < 0) {
+                                        if (ABField.Length <= 0 || !dlgContacts.ContainsAddress(ABField, e)) {
+                                            if (mailTo.Length <= 0 || !dlgContacts.ContainsAddress(mailTo, e)) {
                                                 if (mailTo.Length > 0 && e.Length > 0) mailTo += ", ";
                                                 mailTo += e;
                                                 _fixEmails.Add(e.ToLower());
@@ -541,8 +541,8 @@ namespace PridaTix {
                             if (!string.IsNullOrEmpty(email.Address)) {
                                 foreach (string e in App.StrToEmails(email.Address)) {
                                     if (_fixEmails.Count == 0 || _fixEmails.IndexOf(e.ToLower()) < 0) {
-                                        if (ABField.Length <= 0 || ABField.IndexOf(e) < 0) {
-                                            if (mailTo.Length <= 0 || mailTo.IndexOf(e) < 0) {
+                                        if (ABField.Length <= 0 || !dlgContacts.ContainsAddress(ABField, e)) {
+                                            if (mailTo.Length <= 0 || !dlgContacts.ContainsAddress(mailTo, e)) {
                                                 if (mailTo.Length > 0 && e.Length > 0) mailTo += ", ";
                                                 mailTo += e;
                                                 _fixEmails.Add(e.ToLower());

@@ -594,7 +594,7 @@ namespace PridaTix
             }
         }
 
-        private static bool ContainsAddress(string list, string address)
+        internal static bool ContainsAddress(string list, string address)
         {
             foreach (string part in App.StrToEmails(list))
                 if (string.Equals(part.Trim(), address.Trim(), StringComparison.OrdinalIgnoreCase))
