@@ -645,30 +645,10 @@ namespace PridaTix
                 string ss = "=" + p_Text.Replace("?=", "").Replace("?=", "").Replace("\r", "")
                         .Replace("\n", "").Replace("\r", "").Replace("==", "=")
                         .Replace(" ", "").Replace("_", " ");
-                string res = "";     // результирующая строка
-                for (int i = 0; i < ss.Length; i++)
-                {
-                    string s = ss.Substring(i, 1);
-                    // First pass: characters matched by the pattern are kept, which includes
-                    // uppercase hex digits, "=" and space. Spaces can come only from "_" at this
-                    // point, because real spaces were removed above.
-                    if (Regex.Match(s, "[A-F|0-9]|=| ").Success)
-                    {
-                        res += s;
-                        continue;
-                    }
-                    // Any other character is literal text and is kept as it is.
-                    res += s;
-                }
-                if (res.Length == 0)
-                {
-                    return ret;
-                }
-                p_Text = res;
                 var ms = new MemoryStream();
-                var buffer = p_Text.ToCharArray();
-                // Second pass: "=" followed by two hex digits becomes one byte, so "=41" gives
-                // 0x41, and the index skips past both digits. If the pair is not valid hex, the
+                var buffer = ss.ToCharArray();
+                // "=" followed by two hex digits becomes one byte, so "=41" gives 0x41, and the
+                // index skips past both digits. If the pair is not valid hex, the
                 // "=" itself is written as a byte and the following characters are read normally.
                 // Every other character is written as its own code.
                 for (int i = 0; i != buffer.Length; i++)
