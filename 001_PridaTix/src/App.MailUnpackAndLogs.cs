@@ -65,10 +65,6 @@ namespace PridaTix
 								while (emlFile.Length > 0 && SafeFileExists(emlFile))
 								{
 										string ddir = TempPath;
-										// The temp name is built from the original file name, and
-										// each unpacking step gets a new one, so a deeper step does
-										// not overwrite the file an earlier step accepted.
-										string unpackPath = AddSlashPath(ddir) + SetNumNameFile(ddir, ExtractFileName(emlFile));
 										Mail_Message m;
 										while (true)
 										{
@@ -211,6 +207,10 @@ namespace PridaTix
 
 												//--отделяем вложенное письмо от оригинального					
 
+												// Each unpacking step writes to a new temp name, so a
+												// deeper step does not overwrite the file an earlier
+												// step accepted.
+												string unpackPath = AddSlashPath(ddir) + SetNumNameFile(ddir, ExtractFileName(emlFile));
 												MimeBodyToFile(m.Body, unpackPath);
 												if (!SafeFileExists(unpackPath))
 														break;
@@ -218,7 +218,6 @@ namespace PridaTix
 												// only moved to it once it passes the checks at the
 												// top of the loop.
 												emlFile = unpackPath;
-												unpackPath = AddSlashPath(ddir) + SetNumNameFile(ddir, ExtractFileName(emlFile));
 												try
 												{
 														m.Dispose();
