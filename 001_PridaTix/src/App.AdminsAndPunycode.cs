@@ -716,24 +716,6 @@ namespace PridaTix
         }
         
         /// <summary>
-        /// Keeps only the part after the last backslash, so "DOMAIN\name" gives "name". A name
-        /// without a backslash is returned as it is.
-        /// </summary>
-        private static string GetNameDirectory(string name)
-        {
-            string retStr=name;
-            try{
-                bool exit=false;
-                while(!exit)
-                {
-                    if(name.IndexOf("\\")<0){exit=true;break;}
-                    name=name.Remove(0, name.IndexOf("\\")+1);
-                }
-                return name;
-            }catch{return retStr;}
-        }
-
-        /// <summary>
         /// When ks23 is false, everyone counts as an administrator. Otherwise the administrators
         /// list is rebuilt and compared with the SID of the current Windows identity and the SIDs
         /// of its groups, so a member group counts too. Any error gives false.
